@@ -50,7 +50,7 @@ namespace MellaLix.Core
         {
             return RollChoices(count, rng, forceEpic
                 ? BoonRollKind.EpicBoss
-                : BoonRollKind.Wave, 1, 1);
+                : BoonRollKind.Standard, 1, 1);
         }
 
         public List<AugmentDefinition> RollChoices(int count, System.Random rng, BoonRollKind kind, int currentWave, int currentLevel)
@@ -82,7 +82,7 @@ namespace MellaLix.Core
             bool hasEpic = HasRarity(eligible, AugmentRarity.Epic);
             bool hasRare = HasRarity(eligible, AugmentRarity.Rare);
 
-            bool pity = kind == BoonRollKind.Wave
+            bool pity = kind == BoonRollKind.Standard
                         && _rollsSinceLastEpic >= EpicPityThreshold
                         && hasEpic;
 
@@ -148,7 +148,7 @@ namespace MellaLix.Core
             // Any roll that offers an Epic resets the pity counter, boss rolls included. Only Wave
             // rolls advance it.
             if (epicCount > 0) _rollsSinceLastEpic = 0;
-            else if (kind == BoonRollKind.Wave) _rollsSinceLastEpic++;
+            else if (kind == BoonRollKind.Standard) _rollsSinceLastEpic++;
 
             return choices;
         }

@@ -11,12 +11,14 @@ namespace MellaLix.Core
         Hasted,
         Shielded,
         Volatile,
-        Bulwark
+        Bulwark,
+        Veteran,
+        Vampiric
     }
 
     /// <summary>
-    /// Members are grouped as regular, mini-boss, then epic boss. A member inserted before a group
-    /// shifts the underlying values of everything after it.
+    /// Members are grouped as regular, mini-boss, epic boss, then game-side. A member inserted
+    /// before a group shifts the underlying values of everything after it.
     /// </summary>
     public enum EnemyArchetypeId
     {
@@ -40,7 +42,35 @@ namespace MellaLix.Core
         MiniBossYasuo,
         // --- Epic Bosses ---
         BossElementalDragon,
-        BossBaronNashor
+        BossBaronNashor,
+        // --- Game-side archetypes, appended so earlier values keep their numbers ---
+        Fodder,
+        ShadowJavelin,
+        DreadBerserker,
+        NimbleRunner,
+        ZiteCrab,
+        Voidling,
+        Reliquary,
+        Husk,
+        Salamandra,
+        OrderKnight,
+        CurseAngel,
+        ShadowRunner,
+        ExecutionerPatriarch,
+        Warden,
+        Tormentor,
+        LostNavvie,
+        GraveHydra,
+        BoneGolem,
+        Ghoul,
+        Sherien,
+        VoidRedeemer,
+        RiftBrute,
+        NullSeer,
+        PriPri,
+        OathbreakerPhantom,
+        StormWisp,
+        ReedThresher
     }
 
     /// <summary>
@@ -53,7 +83,9 @@ namespace MellaLix.Core
         Leaping,
         ChannelingBeam,
         ChannelingCone,
-        Burrowing
+        Burrowing,
+        Emerging,
+        ChargeRelease
     }
 
     public enum EnemyAttackKind
@@ -87,7 +119,33 @@ namespace MellaLix.Core
         DragonWingGust,
         BaronAcidBarrage,
         BaronTentacleSlam,
-        BaronVoidSwarm
+        BaronVoidSwarm,
+        RangedOrb,
+        LaserFan,
+        SplitBolt,
+        PierceBullet,
+        ToxicPool,
+        AcidSplat,
+        PsionicRing,
+        DeathNovaBlast,
+        NovaSwarmSummon,
+        ClusterBombSummon,
+        PredictionSurge,
+        MortarStrike,
+        SoundWaveCone,
+        ConferenceBandSea,
+        BloodSlashLine,
+        HellfireBeam,
+        CenterBeamSpokesCluster,
+        HeatMeteor,
+        InfernoWall,
+        ChoirCrossPattern,
+        VerseStage,
+        PlasmaQuadBeam,
+        JaggedLightningStrike,
+        SeismicSlamWave,
+        UnendingPulse,
+        HexagonalSlam
     }
 
     public enum EnemySteeringStyle
@@ -98,7 +156,8 @@ namespace MellaLix.Core
         PounceHunter,
         SlowJuggernaut,
         ArtilleryHold,
-        StationaryBurrower
+        StationaryBurrower,
+        BurrowTrackSubsurface
     }
 
     public enum EnemyVfxTheme
@@ -108,7 +167,9 @@ namespace MellaLix.Core
         HextechMecha,
         ToxicAcid,
         CrimsonBlood,
-        EarthTempest
+        EarthTempest,
+        StormVile,
+        Support
     }
 
     /// <summary>Spawn parameters for one wave.</summary>

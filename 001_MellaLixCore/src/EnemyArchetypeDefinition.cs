@@ -290,6 +290,46 @@ namespace MellaLix.Core
                     Steering = EnemySteeringStyle.StationaryBurrower, Theme = EnemyVfxTheme.VoidPurple,
                     MaxConcurrentCap = 1
                 },
+                EnemyArchetypeId.Fodder => new EnemyArchetypeDefinition
+                {
+                    Id = id, DisplayName = "Fodder",
+                    BaseHp = 86f, MoveSpeed = 4.85f, Radius = 0.55f,
+                    AttackRange = 1.65f, AttackDamage = 20f, AttackCooldown = 1.08f, WindupTime = 0.24f,
+                    GoldReward = 3, XpReward = 4, PrimaryAttack = EnemyAttackKind.MeleeStrike,
+                    VisualScale = 1f, TargetVisualHeight = 1.35f, KnockbackResistance = 0f,
+                    DamageReduction = 0f, BaseShieldRatio = 0f,
+                    Steering = EnemySteeringStyle.DirectSurround, Theme = EnemyVfxTheme.ChaosFire
+                },
+                EnemyArchetypeId.ShadowJavelin => new EnemyArchetypeDefinition
+                {
+                    Id = id, DisplayName = "Shadow Javelin",
+                    BaseHp = 62f, MoveSpeed = 4.15f, Radius = 0.52f,
+                    AttackRange = 11.5f, AttackDamage = 24f, AttackCooldown = 1.85f, WindupTime = 0.40f,
+                    GoldReward = 4, XpReward = 5, PrimaryAttack = EnemyAttackKind.CasterOrb,
+                    VisualScale = 1f, TargetVisualHeight = 1.3f, KnockbackResistance = 0f,
+                    DamageReduction = 0f, BaseShieldRatio = 0f,
+                    Steering = EnemySteeringStyle.RangedKite, Theme = EnemyVfxTheme.VoidPurple
+                },
+                EnemyArchetypeId.DreadBerserker => new EnemyArchetypeDefinition
+                {
+                    Id = id, DisplayName = "Dread Berserker",
+                    BaseHp = 235f, MoveSpeed = 4.6f, Radius = 0.92f,
+                    AttackRange = 2.2f, AttackDamage = 34f, AttackCooldown = 1.75f, WindupTime = 0.46f,
+                    GoldReward = 6, XpReward = 9, PrimaryAttack = EnemyAttackKind.MeleeStrike,
+                    VisualScale = 1f, TargetVisualHeight = 1.75f, KnockbackResistance = 0.45f,
+                    DamageReduction = 0.12f, BaseShieldRatio = 0f,
+                    Steering = EnemySteeringStyle.DirectSurround, Theme = EnemyVfxTheme.CrimsonBlood
+                },
+                EnemyArchetypeId.NimbleRunner => new EnemyArchetypeDefinition
+                {
+                    Id = id, DisplayName = "Nimble Runner",
+                    BaseHp = 62f, MoveSpeed = 6.95f, Radius = 0.45f,
+                    AttackRange = 1.55f, AttackDamage = 16f, AttackCooldown = 1.15f, WindupTime = 0.24f,
+                    GoldReward = 2, XpReward = 3, PrimaryAttack = EnemyAttackKind.MeleeStrike,
+                    VisualScale = 1f, TargetVisualHeight = 0.9f, KnockbackResistance = 0f,
+                    DamageReduction = 0f, BaseShieldRatio = 0f,
+                    Steering = EnemySteeringStyle.FastFlank, Theme = EnemyVfxTheme.VoidPurple
+                },
                 _ => new EnemyArchetypeDefinition
                 {
                     Id = EnemyArchetypeId.RiftHeraldBoss, DisplayName = "ATAKHAN",

@@ -19,6 +19,7 @@ namespace MellaLix.Core
         SpellR,
         Potion,
         Recall,
-        Shop
+        Shop,
+        Count
     }
 }

@@ -1199,7 +1199,8 @@ namespace MellaLix.Core
                         // 0.24 = 5.28; BriarCharge covers 32 × 0.38 = 12.16 against a 13-unit
                         // telegraph.
                         Vector2 nextPos = prevPos + e.ActionDir * (e.ActionParam * dt);
-                        bool hitWall = _map != null && _map.RaycastWall(prevPos, nextPos, out Vector2 hit, out Vector2 normal);
+                        Vector2 hit = default, normal = default;
+                        bool hitWall = _map != null && _map.RaycastWall(prevPos, nextPos, out hit, out normal);
                         if (hitWall)
                         {
                             e.Position = hit + normal * (e.Def.Radius + 0.25f);
@@ -1325,7 +1326,8 @@ namespace MellaLix.Core
                                 e.Facing = dir;
                                 Vector2 nextPos = e.Position + dir * (5.8f * dt);
 
-                                bool hitWallOnBurrow = _map != null && _map.RaycastWall(e.Position, nextPos, out Vector2 h, out Vector2 n);
+                                Vector2 h = default, n = default;
+                                bool hitWallOnBurrow = _map != null && _map.RaycastWall(e.Position, nextPos, out h, out n);
                                 if (hitWallOnBurrow)
                                 {
                                     e.Position = h + n * (e.Def.Radius + 0.15f);
@@ -1695,7 +1697,7 @@ namespace MellaLix.Core
         {
             // A default hitEffect has zero damage, so it is replaced with plain damage.
             if (hitEffect.Damage <= 0f && damage > 0f)
-                hitEffect = PlayerHitEffect.SimpleDamage(damage, fromEnemy: true);
+                hitEffect = PlayerHitEffect.SimpleDamage(damage, canPerfectDash: true);
             OnEnemyAttackExecuted?.Invoke(new EnemyAttackEvent
             {
                 EnemyId = e.Id,

@@ -7,7 +7,8 @@ namespace MellaLix.Core
     {
         Component,
         Boots,
-        Legendary
+        Legendary,
+        Mythic
     }
 
     /// <summary>

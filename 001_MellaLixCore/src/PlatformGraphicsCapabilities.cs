@@ -312,7 +312,7 @@ namespace MellaLix.Core
                     {
                         ShadowsEnabled = true,
                         SoftShadows = true,
-                        SoftQuality = qualityPreset >= 4 ? ShadowSoftnessTier.MediumPcf : ShadowSoftnessTier.Low,
+                        SoftQuality = qualityPreset >= 4 ? ShadowSoftnessTier.Medium : ShadowSoftnessTier.Low,
                         ShadowmapResolution = 2048,
                         CascadeCount = 2,
                         Cascade2Split = 0.48f,

@@ -16,6 +16,7 @@ namespace MellaLix.Core
         public const float MinLightningCooldownSec = 11f;
         public const float MaxLightningCooldownSec = 22f;
         public const float MaxLightningIntensity = 0.55f;
+        public const int LocalLightSlotCount = 4;
 
         private System.Random _rng;
         private int _seed;

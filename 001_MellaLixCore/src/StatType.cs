@@ -13,6 +13,7 @@ namespace MellaLix.Core
         AbilityHaste,
         MagicPen,
         Armor,
-        AttackSpeed
+        AttackSpeed,
+        VisionRange
     }
 }

@@ -119,7 +119,7 @@ namespace MellaLix.Core {
                     bool boss = agent.Def.IsBoss || agent.Def.IsMiniBoss;
                     if (boss) {
                         scale = Mathf.Max(scale, 1.25f);
-                    } else if (agent.Elite != EnemyEliteModifier.None) {
+                    } else if (agent.Elite != EliteModifier.None) {
                         scale *= 1.12f;
                     }
 

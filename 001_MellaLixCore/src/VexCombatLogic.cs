@@ -354,7 +354,7 @@ namespace MellaLix.Core
                 float perStackAS = Augments.TempoCadenceStacks switch { 1 => 0.035f, 2 => 0.06f, _ => 0.085f };
                 float perStackDmg = Augments.TempoCadenceStacks switch { 1 => 0.03f, 2 => 0.05f, _ => 0.07f };
                 Stats.RemoveSource("TempoBuff");
-                Stats.AddModifier(new StatModifier("TempoBuff", StatType.AttackSpeed, _tempoStacks * perStackAS, isMultiplier: false));
+                Stats.AddModifier(new StatModifier("TempoBuff", StatType.AttackSpeed, _tempoStacks * perStackAS, isPercent: false));
                 globalMult = 1f + _tempoStacks * perStackDmg;
             }
 
@@ -461,7 +461,7 @@ namespace MellaLix.Core
                 _slipstreamTimer = 1.8f;
                 float pct = Augments.SlipstreamBlinkStacks switch { 1 => 0.12f, 2 => 0.20f, _ => 0.28f };
                 Stats.RemoveSource("SlipstreamBuff");
-                Stats.AddModifier(new StatModifier("SlipstreamBuff", StatType.MoveSpeed, pct, isMultiplier: true));
+                Stats.AddModifier(new StatModifier("SlipstreamBuff", StatType.MoveSpeed, pct, isPercent: true));
             }
 
             OnDashStarted?.Invoke(_dashDir);
@@ -652,8 +652,8 @@ namespace MellaLix.Core
                 float panicMove = Augments.PanicHarvestStacks switch { 1 => 0.06f, 2 => 0.10f, _ => 0.14f };
                 float panicHaste = Augments.PanicHarvestStacks switch { 1 => 8.0f, 2 => 14.0f, _ => 20.0f };
                 Stats.RemoveSource("PanicHarvestBuff");
-                Stats.AddModifier(new StatModifier("PanicHarvestBuff", StatType.MoveSpeed, panicMove, isMultiplier: true));
-                Stats.AddModifier(new StatModifier("PanicHarvestBuff", StatType.AbilityHaste, panicHaste, isMultiplier: false));
+                Stats.AddModifier(new StatModifier("PanicHarvestBuff", StatType.MoveSpeed, panicMove, isPercent: true));
+                Stats.AddModifier(new StatModifier("PanicHarvestBuff", StatType.AbilityHaste, panicHaste, isPercent: false));
             }
         }
 

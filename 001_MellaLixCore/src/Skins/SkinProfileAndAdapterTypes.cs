@@ -37,7 +37,8 @@ namespace MellaLix.Core.Skins
     {
         AvailableInCurrentVersion,
         FutureMultiplayerUpdate,
-        Hidden
+        Hidden,
+        DeferredOptional
     }
 
     /// <summary>

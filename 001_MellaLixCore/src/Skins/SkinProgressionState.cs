@@ -40,7 +40,7 @@ namespace MellaLix.Core.Skins
         {
             if (skin == null) return false;
             if (skin.IsVanillaBaseline) return true;
-            return skin.ReleaseAvailability == SkinReleaseAvailability.Active &&
+            return skin.ReleaseAvailability == SkinReleaseAvailability.AvailableInCurrentVersion &&
                    skin.Unlock.Mode == SkinUnlockMode.DefaultUnlocked;
         }
     }
