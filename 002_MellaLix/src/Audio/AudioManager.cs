@@ -53,7 +53,7 @@ namespace MellaLix.Audio
         private AudioSource _voiceSource;
         private AudioSource _bossVoiceSource;
         private AudioSource _recallSfxSource;
-        private readonly SfxVoiceThrottleLocator _throttle = new SfxVoiceThrottleLocator(maxPerWindow: 3, minGapSec: 0.12f);
+        private readonly SfxVoiceThrottleLocator _throttle = new SfxVoiceThrottleLocator(maxPerWindow: 3, windowSeconds: 0.12f);
         private readonly MellaLix.Core.VexVoiceDirector _voiceDirector = new MellaLix.Core.VexVoiceDirector(Environment.TickCount);
         private float _activeVoiceGainMult = 1f;
         private float _recallBaseVolScale = 0.84f;
@@ -1567,7 +1567,7 @@ namespace MellaLix.Audio
             }
 
             float now = Time.unscaledTime;
-            bool hasSkinIdleClips = TryResolveSkinVoiceClips(VexVoiceEvent.Idle, out AudioClip[] skinIdleClips, out bool skinIdleFallback, out SkinVoiceEventOverride skinIdleOverride, out float skinIdleVoiceGain);
+            bool hasSkinIdleClips = TryResolveSkinVoiceClips(VexVoiceEvent.IdleTaunt, out AudioClip[] skinIdleClips, out bool skinIdleFallback, out SkinVoiceEventOverride skinIdleOverride, out float skinIdleVoiceGain);
             if (!hasSkinIdleClips && _voicePools.Count == 0)
             {
                 return;
@@ -1581,7 +1581,7 @@ namespace MellaLix.Audio
             }
 
             VoiceDispatchDecision decision = _voiceDirector.TickIdleTaunt(now, gameplayActive);
-            ExecuteVoiceDecision(VexVoiceEvent.Idle, decision, now, hasSkinIdleClips ? skinIdleClips : null, skinIdleFallback, skinIdleVoiceGain);
+            ExecuteVoiceDecision(VexVoiceEvent.IdleTaunt, decision, now, hasSkinIdleClips ? skinIdleClips : null, skinIdleFallback, skinIdleVoiceGain);
         }
 
         private bool ExecuteVoiceDecision(VexVoiceEvent evt, VoiceDispatchDecision decision, float now, AudioClip[] skinClips, bool usedFallback, float voiceGainMult)
@@ -1655,11 +1655,11 @@ namespace MellaLix.Audio
             // Only these five bosses have callouts. Any other archetype returns false.
             string bossSlug = bossId switch
             {
-                EnemyArchetypeId.ReksaiBoss => "reksai",
-                EnemyArchetypeId.BriarBoss => "briar",
-                EnemyArchetypeId.VelkozBoss => "velkoz",
-                EnemyArchetypeId.WarwickBoss => "warwick",
-                EnemyArchetypeId.YasuoBoss => "yasuo",
+                EnemyArchetypeId.MiniBossEternumRekSai => "reksai",
+                EnemyArchetypeId.MiniBossBriar => "briar",
+                EnemyArchetypeId.MiniBossVelKoz => "velkoz",
+                EnemyArchetypeId.MiniBossWarwick => "warwick",
+                EnemyArchetypeId.MiniBossYasuo => "yasuo",
                 _ => null
             };
             if (bossSlug == null)

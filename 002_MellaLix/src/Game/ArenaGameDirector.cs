@@ -272,8 +272,8 @@ namespace MellaLix.Game
             // full root canvas.
             _hud = safeAreaRoot.AddComponent<GameplayHUD>();
             _hud.Build(safeAreaRoot.transform,
-                onShopToggle: () => ToggleShop(),
-                onPauseToggle: () => TogglePause(),
+                onShopClick: () => ToggleShop(),
+                onPauseClick: () => TogglePause(),
                 onSkipIntermission: () => Horde.Waves.SkipIntermission(),
                 onCancelRecall: () => Player?.RecallController?.CancelRecall("hud_cancel"));
             if (Player.InputRouter != null) _hud.SetKeyLabels(Player.InputRouter);
@@ -323,12 +323,12 @@ namespace MellaLix.Game
                 AudioManager.Instance?.PlaySfx("sfx_dash", 0.85f);
                 // An extra cast sound plays at 10 or more move speed.
                 if (Player.Stats.MoveSpeed >= 10f) AudioManager.Instance?.PlaySfx("sfx_homeguard_cast", 0.78f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.MistralDash);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.Dash);
             };
             Player.OnBlastLeapVisual = (pos) => {
                 _vfx.PlayVfx(VfxKind.DashPuff, pos, 1.25f);
                 AudioManager.Instance?.PlaySfx("sfx_homeguard_buff", 0.88f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.MistralDash);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.Dash);
             };
             Player.OnPerfectDashVisual = () => {
                 SkinVfxThemeSnapshot d = _vfx.ActiveTheme;
@@ -394,7 +394,7 @@ namespace MellaLix.Game
                     _ => "sfx_basic_bolt",
                 };
                 AudioManager.Instance?.PlaySfx(basicSfx, 0.85f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BasicAttackVo);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BasicAttack);
                 if (idx == 3) _vfx.PlayVfx(VfxKind.ShadowBurst, pos, 1.35f);
             };
             Player.OnSpellCastStart = (slot, pos, fear, isRecastDive) =>
@@ -414,7 +414,7 @@ namespace MellaLix.Game
                     _vfx.SpawnVoidPool(pos, rad, eZoneC, 0.48f);
                 _atmosphere?.TriggerSpellLight(pos, eZoneC, 1.1f, 12f, 0.52f);
                 AudioManager.Instance?.PlaySfx("sfx_spell_e_launch", 0.86f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.EAbyssCast);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.SpellE);
             };
             Player.OnSpellVisual = (slot, pos, fear) =>
             {
@@ -430,7 +430,7 @@ namespace MellaLix.Game
                 if (fear) {
                     _vfx.PlayVfx(VfxKind.FearNova, pos, 2.3f);
                     AudioManager.Instance?.PlaySfx("sfx_fear_scream", 0.9f);
-                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.FearScreamVo);
+                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.DoomFear);
                 }
                 switch (slot)
                 {
@@ -439,7 +439,7 @@ namespace MellaLix.Game
                         _vfx.PlayCurated(CuratedVfxId.SpellQ_Cast, pos + Vector3.up * 0.85f, qdir);
                         _atmosphere?.TriggerSpellLight(pos, fear ? fearC : qPrimaryC, 1.15f, 10.5f, 0.35f);
                         AudioManager.Instance?.PlaySfx(fear ? "sfx_spell_q_doom_cast" : "sfx_spell_q_cast", 0.9f);
-                        AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.MistralWaveCast);
+                        AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.SpellQ);
                         break;
                     case 1:
                         _vfx.PlayVoidFlash(pos, fear ? 1.3f : 1f);
@@ -448,7 +448,7 @@ namespace MellaLix.Game
                         _vfx.SpawnVoidCrater(pos, 3f, wRimC, 1.4f);
                         _atmosphere?.TriggerSpellLight(pos, fear ? fearC : wRimC, fear ? 2.15f : 1.75f, 16f, 0.58f);
                         AudioManager.Instance?.PlaySfx(fear ? "sfx_spell_w_doom" : "sfx_spell_w_blast", 0.92f);
-                        AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.ShieldCast);
+                        AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.SpellW);
                         break;
                     case 2:
                         _vfx.PlayCurated(CuratedVfxId.SpellE_Erupt, pos + Vector3.up * 0.85f, Quaternion.identity, 1.15f, 1.5f);
@@ -474,9 +474,9 @@ namespace MellaLix.Game
                         _vfx.PlayCurated(CuratedVfxId.SpellQ_Cast, pos + Vector3.up * 0.9f, qdir2, 1.3f, 1.1f);
                         _atmosphere?.TriggerSpellLight(pos, rCometC, 1.5f, 13f, 0.45f);
                         AudioManager.Instance?.PlaySfx("sfx_spell_r_launch", 0.94f);
-                        AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.ShadowSurgeCast);
+                        AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.SpellR1);
                         break;
-                    case 5: AudioManager.Instance?.PlaySfx("sfx_spell_r2_cast", 0.92f); AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.SurgeReCastVo); break;
+                    case 5: AudioManager.Instance?.PlaySfx("sfx_spell_r2_cast", 0.92f); AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.SpellR2); break;
                     case 6: _vfx.PlayVfx(VfxKind.DashPuff, pos, 1.25f); AudioManager.Instance?.PlaySfx("sfx_spell_r_dash", 0.95f); break;
                 }
             };
@@ -488,7 +488,7 @@ namespace MellaLix.Game
                 TryTriggerCombatHitstop(0.045f);
                 _hud.ShowMilestone("DOOM OVERDRIVE!");
                 AudioManager.Instance?.PlaySfx("sfx_fear_scream", 0.95f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BasicComboVo);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.Overdrive);
             };
             Player.Logic.OnPlayerDamaged += (dmg) => {
                 AudioManager.Instance?.PlaySfx("sfx_player_hurt", 0.85f);
@@ -520,7 +520,7 @@ namespace MellaLix.Game
             };
             Player.Logic.OnPlayerCrowdControlled += (ccKind, dur) => {
                 if (ccKind == PlayerCcKind.Fear) { _dmgNums.Spawn(Player.transform.position + Vector3.up * 0.9f, "FEARED!", DamageNumberStyle.Gloom); _camRig?.AddTrauma(0.28f); }
-                else if (ccKind == PlayerCcKind.Knockup) { _dmgNums.Spawn(Player.transform.position + Vector3.up * 0.9f, "KNOCKED UP!", DamageNumberStyle.Crit); _camRig?.AddTrauma(0.32f); }
+                else if (ccKind == PlayerCcKind.KnockUp) { _dmgNums.Spawn(Player.transform.position + Vector3.up * 0.9f, "KNOCKED UP!", DamageNumberStyle.Crit); _camRig?.AddTrauma(0.32f); }
                 else if (ccKind == PlayerCcKind.Slow && Time.time - _lastSlowCalloutTime > 2.2f) { _lastSlowCalloutTime = Time.time; _dmgNums.Spawn(Player.transform.position + Vector3.up * 0.7f, "SLOWED", DamageNumberStyle.Normal); }
             };
             Player.Logic.OnPlayerDied += HandlePlayerDeath;
@@ -530,7 +530,7 @@ namespace MellaLix.Game
             Horde.OnEnemyBeamTick = (id, orig, end, w, theme) => _beams.ShowOrUpdateBeam(id, orig, end, w, theme);
             Horde.OnMortarOrSlamImpact = (pos, rad, theme) => {
                 _vfx.PlayThemedImpact(pos, rad * 0.48f, theme);
-                string impactSfx = theme == EnemyVfxTheme.AcidReef ? "sfx_enemy_acid_splash" : "sfx_mortar_boom";
+                string impactSfx = theme == EnemyVfxTheme.ToxicAcid ? "sfx_enemy_acid_splash" : "sfx_mortar_boom";
                 if (Player != null)
                 {
                     Vector2 pp = new Vector2(Player.transform.position.x, Player.transform.position.z);
@@ -569,43 +569,43 @@ namespace MellaLix.Game
                 float rad = agent.Def.IsBossTier ? 38f : 25f;
                 string sfx = kind switch
                 {
-                    EnemyAttackKind.Melee => agent.Def.Id switch
+                    EnemyAttackKind.MeleeStrike => agent.Def.Id switch
                     {
-                        EnemyArchetypeId.KrugLaner => "sfx_enemy_krug_punch",
-                        EnemyArchetypeId.KrugJungle => "sfx_enemy_krug_punch",
+                        EnemyArchetypeId.KrugSplitter => "sfx_enemy_krug_punch",
+                        EnemyArchetypeId.MiniKrug => "sfx_enemy_krug_punch",
                         EnemyArchetypeId.ZiteCrab => "sfx_enemy_wolf_pounce",
                         EnemyArchetypeId.Voidling => "sfx_enemy_void_skitter",
                         _ => "sfx_enemy_melee_swing",
                     },
-                    EnemyAttackKind.RangedAoe => "sfx_enemy_caster_cast",
-                    EnemyAttackKind.Dash => "sfx_enemy_void_skitter",
-                    EnemyAttackKind.Pounce => "sfx_enemy_wolf_pounce",
-                    EnemyAttackKind.Cannon => "sfx_enemy_cannon_fire",
-                    EnemyAttackKind.Spit => "sfx_enemy_acid_spit",
+                    EnemyAttackKind.CasterOrb => "sfx_enemy_caster_cast",
+                    EnemyAttackKind.SkitterDash => "sfx_enemy_void_skitter",
+                    EnemyAttackKind.WolfPounce => "sfx_enemy_wolf_pounce",
+                    EnemyAttackKind.CannonMortar => "sfx_enemy_cannon_fire",
+                    EnemyAttackKind.AcidSpit => "sfx_enemy_acid_spit",
                     EnemyAttackKind.MechaCleave => "sfx_enemy_mecha_cleave",
-                    EnemyAttackKind.Slam => "sfx_enemy_golem_slam",
+                    EnemyAttackKind.GolemSlam => "sfx_enemy_golem_slam",
                     EnemyAttackKind.MagmaSlam => "sfx_enemy_magma_slam",
-                    EnemyAttackKind.Burrow => "sfx_boss_reksai_burrow",
-                    EnemyAttackKind.VoidSkitter => "sfx_enemy_void_skitter",
+                    EnemyAttackKind.RekSaiBurrow => "sfx_boss_reksai_burrow",
+                    EnemyAttackKind.RekSaiPreySeeker => "sfx_enemy_void_skitter",
                     EnemyAttackKind.BriarCharge => "sfx_boss_briar_charge",
-                    EnemyAttackKind.BriarChompSlam => "sfx_boss_briar_chomp",
-                    EnemyAttackKind.BriarFearScream => "sfx_boss_briar_scream",
-                    EnemyAttackKind.VelkozOrbWindup => "sfx_boss_velkoz_cast",
-                    EnemyAttackKind.VelkozQBeam => "sfx_boss_velkoz_cast",
-                    EnemyAttackKind.VelkozDisintegratingBeam => "sfx_boss_velkoz_beam",
-                    EnemyAttackKind.WarwickJump => "sfx_boss_warwick_leap",
+                    EnemyAttackKind.BriarChomp => "sfx_boss_briar_chomp",
+                    EnemyAttackKind.BriarScream => "sfx_boss_briar_scream",
+                    EnemyAttackKind.VelKozFission => "sfx_boss_velkoz_cast",
+                    EnemyAttackKind.VelKozRift => "sfx_boss_velkoz_cast",
+                    EnemyAttackKind.VelKozBeam => "sfx_boss_velkoz_beam",
+                    EnemyAttackKind.WarwickLeap => "sfx_boss_warwick_leap",
                     EnemyAttackKind.WarwickHowl => "sfx_boss_warwick_howl",
-                    EnemyAttackKind.YasuoDash => "sfx_boss_yasuo_dash",
-                    EnemyAttackKind.YasuoArrow => "sfx_boss_yasuo_tornado",
-                    EnemyAttackKind.BaronFlameSpray => "sfx_boss_dragon_breath",
-                    EnemyAttackKind.BaronMeteorWindup => "sfx_boss_dragon_meteor",
-                    EnemyAttackKind.BaronWingPush => "sfx_boss_dragon_wing",
-                    EnemyAttackKind.BiterMissile => "sfx_enemy_acid_spit",
-                    EnemyAttackKind.BaronSlam => "sfx_boss_baron_slam",
-                    EnemyAttackKind.BaronSwarmSummon => "sfx_boss_baron_swarm",
-                    EnemyAttackKind.BriarSlam => "sfx_boss_briar_charge",
-                    EnemyAttackKind.VelkozBeam => "sfx_boss_velkoz_cast",
-                    EnemyAttackKind.BaronSummon => "sfx_boss_baron_swarm",
+                    EnemyAttackKind.YasuoDoubleDash => "sfx_boss_yasuo_dash",
+                    EnemyAttackKind.YasuoTornado => "sfx_boss_yasuo_tornado",
+                    EnemyAttackKind.DragonBreath => "sfx_boss_dragon_breath",
+                    EnemyAttackKind.DragonMeteor => "sfx_boss_dragon_meteor",
+                    EnemyAttackKind.DragonWingGust => "sfx_boss_dragon_wing",
+                    EnemyAttackKind.BaronAcidBarrage => "sfx_enemy_acid_spit",
+                    EnemyAttackKind.BaronTentacleSlam => "sfx_boss_baron_slam",
+                    EnemyAttackKind.BaronVoidSwarm => "sfx_boss_baron_swarm",
+                    EnemyAttackKind.BossCharge => "sfx_boss_briar_charge",
+                    EnemyAttackKind.BossOrbNova => "sfx_boss_velkoz_cast",
+                    EnemyAttackKind.BossSummon => "sfx_boss_baron_swarm",
                     _ => "sfx_enemy_melee_swing",
                 };
                 AudioManager.Instance?.PlaySpatialSfx(sfx, agent.Position, pp, rad, 0.92f);
@@ -665,7 +665,7 @@ namespace MellaLix.Game
                     Player.Logic.Doom.AddDoom(hStacks == 1 ? 0.06f : 0.10f);
                     Horde.Sim.DamageInRadius(res.Position, 3.0f * Player.Logic.EffectiveAreaMult, new DamagePayload { Damage = res.FinalDamage * mult, MagicPen = Player.Stats.MagicPen, IsSpell = false, IsBasicAttack = false });
                 }
-                if (Inventory.HasUniquePassive(ItemUniquePassive.Stormsurge) && _stormsurgeCooldown <= 0f && res.FinalDamage >= 140f)
+                if (Inventory.HasUniquePassive(ItemUniquePassive.StormsurgeSquall) && _stormsurgeCooldown <= 0f && res.FinalDamage >= 140f)
                 {
                     // The cooldown is set before the strike's own DamageInRadius. Any damage
                     // events that call raises therefore find Stormsurge already on cooldown and
@@ -685,7 +685,7 @@ namespace MellaLix.Game
                 float gy = _mapData != null ? _mapData.SampleHeight(evt.Position) : 0f;
                 Vector3 pos = new Vector3(evt.Position.x, gy, evt.Position.y);
                 _vfx.PlayThemedEnemyDeath(pos, evt.IsBoss ? 2.6f : evt.IsMiniBoss ? 2.0f : 0.95f, evt.Theme, bossLike);
-                if (evt.Archetype == EnemyArchetypeId.KrugLaner)
+                if (evt.Archetype == EnemyArchetypeId.KrugSplitter)
                     AudioManager.Instance?.PlaySfx("sfx_enemy_krug_split", 0.82f);
                 AudioManager.Instance?.PlaySfx(bossLike ? "sfx_boss_roar" : "sfx_enemy_death", bossLike ? 1.0f : 0.62f);
 
@@ -705,8 +705,8 @@ namespace MellaLix.Game
                     int bGold = Mathf.RoundToInt(120f * (1f + Player.Logic.Augments.GoldBonusMult));
                     Inventory.AddGold(bGold);
                     _hud.ShowMilestone($"{bDef.DisplayName} SLAIN — EPIC AUGMENT!");
-                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BossDefeated);
-                    OpenBoonModal(BoonRollKind.Epic);
+                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BossSlain);
+                    OpenBoonModal(BoonRollKind.EpicBoss);
                 }
                 else if (evt.IsMiniBoss && !_runEnded)
                 {
@@ -715,12 +715,12 @@ namespace MellaLix.Game
                     Inventory.AddGold(mGold);
                     _hud.ShowMilestone($"{mDef.DisplayName} SLAIN — SHADOW AUGMENT!");
                     AudioManager.Instance?.TryPlayBossVoice(evt.Archetype, BossVoiceCue.Death);
-                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BossDefeated);
-                    OpenBoonModal(BoonRollKind.Shadow);
+                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BossSlain);
+                    OpenBoonModal(BoonRollKind.MiniBoss);
                 }
                 else if (evt.IsElite || _totalKills % 5 == 0)
                 {
-                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.EliteKillOrWaveStart);
+                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.MultiKill);
                 }
             };
 
@@ -741,7 +741,7 @@ namespace MellaLix.Game
                 {
                     EnemyArchetypeDefinition bDef = EnemyArchetypeDefinition.CreatePreset(Horde.Waves.ActiveWaveBossArchetype);
                     AudioManager.Instance?.PlaySfx("sfx_boss_roar", 0.95f);
-                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BossWaveStart);
+                    AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.BossEncounter);
                     _hud.ShowMilestone($"WAVE {spec.WaveNumber} — {bDef.DisplayName}!");
                 }
                 else if (spec.HasMiniBoss)
@@ -750,7 +750,7 @@ namespace MellaLix.Game
                     EnemyArchetypeDefinition mDef = EnemyArchetypeDefinition.CreatePreset(miniId);
                     AudioManager.Instance?.PlaySfx("sfx_boss_roar", 0.88f);
                     AudioManager.Instance?.TryPlayBossVoice(miniId, BossVoiceCue.Spawn);
-                    AudioManager.Instance?.TryPlayVexVoice(miniId == EnemyArchetypeId.BaronLord ? VexVoiceEvent.NoWayPerfectDashBossCleared : VexVoiceEvent.BossWaveStart);
+                    AudioManager.Instance?.TryPlayVexVoice(miniId == EnemyArchetypeId.BossBaronNashor ? VexVoiceEvent.Interaction : VexVoiceEvent.BossEncounter);
                     _hud.ShowMilestone($"MINI-BOSS — {mDef.DisplayName}!");
                 }
                 else
@@ -768,7 +768,7 @@ namespace MellaLix.Game
                 Inventory.RefreshPotionForNewWave();
                 _pickups.VacuumAllToPlayer();
                 AudioManager.Instance?.PlaySfx("sfx_wave_clear", 0.92f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.WaveCleared);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.WaveClear);
                 CharacterSkinDefinitionSO wco = SkinProgressionRuntime.NotifyWaveCleared(waveNum);
                 if (wco != null) { _hud.ShowMilestone($"SKIN UNLOCKED — {wco.DisplayName.ToUpperInvariant()}!"); AudioManager.Instance?.PlaySfx("sfx_victory", 0.9f); }
                 else _hud.ShowMilestone($"WAVE {waveNum} CLEARED!");
@@ -837,7 +837,7 @@ namespace MellaLix.Game
             // _runCount is read before the increment, so only the first run gets the plain start
             // line and no respawn sound.
             if (_runCount > 0) AudioManager.Instance?.PlaySfx("sfx_vex_respawn", 0.88f);
-            AudioManager.Instance?.TryPlayVexVoice(_runCount > 0 ? VexVoiceEvent.RunStartReturnsFromFountain : VexVoiceEvent.RunStart);
+            AudioManager.Instance?.TryPlayVexVoice(_runCount > 0 ? VexVoiceEvent.Respawn : VexVoiceEvent.RunStart);
             _fountainHealTick = 0f;
             _runCount++;
 
@@ -896,7 +896,7 @@ namespace MellaLix.Game
                 Inventory.Tick(dt);
                 // Spell-shield availability is recomputed every frame from item ownership and the
                 // 26 s cooldown that OnSpellShieldConsumed sets.
-                Player.Logic.HasSpellShieldAvailable = Inventory.HasUniquePassive(ItemUniquePassive.BansheeVeil) && _bansheeCooldown <= 0f;
+                Player.Logic.HasSpellShieldAvailable = Inventory.HasUniquePassive(ItemUniquePassive.BansheeAnnul) && _bansheeCooldown <= 0f;
 
                 // Cosmic Drive expiry runs only on unpaused gameplay frames, so pauses extend the
                 // buff.
@@ -920,7 +920,7 @@ namespace MellaLix.Game
 
                 // The threat ring counts as active only during an active wave, so it idles through
                 // intermission even with the player alive.
-                bool playerAlive = Horde.Waves.Phase == WavePhase.WaveActive && !Player.Logic.IsDead;
+                bool playerAlive = Horde.Waves.Phase == WavePhase.Fighting && !Player.Logic.IsDead;
                 _threatRing?.TickAndSync(dt, playerAlive, Horde.Sim.ActiveAgents);
                 AudioManager.Instance?.TickVexIdleVoice(true);
             }
@@ -973,9 +973,9 @@ namespace MellaLix.Game
                     new DamagePayload
                     {
                         Damage = args.Damage, MagicPen = Player.Stats.MagicPen, AppliesGloom = args.AppliesGloom, TriggersFear = args.TriggersFear, IsSpell = args.IsSpell, IsBasicAttack = !args.IsSpell,
-                        ApplySlow = args.IsSpell && Inventory.HasUniquePassive(ItemUniquePassive.FrostVeil), SlowDuration = 1.8f,
+                        ApplySlow = args.IsSpell && Inventory.HasUniquePassive(ItemUniquePassive.RylaiChill), SlowDuration = 1.8f,
                         Knockback = args.Knockback, HeavyKnockback = args.HeavyKnockback, KnockbackOrigin = new Vector2(args.Position.x, args.Position.z), KnockbackForce = args.KnockbackForce,
-                        ShadowflameCrit = args.IsSpell && Inventory.HasUniquePassive(ItemUniquePassive.Shadowflame),
+                        ShadowflameCrit = args.IsSpell && Inventory.HasUniquePassive(ItemUniquePassive.ShadowflameCrit),
                         ChainDreadActive = Player.Logic.Augments.ChainDread, ChainDreadMaxCap = 180f + Player.Stats.AbilityPower * 1.1f,
                         BonusVsLowHpOrShield = args.IsSpell ? Player.Logic.Augments.AbyssalExecutionBonus : 0f,
                         BonusVsFeared = Player.Logic.Augments.TerrorResonanceBonus, TerrorPostFearSlow = Player.Logic.Augments.TerrorPostFearSlowDuration
@@ -997,7 +997,7 @@ namespace MellaLix.Game
             if (args.IsDashStrike && hitCount >= 2) TryTriggerCombatHitstop(0.028f);
             else if (_totalKills - killsBefore >= 3) { TryTriggerCombatHitstop(0.032f); _camRig?.AddFovPunch(-2f); }
 
-            if (hitCount > 0 && args.IsSpell && Inventory.HasUniquePassive(ItemUniquePassive.CosmicDrive)) TriggerCosmicDriveBuff();
+            if (hitCount > 0 && args.IsSpell && Inventory.HasUniquePassive(ItemUniquePassive.CosmicDance)) TriggerCosmicDriveBuff();
         }
 
         private void HandlePlayerProjectileQuery(PlayerProjectile proj, Vector3 pos, float radius, float dmg, bool gloom, bool fear, bool knockback, float kbForce, HashSet<int> hitIds)
@@ -1028,7 +1028,7 @@ namespace MellaLix.Game
             {
                 // Knockback here pushes away from the player's current position, not from the
                 // impact point as area hits do.
-                hitCount = Horde.Sim.DamageInRadius(new Vector2(pos.x, pos.z), radius, new DamagePayload { Damage = dmg + bonusDmg, MagicPen = Player.Stats.MagicPen, AppliesGloom = gloom, TriggersFear = fear, IsSpell = isSpell, IsBasicAttack = isBasic, ApplySlow = isSpell && Inventory.HasUniquePassive(ItemUniquePassive.FrostVeil), SlowDuration = 1.8f, Knockback = knockback, KnockbackOrigin = new Vector2(Player.transform.position.x, Player.transform.position.z), KnockbackForce = kbForce, ShadowflameCrit = isSpell && Inventory.HasUniquePassive(ItemUniquePassive.Shadowflame), ChainDreadActive = Player.Logic.Augments.ChainDread, ChainDreadMaxCap = 180f + Player.Stats.AbilityPower * 1.1f, BonusVsLowHpOrShield = isSpell ? Player.Logic.Augments.AbyssalExecutionBonus : 0f, BonusVsFeared = Player.Logic.Augments.TerrorResonanceBonus, TerrorPostFearSlow = Player.Logic.Augments.TerrorPostFearSlowDuration }, hitIds);
+                hitCount = Horde.Sim.DamageInRadius(new Vector2(pos.x, pos.z), radius, new DamagePayload { Damage = dmg + bonusDmg, MagicPen = Player.Stats.MagicPen, AppliesGloom = gloom, TriggersFear = fear, IsSpell = isSpell, IsBasicAttack = isBasic, ApplySlow = isSpell && Inventory.HasUniquePassive(ItemUniquePassive.RylaiChill), SlowDuration = 1.8f, Knockback = knockback, KnockbackOrigin = new Vector2(Player.transform.position.x, Player.transform.position.z), KnockbackForce = kbForce, ShadowflameCrit = isSpell && Inventory.HasUniquePassive(ItemUniquePassive.ShadowflameCrit), ChainDreadActive = Player.Logic.Augments.ChainDread, ChainDreadMaxCap = 180f + Player.Stats.AbilityPower * 1.1f, BonusVsLowHpOrShield = isSpell ? Player.Logic.Augments.AbyssalExecutionBonus : 0f, BonusVsFeared = Player.Logic.Augments.TerrorResonanceBonus, TerrorPostFearSlow = Player.Logic.Augments.TerrorPostFearSlowDuration }, hitIds);
             }
             finally
             {
@@ -1056,20 +1056,20 @@ namespace MellaLix.Game
             {
                 Player.Logic.NotifyMultiHitSpell(hitCount);
                 OnSpellTriggeredPassives(pos);
-                if (Inventory.HasUniquePassive(ItemUniquePassive.CosmicDrive)) TriggerCosmicDriveBuff();
+                if (Inventory.HasUniquePassive(ItemUniquePassive.CosmicDance)) TriggerCosmicDriveBuff();
             }
         }
 
         private void OnSpellTriggeredPassives(Vector3 impactPos)
         {
-            if (Inventory.HasUniquePassive(ItemUniquePassive.LichBane)) _lichBanePrimed = true;
+            if (Inventory.HasUniquePassive(ItemUniquePassive.LichBaneSpellblade)) _lichBanePrimed = true;
             // The 3.5 s Luden cooldown starts even when no enemy lies within 16 units to echo at.
             // The echo deals 40 + 0.25 × AP, which is 90 at 200 AP.
-            if (Inventory.HasUniquePassive(ItemUniquePassive.Luden) && _ludenCooldown <= 0f)
+            if (Inventory.HasUniquePassive(ItemUniquePassive.LudensEcho) && _ludenCooldown <= 0f)
             {
                 _ludenCooldown = 3.5f;
                 Vector2 targetPos = default;
-                if (Horde.Sim.FindNearestEnemyId(new Vector2(impactPos.x, impactPos.z), 16f, ref targetPos) >= 0)
+                if (Horde.Sim.FindNearestEnemyId(new Vector2(impactPos.x, impactPos.z), 16f, out targetPos) >= 0)
                     Player.FireLudenEcho(impactPos, new Vector3(targetPos.x, 0f, targetPos.y), 40f + Player.Stats.AbilityPower * 0.25f);
             }
         }
@@ -1083,7 +1083,7 @@ namespace MellaLix.Game
             if (_cosmicDriveRemaining <= 0f)
             {
                 Player.Stats.AddModifier(new StatModifier("CosmicDriveBuff", StatType.MoveSpeed, 1.1f, false));
-                Player.Stats.AddModifier(new StatModifier("CosmicDriveBuff", StatType.CdrPercent, 10f, false));
+                Player.Stats.AddModifier(new StatModifier("CosmicDriveBuff", StatType.AbilityHaste, 10f, false));
                 AudioManager.Instance?.PlaySfx("sfx_homeguard_buff", 0.8f);
             }
             _cosmicDriveRemaining = 3.5f;
@@ -1094,7 +1094,7 @@ namespace MellaLix.Game
             // Level-ups are turned into boon picks one at a time. A pick that arrives while the
             // boon UI is open stays pending until the close callback below retries it.
             if (_runEnded || _boonUi.IsOpen) return;
-            if (Xp.ConsumeOnePendingLevelUp()) OpenBoonModal(BoonRollKind.Core);
+            if (Xp.ConsumeOnePendingLevelUp()) OpenBoonModal(BoonRollKind.Standard);
         }
 
         private void OpenBoonModal(BoonRollKind kind)
@@ -1192,7 +1192,7 @@ namespace MellaLix.Game
             _runEnded = true;
             AudioManager.Instance?.PlaySfx("sfx_vex_death", 0.92f);
             AudioManager.Instance?.PlaySfx("sfx_defeat", 0.82f);
-            AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.PlayerDeath);
+            AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.Death);
             SettingsRuntime.RecordRunAndSave(Horde.Waves.CurrentWave, _totalKills, _runElapsed);
             TimeController.PushPause("Summary");
             _pauseSummaryUi.ShowSummary(false, Horde.Waves.CurrentWave, _totalKills, _runElapsed, Xp.Level, Inventory.Slots.Count);
@@ -1218,7 +1218,7 @@ namespace MellaLix.Game
                 Vector2 targetPos = default;
                 // Auto-aim picks the nearest enemy within 24 units. A target closer than 0.1 units
                 // is ignored, so a near-zero vector is never normalised.
-                if (Horde.Sim.FindNearestEnemyId(playerPos, 24f, ref targetPos, true, _fowRenderer?.Fog) >= 0)
+                if (Horde.Sim.FindNearestEnemyId(playerPos, 24f, out targetPos, true, _fowRenderer?.Fog) >= 0)
                     if ((targetPos - playerPos).sqrMagnitude > 0.01f) return (targetPos - playerPos).normalized;
             }
             Vector3 pFwd = Player.transform.forward; Vector2 playerAim = new Vector2(pFwd.x, pFwd.z);

@@ -214,7 +214,7 @@ namespace MellaLix.Game
             playerObj.transform.position = new Vector3(spawnXZ.x, spawnY, spawnXZ.y);
 
             // A dedicated timer owns the pause stack used by SetShowcaseSuspended.
-            _timeController = new RunTimeController(warmupEligible: false);
+            _timeController = new RunTimeController(applyUnityTimeScale: false);
 
             if (!playerObj.TryGetComponent(out VexSkinBinding skinBinding))
                 skinBinding = playerObj.AddComponent<VexSkinBinding>();
@@ -225,14 +225,14 @@ namespace MellaLix.Game
             Player = playerCombat;
             Player.Initialize(_mapData, _timeController, null);
 
-            // All three modifiers share the id "MenuShowcaseBuff" and are flagged
-            // non-run-temporary. They are added before the run reset below.
+            // All three modifiers share the id "MenuShowcaseBuff", a source the run reset
+            // below does not remove. They are added before that reset.
             Player.Stats.AddModifier(new StatModifier(
-                "MenuShowcaseBuff", StatType.MoveSpeedPct, 35f, isRunTemporary: false));
+                "MenuShowcaseBuff", StatType.MoveSpeed, 0.35f, isPercent: true));
             Player.Stats.AddModifier(new StatModifier(
-                "MenuShowcaseBuff", StatType.CooldownReductionPct, 45f, isRunTemporary: false));
+                "MenuShowcaseBuff", StatType.AbilityHaste, 45f, isPercent: false));
             Player.Stats.AddModifier(new StatModifier(
-                "MenuShowcaseBuff", StatType.VisionRange, 1f, isRunTemporary: false));
+                "MenuShowcaseBuff", StatType.VisionRange, 1f, isPercent: false));
 
             Player.Logic.ResetRun();
             Player.ResetForNewRun();
@@ -497,7 +497,7 @@ namespace MellaLix.Game
             {
                 // Enemy positions are XZ, so the ground height is sampled to place the effect.
                 float gy = _mapData != null ? _mapData.SampleHeight(res.Position) : 0f;
-                VfxKind k = res.DetonatedGloom ? VfxKind.GloomDetonation : VfxKind.BasicAttackHit;
+                VfxKind k = res.DetonatedGloom ? VfxKind.GloomPop : VfxKind.HitSpark;
                 _vfx.PlayVfx(k,
                     new Vector3(res.Position.x, gy, res.Position.y),
                     res.DetonatedGloom ? 1.15f : 0.7f);
@@ -507,10 +507,10 @@ namespace MellaLix.Game
             {
                 // Feed kill notifications so kill-driven combat hooks keep firing in the menu.
                 Player.Logic.NotifyEnemyKilled(
-                    didFearKill: evt.WasFeared,
-                    didEliteKill: evt.IsElite,
-                    wasZoneKill: false,
-                    wasMarked: false);
+                    wasFeared: evt.WasFeared,
+                    isElite: evt.IsElite,
+                    isBoss: false,
+                    wasGloomed: false);
 
                 float gy = _mapData != null ? _mapData.SampleHeight(evt.Position) : 0f;
                 _vfx.PlayThemedEnemyDeath(
@@ -651,7 +651,7 @@ namespace MellaLix.Game
                 ElapsedTime = _elapsed,
             };
 
-            MenuShowcaseAiDecision decision = MenuShowcaseAiBrain.Evaluate(ref input);
+            MenuShowcaseAiDecision decision = MenuShowcaseAiBrain.Evaluate(in input);
 
             // The move direction is handed to the input router before the crowd-control check, so
             // movement input keeps updating even on frames where no action is allowed.
@@ -681,7 +681,7 @@ namespace MellaLix.Game
             }
 
             if (decision.WantBasic &&
-                logic.TryStartBasicAttack(decision.AimDir, out BasicAttackRequest basic, autoChain: false))
+                logic.TryStartBasicAttack(decision.AimDir, out BasicAttackRequest basic, isFreshPress: true))
             {
                 Vector3 look = new Vector3(basic.Direction.x, 0f, basic.Direction.y);
                 // LookRotation needs a non-zero direction, so near-zero aims keep the current

@@ -147,7 +147,7 @@ namespace MellaLix.Horde
 
         /// <summary>Launch a themed obsidian shard visual. Poolable; no per-kill geometry allocation.</summary>
         public void Spawn(Vector3 worldPos, Vector2 launchDir, float visualScale, bool isBoss,
-            EnemyVfxTheme theme = EnemyVfxTheme.Default)
+            EnemyVfxTheme theme = EnemyVfxTheme.ChaosFire)
         {
             // At the cap the new shard is dropped; no active shard is recycled.
             if (_active.Count >= _maxActive) return;

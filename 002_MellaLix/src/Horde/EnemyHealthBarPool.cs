@@ -124,7 +124,7 @@ namespace MellaLix.Horde
                 // FoW: skip enemies not visible through the fog.
                 if (fow != null && !fow.IsWorldPosVisible(ag.Position, ag.RevealRemaining)) continue;
 
-                bool isElite = ag.Elite != EnemyEliteAffix.None;
+                bool isElite = ag.Elite != EliteModifier.None;
                 bool alwaysBar = isElite
                                  || ag.Def.Id == EnemyArchetypeId.Sherien
                                  || ag.Def.Id == EnemyArchetypeId.VoidRedeemer

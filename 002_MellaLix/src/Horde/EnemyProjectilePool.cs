@@ -224,11 +224,11 @@ namespace MellaLix.Horde
                     p.View.Root.position = new Vector3(p.Pos.x, y, p.Pos.y);
                     p.View.MeshChild.Rotate(240f * dt, 180f * dt, 0f, Space.Self);
 
-                    bool visible = _fow == null || _fow.IsWorldPosVisible(p.Pos);
+                    bool lobVisible = _fow == null || _fow.IsWorldPosVisible(p.Pos);
                     // Projectiles hidden by fog still move and can hit. SetActive is only called
                     // when visibility actually changes.
-                    if (p.View.Root.gameObject.activeSelf != visible)
-                        p.View.Root.gameObject.SetActive(visible);
+                    if (p.View.Root.gameObject.activeSelf != lobVisible)
+                        p.View.Root.gameObject.SetActive(lobVisible);
 
                     if (u >= 1f)
                     {

@@ -459,7 +459,7 @@ namespace MellaLix.Horde
 
         public void NotifyActionStarted(EnemyAttackKind kind)
         {
-            if (kind != EnemyAttackKind.Melee && kind != EnemyAttackKind.Charge)
+            if (kind != EnemyAttackKind.MeleeStrike && kind != EnemyAttackKind.BossCharge)
             {
                 // Every action except melee and charge plays the spell trigger.
                 _animDriver?.PlaySpellTrigger(0.45f);
@@ -493,7 +493,7 @@ namespace MellaLix.Horde
                 // trackers, 0.72 otherwise. For a height of 2 that is -2.2 or -1.44.
                 burrowOffset = -agent.Def.TargetVisualHeight * (agent.Def.Steering == EnemySteeringStyle.BurrowTrackSubsurface ? 1.1f : 0.72f);
             }
-            else if (agent.ActionState == EnemyActionState.LeapTelegraph)
+            else if (agent.ActionState == EnemyActionState.Leaping)
             {
                 // The leap arc is 0 at both ends and peaks at 3.4 when progress is 0.5.
                 burrowOffset = Mathf.Sin(agent.LeapProgress * Mathf.PI) * 3.4f;
@@ -594,7 +594,7 @@ namespace MellaLix.Horde
             UpdateBaseFissure(targetWorldPos, groundY, agent.IsBurrowed, mapData);
             UpdateSlopePosture(
                 targetWorldPos,
-                agent.IsBurrowed || agent.ActionState == EnemyActionState.LeapTelegraph,
+                agent.IsBurrowed || agent.ActionState == EnemyActionState.Leaping,
                 mapData);
 
             if (_gloomMarker != null)

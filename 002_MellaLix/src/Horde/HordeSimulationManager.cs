@@ -341,7 +341,7 @@ namespace MellaLix.Horde
                         {
                             // Uses a plain damage effect built from the stored amount, not the
                             // attack's original hit effect.
-                            OnPlayerHitByEnemy?.Invoke(PlayerHitEffect.SimpleDamage(pending.Damage, showFeedback: true));
+                            OnPlayerHitByEnemy?.Invoke(PlayerHitEffect.SimpleDamage(pending.Damage, canPerfectDash: true));
                         }
                     }
                     _delayedMortars.RemoveAt(i);
@@ -418,10 +418,10 @@ namespace MellaLix.Horde
                 {
                     if (_mapData == null || _mapData.HasLineOfSight(evt.Position, pPos))
                     {
-                        OnPlayerHitByEnemy?.Invoke(PlayerHitEffect.SimpleDamage(45f, showFeedback: true));
+                        OnPlayerHitByEnemy?.Invoke(PlayerHitEffect.SimpleDamage(45f, canPerfectDash: true));
                     }
                 }
-                OnMortarOrSlamImpact?.Invoke(new Vector3(evt.Position.x, groundY, evt.Position.y), 3.6f, EnemyVfxTheme.Default);
+                OnMortarOrSlamImpact?.Invoke(new Vector3(evt.Position.x, groundY, evt.Position.y), 3.6f, EnemyVfxTheme.ChaosFire);
             }
         }
 
@@ -528,7 +528,7 @@ namespace MellaLix.Horde
                     {
                         float ang = i * (Mathf.PI / 2f);
                         var spawnPos = evt.Origin + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * 4.2f;
-                        Sim.SpawnEnemy(swarmDef, spawnPos, EliteModifier.None, hpMul: Waves.ActiveSpec.HpMultiplier * 0.75f, damageMul: Waves.ActiveSpec.DamageMultiplier);
+                        Sim.SpawnEnemy(swarmDef, spawnPos, EliteModifier.None, hpScale: Waves.ActiveSpec.HpMultiplier * 0.75f, dmgScale: Waves.ActiveSpec.DamageMultiplier);
                     }
                     OnMortarOrSlamImpact?.Invoke(new Vector3(evt.Origin.x, SampleGroundY(evt.Origin), evt.Origin.y), 4.8f, evt.Theme);
                     break;
@@ -541,7 +541,7 @@ namespace MellaLix.Horde
                         // multiplier.
                         float ang = i * (Mathf.PI * 2f / 3f);
                         var spawnPos = evt.Origin + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * 3.5f;
-                        Sim.SpawnEnemy(clusterDef, spawnPos, EliteModifier.None, hpMul: Waves.ActiveSpec.HpMultiplier * 0.8f, damageMul: Waves.ActiveSpec.DamageMultiplier);
+                        Sim.SpawnEnemy(clusterDef, spawnPos, EliteModifier.None, hpScale: Waves.ActiveSpec.HpMultiplier * 0.8f, dmgScale: Waves.ActiveSpec.DamageMultiplier);
                     }
                     OnMortarOrSlamImpact?.Invoke(new Vector3(evt.Origin.x, SampleGroundY(evt.Origin), evt.Origin.y), 3.8f, evt.Theme);
                     break;
@@ -674,7 +674,7 @@ namespace MellaLix.Horde
                         var impactPos = evt.Origin + ((Rotate2D(baseDir, sa[i])) * dx[i]);
                         if (_mapData == null || _mapData.HasLineOfSight(evt.Origin, impactPos))
                         {
-                            OnMortarOrSlamImpact?.Invoke(new Vector3(impactPos.x, SampleGroundY(impactPos), impactPos.y), 2.5f + (i * 0.5f), EnemyVfxTheme.Default);
+                            OnMortarOrSlamImpact?.Invoke(new Vector3(impactPos.x, SampleGroundY(impactPos), impactPos.y), 2.5f + (i * 0.5f), EnemyVfxTheme.ChaosFire);
                         }
                     }
                     break;
@@ -725,7 +725,7 @@ namespace MellaLix.Horde
         private void SpawnOrbRing(Vector2 origin, int count, float speed, float radius, float dmg, EnemyVfxTheme theme)
         {
             // One hit effect value is shared by every orb in the ring.
-            var effect = PlayerHitEffect.SimpleDamage(dmg, showFeedback: true);
+            var effect = PlayerHitEffect.SimpleDamage(dmg, canPerfectDash: true);
             for (int i = 0; i < count; i++)
             {
                 // Orbs are evenly spaced; a count of 10 gives 36° steps. A count of 0 spawns

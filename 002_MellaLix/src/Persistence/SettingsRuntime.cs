@@ -156,7 +156,7 @@ namespace MellaLix.Persistence
             UniversalRenderPipelineAsset urpAsset = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
             GraphicsHardwareProbe probe = GetLiveHardwareProbe(urpAsset);
             ShadowQualityProfile shadowProfile = PlatformGraphicsCapabilities.ResolveShadowProfile(
-                data.ShadowMode, qp, ref probe);
+                data.ShadowMode, qp, in probe);
             QualitySettings.shadows = !shadowProfile.ShadowsEnabled ? UnityEngine.ShadowQuality.Disable :
                                       shadowProfile.SoftShadows ? UnityEngine.ShadowQuality.All : UnityEngine.ShadowQuality.HardOnly;
 
@@ -194,7 +194,7 @@ namespace MellaLix.Persistence
 
             // 3. AntiAliasing 및 PostFX 적용
             AntiAliasingOption aa = PlatformGraphicsCapabilities.SanitizeAntiAliasingOption(
-                data.GetAntiAliasingOption(), ref probe);
+                data.GetAntiAliasingOption(), in probe);
             if (urpAsset != null)
             {
                 float effectiveRenderScale = data.ResolutionScale;
@@ -332,17 +332,17 @@ namespace MellaLix.Persistence
 
             switch (option)
             {
-                case AntiAliasingOption.FXAA:
+                case AntiAliasingOption.Fxaa:
                     urpCam.antialiasing = AntialiasingMode.FastApproximateAntialiasing;
                     return;
                 // The sample count for these options comes from the asset's msaaSampleCount set
                 // above; the camera also gets SMAA High.
-                case AntiAliasingOption.MSAA4x:
-                case AntiAliasingOption.MSAA8x:
+                case AntiAliasingOption.Msaa4xSmaaHigh:
+                case AntiAliasingOption.SmaaHigh:
                     urpCam.antialiasing = AntialiasingMode.SubpixelMorphologicalAntiAliasing;
                     urpCam.antialiasingQuality = AntialiasingQuality.High;
                     return;
-                case AntiAliasingOption.TAA:
+                case AntiAliasingOption.Taa:
                     urpCam.antialiasing = AntialiasingMode.TemporalAntiAliasing;
                     // taaSettings is taken by ref, so these writes land in the camera's own
                     // settings. A copy would drop them.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using MellaLix.Core;
 using MellaLix.Core.Redemption;
 using MellaLix.Core.Skins;
 using UnityEngine;
@@ -188,13 +189,13 @@ namespace MellaLix.Persistence
         {
             if (skin == null)
                 return false;
-            // Check order matters: baseline skins skip release availability, DefaultOwned skins
+            // Check order matters: baseline skins skip release availability, DefaultUnlocked skins
             // still need it, and only milestone and code skins consult the save data.
             if (skin.IsVanillaBaseline)
                 return true;
             if (!skin.IsAvailableInCurrentRelease)
                 return false;
-            if (skin.Unlock.Mode == SkinUnlockMode.DefaultOwned)
+            if (skin.Unlock.Mode == SkinUnlockMode.DefaultUnlocked)
                 return true;
             EnsureLoaded();
             return _data.HasUnlockedSkin(skin.SkinId);
@@ -203,14 +204,14 @@ namespace MellaLix.Persistence
         public static SkinAccessStatus GetSkinAccessStatus(CharacterSkinDefinitionSO skin)
         {
             if (skin == null)
-                return SkinAccessStatus.LockedUnknown;
-            // Baseline skins skip the release checks, so they can only report Equipped or Owned.
+                return SkinAccessStatus.UnavailableHidden;
+            // Baseline skins skip the release checks, so they can only report Equipped or Unlocked.
             if (!skin.IsVanillaBaseline)
             {
-                if (skin.ReleaseAvailability == SkinReleaseAvailability.ComingSoon)
-                    return SkinAccessStatus.ComingSoon;
-                if (skin.ReleaseAvailability == SkinReleaseAvailability.OutOfRelease)
-                    return SkinAccessStatus.LockedUnknown;
+                if (skin.ReleaseAvailability == SkinReleaseAvailability.FutureMultiplayerUpdate)
+                    return SkinAccessStatus.UnavailableFutureMultiplayer;
+                if (skin.ReleaseAvailability == SkinReleaseAvailability.Hidden)
+                    return SkinAccessStatus.UnavailableHidden;
             }
 
             bool owned = IsSkinOwnedAndUnlocked(skin);
@@ -218,11 +219,11 @@ namespace MellaLix.Persistence
             {
                 string effective = GetEffectiveSelectedSkinId(skin.ChampionId);
                 bool isEquipped = string.Equals(effective, skin.SkinId, StringComparison.OrdinalIgnoreCase);
-                return isEquipped ? SkinAccessStatus.Equipped : SkinAccessStatus.Owned;
+                return isEquipped ? SkinAccessStatus.Equipped : SkinAccessStatus.Unlocked;
             }
 
             if (skin.Unlock.Mode == SkinUnlockMode.RedeemCode)
-                return SkinAccessStatus.RedeemRequired;
+                return SkinAccessStatus.LockedRedeemCode;
             return SkinAccessStatus.LockedMilestone;
         }
 
@@ -308,7 +309,7 @@ namespace MellaLix.Persistence
                         continue;
                     if (!candidate.IsAvailableInCurrentRelease)
                         continue;
-                    if (candidate.Unlock.Mode != SkinUnlockMode.SingleRunMilestone)
+                    if (candidate.Unlock.Mode != SkinUnlockMode.GameplayMilestone)
                         continue;
                     if (!string.Equals(
                             candidate.Unlock.ConditionKey,
@@ -356,7 +357,7 @@ namespace MellaLix.Persistence
                     // The code is recorded as redeemed even when its target skin is not found or
                     // not available.
                     _data.AddRedeemedCode(def.NormalizedCodeId);
-                    if (def.RewardKind == RewardCodeKind.SkinUnlock && !string.IsNullOrWhiteSpace(def.RewardTargetId))
+                    if (def.RewardKind == RewardCodeKind.CharacterSkin && !string.IsNullOrWhiteSpace(def.RewardTargetId))
                     {
                         CharacterSkinRegistrySO registry = CharacterSkinCatalog.GetRegistry();
                         CharacterSkinDefinitionSO target = registry != null ? registry.FindById(def.RewardTargetId) : null;
@@ -378,7 +379,7 @@ namespace MellaLix.Persistence
 
         public static string FormatMilestoneProgressLabel(CharacterSkinDefinitionSO skin)
         {
-            if (skin == null || skin.Unlock.Mode != SkinUnlockMode.SingleRunMilestone)
+            if (skin == null || skin.Unlock.Mode != SkinUnlockMode.GameplayMilestone)
                 return string.Empty;
             // Uses the current run, not the best run; clamped so 30 cleared against 25 shows
             // "25/25".

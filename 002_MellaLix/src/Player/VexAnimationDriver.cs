@@ -228,10 +228,10 @@ namespace MellaLix.Player
             if (_submeshPlan != null)
             {
                 _bodyMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.Body);
-                _shadowMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.ShadowVeil);
-                _eyeMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.Eyes);
-                _ultMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.UltEffect);
-                _fxOverlayMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.FxOverlay);
+                _shadowMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.Shadow);
+                _eyeMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.EyeActive);
+                _ultMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.UltForm);
+                _fxOverlayMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.SkinFxOverlay);
                 _recallPropMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.RecallProp);
                 if (_submeshPlan.HasUnknowns)
                 {

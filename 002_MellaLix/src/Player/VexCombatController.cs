@@ -232,8 +232,8 @@ namespace MellaLix.Player
                 _mapData,
                 transform.position,
                 _contactShadowBaseDiameter,
-                followGround: false,
-                compressWithAltitude: false,
+                forceHidden: false,
+                isBurrowed: false,
                 0.014f);
 
             if (_contactShadowTransform != null)
@@ -303,8 +303,8 @@ namespace MellaLix.Player
                     _mapData, 
                     placement.AltitudeAboveGround, 
                     _velocity3D, 
-                    isMovementAltered: altered, 
-                    isRDash: _isRDiving, 
+                    isAirborne: altered, 
+                    isRDiving: _isRDiving, 
                     isKnockUp: isKnockUp);
             }
         }
@@ -432,12 +432,12 @@ namespace MellaLix.Player
                 trailGo.transform,
                 "DiveInkAfterimage",
                 _wispInkMat,
-                additive: false,
+                stretched: false,
                 maxParticles: 96,
-                startSizeMin: 0.8f,
-                startSizeMax: 1.8f,
-                localZ: -0.05f,
-                simulationSpeed: 3f);
+                startSize: 0.8f,
+                startLifetime: 1.8f,
+                gravity: -0.05f,
+                speed: 3f);
             
             ParticleSystem.MainModule inkMain = _diveInk.main;
             inkMain.startLifetime = new ParticleSystem.MinMaxCurve(0.3f, 0.55f);
@@ -459,12 +459,12 @@ namespace MellaLix.Player
                 trailGo.transform,
                 "DiveSparks",
                 _wispSparkMat,
-                additive: true,
+                stretched: true,
                 maxParticles: 96,
-                startSizeMin: 1f,
-                startSizeMax: 0f,
-                localZ: 0.2f,
-                simulationSpeed: 1.2f);
+                startSize: 1f,
+                startLifetime: 0f,
+                gravity: 0.2f,
+                speed: 1.2f);
 
             ParticleSystemRenderer sparkRend = _diveSparks.GetComponent<ParticleSystemRenderer>();
             if (sparkRend != null)
@@ -695,10 +695,10 @@ namespace MellaLix.Player
             if (_mapData != null)
             {
                 landingXZ = _mapData.ComputeBlastLeapLanding(
-                    startXZ: startXZ,
-                    bias: new Vector2(blastDir.x, blastDir.z),
-                    desiredTravelDist: 14f,
-                    actorRadius: AgentRadius,
+                    start: startXZ,
+                    awayDir: new Vector2(blastDir.x, blastDir.z),
+                    distance: 14f,
+                    agentRadius: AgentRadius,
                     out _leapPeakHeight);
             }
             else
@@ -767,9 +767,9 @@ namespace MellaLix.Player
                 appliesGloom: false,
                 triggersFear: false,
                 knockback: false,
-                kbForce: 0f,
-                rimColor: c,
-                onQuery: HandleProjectileQuery,
+                knockbackForce: 0f,
+                color: c,
+                hitQuery: HandleProjectileQuery,
                 onDespawn: ReturnProjectile,
                 mapData: _mapData,
                 onWallHit: HandleProjectileWallHit);
@@ -1088,7 +1088,7 @@ namespace MellaLix.Player
                 _anim?.UpdateKnockUp(false);
                 if (RecallController == null || !RecallController.IsActive)
                 {
-                    _anim?.UpdateLocomotion(movementSpeedForAnim, isPreparingDash: Stats.MoveSpeed >= 10f);
+                    _anim?.UpdateLocomotion(movementSpeedForAnim, hasted: Stats.MoveSpeed >= 10f);
                 }
             }
 
@@ -1485,7 +1485,7 @@ namespace MellaLix.Player
             Vector2 clamped = _mapData.ClampSpellTargetBeforeWall(
                 from,
                 new Vector2(rawCenter.x, rawCenter.z),
-                margin: 0.45f);
+                wallClearance: 0.45f);
             return new Vector3(clamped.x, _mapData.SampleHeight(clamped), clamped.y);
         }
 

@@ -62,7 +62,7 @@ namespace MellaLix.Player
 
         // Resolved at bind time so material-sync during recall stay on-theme
         private MellaLix.VFX.SkinVfxThemeSnapshot _activeTheme
-            = MellaLix.VFX.SkinVfxThemeSnapshot.CreateVanillaDefault(SkinId.Vanilla);
+            = MellaLix.VFX.SkinVfxThemeSnapshot.CreateVanillaDefault(0);
 
         /// <summary>Current state of the recall state machine (Idle, Channeling, Winddown).</summary>
         public RecallState State => _state;
@@ -380,7 +380,7 @@ namespace MellaLix.Player
 
             // Play Audio
             AudioManager.Instance?.StartRecallAudio(_activeConfig.RecallAudioSfxKey, 1f);
-            AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.AbilityRecall);
+            AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.Recall);
 
             OnRecallStarted?.Invoke(_activeConfig);
             return true;
@@ -473,7 +473,7 @@ namespace MellaLix.Player
                     transform.position + Vector3.up * 0.85f,
                     Vector3.up,
                     _activeConfig.BeamColor,
-                    size: 1.15f);
+                    scale: 1.15f);
             }
 
             OnRecallCompleted?.Invoke(_activeConfig);
@@ -741,8 +741,8 @@ namespace MellaLix.Player
             _sparkTex = VexVfxFactory.LoadTextureOrFallback("VFX/Textures/Tex_VfxCombatSparkNeedle", () => VexVfxFactory.BuildGlowTexture(64), out _ownsSparkTex);
             _sparkMat = VexVfxFactory.CreateParticleMaterial(_sparkTex, additive: true, tint: new Color(2.1f, 2.1f, 2.1f, 1f), renderQueue: 3015);
 
-            _sparkPs = VexVfxFactory.CreateEmitter(_vfxRoot.transform, "RecallOrbitSparks", _sparkMat, stretchBillboards: false,
-                maxParticles: 96, rateOverTime: 1f, startLifetime: 0.15f, startSize: 0f, startSpeed: 0.4f);
+            _sparkPs = VexVfxFactory.CreateEmitter(_vfxRoot.transform, "RecallOrbitSparks", _sparkMat, stretched: false,
+                maxParticles: 96, startSize: 1f, startLifetime: 0.15f, gravity: 0f, speed: 0.4f);
 
             var main = _sparkPs.main;
             // Local space keeps sparks around the hero as it moves, because EmitRecallSpark

@@ -360,11 +360,11 @@ namespace MellaLix.Player
             if (!Application.isPlaying) return;
 
             _inkTex = VexVfxFactory.BuildInkBlotTexture(64);
-            _wakeInkMat = VexVfxFactory.CreateParticleMaterial(_inkTex, alphaBlend: false, Color.white, 3001);
+            _wakeInkMat = VexVfxFactory.CreateParticleMaterial(_inkTex, additive: false, Color.white, 3001);
 
             _wakeInkPs = VexVfxFactory.CreateEmitter(transform, "VexShadow_MoveWakeInk", _wakeInkMat,
-                loop: false, maxParticles: 48,
-                lifeMin: 0.55f, lifeMax: 1.35f, gravity: -0.02f, noiseStrength: 2.4f);
+                stretched: false, maxParticles: 48,
+                startSize: 0.55f, startLifetime: 1.35f, gravity: -0.02f, speed: 2.4f);
             var m = _wakeInkPs.main;
             // World space keeps emitted ink where it was dropped instead of dragging it with the
             // creature.

@@ -50,7 +50,7 @@ namespace MellaLix.UI
                 panelWidth: 90f);
 
             var header = UiFactory.CreateText("Header", boonHeaderPlaque, "SHADOW AUGMENT", 38f, UiTheme.BronzeBright, TextAlignmentOptions.Center, FontStyles.Bold);
-            UiTheme.ApplyEngravedSerifStyle(header, bold: true);
+            UiTheme.ApplyEngravedSerifStyle(header, gold: true);
             header.textWrappingMode = TextWrappingModes.NoWrap;
             header.rectTransform.offsetMin = new Vector2(56f, 6f);
             header.rectTransform.offsetMax = new Vector2(-56f, -6);
@@ -153,7 +153,7 @@ namespace MellaLix.UI
                 _emblemIcons[i] = emblemImage;
 
                 _titles[i] = UiFactory.CreateText("Title", artSurface, "Augment", 25f, UiTheme.BronzeBright, TextAlignmentOptions.Center, FontStyles.Bold);
-                UiTheme.ApplyEngravedSerifStyle(_titles[i], bold: true);
+                UiTheme.ApplyEngravedSerifStyle(_titles[i], gold: true);
                 _titles[i].enableAutoSizing = true;
                 _titles[i].fontSizeMin = 18f;
                 _titles[i].fontSizeMax = 25f;

@@ -1599,7 +1599,7 @@ namespace MellaLix.UI
 
             if (_desktop?.PotionKeyText != null)
             {
-                string potLabel = input.GetActionDisplayLabel(GameActionId.PotionHeal, true);
+                string potLabel = input.GetActionDisplayLabel(GameActionId.Potion, true);
                 // A blank binding for the potion falls back to "F".
                 _desktop.PotionKeyText.text = string.IsNullOrWhiteSpace(potLabel) ? "F" : potLabel;
             }
@@ -1614,7 +1614,7 @@ namespace MellaLix.UI
                 _recallHintText.text = $"[{_recallKeyLabel}] / MOVE TO CANCEL";
             }
 
-            string shopLabel = input.GetActionDisplayLabel(GameActionId.OpenShop, true);
+            string shopLabel = input.GetActionDisplayLabel(GameActionId.Shop, true);
             if (!string.IsNullOrWhiteSpace(shopLabel)) _shopKeyLabel = shopLabel;
 
             // Forces the fountain prompt to be rewritten so it picks up a rebound shop key.
@@ -2093,7 +2093,7 @@ namespace MellaLix.UI
                     _lastRemaining = total;
                     _lastWavePhase = waves.Phase;
                     // The mobile layout uses the shorter "N LEFT" form to fit its smaller banner.
-                    set.RemainingText.text = waves.Phase == WavePhase.Cleared
+                    set.RemainingText.text = waves.Phase == WavePhase.Intermission
                         ? "Wave Cleared!"
                         : (_isMobileLayout ? $"{total} LEFT" : $"Remaining: {total}");
                 }
@@ -2101,17 +2101,17 @@ namespace MellaLix.UI
                 if (set.WaveProgressFill != null)
                 {
                     float denom = Mathf.Max(1, _waveInitialTotal);
-                    float progTarget = waves.Phase == WavePhase.Cleared
+                    float progTarget = waves.Phase == WavePhase.Intermission
                         ? 1f
                         : Mathf.Clamp01(1f - (float)total / (float)denom);
                     // Until the wave is cleared, progress shows at least 6%. With a baseline of 40
                     // and 30 left, it shows 0.25. Once cleared it jumps to full.
-                    set.WaveProgressFill.fillAmount = waves.Phase == WavePhase.Cleared
+                    set.WaveProgressFill.fillAmount = waves.Phase == WavePhase.Intermission
                         ? progTarget
                         : Mathf.Max(0.06f, progTarget);
                 }
 
-                bool intermission = waves.Phase == WavePhase.Cleared;
+                bool intermission = waves.Phase == WavePhase.Intermission;
                 // This overlay is created in Build. UpdateHud returns before reaching here if
                 // Build has not run.
                 if (_intermissionBar.activeSelf != intermission) _intermissionBar.SetActive(intermission);
@@ -2382,7 +2382,7 @@ namespace MellaLix.UI
 
                     // The stack badge is shown only on the Dark Seal item, and only while it has
                     // stacks.
-                    bool showStack = def.UniquePassive == ItemUniquePassive.DarkSealStack
+                    bool showStack = def.UniquePassive == ItemUniquePassive.DarkSealGlory
                                      && inv.DarkSealStacks > 0;
                     if (stackBg != null) stackBg.SetActive(showStack);
                     if (showStack && stackText != null)

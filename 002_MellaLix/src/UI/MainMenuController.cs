@@ -367,7 +367,7 @@ namespace MellaLix.UI
 
             _titleText = UiFactory.CreateText("GameTitle", _mainContentRoot, "SUMMONER'S SHADOW", 24,
                 UiTheme.BronzeBright, TextAlignmentOptions.Center, FontStyles.Bold);
-            UiTheme.ApplyEngravedSerifStyle(_titleText, emboss: true, majuscule: false);
+            UiTheme.ApplyEngravedSerifStyle(_titleText, gold: true, small: false);
             _titleText.characterSpacing = 4.2f;
             _titleText.textWrappingMode = TextWrappingModes.NoWrap;
             _titleText.enableAutoSizing = true;
@@ -615,7 +615,7 @@ namespace MellaLix.UI
 
             label = UiFactory.CreateText("Label", playRt, "PLAY", 34,
                 UiTheme.BronzeBright, TextAlignmentOptions.Center, FontStyles.Bold);
-            UiTheme.ApplyEngravedSerifStyle(label, emboss: true, majuscule: false);
+            UiTheme.ApplyEngravedSerifStyle(label, gold: true, small: false);
             label.characterSpacing = 6.5f;
             label.textWrappingMode = TextWrappingModes.NoWrap;
             label.rectTransform.anchorMin = new Vector2(0.16f, 0.14f);
@@ -641,7 +641,7 @@ namespace MellaLix.UI
             {
                 bar = UiFactory.CreateOrnatePanel("BottomRecordStrip", parent, UiTheme.DropdownPillFrame,
                     new Color(1f, 1f, 1f, 0.88f),
-                    Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, preserveAspect: true);
+                    Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, raycast: true);
             }
             else
             {
@@ -880,7 +880,7 @@ namespace MellaLix.UI
             bool showcaseIdle = _showcase == null || !_showcase.isActiveAndEnabled;
             if (!skinsGalleryOpen && showcaseIdle)
             {
-                _showcaseAnim?.UpdateLocomotion(0f);
+                _showcaseAnim?.UpdateLocomotion(0f, false);
                 if (_menuCamera != null)
                 {
                     // The orbit turns at 4.5 degrees per second of unscaled time, about 80 s per

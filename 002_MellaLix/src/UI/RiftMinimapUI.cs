@@ -511,7 +511,7 @@ namespace MellaLix.UI
                     if (e == null || !e.Alive) continue;
                     bool isBoss = e.Def.IsBoss;
                     bool isMini = e.Def.IsMiniBoss;
-                    bool isElite = e.Elite != EliteAffix.None;
+                    bool isElite = e.Elite != EliteModifier.None;
                     bool isImportantMob = isBoss || isMini || isElite;
                     // Without fog data every living enemy is shown. With fog, bosses always show.
                     // Others need fog visibility, except that a mini-boss also shows within 64

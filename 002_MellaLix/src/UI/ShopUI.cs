@@ -448,7 +448,7 @@ namespace MellaLix.UI
             if (_inv.TryBuy(item))
             {
                 AudioManager.Instance?.PlaySfx("sfx_shop_buy", 0.9f);
-                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.ShopPurchase);
+                AudioManager.Instance?.TryPlayVexVoice(VexVoiceEvent.ShopBuy);
                 _onStatsChanged?.Invoke(previousMaxHp);
                 // Refresh runs only on success, since a failed purchase changes nothing shown
                 // here.
@@ -519,7 +519,7 @@ namespace MellaLix.UI
                 // that passive is owned.
                 _statsSummary.text = $"HP: {Mathf.RoundToInt(_stats.MaxHp)}   •   AP: {Mathf.RoundToInt(_stats.AbilityPower)}   •   HASTE: {Mathf.RoundToInt(_stats.AbilityHaste)}\n"
                                    + $"SPEED: {_stats.MoveSpeed:0.0}   •   M.PEN: {Mathf.RoundToInt(_stats.MagicPen)}   •   ARMOR: {Mathf.RoundToInt(_stats.Armor)}"
-                                   + (_inv.HasUniquePassive(ItemUniquePassive.DarkSeal)
+                                   + (_inv.HasUniquePassive(ItemUniquePassive.DarkSealGlory)
                                        ? $"   •   SEAL: {_inv.DarkSealStacks}/10"
                                        : "");
             }
@@ -531,7 +531,7 @@ namespace MellaLix.UI
                                    + $"Move Speed:    {_stats.MoveSpeed:0.0}\n"
                                    + $"Magic Pen:     {Mathf.RoundToInt(_stats.MagicPen)}\n"
                                    + $"Armor:         {Mathf.RoundToInt(_stats.Armor)}"
-                                   + (_inv.HasUniquePassive(ItemUniquePassive.DarkSeal)
+                                   + (_inv.HasUniquePassive(ItemUniquePassive.DarkSealGlory)
                                        ? $"\nDark Seal:     {_inv.DarkSealStacks}/10"
                                        : "");
             }

@@ -356,9 +356,9 @@ namespace MellaLix.UI
             if (_previewBinding != null)
             {
                 // If the requested skin does not apply, classic is mounted instead.
-                if (!_previewBinding.ApplySkinById(skinId, loadAssets: true, publishAudio: false))
+                if (!_previewBinding.ApplySkinById(skinId, bypassUnlockCheckForDebug: true, unloadUnusedPrevious: false))
                 {
-                    _previewBinding.ApplySkinById("vex_classic", loadAssets: true, publishAudio: false);
+                    _previewBinding.ApplySkinById("vex_classic", bypassUnlockCheckForDebug: true, unloadUnusedPrevious: false);
                 }
 
                 // This is read back from the binding rather than from skinId, so it names the skin
@@ -462,7 +462,7 @@ namespace MellaLix.UI
             // The preview actor is put back on classic before the stage goes inactive.
             if (_previewBinding != null && !string.Equals(_previewBinding.MountedSkinId, "vex_classic", StringComparison.OrdinalIgnoreCase))
             {
-                _previewBinding.ApplySkinById("vex_classic", loadAssets: true, publishAudio: false);
+                _previewBinding.ApplySkinById("vex_classic", bypassUnlockCheckForDebug: true, unloadUnusedPrevious: false);
             }
 
             if (_stageRoot != null)

@@ -128,9 +128,9 @@ namespace MellaLix.UI
                 {
                     CharacterSkinDefinitionSO skin = registry.Skins[i];
                     // Null registry slots and skins whose release availability is
-                    // FutureMultiplayerMilestone never reach the carousel. Every later index into
+                    // FutureMultiplayerUpdate never reach the carousel. Every later index into
                     // _skins can therefore assume a non-null skin.
-                    if (skin == null || skin.ReleaseAvailability == SkinReleaseAvailability.FutureMultiplayerMilestone)
+                    if (skin == null || skin.ReleaseAvailability == SkinReleaseAvailability.FutureMultiplayerUpdate)
                         continue;
                     _skins.Add(skin);
                 }
@@ -1060,7 +1060,7 @@ namespace MellaLix.UI
                             card.BadgeBg.color = new Color(0.18f, 0.14f, 0.08f, 0.92f);
                             break;
 
-                        case SkinAccessStatus.LockedAchievement:
+                        case SkinAccessStatus.LockedMilestone:
                             // The same fallback of 25 as the details pane. A skin with
                             // RequiredThreshold 0 reads "25 WAVES" in both places.
                             int threshold = card.Skin.Unlock.RequiredThreshold > 0
@@ -1071,13 +1071,13 @@ namespace MellaLix.UI
                             card.BadgeBg.color = new Color(0.20f, 0.09f, 0.28f, 0.92f);
                             break;
 
-                        case SkinAccessStatus.LockedCheatCode:
+                        case SkinAccessStatus.LockedRedeemCode:
                             card.BadgeText.text = "SPECIAL CODE";
                             card.BadgeText.color = UiTheme.ChampagneGold;
                             card.BadgeBg.color = new Color(0.24f, 0.12f, 0.14f, 0.92f);
                             break;
 
-                        case SkinAccessStatus.FutureMultiplayerMilestone:
+                        case SkinAccessStatus.UnavailableFutureMultiplayer:
                         // Any status without its own case gets the MULTIPLAYER badge, the same as
                         // the details pane's default branch.
                         default:
@@ -1148,7 +1148,7 @@ namespace MellaLix.UI
                     ConfigureEquipButton("EQUIP", true, true);
                     break;
 
-                case SkinAccessStatus.LockedAchievement:
+                case SkinAccessStatus.LockedMilestone:
                     SetStatusBadge("LOCKED  •  CHALLENGE", UiTheme.ChampagneGold, new Color(0.22f, 0.10f, 0.30f, 0.92f));
                     // A threshold of zero or below falls back to 25. This must match the card
                     // badge in RefreshAllCards, or the card and the details pane will show
@@ -1164,7 +1164,7 @@ namespace MellaLix.UI
                     ConfigureEquipButton("LOCKED", false, false);
                     break;
 
-                case SkinAccessStatus.LockedCheatCode:
+                case SkinAccessStatus.LockedRedeemCode:
                     SetStatusBadge("LOCKED  •  CODE", UiTheme.ChampagneGold, new Color(0.28f, 0.12f, 0.16f, 0.92f));
                     string cheatDesc = string.IsNullOrWhiteSpace(skin.Unlock.DisplayHint)
                         ? "Redeem a special code in Options to unlock"
@@ -1272,10 +1272,10 @@ namespace MellaLix.UI
 
             switch (skin.Unlock.Mode)
             {
-                case SkinUnlockMode.Achievement:
+                case SkinUnlockMode.GameplayMilestone:
                     return "Fractured dimensional flame, prismatic neon-void ability VFX, custom Shadow choreography, and full Empyrean processed voice & SFX.";
 
-                case SkinUnlockMode.CheatCode:
+                case SkinUnlockMode.RedeemCode:
                     return "Reluctant anniversary party attire with festive confetti spell accents and authentic Recall Needle choreography.";
 
                 default:

@@ -133,7 +133,7 @@ namespace MellaLix.UI
             {
                 // Used when the bezel sprite is absent, together with a circle behind the level
                 // number.
-                GameObject bezel = UiFactory.CreatePanel("BezelFallback", _rootRt, new Color(0f, 0f, 0f, 0f), hpMin, hpMax, new Vector2(-2f, -2f), new Vector2(2f, 2f), isLiquidGlass: true);
+                GameObject bezel = UiFactory.CreatePanel("BezelFallback", _rootRt, new Color(0f, 0f, 0f, 0f), hpMin, hpMax, new Vector2(-2f, -2f), new Vector2(2f, 2f), raycast: true).gameObject;
                 bezel.GetComponent<Image>().raycastTarget = false;
                 Image lvlBg = CreateRectImage("LvlBgFallback", _rootRt, UiTheme.CircleSprite, UiTheme.VexPlumDark, lvlMin, lvlMax);
                 lvlBg.preserveAspect = true;

@@ -39,38 +39,4 @@ namespace MellaLix.VFX
         /// </summary>
         public long runtimeMemoryBytes;
     }
-
-    [Serializable]
-    public struct NormalBuildStats
-    {
-        public string meshName;
-        /// <summary>
-        /// Mode is kept as a string rather than GlbNormalReconstructionMode.
-        /// </summary>
-        public string mode;
-        public float creaseAngleDeg;
-        public int vertexCount;
-        public int triangleCount;
-        public int subMeshCount;
-        public bool sourceHadNormalAttribute;
-        public int sourceValidNormalCount;
-        public int outputValidNormalCount;
-        public int outputZeroOrNanCount;
-        public float minNormalLength;
-        public float maxNormalLength;
-        public int weldedSeamVertices;
-        public int preservedHardEdgeVertices;
-        public int backToBackRejectedPairs;
-        public int degenerateTriangles;
-        public int fallbackUpVertices;
-        /// <summary>
-        /// These byte counts are long so large meshes don't overflow int.
-        /// </summary>
-        public long sourceMeshRuntimeBytes;
-        public long clonedMeshRuntimeBytes;
-        public long normalStreamExactBytes;
-        public long managedAllocDeltaBytes;
-        public double buildTimeMs;
-        public bool cacheHit;
-    }
 }

@@ -1152,13 +1152,9 @@ namespace MellaLix.VFX
 
         private static void SafeDestroy(Object obj)
         {
-            if (obj == null) return;
             // Destroy is deferred and only valid in play mode; DestroyImmediate covers edit-mode
-            // teardown.
-            if (Application.isPlaying)
-                Object.Destroy(obj);
-            else
-                Object.DestroyImmediate(obj);
+            // teardown. The shared factory does both.
+            VexVfxFactory.SafeDestroy(obj);
         }
 
         private void OnDestroy()

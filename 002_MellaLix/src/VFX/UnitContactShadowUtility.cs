@@ -52,10 +52,10 @@ namespace MellaLix.VFX
                 mapData.SampleGroundGeometry(
                     planar,
                     sampleRadius,
-                    ref groundY,
-                    ref normal,
-                    ref planarity,
-                    ref ledgeMargin);
+                    out groundY,
+                    out normal,
+                    out planarity,
+                    out ledgeMargin);
             }
             else
             {

@@ -1,5 +1,4 @@
 using MellaLix.Core;
-using MellaLix.World;
 using TMPro;
 using UnityEngine;
 

@@ -29,7 +29,6 @@ namespace UnityEngine
         internal double m_ResumeTime;
         internal object m_WaitFor;
         internal bool m_Done;
-        internal bool m_Stopped;
         internal List<Coroutine> m_Waiters;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)

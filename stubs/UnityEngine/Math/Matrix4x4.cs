@@ -1,4 +1,4 @@
-// Stand-in for Unity's Matrix4x4: a column-vector 4x4 float matrix (TRS, products, point/vector transforms, inverse, projections) for transforms and cameras.
+// Stand-in for Unity's Matrix4x4: a column-vector 4x4 float matrix (TRS, products, affine point transform, inverse, projections) for transforms and cameras.
 using System;
 
 namespace UnityEngine
@@ -31,8 +31,8 @@ namespace UnityEngine
             set => this[row + column * 4] = value;
         }
 
-        /// <summary>Element at the column-major index (row + column * 4).</summary>
-        public float this[int index]
+        // Element at the column-major index (row + column * 4).
+        private float this[int index]
         {
             get
             {
@@ -78,30 +78,12 @@ namespace UnityEngine
                 m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
                 m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-        /// <summary>Transforms a point including the projective divide.</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
-
         /// <summary>Transforms a point by the affine part only (no projective divide).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p) =>
             new Vector3(
                 m00 * p.x + m01 * p.y + m02 * p.z + m03,
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        /// <summary>Transforms a direction (no translation).</summary>
-        public Vector3 MultiplyVector(Vector3 v) =>
-            new Vector3(
-                m00 * v.x + m01 * v.y + m02 * v.z,
-                m10 * v.x + m11 * v.y + m12 * v.z,
-                m20 * v.x + m21 * v.y + m22 * v.z);
 
         /// <summary>General inverse (Gauss-Jordan with partial pivoting); zero matrix when singular.</summary>
         public Matrix4x4 inverse

@@ -11,8 +11,6 @@ namespace UnityEngine
         private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
         private readonly Dictionary<int, Vector4[]> _vectorArrays = new Dictionary<int, Vector4[]>();
 
-        public bool IsEmpty => _floats.Count == 0 && _vectors.Count == 0 && _textures.Count == 0 && _vectorArrays.Count == 0;
-
         public void Clear()
         {
             _floats.Clear();
@@ -30,22 +28,13 @@ namespace UnityEngine
             foreach (var kv in other._vectorArrays) _vectorArrays[kv.Key] = (Vector4[])kv.Value.Clone();
         }
 
-        public bool Has(int id) => _floats.ContainsKey(id) || _vectors.ContainsKey(id) || _textures.ContainsKey(id) || _vectorArrays.ContainsKey(id);
-
         public void SetFloat(int id, float value) => _floats[id] = value;
         public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
 
         public void SetVector(int id, Vector4 value) => _vectors[id] = value;
-        public bool TryGetVector(int id, out Vector4 value) => _vectors.TryGetValue(id, out value);
         public Vector4 GetVector(int id) => _vectors.TryGetValue(id, out Vector4 v) ? v : new Vector4(0f, 0f, 0f, 0f);
 
         public void SetColor(int id, Color c) => _vectors[id] = new Vector4(c.r, c.g, c.b, c.a);
-        public bool TryGetColor(int id, out Color c)
-        {
-            if (_vectors.TryGetValue(id, out Vector4 v)) { c = new Color(v.x, v.y, v.z, v.w); return true; }
-            c = new Color(0f, 0f, 0f, 0f);
-            return false;
-        }
 
         public void SetTexture(int id, Texture t) => _textures[id] = t;
         public Texture GetTexture(int id) => _textures.TryGetValue(id, out Texture t) ? t : null;
@@ -93,12 +82,9 @@ namespace UnityEngine
         public static void SetGlobalFloat(string name, float value) => Globals.SetFloat(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) => Globals.SetVector(nameID, value);
         public static void SetGlobalVector(string name, Vector4 value) => Globals.SetVector(PropertyToID(name), value);
-        public static Vector4 GetGlobalVector(int nameID) => Globals.GetVector(nameID);
         public static Vector4 GetGlobalVector(string name) => Globals.GetVector(PropertyToID(name));
         public static void SetGlobalTexture(int nameID, Texture value) => Globals.SetTexture(nameID, value);
-        public static void SetGlobalTexture(string name, Texture value) => Globals.SetTexture(PropertyToID(name), value);
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) => Globals.SetVectorArray(nameID, values);
-        public static void SetGlobalVectorArray(string name, Vector4[] values) => Globals.SetVectorArray(PropertyToID(name), values);
     }
 
     /// <summary>
@@ -107,11 +93,6 @@ namespace UnityEngine
     /// </summary>
     public class Material : Object
     {
-        private static readonly int s_color = Shader.PropertyToID("_Color");
-        private static readonly int s_baseColor = Shader.PropertyToID("_BaseColor");
-        private static readonly int s_mainTex = Shader.PropertyToID("_MainTex");
-        private static readonly int s_baseMap = Shader.PropertyToID("_BaseMap");
-
         internal ShaderPropertyStore Properties = new ShaderPropertyStore();
         private HashSet<string> _keywords = new HashSet<string>();
         private Dictionary<string, string> _tags = new Dictionary<string, string>();
@@ -146,55 +127,22 @@ namespace UnityEngine
 
         public bool enableInstancing { get; set; }
 
-        /// <summary>The main colour: URP's _BaseColor, or legacy _Color; white when neither was written.</summary>
-        public Color color
-        {
-            get
-            {
-                if (Properties.TryGetColor(s_baseColor, out Color c)) return c;
-                if (Properties.TryGetColor(s_color, out c)) return c;
-                return new Color(1f, 1f, 1f, 1f);
-            }
-            set
-            {
-                Properties.SetColor(s_baseColor, value);
-                Properties.SetColor(s_color, value);
-            }
-        }
-
-        /// <summary>The main texture: URP's _BaseMap, or legacy _MainTex.</summary>
-        public Texture mainTexture
-        {
-            get => Properties.GetTexture(s_baseMap) ?? Properties.GetTexture(s_mainTex);
-            set
-            {
-                Properties.SetTexture(s_baseMap, value);
-                Properties.SetTexture(s_mainTex, value);
-            }
-        }
-
         public bool HasProperty(int nameID) => true;
         public bool HasProperty(string name) => true;
 
         public void SetFloat(int nameID, float value) => Properties.SetFloat(nameID, value);
         public void SetFloat(string name, float value) => Properties.SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Properties.GetFloat(nameID);
         public float GetFloat(string name) => Properties.GetFloat(Shader.PropertyToID(name));
 
         /// <summary>Unity keeps SetInt values as floats; so does the stand-in.</summary>
-        public void SetInt(int nameID, int value) => Properties.SetFloat(nameID, value);
         public void SetInt(string name, int value) => Properties.SetFloat(Shader.PropertyToID(name), value);
 
         public void SetColor(int nameID, Color value) => Properties.SetColor(nameID, value);
         public void SetColor(string name, Color value) => Properties.SetColor(Shader.PropertyToID(name), value);
 
-        public void SetVector(int nameID, Vector4 value) => Properties.SetVector(nameID, value);
-        public void SetVector(string name, Vector4 value) => Properties.SetVector(Shader.PropertyToID(name), value);
-
         public void SetTexture(int nameID, Texture value) => Properties.SetTexture(nameID, value);
         public void SetTexture(string name, Texture value) => Properties.SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => Properties.GetTexture(nameID);
-        public Texture GetTexture(string name) => Properties.GetTexture(Shader.PropertyToID(name));
 
         public void EnableKeyword(string keyword) { if (keyword != null) _keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { if (keyword != null) _keywords.Remove(keyword); }

@@ -163,9 +163,7 @@ namespace UnityEngine
 
         public SubMeshDescriptor GetSubMesh(int index)
         {
-            int start = 0;
-            for (int i = 0; i < index; i++) start += _subMeshes[i].Indices.Length;
-            return new SubMeshDescriptor(start, _subMeshes[index].Indices.Length, _subMeshes[index].Topology);
+            return new SubMeshDescriptor(_subMeshes[index].Indices.Length, _subMeshes[index].Topology);
         }
 
         public bool HasVertexAttribute(VertexAttribute attr)
@@ -234,17 +232,15 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    /// <summary>Where one sub-mesh's indices lie in the index buffer.</summary>
+    /// <summary>Size and topology of one sub-mesh.</summary>
     public struct SubMeshDescriptor
     {
-        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        public SubMeshDescriptor(int indexCount, MeshTopology topology)
         {
-            this.indexStart = indexStart;
             this.indexCount = indexCount;
             this.topology = topology;
         }
 
-        public int indexStart { get; set; }
         public int indexCount { get; set; }
         public MeshTopology topology { get; set; }
     }

@@ -8,8 +8,8 @@ namespace UnityEngine
     /// <summary>Common texture settings (kept as values; there is no sampler).</summary>
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
+        internal int width { get; private protected set; }
+        internal int height { get; private protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public int anisoLevel { get; set; } = 1;
@@ -41,7 +41,7 @@ namespace UnityEngine
                 for (int i = 0; i < _pixels.Length; i++) _pixels[i] = new Color(0f, 0f, 0f, 1f);
         }
 
-        public TextureFormat format { get; }
+        internal TextureFormat format { get; }
 
         /// <summary>True when created as linear (no sRGB conversion).</summary>
         internal bool isLinear { get; }
@@ -71,36 +71,6 @@ namespace UnityEngine
         private void CheckReadable()
         {
             if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable (its CPU copy was released by Apply).");
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            _pixels[y * width + x] = Store(color);
-        }
-
-        /// <summary>Out-of-range coordinates follow wrapMode (Repeat wraps, Clamp clamps).</summary>
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x = ((x % width) + width) % width;
-                y = ((y % height) + height) % height;
-            }
-            else
-            {
-                x = Math.Clamp(x, 0, width - 1);
-                y = Math.Clamp(y, 0, height - 1);
-            }
-            return _pixels[y * width + x];
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return (Color[])_pixels.Clone();
         }
 
         public void SetPixels(Color[] colors)
@@ -276,16 +246,12 @@ namespace UnityEngine
     /// <summary>A render target: size and settings only (nothing renders into it).</summary>
     public sealed class RenderTexture : Texture
     {
+        /// <summary>Depth bits and format are accepted; nothing is allocated.</summary>
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
-
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
 
         /// <summary>Nothing to allocate; reports success.</summary>
@@ -295,19 +261,17 @@ namespace UnityEngine
 
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
-    /// <summary>A rectangle of a texture with pivot, border and pixels-per-unit, as values.</summary>
+    /// <summary>A rectangle of a texture with border and pixels-per-unit, as values.</summary>
     public sealed class Sprite : Object
     {
         private Sprite() { }
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        /// <summary>Pivot in pixels from the rect's bottom-left, as Unity reports it.</summary>
-        public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
-        /// <summary>pivot is normalized (0..1) as in Unity's Create.</summary>
+        /// <summary>A sprite of the texture's rect (the normalized pivot and mesh type are accepted, not kept).</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
         {
@@ -316,7 +280,6 @@ namespace UnityEngine
             {
                 texture = texture,
                 rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 border = border,
                 pixelsPerUnit = pixelsPerUnit,
             };

@@ -40,7 +40,7 @@ namespace UnityEngine.Rendering
     /// <summary>A list of volume components (overrides).</summary>
     public sealed class VolumeProfile : ScriptableObject
     {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
+        internal List<VolumeComponent> components = new List<VolumeComponent>();
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
@@ -108,7 +108,7 @@ namespace UnityEngine.Rendering
     /// <summary>Float kept at or above min.</summary>
     public class MinFloatParameter : VolumeParameter<float>
     {
-        public float min;
+        private readonly float min;
         public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { this.min = min; }
         public override float value { get => m_Value; set => m_Value = Math.Max(value, min); }
     }
@@ -116,7 +116,7 @@ namespace UnityEngine.Rendering
     /// <summary>Float kept within [min, max].</summary>
     public class ClampedFloatParameter : VolumeParameter<float>
     {
-        public float min, max;
+        private readonly float min, max;
         public ClampedFloatParameter(float value, float min, float max, bool overrideState = false) : base(value, overrideState) { this.min = min; this.max = max; }
         public override float value { get => m_Value; set => m_Value = Math.Clamp(value, min, max); }
     }

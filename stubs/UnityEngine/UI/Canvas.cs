@@ -11,9 +11,10 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A root canvas that is not world-space drives its RectTransform as Unity does: sized to the
-    /// screen divided by scaleFactor, scaled by scaleFactor and centred on the screen, so one canvas
-    /// unit is one pixel times scaleFactor and world x/y of an overlay canvas are screen pixels.
+    /// A root canvas that is not world-space drives its RectTransform as Unity's overlay canvas does:
+    /// sized to the screen divided by scaleFactor, scaled by scaleFactor and centred on the screen, so
+    /// world x/y of its contents are screen pixels. (ScreenSpaceCamera is treated as overlay; the game
+    /// only makes overlay canvases.)
     /// </summary>
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
@@ -24,8 +25,6 @@ namespace UnityEngine
 
         private RenderMode _renderMode = RenderMode.ScreenSpaceOverlay;
         private float _scaleFactor = 1f;
-        private Camera _worldCamera;
-        private float _planeDistance = 100f;
 
         public Canvas()
         {
@@ -62,25 +61,8 @@ namespace UnityEngine
 
         public bool pixelPerfect { get; set; }
 
-        public Camera worldCamera
-        {
-            get => _worldCamera;
-            set
-            {
-                _worldCamera = value;
-                UpdateRootRect();
-            }
-        }
-
-        public float planeDistance
-        {
-            get => _planeDistance;
-            set
-            {
-                _planeDistance = value;
-                UpdateRootRect();
-            }
-        }
+        /// <summary>Kept; a screen-space canvas is always laid out over the screen as an overlay canvas is.</summary>
+        public Camera worldCamera { get; set; }
 
         /// <summary>Screen pixels per canvas unit (set by a CanvasScaler on the root canvas).</summary>
         public float scaleFactor
@@ -166,28 +148,11 @@ namespace UnityEngine
             if (rt.pivot != new Vector2(0.5f, 0.5f)) rt.pivot = new Vector2(0.5f, 0.5f);
             if (rt.sizeDelta != size) rt.sizeDelta = size;
 
-            Camera cam = _renderMode == RenderMode.ScreenSpaceCamera ? _worldCamera : null;
-            if (cam == null)
-            {
-                var scale = new Vector3(sf, sf, sf);
-                if (rt.localScale != scale) rt.localScale = scale;
-                var pos = new Vector3(w * 0.5f, h * 0.5f, 0f);
-                if (rt.position != pos) rt.position = pos;
-                if (rt.rotation != Quaternion.identity) rt.rotation = Quaternion.identity;
-                return;
-            }
-
-            // Camera canvas: a plane planeDistance in front of the camera that exactly fills its view.
-            float d = _planeDistance;
-            float viewHeight = cam.orthographic
-                ? 2f * cam.orthographicSize
-                : 2f * d * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float s = viewHeight / Mathf.Max(1f, size.y);
-            var camScale = new Vector3(s, s, s);
-            if (rt.localScale != camScale) rt.localScale = camScale;
-            Transform ct = cam.transform;
-            rt.position = ct.position + ct.rotation * new Vector3(0f, 0f, d);
-            rt.rotation = ct.rotation;
+            var scale = new Vector3(sf, sf, sf);
+            if (rt.localScale != scale) rt.localScale = scale;
+            var pos = new Vector3(w * 0.5f, h * 0.5f, 0f);
+            if (rt.position != pos) rt.position = pos;
+            if (rt.rotation != Quaternion.identity) rt.rotation = Quaternion.identity;
         }
     }
 

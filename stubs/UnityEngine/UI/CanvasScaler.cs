@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     /// <summary>
-    /// Sets the scale factor of the root canvas on its GameObject: a constant factor, or
+    /// Sets the scale factor of the root canvas on its GameObject: 1 for the constant modes, or
     /// ScaleWithScreenSize from the reference resolution (match width/height in log space, expand or
     /// shrink). Applied when a setting changes and every frame.
     /// </summary>
@@ -30,7 +30,6 @@ namespace UnityEngine.UI
         private Vector2 _referenceResolution = new Vector2(800f, 600f);
         private ScreenMatchMode _screenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         private float _matchWidthOrHeight;
-        private float _scaleFactor = 1f;
 
         public ScaleMode uiScaleMode
         {
@@ -56,13 +55,6 @@ namespace UnityEngine.UI
             set { _matchWidthOrHeight = Mathf.Clamp01(value); Apply(); }
         }
 
-        public float scaleFactor
-        {
-            get => _scaleFactor;
-            set { _scaleFactor = Mathf.Max(0.01f, value); Apply(); }
-        }
-
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         protected override void OnEnable()
         {
@@ -100,11 +92,8 @@ namespace UnityEngine.UI
                 case ScaleMode.ScaleWithScreenSize:
                     factor = ScreenSizeFactor();
                     break;
-                case ScaleMode.ConstantPhysicalSize:
-                    factor = 1f;
-                    break;
                 default:
-                    factor = _scaleFactor;
+                    factor = 1f;
                     break;
             }
 

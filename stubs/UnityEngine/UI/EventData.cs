@@ -95,11 +95,6 @@ namespace UnityEngine.EventSystems
             used = true;
         }
 
-        public void Reset()
-        {
-            used = false;
-        }
-
         /// <summary>Selecting through the event data selects on its event system, passing this data along.</summary>
         public GameObject selectedObject
         {
@@ -202,9 +197,5 @@ namespace UnityEngine.EventSystems
         /// <summary>Camera of the canvas hit at the press: null for an overlay canvas.</summary>
         public Camera pressEventCamera { get; set; }
 
-        /// <summary>Camera of the canvas the pointer is over: null for an overlay canvas.</summary>
-        public Camera enterEventCamera { get; set; }
-
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
     }
 }

@@ -37,33 +37,19 @@ namespace UnityEngine.EventSystems
 
         private GameObject _selected;
 
-        public static EventSystem current
-        {
-            get => s_Systems.Count > 0 ? s_Systems[0] : null;
-            set
-            {
-                int index = s_Systems.IndexOf(value);
-                if (index > 0)
-                {
-                    s_Systems.RemoveAt(index);
-                    s_Systems.Insert(0, value);
-                }
-            }
-        }
+        public static EventSystem current => s_Systems.Count > 0 ? s_Systems[0] : null;
 
         internal static void ResetRegistry()
         {
             s_Systems.Clear();
         }
 
-        public bool sendNavigationEvents { get; set; } = true;
-
         /// <summary>Pixels the pointer must move while pressed before a drag begins.</summary>
-        public int pixelDragThreshold { get; set; } = 10;
+        internal const float PixelDragThreshold = 10f;
 
         public GameObject currentSelectedGameObject => _selected;
 
-        public bool alreadySelecting { get; private set; }
+        internal bool alreadySelecting { get; private set; }
 
         protected override void OnEnable()
         {

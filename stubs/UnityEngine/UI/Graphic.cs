@@ -109,27 +109,6 @@ namespace UnityEngine.UI
 
         public RectTransform rectTransform => transform as RectTransform;
 
-        /// <summary>The nearest enabled Canvas from this object up.</summary>
-        public Canvas canvas
-        {
-            get
-            {
-                Transform t = transform;
-                while (t != null)
-                {
-                    Canvas c = t.GetComponent<Canvas>();
-                    if (c != null && c.isActiveAndEnabled)
-                    {
-                        return c;
-                    }
-
-                    t = t.parent;
-                }
-
-                return null;
-            }
-        }
-
         internal bool isDirty => _vertsDirty || _materialDirty;
 
         protected override void OnEnable()

@@ -37,10 +37,7 @@ namespace UnityEngine.InputSystem.UI
                 return;
             }
 
-            if (es.sendNavigationEvents)
-            {
-                ProcessNavigation(es);
-            }
+            ProcessNavigation(es);
 
             ProcessMouse(es);
         }
@@ -152,7 +149,6 @@ namespace UnityEngine.InputSystem.UI
                 PointerEventData d = _buttons[i].data;
                 d.position = pos;
                 d.delta = delta;
-                d.enterEventCamera = cam;
             }
 
             PointerDispatch.HandlePointerExitAndEnter(_buttons[0].data, over);

@@ -74,11 +74,7 @@ namespace UnityEngine.UI
     /// <summary>Size wishes of one child of a layout group (-1 = not set).</summary>
     public class LayoutElement : UIBehaviour
     {
-        public float minWidth { get; set; } = -1f;
-
         public float minHeight { get; set; } = -1f;
-
-        public float preferredWidth { get; set; } = -1f;
 
         public float preferredHeight { get; set; } = -1f;
 
@@ -95,8 +91,6 @@ namespace UnityEngine.UI
             MinSize,
             PreferredSize,
         }
-
-        public FitMode horizontalFit { get; set; }
 
         public FitMode verticalFit { get; set; }
     }

@@ -35,7 +35,6 @@ namespace UnityEngine.EventSystems
                 pointerId = -1 - (int)button,
                 position = screen,
                 pressEventCamera = cam,
-                enterEventCamera = cam,
                 clickCount = 1,
                 clickTime = Time.unscaledTime,
             };
@@ -173,7 +172,7 @@ namespace UnityEngine.EventSystems
 
             if (!data.dragging)
             {
-                float threshold = es != null ? es.pixelDragThreshold : 10f;
+                float threshold = EventSystem.PixelDragThreshold;
                 if (!data.useDragThreshold || (data.pressPosition - data.position).sqrMagnitude >= threshold * threshold)
                 {
                     ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);

@@ -19,8 +19,6 @@ namespace UnityEngine.UI
 
         public Mode mode { get; set; }
 
-        public bool wrapAround { get; set; }
-
         public Selectable selectOnUp { get; set; }
 
         public Selectable selectOnDown { get; set; }
@@ -29,7 +27,7 @@ namespace UnityEngine.UI
 
         public Selectable selectOnRight { get; set; }
 
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+        internal static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     /// <summary>Tint colours of a Selectable's states (kept; no tint is drawn).</summary>
@@ -45,8 +43,6 @@ namespace UnityEngine.UI
 
         public Color disabledColor { get; set; }
 
-        public float colorMultiplier { get; set; }
-
         public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
@@ -56,7 +52,6 @@ namespace UnityEngine.UI
             pressedColor = new Color32(200, 200, 200, 255),
             selectedColor = new Color32(245, 245, 245, 255),
             disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1f,
             fadeDuration = 0.1f,
         };
     }

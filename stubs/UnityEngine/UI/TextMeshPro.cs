@@ -83,12 +83,10 @@ namespace TMPro
         }
     }
 
-    /// <summary>A TextMeshPro font: only its atlas texture and material are kept.</summary>
+    /// <summary>A TextMeshPro font: only its atlas texture is kept.</summary>
     public class TMP_FontAsset : ScriptableObject
     {
         public Texture2D atlasTexture { get; set; }
-
-        public Material material { get; set; }
     }
 
     /// <summary>
@@ -153,10 +151,6 @@ namespace TMPro
 
         public VertexGradient colorGradient { get; set; } = new VertexGradient(Color.white);
 
-        public bool enableVertexGradient { get; set; }
-
-        public bool richText { get; set; } = true;
-
         public TMP_FontAsset font { get; set; }
 
         public Material fontSharedMaterial { get; set; }
@@ -181,11 +175,6 @@ namespace TMPro
                 float w = rt != null ? rt.rect.width - margin.x - margin.z : float.PositiveInfinity;
                 return GetPreferredValues(_text, w, float.PositiveInfinity).y;
             }
-        }
-
-        public void SetText(string sourceText)
-        {
-            text = sourceText;
         }
 
         /// <summary>Nothing to rebuild here: the text has no generated mesh.</summary>
@@ -248,7 +237,7 @@ namespace TMPro
         /// <summary>The text without rich text tags (&lt;b&gt;, &lt;color=...&gt;, &lt;size=...&gt;...).</summary>
         private string StripTags(string s)
         {
-            if (!richText || s.IndexOf('<') < 0)
+            if (s.IndexOf('<') < 0)
             {
                 return s;
             }

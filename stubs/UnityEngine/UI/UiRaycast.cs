@@ -153,18 +153,13 @@ namespace UnityEngine.EventSystems
             return true;
         }
 
-        /// <summary>The camera events on this canvas use: null for overlay (and camera mode without a camera).</summary>
+        /// <summary>The camera events on this canvas use: null for screen-space canvases (laid out as overlay).</summary>
         internal static Camera EventCamera(Canvas canvas)
         {
             Canvas root = canvas.rootCanvas;
-            if (root.renderMode == RenderMode.ScreenSpaceOverlay)
+            if (root.renderMode != RenderMode.WorldSpace)
             {
                 return null;
-            }
-
-            if (root.renderMode == RenderMode.ScreenSpaceCamera)
-            {
-                return root.worldCamera;
             }
 
             return root.worldCamera != null ? root.worldCamera : Camera.main;

@@ -11,7 +11,6 @@ namespace UnityEngine
         public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0;
-        public Vector4 uv1;
 
         /// <summary>A white vertex at the origin facing -z (the starting point callers copy and edit).</summary>
         public static UIVertex simpleVert => new UIVertex
@@ -21,7 +20,6 @@ namespace UnityEngine
             tangent = new Vector4(1f, 0f, 0f, -1f),
             color = new Color32(255, 255, 255, 255),
             uv0 = Vector4.zero,
-            uv1 = Vector4.zero,
         };
     }
 }
@@ -65,27 +63,5 @@ namespace UnityEngine.UI
             _indices.Add(idx2);
         }
 
-        /// <summary>Four vertices as two triangles (0,1,2) and (2,3,0).</summary>
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = _verts.Count;
-            for (int i = 0; i < 4; i++)
-            {
-                _verts.Add(verts[i]);
-            }
-
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void PopulateUIVertex(ref UIVertex vertex, int i)
-        {
-            vertex = _verts[i];
-        }
-
-        public void SetUIVertex(UIVertex vertex, int i)
-        {
-            _verts[i] = vertex;
-        }
     }
 }
