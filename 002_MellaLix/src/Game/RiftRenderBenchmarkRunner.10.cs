@@ -59,8 +59,8 @@ namespace MellaLix.Game
 
             // Snapshot the loaded settings + current render-pipeline asset shadow distance BEFORE
             // anything below overrides them, so the exported perf json can report them.
-            string loadedSettingsQualityPreset = SettingsRuntime.Settings.QualityPreset;
-            string loadedSettingsShadowMode = SettingsRuntime.Settings.ShadowMode;
+            int loadedSettingsQualityPreset = SettingsRuntime.Settings.QualityPreset;
+            int loadedSettingsShadowMode = SettingsRuntime.Settings.ShadowMode;
             // Reports -1 when the active pipeline asset is not URP.
             float shadowDistanceBeforeBenchmarkOverride = (GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset)?.shadowDistance ?? -1f;
 
@@ -175,7 +175,7 @@ namespace MellaLix.Game
 
             if (_cfg.VexStep4ShowcaseMode)
             {
-                yield return RunVexStep4ShowcaseCoroutine(director, mapData, atmo, culler, fow, cam, camRig, hud);
+                yield return RunVexStep4ShowcaseCoroutine(culler, atmo, director, camRig, hud, fow, mapData, cam);
                 DisableQa0TimeFreeze();
                 RestoreQaDynamicWorldIfNeeded(atmo);
                 FinishAndExit(0);

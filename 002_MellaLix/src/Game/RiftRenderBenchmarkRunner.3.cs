@@ -7,7 +7,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using MellaLix.Core;
-using MellaLix.Environment;
 using MellaLix.Horde;
 using MellaLix.Player;
 using MellaLix.VFX;
