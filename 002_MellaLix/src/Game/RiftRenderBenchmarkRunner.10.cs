@@ -202,7 +202,7 @@ namespace MellaLix.Game
             }
             // A negative freeze time means no freeze. The freeze runs on scaled time.
             if (_cfg.QaFreezeTimeSec >= 0f)
-                EnableQa0TimeFreeze(_cfg.QaFreezeTimeSec, unscaled: false);
+                EnableQa0TimeFreeze(_cfg.QaFreezeTimeSec, true);
             if (atmo != null)
             {
                 // Preview a neutral daytime world.
@@ -261,8 +261,8 @@ namespace MellaLix.Game
             // origin, where the player stands.
             Array.Sort(cast, (a, b) =>
             {
-                string left = a != null ? GetHierarchyPath(a.transform) : string.Empty;
-                string right = b != null ? GetHierarchyPath(b.transform) : string.Empty;
+                string left = a != null ? RiftTextureQualityRuntime.GetHierarchyPath(a.transform) : string.Empty;
+                string right = b != null ? RiftTextureQualityRuntime.GetHierarchyPath(b.transform) : string.Empty;
                 int nameOrder = string.CompareOrdinal(left, right);
                 if (nameOrder != 0) return nameOrder;
                 return Vector3.Distance(a.transform.position, playerXZ3(playerXZ)).CompareTo(

@@ -105,7 +105,7 @@ namespace MellaLix.Game
         /// Scene references shared by the skin VFX/recall showcase and its
         /// pose and settle helpers.
         /// </summary>
-        private struct Step4ShowcaseContext
+        private struct RecallShowcaseContext
         {
             public RiftChunkCuller culler;
             public RiftAmbientLifeSystem ambientLife;
@@ -135,7 +135,7 @@ namespace MellaLix.Game
             // Because this is a struct, it goes to the pose and settle helpers by ref so they work
             // on this one instance rather than a copy. All of its fields are filled in before the
             // first helper call.
-            var ctx = new Step4ShowcaseContext();
+            var ctx = new RecallShowcaseContext();
             ctx.culler = culler;
             ctx.atmo = atmo;
             ctx.director = director;
@@ -208,7 +208,7 @@ namespace MellaLix.Game
 
                 // Passive gloom on two feared/gloomed enemies.
                 UnityEngine.Random.InitState(4101);
-                PoseVexForShowcase(180f, false, true, false, ref ctx);
+                ResetShowcasePlayer(180f, false, true, false, ref ctx);
                 PlayClipDeterministic(ctx.director.Player.gameObject, "Idle_Loop", 0.35f);
                 var archetype = EnemyArchetypeDefinition.CreatePreset(default(EnemyArchetypeId));
                 // FindAgent can return null, so both agents are null-checked before their state is
@@ -241,7 +241,7 @@ namespace MellaLix.Game
                     ctx.vfx.PlayVfx(VfxKind.GloomPop, arcTo, 1.15f);
                 }
                 ApplyFocusPointCamera(cam, new Vector3(0f, centerY + 0.65f, -0.55f), 42f, 16f, 8.6f, 36f);
-                SettleShowcaseFrame(ctx.centerPos, ref ctx);
+                RefreshShowcaseFocus(ctx.centerPos, ref ctx);
                 // The status rig and enemy views are re-synced every frame, because the director
                 // and horde that would normally drive them are disabled.
                 for (int i = 0; i < 4; i++)
@@ -257,7 +257,7 @@ namespace MellaLix.Game
 
                 // Q bolt.
                 UnityEngine.Random.InitState(4102);
-                PoseVexForShowcase(180f, false, false, false, ref ctx);
+                ResetShowcasePlayer(180f, false, false, false, ref ctx);
                 PlayClipDeterministic(ctx.director.Player.gameObject, "Spell1_Base", 0.35f);
                 Vector3 castDir = Vector3.back;
                 Color qPrimary = theme.IsVanilla ? ArtBible.ShadowPurple : theme.Palette.SpellQPrimary;
@@ -270,7 +270,7 @@ namespace MellaLix.Game
                 ctx.vfx?.PlayIgnitionFlash(ctx.centerPos + Vector3.up * 0.9f + castDir * 2.8f, castDir, qIgnite);
                 ctx.vfx?.PlayInkImpact(ctx.centerPos + Vector3.up * 0.9f + castDir * 3.8f, castDir, qIgnite, 1.35f);
                 ApplyFocusPointCamera(cam, new Vector3(0f, centerY + 0.65f, -1.45f), 40f, 22f, 8.8f, 36f);
-                SettleShowcaseFrame(ctx.centerPos, ref ctx);
+                RefreshShowcaseFocus(ctx.centerPos, ref ctx);
                 for (int i = 0; i < 4; i++)
                 {
                     ctx.statusRig?.Sync(ctx.director.Player.Logic);
@@ -281,7 +281,7 @@ namespace MellaLix.Game
 
                 // W personal space.
                 UnityEngine.Random.InitState(4103);
-                PoseVexForShowcase(180f, true, false, false, ref ctx);
+                ResetShowcasePlayer(180f, true, false, false, ref ctx);
                 PlayClipDeterministic(ctx.director.Player.gameObject, "Spell2_BASE", 0.32f);
                 // Ten frames at the fixed 30 fps give the cast animation about 0.33 s before the
                 // spell visual fires.
@@ -292,7 +292,7 @@ namespace MellaLix.Game
                 }
                 ctx.director.Player.OnSpellVisual?.Invoke(1, ctx.centerPos, true);
                 ApplyFocusPointCamera(cam, new Vector3(0f, centerY + 0.85f, 0f), 36f, 18f, 7.6f, 36f);
-                SettleShowcaseFrame(ctx.centerPos, ref ctx);
+                RefreshShowcaseFocus(ctx.centerPos, ref ctx);
                 for (int i = 0; i < 3; i++)
                 {
                     ctx.statusRig?.Sync(ctx.director.Player.Logic);
@@ -303,7 +303,7 @@ namespace MellaLix.Game
 
                 // E looming darkness.
                 UnityEngine.Random.InitState(4104);
-                PoseVexForShowcase(180f, false, false, false, ref ctx);
+                ResetShowcasePlayer(180f, false, false, false, ref ctx);
                 PlayClipDeterministic(ctx.director.Player.gameObject, "Spell3_0", 0.42f);
                 Vector3 zoneCenter = new Vector3(0f, SampleY(mapData, new Vector2(0f, -2.1f)), -2.1f);
                 ctx.director.Player.OnDelayedEZone?.Invoke(zoneCenter, 3.4f);
@@ -313,7 +313,7 @@ namespace MellaLix.Game
                 ApplyFocusPointCamera(cam, new Vector3(0f, centerY + 0.6f, -1.35f), 44f, 16f, 9.2f, 36f);
                 // The frame is settled around the zone centre, 2.1 units toward -Z, and not around
                 // the hero.
-                SettleShowcaseFrame(zoneCenter, ref ctx);
+                RefreshShowcaseFocus(zoneCenter, ref ctx);
                 for (int i = 0; i < 4; i++)
                     yield return null;
                 yield return new WaitForEndOfFrame();
@@ -321,11 +321,11 @@ namespace MellaLix.Game
 
                 // R shadow surge.
                 UnityEngine.Random.InitState(4105);
-                PoseVexForShowcase(180f, false, false, true, ref ctx);
+                ResetShowcasePlayer(180f, false, false, true, ref ctx);
                 PlayClipDeterministic(ctx.director.Player.gameObject, "Spell4_Attack", 0.35f);
                 ctx.director.Player.OnSpellVisual?.Invoke(3, ctx.centerPos, true);
                 ApplyFocusPointCamera(cam, new Vector3(0f, centerY + 0.7f, 0f), 42f, 18f, 9.2f, 36f);
-                SettleShowcaseFrame(ctx.centerPos, ref ctx);
+                RefreshShowcaseFocus(ctx.centerPos, ref ctx);
                 for (int i = 0; i < 4; i++)
                     yield return null;
                 yield return new WaitForEndOfFrame();
@@ -333,13 +333,13 @@ namespace MellaLix.Game
 
                 // Recall channel.
                 UnityEngine.Random.InitState(4106);
-                PoseVexForShowcase(180f, false, false, false, ref ctx);
+                ResetShowcasePlayer(180f, false, false, false, ref ctx);
                 // Both flags are sampled before settling and capture. The prop check reads the
                 // shown state right after the preview starts.
                 bool recallStarted = ctx.recall != null && ctx.recall.SetPreviewStateForShowcase(0.84f);
                 bool recallPropActive = ctx.recall != null && ctx.recall.IsRecallPropCurrentlyShown;
                 ApplyFocusPointCamera(cam, new Vector3(0f, centerY + 0.95f, 0.05f), 26f, 18f, 5.1f, 35f);
-                SettleShowcaseFrame(ctx.centerPos, ref ctx);
+                RefreshShowcaseFocus(ctx.centerPos, ref ctx);
                 for (int i = 0; i < 3; i++)
                     yield return null;
                 yield return new WaitForEndOfFrame();

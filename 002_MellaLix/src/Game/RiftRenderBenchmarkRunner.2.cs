@@ -434,7 +434,7 @@ namespace MellaLix.Game
                 GlbNormalReconstructionMode.Off,
                 60f,
                 null,
-                includeInactive: true);
+                true);
 
             // The cache is cleared after the reset, so cache hits counted below come only from
             // this pass.
@@ -503,7 +503,7 @@ namespace MellaLix.Game
                     mode,
                     creaseDeg,
                     buildStats,
-                    includeInactive: true);
+                    true);
 
             double totalBuildMs = 0;
             long totalSourceBytes = 0;
@@ -644,7 +644,7 @@ namespace MellaLix.Game
                 }
 
                 meshesUpdated += GlbGeometricNormalBuilder.ApplyToHierarchy(
-                    root, mode, creaseDeg, statsList, includeInactive: true);
+                    root, mode, creaseDeg, statsList, true);
             }
 
             return meshesUpdated;

@@ -56,7 +56,7 @@ namespace MellaLix.Game
             director.Horde.HealthBars?.HideAll();
             // The spawn point must match minXZ in the second sequence, where the minion view is
             // pinned.
-            minionId = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-3.2f, 1.8f), EliteModifier.None);
+            minionId = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-3.2f, 1.8f), EliteModifier.None, 1f, 1f);
             SyncAllActiveEnemyViews(director, mapData, fow, Vector2.zero);
 
             // An empty mode setting is treated as "off", matching the value written to the report.

@@ -254,7 +254,7 @@ namespace MellaLix.Game
                     : new Qa0SuspensionReport();
 
             if (wantFreeze)
-                EnableQa0TimeFreeze(_cfg.QaFreezeTimeSec, logSummary: true);
+                EnableQa0TimeFreeze(_cfg.QaFreezeTimeSec, true);
 
             RiftAmbientLifeSystem ambientLife = ResolveAmbientLifeSystem(atmo);
 
@@ -278,7 +278,7 @@ namespace MellaLix.Game
                 ("Day", 0.42f, RiftWeatherKind.Clear, 0f),
                 ("Dusk", 0.76f, RiftWeatherKind.Clear, 0f),
                 ("Night", 0.92f, RiftWeatherKind.Clear, 0f),
-                ("Rain", 0.55f, RiftWeatherKind.Rain, 0.92f)
+                ("Rain", 0.55f, RiftWeatherKind.LightRain, 0.92f)
             };
 
             // An empty filter selects Day, Night and Rain, so Dusk is captured only when named

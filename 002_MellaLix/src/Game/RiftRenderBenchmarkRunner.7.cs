@@ -107,27 +107,27 @@ namespace MellaLix.Game
             var shots = new (string tag, float time, RiftWeatherKind weather, float intensity, Vector3 focus, float yaw, float height, (float minSep, float maxSep, bool ensureConverging, Vector2 probe) rest)[]
             {
                 // ---- Turret framing: default gameplay camera (56°/15 m) ---
-                ("B5_01_BlueTurret_GameplayCam_Day",   0.42f, RiftWeatherKind.ClearSky, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
-                ("B5_02_BlueTurret_GameplayCam_Dusk",  0.76f, RiftWeatherKind.ClearSky, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
-                ("B5_03_BlueTurret_GameplayCam_Night", 0.92f, RiftWeatherKind.ClearSky, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
-                ("B5_04_BlueTurret_GameplayCam_Rain",  0.55f, RiftWeatherKind.Rain,     0.92f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
-                ("B5_05_RedTurret_GameplayCam_Day",    0.42f, RiftWeatherKind.ClearSky, 0f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
-                ("B5_06_RedTurret_GameplayCam_Dusk",   0.76f, RiftWeatherKind.ClearSky, 0f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
-                ("B5_07_RedTurret_GameplayCam_Night",  0.92f, RiftWeatherKind.ClearSky, 0f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
-                ("B5_08_RedTurret_GameplayCam_Rain",   0.55f, RiftWeatherKind.Rain,     0.92f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
+                ("B5_01_BlueTurret_GameplayCam_Day",   0.42f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
+                ("B5_02_BlueTurret_GameplayCam_Dusk",  0.76f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
+                ("B5_03_BlueTurret_GameplayCam_Night", 0.92f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
+                ("B5_04_BlueTurret_GameplayCam_Rain",  0.55f, RiftWeatherKind.LightRain, 0.92f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
+                ("B5_05_RedTurret_GameplayCam_Day",    0.42f, RiftWeatherKind.Clear, 0f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
+                ("B5_06_RedTurret_GameplayCam_Dusk",   0.76f, RiftWeatherKind.Clear, 0f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
+                ("B5_07_RedTurret_GameplayCam_Night",  0.92f, RiftWeatherKind.Clear, 0f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
+                ("B5_08_RedTurret_GameplayCam_Rain",   0.55f, RiftWeatherKind.LightRain, 0.92f, focusRed  + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true,  showcaseRedConv)),
                 // ---- Full turret silhouette: focus on the crown, FoW off ---
-                ("B5_09_BlueTurret_FullCrown_Day",     0.42f, RiftWeatherKind.ClearSky, 0f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
-                ("B5_10_BlueTurret_FullCrown_Night",   0.92f, RiftWeatherKind.ClearSky, 0f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
-                ("B5_11_BlueTurret_FullCrown_Dusk",    0.76f, RiftWeatherKind.ClearSky, 0f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
-                ("B5_12_BlueTurret_FullCrown_Rain",    0.55f, RiftWeatherKind.Rain,     0.92f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
-                ("B5_13_RedTurret_FullCrown_Dusk",     0.76f, RiftWeatherKind.ClearSky, 0f, focusRed  + new Vector3(0f, 4.9f, 0f), 22f,215f, (15.6f,38f,false, new Vector2(-80f,-80f))),
-                ("B5_14_RedTurret_FullCrown_Rain",     0.55f, RiftWeatherKind.Rain,     0.92f, focusRed  + new Vector3(0f, 4.9f, 0f), 22f,215f, (15.6f,38f,false, new Vector2(-80f,-80f))),
+                ("B5_09_BlueTurret_FullCrown_Day",     0.42f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
+                ("B5_10_BlueTurret_FullCrown_Night",   0.92f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
+                ("B5_11_BlueTurret_FullCrown_Dusk",    0.76f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
+                ("B5_12_BlueTurret_FullCrown_Rain",    0.55f, RiftWeatherKind.LightRain, 0.92f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
+                ("B5_13_RedTurret_FullCrown_Dusk",     0.76f, RiftWeatherKind.Clear, 0f, focusRed  + new Vector3(0f, 4.9f, 0f), 22f,215f, (15.6f,38f,false, new Vector2(-80f,-80f))),
+                ("B5_14_RedTurret_FullCrown_Rain",     0.55f, RiftWeatherKind.LightRain, 0.92f, focusRed  + new Vector3(0f, 4.9f, 0f), 22f,215f, (15.6f,38f,false, new Vector2(-80f,-80f))),
                 // Brush/water QA — same 56°/15 m rig, FoW on.
-                ("B5_15_BrushRiver_FoW_Gameplay_Day",   0.42f, RiftWeatherKind.ClearSky, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
-                ("B5_16_BrushRiver_FoW_Gameplay_Dusk",  0.76f, RiftWeatherKind.ClearSky, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
-                ("B5_17_BrushRiver_FoW_Gameplay_Night", 0.92f, RiftWeatherKind.ClearSky, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
-                ("B5_18_BrushRiver_FoW_Gameplay_Rain",  0.55f, RiftWeatherKind.Rain,     0.92f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
-                ("B5_19_WoodlandBrush_FoW_Gameplay_Day", 0.42f, RiftWeatherKind.ClearSky, 0f, new Vector3(16.75f, woodlandBrushY + 0.30f, -54f), 56f,15f, (22f,38f,true,  showcaseWoodlandBrushFocus)),
+                ("B5_15_BrushRiver_FoW_Gameplay_Day",   0.42f, RiftWeatherKind.Clear, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
+                ("B5_16_BrushRiver_FoW_Gameplay_Dusk",  0.76f, RiftWeatherKind.Clear, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
+                ("B5_17_BrushRiver_FoW_Gameplay_Night", 0.92f, RiftWeatherKind.Clear, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
+                ("B5_18_BrushRiver_FoW_Gameplay_Rain",  0.55f, RiftWeatherKind.LightRain, 0.92f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
+                ("B5_19_WoodlandBrush_FoW_Gameplay_Day", 0.42f, RiftWeatherKind.Clear, 0f, new Vector3(16.75f, woodlandBrushY + 0.30f, -54f), 56f,15f, (22f,38f,true,  showcaseWoodlandBrushFocus)),
             };
 
             // Snapshot the live FoW global we mutate so we can restore it.

@@ -49,8 +49,8 @@ namespace MellaLix.Game
             // A negative QaFreezeTimeSec means "use the default" of 12 seconds. Zero is kept as a
             // real freeze time.
             float freeze = _cfg.QaFreezeTimeSec >= 0f ? _cfg.QaFreezeTimeSec : 12f;
-            SuspendAmbientAndDynamicWorldForQa(director, atmo, suspendAmbientLife: true, eval: RiftLocalLightEvalMode.FrozenPhase, worldTime: freeze);
-            EnableQa0TimeFreeze(freeze, suspendHitstop: true);
+            SuspendAmbientAndDynamicWorldForQa(director, atmo, true, RiftLocalLightEvalMode.FrozenPhase, freeze);
+            EnableQa0TimeFreeze(freeze, true);
             director.enabled = false;
             director.Horde.enabled = false;
             director.Player.enabled = false;
@@ -64,7 +64,7 @@ namespace MellaLix.Game
             // reusing the last fog parameters it set.
             Shader.SetGlobalVector("_RiftFowParams", Vector4.zero);
             if (atmo != null)
-                atmo.ForcePreview(0.42f, RiftWeatherKind.Clear, 0f, 0f, applyWetness: true);
+                atmo.ForcePreview(0.42f, RiftWeatherKind.Clear, 0f, 0f, true);
             // The player stands at the origin on sampled terrain height. The showcase views below
             // are offsets from gy, so they stay framed on any ground height.
             float gy = SampleY(mapData, Vector2.zero);
@@ -96,7 +96,7 @@ namespace MellaLix.Game
             for (int si = 0; si < skinIds.Length; si++)
             {
                 string skinId = skinIds[si];
-                bool applied = binding != null && binding.ApplySkinById(skinId, updateStoredLoadout: true, showVisual: true);
+                bool applied = binding != null && binding.ApplySkinById(skinId, true, true);
                 // Two frames pass after the skin is applied. The animation driver and renderer are
                 // read only after that.
                 yield return null;
@@ -117,7 +117,7 @@ namespace MellaLix.Game
                 // Inactive children are included, so a renderer on a hidden object is still
                 // counted.
                 SkinnedMeshRenderer smr = visual != null ? visual.GetComponentInChildren<SkinnedMeshRenderer>(true) : null;
-                SkinAnimationValidationReport clipVal = driver != null ? driver.ValidateGameplayClips(logToConsole: false) : null;
+                SkinAnimationValidationReport clipVal = driver != null ? driver.ValidateGameplayClips(false) : null;
                 SkinSubmeshBindingPlan subPlan = binding != null ? binding.LastAppliedSubmeshPlan : null;
                 for (int vi = 0; vi < views.Length; vi++)
                 {
@@ -174,7 +174,7 @@ namespace MellaLix.Game
                 for (int ci = 0; ci < cycleSeq.Length; ci++)
                 {
                     string skinId = cycleSeq[ci];
-                    binding?.ApplySkinById(skinId, updateStoredLoadout: true, showVisual: true);
+                    binding?.ApplySkinById(skinId, true, true);
                     // Unused assets are unloaded and managed memory is collected before sampling.
                     // Without this, the samples would include garbage still waiting to be freed.
                     // GetTotalMemory(false) does not force a collection by itself.
@@ -212,7 +212,7 @@ namespace MellaLix.Game
             // again.
             string tempSavePath = Path.Combine(_cfg.OutputDir, "_isolated_step6_uiqa_skins.json");
             if (File.Exists(tempSavePath)) File.Delete(tempSavePath);
-            SkinProgressionRuntime.BeginIsolatedTestSession(tempSavePath, installLifecycleHook: false);
+            SkinProgressionRuntime.BeginIsolatedTestSession(tempSavePath, false);
 
             var report = new Step6UiQaReport();
             try
@@ -432,12 +432,12 @@ namespace MellaLix.Game
         /// </summary>
         private static readonly (EnemyArchetypeId unit, Vector2 position)[] DeterministicCast =
         {
-            (EnemyArchetypeId.AllianceInfantry, new Vector2(-3.6f, 2.2f)),
-            (EnemyArchetypeId.AllianceInfantry, new Vector2(3.4f, -1.8f)),
-            (EnemyArchetypeId.AllianceInfantry, new Vector2(-1.8f, -3.5f)),
-            (EnemyArchetypeId.AllianceArcher, new Vector2(5.2f, 3.0f)),
-            (EnemyArchetypeId.AllianceArcher, new Vector2(-5f, -1.6f)),
-            (EnemyArchetypeId.DreadHarbingerWarlock, new Vector2(2.6f, 4.6f)),
+            (EnemyArchetypeId.MeleeMinion, new Vector2(-3.6f, 2.2f)),
+            (EnemyArchetypeId.MeleeMinion, new Vector2(3.4f, -1.8f)),
+            (EnemyArchetypeId.MeleeMinion, new Vector2(-1.8f, -3.5f)),
+            (EnemyArchetypeId.CasterMinion, new Vector2(5.2f, 3.0f)),
+            (EnemyArchetypeId.CasterMinion, new Vector2(-5f, -1.6f)),
+            (EnemyArchetypeId.SuperMinionMecha, new Vector2(2.6f, 4.6f)),
         };
     }
 }

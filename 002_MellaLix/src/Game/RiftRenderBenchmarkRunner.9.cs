@@ -178,7 +178,7 @@ namespace MellaLix.Game
                 // Imported mode only audits the first mesh found and rebuilds nothing. Build time,
                 // normal-length range, weld and cache fields stay at their defaults, and the ctx
                 // totals are not touched.
-                if (ctx.mode == GlbNormalsMode.Imported)
+                if (ctx.mode == GlbNormalReconstructionMode.Off)
                 {
                     Mesh mesh = FindFirstGlbMesh(targetGo);
                     if (mesh != null)
@@ -327,7 +327,7 @@ namespace MellaLix.Game
             SpellCastRequest cast = default(SpellCastRequest);
             if (wShield)
             {
-                ctx.director.Player.Logic.TryCastSpell(1, Vector2.up, ref cast);
+                ctx.director.Player.Logic.TryCastSpell(1, Vector2.up, out cast);
             }
             if (doomReady)
             {
@@ -483,7 +483,7 @@ namespace MellaLix.Game
             SpellCastRequest cast = default(SpellCastRequest);
             if (wShield)
             {
-                ctx.director.Player.Logic.TryCastSpell(1, Vector2.up, ref cast);
+                ctx.director.Player.Logic.TryCastSpell(1, Vector2.up, out cast);
             }
             // Fractions of 0.001 or below are skipped.
             if (doomFrac > 0.001f)
@@ -622,7 +622,7 @@ namespace MellaLix.Game
         private void StageCombatCapture(out EnemySimAgent bossRef, ref HudCaptureContext ctx)
         {
             ResetCaptureRun(Vector2.zero, ref ctx);
-            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.None, 0f, Vector2.zero, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
             ctx.director.Xp.Reset();
             ctx.director.Xp.AddXp(420f);
             DismissCaptureOverlays(ref ctx);
@@ -632,8 +632,8 @@ namespace MellaLix.Game
             // them.
             ctx.director.Player.Logic.TryTakeDamage(185f, false);
             SpellCastRequest cast = default(SpellCastRequest);
-            ctx.director.Player.Logic.TryCastSpell(0, Vector2.up, ref cast);
-            ctx.director.Player.Logic.TryCastSpell(2, new Vector2(1f, 1f), ref cast);
+            ctx.director.Player.Logic.TryCastSpell(0, Vector2.up, out cast);
+            ctx.director.Player.Logic.TryCastSpell(2, new Vector2(1f, 1f), out cast);
             // Effects from the casts above are cleared so only the staged state remains.
             if (ctx.vfx != null)
             {
@@ -642,10 +642,10 @@ namespace MellaLix.Game
             // Dismissed again after damage and casting, so any overlay they brought up is hidden
             // before spawning.
             DismissCaptureOverlays(ref ctx);
-            SpawnCaptureEnemy(EnemyArchetypeId.TrashWarden, new Vector2(0.8f, 5.2f), Vector2.down, EliteModifier.Vengeful, 0.76f, 360f, 0f, ref ctx);
-            SpawnCaptureEnemy(EnemyArchetypeId.RushSkitter, new Vector2(-3.6f, 2.2f), new Vector2(1f, -0.5f), EliteModifier.None, 0.65f, -1f, 0f, ref ctx);
-            SpawnCaptureEnemy(EnemyArchetypeId.RushSkitter, new Vector2(3.8f, 1.4f), new Vector2(-1f, -0.3f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
-            SpawnCaptureEnemy(EnemyArchetypeId.ZoneSpitter, new Vector2(-4.2f, -2.6f), new Vector2(0.8f, 0.6f), EliteModifier.None, 0.8f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Warden, new Vector2(0.8f, 5.2f), Vector2.down, EliteModifier.Vengeful, 0.76f, 360f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.VoidSkitterer, new Vector2(-3.6f, 2.2f), new Vector2(1f, -0.5f), EliteModifier.None, 0.65f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.VoidSkitterer, new Vector2(3.8f, 1.4f), new Vector2(-1f, -0.3f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.ToxicGromp, new Vector2(-4.2f, -2.6f), new Vector2(0.8f, 0.6f), EliteModifier.None, 0.8f, -1f, 0f, ref ctx);
             SpawnCaptureEnemy(EnemyArchetypeId.ColossusOfDoubt, new Vector2(5f, 4.5f), new Vector2(-0.8f, -0.6f), EliteModifier.Luminous, 0.68f, -1f, 3.5f, ref ctx);
             // The last spawn is returned as the boss reference. It is null if the agent was not
             // found.
@@ -694,7 +694,7 @@ namespace MellaLix.Game
             SpellCastRequest cast = default(SpellCastRequest);
             if (wShield)
             {
-                ctx.director.Player.Logic.TryCastSpell(1, Vector2.up, ref cast);
+                ctx.director.Player.Logic.TryCastSpell(1, Vector2.up, out cast);
             }
             if (doomReady)
             {
@@ -736,9 +736,9 @@ namespace MellaLix.Game
             }
             if (ctx.atmo != null)
             {
-                // Weather is forced to None with zero wetness, so only the time of day varies
+                // Weather is forced to Clear with zero wetness, so only the time of day varies
                 // along the path.
-                ctx.atmo.ForcePreview(tod, RiftWeatherKind.None, 0f, 0f, true);
+                ctx.atmo.ForcePreview(tod, RiftWeatherKind.Clear, 0f, 0f, true);
             }
             Vector3 pivot = new Vector3(posXZ.x, h, posXZ.y);
             ctx.cam.transform.position = pivot + ctx.gameCamOffset;

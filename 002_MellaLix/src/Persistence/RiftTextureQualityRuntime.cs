@@ -265,7 +265,7 @@ namespace MellaLix.Persistence
             return set;
         }
 
-        private static string GetHierarchyPath(Transform tr)
+        internal static string GetHierarchyPath(Transform tr)
         {
             if (tr == null)
                 return "";

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources and TextAsset: ScriptableObjects from <app dir>/Resources/<path>.json, TextAssets from .txt/.json/.bytes; anything else is not shipped and loads as null.
+// Stand-in for Unity's Resources and TextAsset: ScriptableObjects from <app dir>/Resources/<path>.json, TextAssets from .txt/.json/.bytes, blank placeholder art (a Texture2D or Sprite the size of <path>.png); anything else is not shipped and loads as null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -102,6 +102,21 @@ namespace UnityEngine
                         return asset;
                     }
                 }
+            }
+
+            if ((systemTypeInstance == typeof(Texture2D) || systemTypeInstance == typeof(Sprite)) && File.Exists(file + ".png"))
+            {
+                // Placeholder art: only the size is read (PNG header), the pixels stay blank.
+                byte[] png = File.ReadAllBytes(file + ".png");
+                int w = (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
+                int h = (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23];
+                var tex = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = Path.GetFileName(key) };
+                Object asset = systemTypeInstance == typeof(Sprite)
+                    ? Sprite.Create(tex, new Rect(0f, 0f, w, h), new Vector2(0.5f, 0.5f), 100f)
+                    : tex;
+                asset.name = Path.GetFileName(key);
+                s_Cache[key] = asset;
+                return asset;
             }
 
             return null;

@@ -8,8 +8,9 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _sharedMaterials = new Material[0];
-        private MaterialPropertyBlock _block;
-        private Dictionary<int, MaterialPropertyBlock> _blocksPerMaterial;
+        // Property blocks are not copied by Instantiate, as in Unity.
+        [System.NonSerialized] private MaterialPropertyBlock _block;
+        [System.NonSerialized] private Dictionary<int, MaterialPropertyBlock> _blocksPerMaterial;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -161,7 +162,16 @@ namespace UnityEngine
             }
         }
 
-        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
+        /// <summary>As Unity: an index outside positionCount logs an error and changes nothing.</summary>
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index < 0 || index >= _positions.Length)
+            {
+                Debug.LogError("LineRenderer.SetPosition index out of bounds!");
+                return;
+            }
+            _positions[index] = position;
+        }
 
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;

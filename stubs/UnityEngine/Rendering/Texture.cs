@@ -252,14 +252,13 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
+
         public int antiAliasing { get; set; } = 1;
 
         /// <summary>Nothing to allocate; reports success.</summary>
         public bool Create() => true;
         public void Release() { }
     }
-
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
 
     /// <summary>A rectangle of a texture with border and pixels-per-unit, as values.</summary>
     public sealed class Sprite : Object
@@ -268,21 +267,17 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
+
+        /// <summary>Nine-slice border (left, bottom, right, top); created sprites have none.</summary>
+        public Vector4 border => new Vector4(0f, 0f, 0f, 0f);
+
         public float pixelsPerUnit { get; private set; }
 
-        /// <summary>A sprite of the texture's rect (the normalized pivot and mesh type are accepted, not kept).</summary>
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
-            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
+        /// <summary>A sprite of the texture's rect (the normalized pivot is accepted, not kept).</summary>
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) return null;
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                border = border,
-                pixelsPerUnit = pixelsPerUnit,
-            };
+            return new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
         }
     }
 }

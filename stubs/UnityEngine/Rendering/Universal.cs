@@ -33,7 +33,6 @@ namespace UnityEngine.Rendering
                 if (_profile == null && sharedProfile != null) _profile = sharedProfile.CloneProfile();
                 return _profile;
             }
-            set => _profile = value;
         }
     }
 
@@ -131,7 +130,7 @@ namespace UnityEngine.Rendering.Universal
 {
     public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
 
-    public enum AntialiasingQuality { Low = 0, Medium = 1, High = 2 }
+    public enum AntialiasingQuality { High = 2 }
 
     public enum SoftShadowQuality { UsePipelineSettings = 0, Low = 1, Medium = 2, High = 3 }
 

@@ -7,7 +7,8 @@ namespace UnityEngine.UI
     /// Moves content inside viewport (its own rect when viewport is unset). The wheel moves by
     /// scrollSensitivity per notch, a drag follows the pointer, and verticalNormalizedPosition (1 top,
     /// 0 bottom) places the content. Clamped and Elastic keep the content inside its scroll range;
-    /// there is no inertia or elastic animation.
+    /// there is no inertia or elastic animation. Content sizes come from its RectTransform (no layout
+    /// pass runs, so a ContentSizeFitter does not grow it).
     /// </summary>
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IScrollHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
@@ -62,9 +63,14 @@ namespace UnityEngine.UI
                     return;
                 }
 
-                float hidden = Mathf.Max(0f, contentBounds.height - view.height);
-                float targetMin = hidden > 0f ? view.yMin - value * hidden : view.yMax - contentBounds.height;
-                MoveContent(new Vector2(0f, targetMin - contentBounds.yMin));
+                float hidden = contentBounds.height - view.height;
+                if (hidden <= 0f)
+                {
+                    return;
+                }
+
+                float targetMin = view.yMin - Mathf.Clamp01(value) * hidden;
+                content.anchoredPosition = content.anchoredPosition + new Vector2(0f, targetMin - contentBounds.yMin);
             }
         }
 
@@ -163,8 +169,8 @@ namespace UnityEngine.UI
         }
 
         /// <summary>
-        /// Content larger than the view may move until its edges reach the view's edges; smaller content
-        /// rests against the view's top (y) or left (x) edge.
+        /// Content larger than the view may move until its edges reach the view's edges; content that
+        /// fits in the view does not move.
         /// </summary>
         private static float ClampAxis(float delta, float cMin, float cMax, float vMin, float vMax)
         {

@@ -31,6 +31,7 @@ namespace UnityEngine.UI
             Canvas.ResetRegistry();
             Selectable.ResetRegistry();
             UnityEngine.EventSystems.EventSystem.ResetRegistry();
+            TMPro.TMP_InputField.ResetFocus();
         }
 
         internal static void QueueRebuild(Graphic g)
