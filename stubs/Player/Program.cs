@@ -115,8 +115,8 @@ namespace MellaLix.PlayerHost
                 foreach (MonoBehaviour mb in root.GetComponentsInChildren<MonoBehaviour>(false))
                 {
                     if (!mb.isActiveAndEnabled) continue;
-                    bool clickable = mb is Button b ? ScreenText.Interactable(b)
-                        : !(mb is Selectable) && (mb is IPointerClickHandler || mb is IPointerDownHandler);
+                    bool clickable = mb is Selectable s ? mb is IPointerClickHandler && ScreenText.Interactable(s)
+                        : mb is IPointerClickHandler || mb is IPointerDownHandler;
                     if (clickable) candidates.Add((mb.gameObject, ScreenText.Label(mb.transform)));
                 }
             }

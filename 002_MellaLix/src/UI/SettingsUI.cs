@@ -79,15 +79,11 @@ namespace MellaLix.UI
         private bool _ignoreClicksUntilMouseUp;
 
         // Redeem code field.
-        private Button _codeField;
-        private TextMeshProUGUI _codeLabel;
+        private TMP_InputField _codeField;
         private TextMeshProUGUI _redeemMessage;
-        private string _code = string.Empty;
-        private bool _codeFocused;
         private int _typingEndFrame = -1;
 
-        private bool CodeFieldFocused => _codeFocused && _codeField != null
-            && (EventSystem.current == null || EventSystem.current.currentSelectedGameObject == _codeField.gameObject);
+        private bool CodeFieldFocused => _codeField != null && _codeField.isFocused;
 
         /// <summary>
         /// While a key is being captured (and for the click that was captured) the panel's
@@ -196,7 +192,7 @@ namespace MellaLix.UI
             if (!IsOpen)
                 return;
             StopListening(null);
-            SetCodeFocus(false);
+            LeaveCodeField();
             _root.SetActive(false);
             _onClose?.Invoke();
         }
@@ -209,7 +205,7 @@ namespace MellaLix.UI
         /// <summary>Types code into the field and submits it the way the REDEEM button does.</summary>
         public RedeemResult SubmitRedeemCodeForTest(string code)
         {
-            _code = code ?? string.Empty;
+            _codeField.text = code ?? string.Empty;
             return SubmitRedeemCode();
         }
 
@@ -219,7 +215,7 @@ namespace MellaLix.UI
                 return;
             index = Mathf.Clamp(index, 0, TabNames.Length - 1);
             StopListening(null);
-            SetCodeFocus(false);
+            LeaveCodeField();
             _currentTab = index;
             for (int i = 0; i < _tabContents.Length; i++)
             {
@@ -260,14 +256,6 @@ namespace MellaLix.UI
                     ApplyCapturedToken(token);
                 else if (cancelledByEscape)
                     StopListening("Rebind cancelled.");
-            }
-
-            if (_codeFocused)
-            {
-                if (CodeFieldFocused)
-                    PollCodeTyping();
-                else
-                    SetCodeFocus(false);
             }
         }
 
@@ -394,12 +382,22 @@ namespace MellaLix.UI
         {
             BeginTab(RedeemTabIndex, viewport);
             RectTransform codeRow = AddRow("RedeemCode", "Reward Code");
-            _codeField = UiFactory.CreateOrnateButton("RedeemCodeField", codeRow, "", false, 20f, Act(() => SetCodeFocus(true)));
+            RectTransform fieldRt = UiFactory.CreatePanel("RedeemCodeField", codeRow, UiTheme.VexPlumMid);
+            fieldRt.anchorMin = new Vector2(0.48f, 0f);
+            fieldRt.anchorMax = new Vector2(0.96f, 1f);
+            fieldRt.offsetMin = new Vector2(0f, 7f);
+            fieldRt.offsetMax = new Vector2(0f, -7f);
+            _codeField = fieldRt.gameObject.AddComponent<TMP_InputField>();
             // Without navigation the arrow / WASD keys typed into the field do not move the
-            // selection away; the click handler selects it instead.
+            // selection away; a click selects it instead.
             _codeField.navigation = new Navigation { mode = Navigation.Mode.None };
-            Place(_codeField, 0.48f, 0.96f);
-            _codeLabel = _codeField.GetComponentInChildren<TextMeshProUGUI>();
+            _codeField.characterLimit = MaxCodeLength;
+            _codeField.placeholder = UiFactory.CreateText("Placeholder", fieldRt, "CLICK TO ENTER A CODE", 20f,
+                UiTheme.ParchmentMuted, TextAlignmentOptions.Center, FontStyles.Bold);
+            _codeField.textComponent = UiFactory.CreateText("Text", fieldRt, "", 20f, UiTheme.ParchmentIvory,
+                TextAlignmentOptions.Center, FontStyles.Bold);
+            _codeField.onSubmit.AddListener(_ => SubmitRedeemCode());
+            _codeField.onEndEdit.AddListener(_ => _typingEndFrame = Time.frameCount);
 
             RectTransform submitRow = AddRow("RedeemSubmit", "");
             Button redeem = UiFactory.CreateOrnateButton("RedeemButton", submitRow, "REDEEM", true, 20f,
@@ -411,7 +409,6 @@ namespace MellaLix.UI
                 TextAlignmentOptions.Center, FontStyles.Normal);
             _redeemMessage.rectTransform.offsetMin = new Vector2(20f, 0f);
             _redeemMessage.rectTransform.offsetMax = new Vector2(-20f, 0f);
-            _refreshers.Add(RefreshCodeLabel);
             EndTab();
         }
 
@@ -535,16 +532,15 @@ namespace MellaLix.UI
 
         private RedeemResult SubmitRedeemCode()
         {
-            SetCodeFocus(false);
-            RedeemResult result = SkinProgressionRuntime.RedeemCode(_code);
+            LeaveCodeField();
+            RedeemResult result = SkinProgressionRuntime.RedeemCode(_codeField.text);
             if (_redeemMessage != null)
             {
                 _redeemMessage.text = result.Message;
                 _redeemMessage.color = result.Succeeded ? UiTheme.LiquidEmerald : UiTheme.BossCrimson;
             }
             if (result.Succeeded)
-                _code = string.Empty;
-            RefreshCodeLabel();
+                _codeField.text = string.Empty;
             return result;
         }
 
@@ -552,7 +548,7 @@ namespace MellaLix.UI
 
         private void StartListening(GameActionId action, bool secondary, Button source)
         {
-            SetCodeFocus(false);
+            LeaveCodeField();
             _listening = true;
             _listenAction = action;
             _listenSecondary = secondary;
@@ -622,77 +618,14 @@ namespace MellaLix.UI
 
         // ── Redeem code field ────────────────────────────────────────────
 
-        private void SetCodeFocus(bool focused)
+        /// <summary>Ends typing in the code field (onEndEdit marks the frame) and drops its selection.</summary>
+        private void LeaveCodeField()
         {
             if (_codeField == null)
                 return;
-            if (focused)
-            {
-                _codeFocused = true;
-                if (EventSystem.current != null)
-                    EventSystem.current.SetSelectedGameObject(_codeField.gameObject);
-            }
-            else if (_codeFocused)
-            {
-                _codeFocused = false;
-                _typingEndFrame = Time.frameCount;
-                if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == _codeField.gameObject)
-                    EventSystem.current.SetSelectedGameObject(null);
-            }
-            RefreshCodeLabel();
-        }
-
-        /// <summary>Letters, digits and '-' type; Backspace erases, Enter submits, Escape leaves the field.</summary>
-        private void PollCodeTyping()
-        {
-            Keyboard kb = Keyboard.current;
-            if (kb == null)
-                return;
-            if (kb.escapeKey.wasPressedThisFrame)
-            {
-                SetCodeFocus(false);
-                return;
-            }
-            if (kb.enterKey.wasPressedThisFrame || kb[Key.NumpadEnter].wasPressedThisFrame)
-            {
-                SubmitRedeemCode();
-                return;
-            }
-
-            string before = _code;
-            if (kb[Key.Backspace].wasPressedThisFrame && _code.Length > 0)
-                _code = _code.Substring(0, _code.Length - 1);
-            bool shift = kb[Key.LeftShift].isPressed || kb[Key.RightShift].isPressed;
-            for (Key k = Key.A; k <= Key.Z; k++)
-            {
-                if (kb[k].wasPressedThisFrame)
-                    AppendCodeChar((char)((shift ? 'A' : 'a') + (k - Key.A)));
-            }
-            for (Key k = Key.Digit1; k <= Key.Digit0; k++)
-            {
-                if (kb[k].wasPressedThisFrame)
-                    AppendCodeChar(k == Key.Digit0 ? '0' : (char)('1' + (k - Key.Digit1)));
-            }
-            if (kb[Key.Minus].wasPressedThisFrame)
-                AppendCodeChar('-');
-            if (_code != before)
-                RefreshCodeLabel();
-        }
-
-        private void AppendCodeChar(char c)
-        {
-            if (_code.Length < MaxCodeLength)
-                _code += c;
-        }
-
-        private void RefreshCodeLabel()
-        {
-            if (_codeLabel == null)
-                return;
-            if (_codeFocused)
-                _codeLabel.text = _code + "|";
-            else
-                _codeLabel.text = _code.Length > 0 ? _code : "CLICK TO ENTER A CODE";
+            if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == _codeField.gameObject)
+                EventSystem.current.SetSelectedGameObject(null);
+            _codeField.DeactivateInputField();
         }
 
         // ── Values ───────────────────────────────────────────────────────

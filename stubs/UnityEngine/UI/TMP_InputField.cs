@@ -7,12 +7,13 @@ using UnityEngine.UI;
 namespace TMPro
 {
     /// <summary>
-    /// Selecting or clicking the field focuses it (isFocused); deselecting ends the edit (onEndEdit).
+    /// Selecting or clicking the field focuses it (isFocused); pointer down selects it whatever its
+    /// navigation mode. Deselecting, or Escape (the cancel event) while focused, ends the edit (onEndEdit).
     /// Text shows in textComponent; placeholder shows while the text is empty. Characters come from
     /// the host (SimulateTyping), which types into the focused field and can submit it (onSubmit, then
     /// onEndEdit, and the field loses focus), as Enter does in Unity.
     /// </summary>
-    public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler
+    public class TMP_InputField : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
     {
         public enum ContentType
         {
@@ -133,6 +134,19 @@ namespace TMPro
             }
 
             ActivateInputField();
+        }
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsInteractable() && EventSystem.current != null)
+            {
+                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            }
+        }
+
+        public virtual void OnCancel(BaseEventData eventData)
+        {
+            DeactivateInputField();
         }
 
         /// <summary>Submit on an unfocused field focuses it, as Enter on a selected field does in Unity.</summary>
