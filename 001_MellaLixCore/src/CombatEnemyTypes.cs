@@ -13,7 +13,14 @@ namespace MellaLix.Core
         Volatile,
         Bulwark,
         Veteran,
-        Vampiric
+        Vampiric,
+        Vengeful,
+        Luminous,
+        Empowered,
+        Overdrive,
+        Berserk,
+        Venomous,
+        ArcaneAmplification
     }
 
     /// <summary>
@@ -70,7 +77,40 @@ namespace MellaLix.Core
         PriPri,
         OathbreakerPhantom,
         StormWisp,
-        ReedThresher
+        ReedThresher,
+        // --- Benchmark runner's QA casts (no preset arm: they spawn with the fallback preset) ---
+        GithexGuardian,
+        MiraFractal,
+        GilDisciple,
+        IrowaKeeper,
+        IsoldaKeeper,
+        VexShadow,
+        RahakarKeeper,
+        ColossusOfDoubt,
+        GlutSovereign,
+        TheMarshal,
+        TitanKnight,
+        GrandEntry,
+        BossVoidApex35,
+        BossVoidTitan,
+        BossBeastJungle,
+        LegionNestGrand,
+        ScuttlerScrounger,
+        JungleStalker,
+        BlackShovel,
+        BasicSwarmer,
+        Definitive,
+        Platoon,
+        Lich,
+        Elite,
+        Fighter,
+        BombThrower,
+        Cultist,
+        Imp,
+        Shaman,
+        Demon,
+        Wraith,
+        Ogre
     }
 
     /// <summary>

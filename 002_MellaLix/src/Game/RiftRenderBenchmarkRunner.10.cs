@@ -80,7 +80,7 @@ namespace MellaLix.Game
                 }
             }
 
-            var mapData = Resources.Load<ArenaMapData>("DefaultArenaMapData");
+            var mapData = Resources.Load<ArenaMapData>("DefaultArenaMapData") ?? director.MapData;
             var atmo = UnityEngine.Object.FindAnyObjectByType<RiftAtmosphereController>();
             var culler = UnityEngine.Object.FindAnyObjectByType<RiftChunkCuller>();
             var fow = director.FogOfWar;

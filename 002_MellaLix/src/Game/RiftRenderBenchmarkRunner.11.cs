@@ -145,31 +145,31 @@ namespace MellaLix.Game
             cam.fieldOfView = 38f;
             // The far plane is raised so distant rim and base geometry is not clipped.
             cam.farClipPlane = 280f;
-            var walk = new WalkthroughContext { director = director, mapData = mapData, atmo = atmo, fow = fow, cam = cam, gameCamOffset = gameCamOffset };
+            var ctx = new WalkthroughContext { director = director, mapData = mapData, atmo = atmo, fow = fow, cam = cam, gameCamOffset = gameCamOffset };
 
             // 05–09 — vista montage: corners + rim + Red Base.
-            MoveWalkthroughCamera(new Vector2(92f, -82f), 0.45f, ref walk);
+            MoveWalkthroughCamera(new Vector2(92f, -82f), 0.45f, ref ctx);
             for (int i = 0; i < 4; i++) yield return null;
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(_cfg.OutputDir, "05_vista_bot_se_day.png"));
 
-            MoveWalkthroughCamera(new Vector2(112f, -26f), 0.45f, ref walk);
+            MoveWalkthroughCamera(new Vector2(112f, -26f), 0.45f, ref ctx);
             for (int i = 0; i < 4; i++) yield return null;
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(_cfg.OutputDir, "06_vista_east_wall_day.png"));
 
-            MoveWalkthroughCamera(new Vector2(106f, 104f), 0.45f, ref walk);
+            MoveWalkthroughCamera(new Vector2(106f, 104f), 0.45f, ref ctx);
             for (int i = 0; i < 4; i++) yield return null;
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(_cfg.OutputDir, "07_vista_top_ne_redbase_day.png"));
 
-            MoveWalkthroughCamera(new Vector2(12f, 112f), 0.45f, ref walk);
+            MoveWalkthroughCamera(new Vector2(12f, 112f), 0.45f, ref ctx);
             for (int i = 0; i < 4; i++) yield return null;
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(_cfg.OutputDir, "08_vista_north_rim_day.png"));
 
             // This is the same spot as shot 05, relit to dusk for a direct comparison.
-            MoveWalkthroughCamera(new Vector2(92f, -82f), 0.78f, ref walk);
+            MoveWalkthroughCamera(new Vector2(92f, -82f), 0.78f, ref ctx);
             for (int i = 0; i < 4; i++) yield return null;
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(_cfg.OutputDir, "09_vista_bot_se_dusk.png"));
@@ -187,7 +187,7 @@ namespace MellaLix.Game
                     new EnemySimAgent { Id = 9003, Def = fodder, Position = new Vector2(12f, -110f), Alive = true, Elite = EliteModifier.None },
                 };
 
-                MoveWalkthroughCamera(Vector2.zero, 0.45f, ref walk);
+                MoveWalkthroughCamera(Vector2.zero, 0.45f, ref ctx);
                 // The pause key must match the PopPause below, or the pause stays pushed.
                 director.TimeController.PushPause("QaThreatRing");
                 director.ThreatRing.ForcePreview(envAgents);
@@ -196,7 +196,7 @@ namespace MellaLix.Game
                 CaptureFramebufferPng(Path.Combine(_cfg.OutputDir, "10_mgs4_threat_ring_day.png"));
 
                 // 11 — night.
-                MoveWalkthroughCamera(Vector2.zero, 0.04f, ref walk);
+                MoveWalkthroughCamera(Vector2.zero, 0.04f, ref ctx);
                 // The preview is forced again after relighting so the night shot shows the same
                 // three agents.
                 director.ThreatRing.ForcePreview(envAgents);

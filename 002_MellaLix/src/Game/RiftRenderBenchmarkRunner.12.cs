@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Unity.Profiling;
 using MellaLix.Core;
-using MellaLix.Enemies;
 using MellaLix.VFX;
 using MellaLix.Player;
 
@@ -19,8 +18,8 @@ namespace MellaLix.Game
         /// encounters) captured from the frame buffer, plus a combat perf proxy (Draw Calls / SetPass / Batches /
         /// Triangles via ProfilerRecorder) written to phase7b_showcase_meta.json.
         /// </summary>
-        private IEnumerator CaptureShowcase(Camera cam, GameObject hudCanvas, Behaviour camRig, Behaviour culler,
-            AtmosphereDirector atmo, FogOfWarSystem fow, EnvironmentMapData mapData, GauntletDirector director)
+        private IEnumerator RunPhase7bShowcaseCoroutine(ArenaGameDirector director, ArenaMapData mapData, RiftAtmosphereController atmo,
+            RiftChunkCuller culler, RiftFogOfWarRenderer fow, Camera cam, CameraRigController camRig, GameObject hudCanvas)
         {
             ApplyTexFilterOverrideIfRequested();
             ApplyAaModeOverrideIfRequested(cam);
@@ -70,6 +69,7 @@ namespace MellaLix.Game
             // Status aura rig for the demo Vex (read-only Sync; never mutates combat logic).
             var statusRig = director.Player.GetComponent<VexStatusVfxRig>();
             var ambientLife = ResolveAmbientLifeSystem(atmo);
+            var ctx = new GameplayQaContext { director = director, mapData = mapData, atmo = atmo, ambientLife = ambientLife, fow = fow, vfx = vfx, statusRig = statusRig };
             // Applied only when a pool manager was found.
             if (vfx != null) vfx.ApplyVfxQuality(3);
 
@@ -93,9 +93,9 @@ namespace MellaLix.Game
 
             // ---------------- A1: Vex W shield close-up (Day + Night) ----------------
             UnityEngine.Random.InitState(7101);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(Vector2.zero, 195f, true, false, false);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(Vector2.zero, 195f, true, false, false, ref ctx);
             // Several frames of Sync let the status aura rig reach a stable look before the shot
             // is taken. Sync is skipped when the player has no VexStatusVfxRig.
             for (int i = 0; i < 14; i++) { statusRig?.Sync(director.Player.Logic); yield return null; }
@@ -107,8 +107,8 @@ namespace MellaLix.Game
             files.Add("stills/A1_VexW_Shield_Close_Day.png"); stillCount++;
 
             // The Night still reuses the A1 staging and changes only the weather. The sweep in B2
-            // shows the first SetWeather argument: 0.42 is Day, 0.76 Dusk and 0.92 Night.
-            SetWeather(0.92f, RiftWeatherKind.Clear, 0f, Vector2.zero);
+            // shows the first ApplyGameplayAtmosphere argument: 0.42 is Day, 0.76 Dusk and 0.92 Night.
+            ApplyGameplayAtmosphere(0.92f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
             for (int i = 0; i < 4; i++) { statusRig?.Sync(director.Player.Logic); yield return null; }
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(stillsDir, "A1_VexW_Shield_Close_Night.png"));
@@ -116,16 +116,16 @@ namespace MellaLix.Game
 
             // ---------------- A2: enemy shield close-up ----------------
             UnityEngine.Random.InitState(7102);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(new Vector2(0f, -7.5f), 195f, false, false, false);
-            ClearAllLanePressure(Vector2.zero);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(0f, -7.5f), 195f, false, false, false, ref ctx);
+            ClearAllLanePressure(Vector2.zero, ref ctx);
             // Fog of war stays off for the A2 and A3 close-ups and is switched back on when A4
             // starts.
             if (fow != null) fow.enabled = false;
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(-1.85f, 0.2f), new Vector2(0.2f, -1f), EliteModifier.None, 600f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, new Vector2(2.05f, 0.5f), new Vector2(-0.2f, -1f), EliteModifier.Overdrive, 600f, 0f);
-            for (int i = 0; i < 14; i++) { SettleLanePressure(Vector2.zero); yield return null; }
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(-1.85f, 0.2f), new Vector2(0.2f, -1f), EliteModifier.None, 600f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, new Vector2(2.05f, 0.5f), new Vector2(-0.2f, -1f), EliteModifier.Overdrive, 600f, 0f, ref ctx);
+            for (int i = 0; i < 14; i++) { SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0.1f, baseY + 1.35f, 0.35f), 26f, 16f, 9.2f, 35f);
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(stillsDir, "A2_Hextech_Shield_Close_Day.png"));
@@ -133,13 +133,13 @@ namespace MellaLix.Game
 
             // ---------------- A3: single large shield close-up ----------------
             UnityEngine.Random.InitState(7103);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(new Vector2(0f, -8.5f), 195f, false, false, false);
-            ClearAllLanePressure(Vector2.zero);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(0f, -8.5f), 195f, false, false, false, ref ctx);
+            ClearAllLanePressure(Vector2.zero, ref ctx);
             if (fow != null) fow.enabled = false;
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.WadingSpecter, new Vector2(0f, 0.8f), new Vector2(0.15f, -1f), EliteModifier.None, 1500f, 0f);
-            for (int i = 0; i < 14; i++) { SettleLanePressure(Vector2.zero); yield return null; }
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(0f, 0.8f), new Vector2(0.15f, -1f), EliteModifier.None, 1500f, 0f, ref ctx);
+            for (int i = 0; i < 14; i++) { SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0f, baseY + 2.35f, 0.8f), 24f, 16f, 13.8f, 36f);
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(stillsDir, "A3_BossVoid_Baron_Shield_Close_Day.png"));
@@ -148,17 +148,17 @@ namespace MellaLix.Game
             // ---------------- A4: All shields (MOBA Day) ----------------
             if (fow != null) fow.enabled = true;
             UnityEngine.Random.InitState(7104);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(new Vector2(-1.6f, -1.5f), 195f, true, false, false);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(2.6f, -0.6f), new Vector2(-0.4f, -1f), EliteModifier.None, 600f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, new Vector2(4.4f, 2.2f), new Vector2(-0.4f, -1f), EliteModifier.Overdrive, 600f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.WadingSpecter, new Vector2(-3.2f, 3.6f), new Vector2(0.3f, -1f), EliteModifier.None, 1500f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaron70, new Vector2(0.4f, 3.4f), new Vector2(0f, -1f), EliteModifier.Overdrive, 500f, 0f);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(-1.6f, -1.5f), 195f, true, false, false, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(2.6f, -0.6f), new Vector2(-0.4f, -1f), EliteModifier.None, 600f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, new Vector2(4.4f, 2.2f), new Vector2(-0.4f, -1f), EliteModifier.Overdrive, 600f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(-3.2f, 3.6f), new Vector2(0.3f, -1f), EliteModifier.None, 1500f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(0.4f, 3.4f), new Vector2(0f, -1f), EliteModifier.Overdrive, 500f, 0f, ref ctx);
             for (int i = 0; i < 14; i++)
             {
                 statusRig?.Sync(director.Player.Logic);
-                SettleLanePressure(Vector2.zero);
+                SyncGameplayEnemyViews(Vector2.zero, ref ctx);
                 yield return null;
             }
             ApplyFocusPointCamera(cam, new Vector3(0.2f, baseY + 0.5f, 1f), 56f, 15f, 22f, 38f);
@@ -170,12 +170,12 @@ namespace MellaLix.Game
             UnityEngine.Random.InitState(7105);
             var seqA5 = Path.Combine(_cfg.OutputDir, "seq_A5_shield_hit_and_shatter");
             Directory.CreateDirectory(seqA5);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(new Vector2(-3.2f, -0.5f), 195f, true, false, false);
-            EnemySimAgent tankAgent = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(0f, 0.2f), new Vector2(0f, -1f), EliteModifier.None, 600f, 0f);
-            EnemySimAgent heroAgent = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.WadingSpecter, new Vector2(3.8f, 1.4f), new Vector2(-0.25f, -1f), EliteModifier.None, 1500f, 0f);
-            for (int i = 0; i < 10; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(-3.2f, -0.5f), 195f, true, false, false, ref ctx);
+            EnemySimAgent tankAgent = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(0f, 0.2f), new Vector2(0f, -1f), EliteModifier.None, 600f, 0f, ref ctx);
+            EnemySimAgent heroAgent = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(3.8f, 1.4f), new Vector2(-0.25f, -1f), EliteModifier.None, 1500f, 0f, ref ctx);
+            for (int i = 0; i < 10; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0.4f, baseY + 1.55f, 0.4f), 34f, 16f, 15.2f, 36f);
             for (int frame = 0; frame < 24; frame++)
             {
@@ -219,7 +219,7 @@ namespace MellaLix.Game
                     if (heroAgent != null) heroAgent.HitFlashRemaining = Mathf.Max(0f, heroAgent.HitFlashRemaining - 1f / 30f);
                 }
                 statusRig?.Sync(director.Player.Logic);
-                SettleLanePressure(Vector2.zero);
+                SyncGameplayEnemyViews(Vector2.zero, ref ctx);
                 yield return new WaitForEndOfFrame();
                 // D4 zero-pads the index (frame_0000 to frame_0023), so the files sort in playback
                 // order. The same relative name is written to disk and to the file list.
@@ -230,9 +230,9 @@ namespace MellaLix.Game
 
             // ---------------- B1: Vex aura close-up (Doom, then Doom + Overdrive) ----------------
             UnityEngine.Random.InitState(7201);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(Vector2.zero, 195f, false, true, false);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(Vector2.zero, 195f, false, true, false, ref ctx);
             for (int i = 0; i < 18; i++) { statusRig?.Sync(director.Player.Logic); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0f, baseY + 1f, 0f), 25f, 18f, 5.4f, 34f);
             yield return new WaitForEndOfFrame();
@@ -240,7 +240,7 @@ namespace MellaLix.Game
             files.Add("stills/B1_VexAuras_Doom_Close_Day.png"); stillCount++;
 
             UnityEngine.Random.InitState(7202);
-            SetPlayer(Vector2.zero, 195f, false, true, true);
+            PlaceGameplayPlayer(Vector2.zero, 195f, false, true, true, ref ctx);
             for (int i = 0; i < 18; i++) { statusRig?.Sync(director.Player.Logic); yield return null; }
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(stillsDir, "B1_VexAuras_Overdrive_Close_Day.png"));
@@ -248,26 +248,26 @@ namespace MellaLix.Game
 
             // ---------------- B2: boss + elite auras across Day / Dusk / Night / Rain ----------------
             UnityEngine.Random.InitState(7203);
-            SetupProbe(Vector2.zero);
-            SetPlayer(new Vector2(-0.5f, -3.4f), 195f, false, true, true);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.WadingSpecter, new Vector2(-4.8f, 3.2f), new Vector2(0.3f, -1f), EliteModifier.None, 0f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.LegionNestGrand, new Vector2(4.4f, 3.6f), new Vector2(-0.3f, -1f), EliteModifier.None, 0f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-3.8f, -1.5f), new Vector2(0.2f, -1f), EliteModifier.Fortified, 0f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidTitan, new Vector2(-0.2f, 0.8f), new Vector2(0f, -1f), EliteModifier.Empowered, 0f, 0f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, new Vector2(3.8f, -1.8f), new Vector2(-0.2f, -1f), EliteModifier.Overdrive, 0f, 0f);
-            for (int i = 0; i < 16; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(-0.5f, -3.4f), 195f, false, true, true, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(-4.8f, 3.2f), new Vector2(0.3f, -1f), EliteModifier.None, 0f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.LegionNestGrand, new Vector2(4.4f, 3.6f), new Vector2(-0.3f, -1f), EliteModifier.None, 0f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-3.8f, -1.5f), new Vector2(0.2f, -1f), EliteModifier.Bulwark, 0f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidTitan, new Vector2(-0.2f, 0.8f), new Vector2(0f, -1f), EliteModifier.Empowered, 0f, 0f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, new Vector2(3.8f, -1.8f), new Vector2(-0.2f, -1f), EliteModifier.Overdrive, 0f, 0f, ref ctx);
+            for (int i = 0; i < 16; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0f, baseY + 0.8f, 0.5f), 45f, 15f, 20.5f, 38f);
-            // Each entry is label, first SetWeather argument, weather kind and third argument.
+            // Each entry is label, first ApplyGameplayAtmosphere argument, weather kind and third argument.
             // Only Rain uses a non-zero third value.
             var statusSweep = new[] { ("Day", 0.42f, RiftWeatherKind.Clear, 0f), ("Dusk", 0.76f, RiftWeatherKind.Clear, 0f),
-                                      ("Night", 0.92f, RiftWeatherKind.Clear, 0f), ("Rain", 0.55f, RiftWeatherKind.DuskRain, 0.92f) };
+                                      ("Night", 0.92f, RiftWeatherKind.Clear, 0f), ("Rain", 0.55f, RiftWeatherKind.LightRain, 0.92f) };
             // The spawns are staged once, and only the weather changes between the four stills,
             // with 4 settle frames each.
             for (int si = 0; si < statusSweep.Length; si++)
             {
                 var sw = statusSweep[si];
-                SetWeather(sw.Item2, sw.Item3, sw.Item4, Vector2.zero);
-                for (int i = 0; i < 4; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+                ApplyGameplayAtmosphere(sw.Item2, sw.Item3, sw.Item4, Vector2.zero, ref ctx);
+                for (int i = 0; i < 4; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
                 yield return new WaitForEndOfFrame();
                 var nmB2 = "B2_BossEliteAuras_" + sw.Item1 + ".png";
                 CaptureFramebufferPng(Path.Combine(stillsDir, nmB2));
@@ -277,16 +277,16 @@ namespace MellaLix.Game
             // ---------------- B3: 24-frame auras in motion ----------------
             UnityEngine.Random.InitState(7204);
             Directory.CreateDirectory(Path.Combine(_cfg.OutputDir, "seq_B3_auras_in_motion"));
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(new Vector2(-4.5f, -2f), 75f, false, true, true);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(-4.5f, -2f), 75f, false, true, true, ref ctx);
             // The loop agents spawn exactly at their Lerp start points, and the player is set at
             // the start of its own path, so frame 0 shows no jump.
-            var baronLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-4.8f, 1.8f), Vector2.right, EliteModifier.Fortified, 0f, 0f);
-            var velLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidTitan, new Vector2(-2.2f, 3f), Vector2.right, EliteModifier.Empowered, 0f, 0f);
-            var fortLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(-1.2f, -2.8f), Vector2.right, EliteModifier.Overdrive, 0f, 0f);
-            var swLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaron70, new Vector2(2.8f, 0.5f), new Vector2(-1f, -0.2f), EliteModifier.Empowered, 0f, 0f);
-            for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+            var baronLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-4.8f, 1.8f), Vector2.right, EliteModifier.Bulwark, 0f, 0f, ref ctx);
+            var velLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidTitan, new Vector2(-2.2f, 3f), Vector2.right, EliteModifier.Empowered, 0f, 0f, ref ctx);
+            var fortLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(-1.2f, -2.8f), Vector2.right, EliteModifier.Overdrive, 0f, 0f, ref ctx);
+            var swLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(2.8f, 0.5f), new Vector2(-1f, -0.2f), EliteModifier.Empowered, 0f, 0f, ref ctx);
+            for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0f, baseY + 0.5f, 0.2f), 46f, 15f, 19.5f, 38f);
             for (int frame = 0; frame < 24; frame++)
             {
@@ -311,7 +311,7 @@ namespace MellaLix.Game
                     swLoop.IsBurrowed = frame >= 9 && frame <= 16;
                     swLoop.MoveSpeedCurrent = 3.5f;
                 }
-                SettleLanePressure(playerPosLoop);
+                SyncGameplayEnemyViews(playerPosLoop, ref ctx);
                 // Fog of war is forced on frames 0, 4, 8, 12, 16 and 20, six refreshes across the
                 // sequence.
                 if (fow != null && frame % 4 == 0) fow.ForceUpdateNow(playerPosLoop);
@@ -323,14 +323,14 @@ namespace MellaLix.Game
 
             // ---------------- C1: chain arcs + gloom sigil ----------------
             UnityEngine.Random.InitState(7301);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(new Vector2(-4f, -1.6f), 62f, false, true, false);
-            var witch = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ZoneDashVelcorax, new Vector2(-1.2f, -0.4f), new Vector2(-1f, -0.4f), EliteModifier.None, 0f, 4f);
-            var swarmer = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(1.4f, 0.8f), new Vector2(-1f, -0.4f), EliteModifier.None, 0f, 4f);
-            var horde = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(3.6f, -0.7f), new Vector2(-1f, 0.2f), EliteModifier.None, 0f, 4f);
-            var sigil = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(2.2f, 3f), new Vector2(-0.6f, -1f), EliteModifier.None, 0f, 4f);
-            for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(new Vector2(-4f, -1.6f), 62f, false, true, false, ref ctx);
+            var witch = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.MiniBossVelKoz, new Vector2(-1.2f, -0.4f), new Vector2(-1f, -0.4f), EliteModifier.None, 0f, 4f, ref ctx);
+            var swarmer = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(1.4f, 0.8f), new Vector2(-1f, -0.4f), EliteModifier.None, 0f, 4f, ref ctx);
+            var horde = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(3.6f, -0.7f), new Vector2(-1f, 0.2f), EliteModifier.None, 0f, 4f, ref ctx);
+            var sigil = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(2.2f, 3f), new Vector2(-0.6f, -1f), EliteModifier.None, 0f, 4f, ref ctx);
+            for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             // All four agents must exist. If any spawn returned null, no arcs or impacts are
             // played, but the still is captured anyway.
             if (vfx != null && witch != null && swarmer != null && horde != null && sigil != null)
@@ -346,7 +346,7 @@ namespace MellaLix.Game
                 // If the two agents share a position, normalized yields a zero direction.
                 vfx.PlayInkImpact(swarmerPos + Vector3.up * 0.7f, (swarmerPos - witchPos).normalized, ArtBible.GloomMagenta, 1.25f);
             }
-            for (int i = 0; i < 2; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+            for (int i = 0; i < 2; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0.4f, baseY + 0.9f, 0.4f), 38f, 16f, 13.5f, 36f);
             yield return new WaitForEndOfFrame();
             CaptureFramebufferPng(Path.Combine(stillsDir, "C1_ChainArcs_And_GloomSigil_Day.png"));
@@ -357,14 +357,14 @@ namespace MellaLix.Game
             {
                 // Seeding inside the loop gives the Day and Night passes identical random draws.
                 UnityEngine.Random.InitState(7302); // stable explosion composition
-                SetupProbe(Vector2.zero);
-                SetWeather(nightPass ? 0.92f : 0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-                SetPlayer(new Vector2(-2.6f, -1.8f), 50f, true, false, false);
-                SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ZoneDashVelcorax, new Vector2(1.8f, 1.4f), new Vector2(-1f, -0.7f),
-                    EliteModifier.None, 0f, 3f);
+                ResetGameplayRun(Vector2.zero, ref ctx);
+                ApplyGameplayAtmosphere(nightPass ? 0.92f : 0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+                PlaceGameplayPlayer(new Vector2(-2.6f, -1.8f), 50f, true, false, false, ref ctx);
+                SpawnPlacementCheckedLanePressure(EnemyArchetypeId.MiniBossVelKoz, new Vector2(1.8f, 1.4f), new Vector2(-1f, -0.7f),
+                    EliteModifier.None, 0f, 3f, ref ctx);
                 SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(3.6f, 0.4f), new Vector2(-1f, -0.2f),
-                    EliteModifier.None, 0f, 3f);
-                for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+                    EliteModifier.None, 0f, 3f, ref ctx);
+                for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
                 if (vfx != null)
                 {
                     var poolPos = new Vector3(2.2f, SampleY(mapData, new Vector2(2.2f, 1.4f)), 1.4f);
@@ -373,9 +373,9 @@ namespace MellaLix.Game
                     vfx.SpawnVoidCrater(new Vector3(-2.6f, SampleY(mapData, new Vector2(-2.6f, -1.8f)), -1.8f), 2.8f, ArtBible.DoomCyan, 2.0f);
                     vfx.PlayVoidFlash(playerPos, 1.05f);
                     vfx.SpawnDualShockwave(playerPos + Vector3.up * 0.12f, 4.2f, ArtBible.DoomCyan);
-                    vfx.PlayThemedImpact(new Vector3(3.6f, SampleY(mapData, new Vector2(3.6f, 0.4f)), 0.4f), 1.15f, MellaLix.Core.EnemyVfxTheme.TroopRust);
+                    vfx.PlayThemedImpact(new Vector3(3.6f, SampleY(mapData, new Vector2(3.6f, 0.4f)), 0.4f), 1.15f, MellaLix.Core.EnemyVfxTheme.ChaosFire);
                 }
-                for (int i = 0; i < 4; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+                for (int i = 0; i < 4; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
                 ApplyFocusPointCamera(cam, new Vector3(0.4f, baseY + 0.5f, 0.2f), 48f, 15f, 17.5f, 38f);
                 yield return new WaitForEndOfFrame();
                 var nmC2 = $"C2_VexSpells_E_W_Shockwave_{(nightPass ? "Night" : "Day")}.png";
@@ -386,15 +386,15 @@ namespace MellaLix.Game
             // ---------------- C3: blast (Q) real leap + R2 trail, 28 frames ----------------
             UnityEngine.Random.InitState(7303);
             Directory.CreateDirectory(Path.Combine(_cfg.OutputDir, "seq_C3_blast_leap_and_r2_trail"));
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
             // The player behaviour is switched on only for C3 so that the blast leap and R2 cast
             // actually play out over frames. It is turned off again right after the sequence.
             director.Player.enabled = true;
-            SetPlayer(new Vector2(-4.2f, -3.2f), 45f, false, false, false);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ZoneDashVelcorax, new Vector2(4.5f, 3.6f), new Vector2(-1f, -1f), EliteModifier.None, 0f, 4f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(5.8f, 2.2f), new Vector2(-1f, -0.6f), EliteModifier.None, 0f, 4f);
-            SettleLanePressure(Vector2.zero);
+            PlaceGameplayPlayer(new Vector2(-4.2f, -3.2f), 45f, false, false, false, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.MiniBossVelKoz, new Vector2(4.5f, 3.6f), new Vector2(-1f, -1f), EliteModifier.None, 0f, 4f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(5.8f, 2.2f), new Vector2(-1f, -0.6f), EliteModifier.None, 0f, 4f, ref ctx);
+            SyncGameplayEnemyViews(Vector2.zero, ref ctx);
             bool qPerformed = false, rPerformed = false;
             for (int frame = 0; frame < 28; frame++)
             {
@@ -413,18 +413,18 @@ namespace MellaLix.Game
                     // The player is moved before the cast, so R2 starts from (-4.8, -3.6) and not
                     // from wherever the leap ended. Setting qPerformed keeps this branch to a
                     // single run.
-                    director.Player.Logic.TryCastSpell(SkillId.R2Voidstep, new Vector2(9.5f, 7.2f), out _);
+                    director.Player.Logic.TryCastSpell(3, new Vector2(9.5f, 7.2f), out _);
                     qPerformed = true;
                 }
                 else if (frame >= 18 && !rPerformed && director.Player.Logic.CanRecastR)
                 {
-                    director.Player.Logic.TryCastSpell(SkillId.R2Voidstep, new Vector2(9.5f, 7.2f), out _);
+                    director.Player.Logic.TryCastSpell(3, new Vector2(9.5f, 7.2f), out _);
                     rPerformed = true;
                 }
 
                 statusRig?.Sync(director.Player.Logic);
                 var livePos = new Vector2(director.Player.transform.position.x, director.Player.transform.position.z);
-                SettleLanePressure(livePos);
+                SyncGameplayEnemyViews(livePos, ref ctx);
                 // The camera is re-aimed every frame at the player's live position so the leap and
                 // trail stay in view.
                 var effCam = cam; var cb = new CameraBookmark { FocusXZ = livePos, PitchDeg = 46f, YawDeg = 15f, Distance = 17.5f, FovDeg = 38f };
@@ -453,19 +453,19 @@ namespace MellaLix.Game
                 for (int frame = 0; frame < 2; frame++)
                 {
                     UnityEngine.Random.InitState(7401);
-                    SetupProbe(Vector2.zero);
+                    ResetGameplayRun(Vector2.zero, ref ctx);
                     var nightPass = (frame == 1);
-                    SetWeather(nightPass ? 0.92f : 0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-                    SetPlayer(new Vector2(-1.2f, -1.6f), 42f, true, true, false);
-                    var lunger = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(2.8f, 0.2f), new Vector2(-1f, -0.4f), EliteModifier.None, 600f, 0f);
+                    ApplyGameplayAtmosphere(nightPass ? 0.92f : 0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+                    PlaceGameplayPlayer(new Vector2(-1.2f, -1.6f), 42f, true, true, false, ref ctx);
+                    var lunger = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.TitanKnight, new Vector2(2.8f, 0.2f), new Vector2(-1f, -0.4f), EliteModifier.None, 600f, 0f, ref ctx);
                     var viper = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-3.6f, 2.2f),
-                        new Vector2(0.5f, -1f), EliteModifier.Fortified, 0f, 4f);
+                        new Vector2(0.5f, -1f), EliteModifier.Bulwark, 0f, 4f, ref ctx);
                     var witchD1 = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(0.8f, 3.2f),
-                        new Vector2(-0.3f, -1f), EliteModifier.Empowered, 0f, 4f);
-                    var grunt = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ZoneDashVelcorax, new Vector2(-2.4f, 0.8f), new Vector2(0.4f, -1f), EliteModifier.None, 0f, 4f);
+                        new Vector2(-0.3f, -1f), EliteModifier.Empowered, 0f, 4f, ref ctx);
+                    var grunt = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.MiniBossVelKoz, new Vector2(-2.4f, 0.8f), new Vector2(0.4f, -1f), EliteModifier.None, 0f, 4f, ref ctx);
                     SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(4.4f, 2.6f), new Vector2(-1f, -0.7f),
-                        EliteModifier.Overdrive, 350f, 0f);
-                    for (int i = 0; i < 12; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+                        EliteModifier.Overdrive, 350f, 0f, ref ctx);
+                    for (int i = 0; i < 12; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
                     if (vfx != null && grunt != null && witchD1 != null && viper != null && lunger != null)
                     {
                         var p1 = new Vector3(grunt.Position.x, SampleY(mapData, grunt.Position), grunt.Position.y);
@@ -479,7 +479,7 @@ namespace MellaLix.Game
                         vfx.PlayInkImpact(p4 + Vector3.up * 0.9f, Vector3.right, ArtBible.ShadowPurple, 1.15f);
                         vfx.PlaySlashArc(director.Player.transform.position, new Vector3(0.65f, 0f, 0.75f), 1.35f, ArtBible.DoomCyan, false, 3);
                     }
-                    for (int i = 0; i < 3; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(Vector2.zero); yield return null; }
+                    for (int i = 0; i < 3; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
                     ApplyFocusPointCamera(cam, new Vector3(0.2f, baseY + 0.4f, 0.8f), 56f, 15f, 22f, 38f);
                     yield return new WaitForEndOfFrame();
                     // Counters are sampled only on the Day pass, after end of frame and before the
@@ -511,18 +511,18 @@ namespace MellaLix.Game
             var nearB = mapData.ResolveNearestWalkable(campCenter + new Vector2(2.8f, -1f), 0.7f);
             var nearC = mapData.ResolveNearestWalkable(campCenter + new Vector2(-3.2f, 0.6f), 0.9f);
 
-            SetupProbe(playerPosD2);
+            ResetGameplayRun(playerPosD2, ref ctx);
             // Weather is anchored at the camp rather than the origin, because this scene is staged
             // away from the map centre.
-            SetWeather(0.76f, RiftWeatherKind.Clear, 0f, campCenter);
-            SetPlayer(playerPosD2, 45f, true, true, false);
+            ApplyGameplayAtmosphere(0.76f, RiftWeatherKind.Clear, 0f, campCenter, ref ctx);
+            PlaceGameplayPlayer(playerPosD2, 45f, true, true, false, ref ctx);
             // Facing is the unit vector toward the player. If the two points coincide, it is zero.
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, campPos, (playerPosD2 - campPos).normalized, EliteModifier.Overdrive, 550f, 0f);
-            var campA = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.JungleStalker, nearA, (playerPosD2 - nearA).normalized, EliteModifier.None, 0f, 4f);
-            var campB = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.JungleStalker, nearB, (playerPosD2 - nearB).normalized, EliteModifier.Fortified, 0f, 4f);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BlackShovel, nearC, (playerPosD2 - nearC).normalized, EliteModifier.None, 0f, 4f);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.GrandEntry, campPos, (playerPosD2 - campPos).normalized, EliteModifier.Overdrive, 550f, 0f, ref ctx);
+            var campA = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.JungleStalker, nearA, (playerPosD2 - nearA).normalized, EliteModifier.None, 0f, 4f, ref ctx);
+            var campB = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.JungleStalker, nearB, (playerPosD2 - nearB).normalized, EliteModifier.Bulwark, 0f, 4f, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BlackShovel, nearC, (playerPosD2 - nearC).normalized, EliteModifier.None, 0f, 4f, ref ctx);
 
-            for (int i = 0; i < 12; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(playerPosD2); yield return null; }
+            for (int i = 0; i < 12; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(playerPosD2, ref ctx); yield return null; }
             if (vfx != null && campA != null && campB != null)
             {
                 var posA = new Vector3(campA.Position.x, SampleY(mapData, campA.Position), campA.Position.y);
@@ -531,7 +531,7 @@ namespace MellaLix.Game
                 vfx.PlayInkImpact(posA + Vector3.up * 0.6f, Vector3.forward, ArtBible.DoomCyan, 1.15f);
                 vfx.SpawnVoidPool(new Vector3(campPos.x, SampleY(mapData, campPos), campPos.y), 3.1f, ArtBible.DoomCyan, 2.0f);
             }
-            for (int i = 0; i < 3; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(playerPosD2); yield return null; }
+            for (int i = 0; i < 3; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(playerPosD2, ref ctx); yield return null; }
             // Focus height comes from terrain at the camp, not from baseY.
             ApplyFocusPointCamera(cam, new Vector3(campCenter.x, SampleY(mapData, campCenter) + 0.5f, campCenter.y), 52f, 18f, 19.5f, 38f);
             yield return new WaitForEndOfFrame();
@@ -546,15 +546,15 @@ namespace MellaLix.Game
             var swarmPosB = mapData.ResolveNearestWalkable(bossCenter + new Vector2(0.8f, -4.6f), 0.6f);
             var swarmPosC = mapData.ResolveNearestWalkable(bossCenter + new Vector2(4.2f, -1.2f), 0.6f);
 
-            SetupProbe(playerPosD3);
-            SetWeather(0.92f, RiftWeatherKind.Clear, 0f, bossCenter);
-            SetPlayer(playerPosD3, 320f, false, true, true);
-            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.WadingSpecter, bossCenter, (playerPosD3 - bossCenter).normalized, EliteModifier.None, 1600f, 0f);
-            var swarmA = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BasicSwarmer, swarmPosA, (playerPosD3 - swarmPosA).normalized, EliteModifier.None, 0f, 4f);
-            var swarmB = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BasicSwarmer, swarmPosB, (playerPosD3 - swarmPosB).normalized, EliteModifier.None, 0f, 4f);
-            var swarmC = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BasicSwarmer, swarmPosC, (playerPosD3 - swarmPosC).normalized, EliteModifier.Empowered, 0f, 4f);
+            ResetGameplayRun(playerPosD3, ref ctx);
+            ApplyGameplayAtmosphere(0.92f, RiftWeatherKind.Clear, 0f, bossCenter, ref ctx);
+            PlaceGameplayPlayer(playerPosD3, 320f, false, true, true, ref ctx);
+            SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, bossCenter, (playerPosD3 - bossCenter).normalized, EliteModifier.None, 1600f, 0f, ref ctx);
+            var swarmA = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BasicSwarmer, swarmPosA, (playerPosD3 - swarmPosA).normalized, EliteModifier.None, 0f, 4f, ref ctx);
+            var swarmB = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BasicSwarmer, swarmPosB, (playerPosD3 - swarmPosB).normalized, EliteModifier.None, 0f, 4f, ref ctx);
+            var swarmC = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BasicSwarmer, swarmPosC, (playerPosD3 - swarmPosC).normalized, EliteModifier.Empowered, 0f, 4f, ref ctx);
 
-            for (int i = 0; i < 14; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(playerPosD3); yield return null; }
+            for (int i = 0; i < 14; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(playerPosD3, ref ctx); yield return null; }
             if (vfx != null && swarmA != null && swarmB != null && swarmC != null)
             {
                 var posA = new Vector3(swarmA.Position.x, SampleY(mapData, swarmA.Position), swarmA.Position.y);
@@ -563,9 +563,9 @@ namespace MellaLix.Game
                 vfx.SpawnVoidPool(new Vector3(swarmPosB.x, SampleY(mapData, swarmPosB), swarmPosB.y), 3.4f, ArtBible.GloomMagenta, 2.0f);
                 vfx.PlayChainArc(posA, posB, ArtBible.GloomMagenta);
                 vfx.PlayChainArc(posB, posC, ArtBible.DoomCyan);
-                vfx.PlayThemedImpact(new Vector3(bossCenter.x, SampleY(mapData, bossCenter), bossCenter.y) + new Vector3(1.5f, 0f, -1.8f), 1.35f, MellaLix.Core.EnemyVfxTheme.TroopRust);
+                vfx.PlayThemedImpact(new Vector3(bossCenter.x, SampleY(mapData, bossCenter), bossCenter.y) + new Vector3(1.5f, 0f, -1.8f), 1.35f, MellaLix.Core.EnemyVfxTheme.ChaosFire);
             }
-            for (int i = 0; i < 3; i++) { statusRig?.Sync(director.Player.Logic); SettleLanePressure(playerPosD3); yield return null; }
+            for (int i = 0; i < 3; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(playerPosD3, ref ctx); yield return null; }
             // The camera focus sits 35% of the way from the boss toward the player, keeping both
             // in frame.
             var focusD3 = Vector2.Lerp(bossCenter, playerPosD3, 0.35f);
@@ -576,9 +576,9 @@ namespace MellaLix.Game
 
             // ---------------- D4: Vex shadow combat close-up ----------------
             UnityEngine.Random.InitState(7404);
-            SetupProbe(Vector2.zero);
-            SetWeather(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero);
-            SetPlayer(Vector2.zero, 195f, true, true, false);
+            ResetGameplayRun(Vector2.zero, ref ctx);
+            ApplyGameplayAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceGameplayPlayer(Vector2.zero, 195f, true, true, false, ref ctx);
             for (int i = 0; i < 14; i++) { statusRig?.Sync(director.Player.Logic); yield return null; }
             if (vfx != null)
             {

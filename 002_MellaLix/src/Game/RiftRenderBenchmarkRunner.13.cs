@@ -16,21 +16,21 @@ namespace MellaLix.Game
     {
         #region Phase 7C Showcase Runner
 
-        private IEnumerator RunPhase7cShowcaseSequence(
+        private IEnumerator RunPhase7cShowcaseCoroutine(
+            ArenaGameDirector director,
+            ArenaMapData mapData,
             RiftAtmosphereController atmo,
-            FogOfWarController fow,
-            RunDirector director,
-            RiftMapData mapData,
+            RiftChunkCuller culler,
+            RiftFogOfWarRenderer fow,
             Camera cam,
-            GameObject hudCanvas,
-            Behaviour camRig,
-            Behaviour culler)
+            CameraRigController camRig,
+            GameObject hudCanvas)
         {
             ApplyTexFilterOverrideIfRequested();
             ApplyAaModeOverrideIfRequested(cam);
             // SetOverride(null) undoes this on both finishing paths. A coroutine stopped midway
             // leaves the override set.
-            UiPlatformProfile.SetOverride(_cfg.Phase7cMobileLayout ? UiLayoutMode.Mobile : UiLayoutMode.Desktop);
+            UiPlatformProfile.SetOverride(_cfg.Phase7cMobileLayout ? UiLayoutMode.MobileTouch : UiLayoutMode.Desktop);
 
             if (hudCanvas != null)
                 hudCanvas.SetActive(true);
@@ -82,10 +82,11 @@ namespace MellaLix.Game
             var vfx = FindAnyObjectByType<VfxPoolManager>();
             var statusRig = director.Player.GetComponent<VexStatusVfxRig>();
             var ambientLife = ResolveAmbientLifeSystem(atmo);
+            var ctx = new HudCaptureContext { director = director, mapData = mapData, atmo = atmo, ambientLife = ambientLife, fow = fow, vfx = vfx, statusRig = statusRig, cam = cam, hud = hud, touchUi = touchUi, boonUi = boonUi };
             // Quality is forced to Ultra for both the stills and the combat numbers. vfx and
             // statusRig may be null and are passed on as they are.
             if (vfx != null)
-                vfx.ApplyVfxQuality(VfxQualityTier.Ultra);
+                vfx.ApplyVfxQuality(3);
 
             string stillsDir = Path.Combine(_cfg.OutputDir, "stills");
             Directory.CreateDirectory(stillsDir);
@@ -108,12 +109,12 @@ namespace MellaLix.Game
                 // Seed 7399 is used only by the single-shot path. The full sequence prepares the
                 // same combat scene under 7302, so the two start from different random states.
                 UnityEngine.Random.InitState(7399);
-                PrepareCombatShowcase(out var singleFocus, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                StageCombatCapture(out var singleFocus, ref ctx);
                 // This path pushes run state to the HUD on every warm-up frame. The full sequence
                 // does so only at B1 and B4.
                 for (int f = 0; f < 14; f++)
                 {
-                    PrimeShowcaseFrame(Vector2.zero, singleFocus, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                    SyncCaptureHud(Vector2.zero, singleFocus, false, ref ctx);
                     ApplyRunDirectorHud(director, hud);
                     yield return null;
                 }
@@ -149,28 +150,23 @@ namespace MellaLix.Game
             // Each shot reseeds Random with its own constant, so its random draws do not depend on
             // how many earlier shots ran or what they drew.
             UnityEngine.Random.InitState(7301);
-            ResetShowcaseStage(Vector2.zero, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, Vector2.zero, atmo);
+            ResetCaptureRun(Vector2.zero, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
             director.Xp.Reset();
             director.Inventory.Reset();
             director.Inventory.AddGold(350);
-            VaryActorWorldState(Vector2.zero, 200f, false, 0.35f, 0, false, atmo, statusRig, ambientLife);
-            SpawnEnemy(EnemyArchetypeId.Definitive, new Vector2(0.8f, 5.2f), Vector2.down, EliteModifier.None, 1f, 340f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(-4.1f, 2.2f), new Vector2(1f, -0.5f), EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(3.8f, 1.2f), new Vector2(-1f, -0.3f), EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Platoon, new Vector2(-4.5f, -3.5f), new Vector2(0.8f, 0.7f), EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Platoon, new Vector2(4.2f, 4.1f), new Vector2(-0.7f, -0.8f), EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            PlaceCapturePlayer(Vector2.zero, 200f, false, 0.35f, 0, false, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Definitive, new Vector2(0.8f, 5.2f), Vector2.down, EliteModifier.None, 1f, 340f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(-4.1f, 2.2f), new Vector2(1f, -0.5f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(3.8f, 1.2f), new Vector2(-1f, -0.3f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Platoon, new Vector2(-4.5f, -3.5f), new Vector2(0.8f, 0.7f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Platoon, new Vector2(4.2f, 4.1f), new Vector2(-0.7f, -0.8f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
             ApplyFocusPointCamera(cam, new Vector3(0f, sampleY_steady, 0f), 56f, 15f, 22f, 38f);
             hud?.ShowMilestone("WAVE 1");
 
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -181,11 +177,11 @@ namespace MellaLix.Game
 
             // Shot 2a & 2b: A2_Hud_ActiveCombat_Boss & E1_Resp_2560x1600_Desktop
             UnityEngine.Random.InitState(7302);
-            PrepareCombatShowcase(out var combatFocus, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            StageCombatCapture(out var combatFocus, ref ctx);
             // These 16 frames let the combat stage settle before measuring starts.
             for (int f = 0; f < 16; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero, combatFocus, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, combatFocus, false, ref ctx);
                 yield return null;
             }
 
@@ -202,10 +198,7 @@ namespace MellaLix.Game
 
                 for (int f = 0; f < 20; f++)
                 {
-                    PrimeShowcaseFrame(Vector2.zero,
-                        combatFocus,
-                        forceFogReveal: false,
-                        atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                    SyncCaptureHud(Vector2.zero, combatFocus, false, ref ctx);
                     yield return null;
                     // Read after the yield so the sample belongs to the frame just completed. A
                     // frame where the recorder is invalid adds nothing but still counts in the
@@ -239,30 +232,25 @@ namespace MellaLix.Game
             var vexJunglePos = new Vector2(-19.5f, 16.5f);
             // The stage is reset around (-6, 6) while the actor is placed at vexJunglePos. Fog is
             // revealed at a point between the two and at the actor before the weather is set.
-            ResetShowcaseStage(new Vector2(-6f, 6f), atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            RevealFogAt(new Vector2(-13f, 11f), false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            RevealFogAt(vexJunglePos, false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.68f, RiftWeatherKind.None, 0f, vexJunglePos, atmo);
+            ResetCaptureRun(new Vector2(-6f, 6f), ref ctx);
+            ResetCaptureFow(new Vector2(-13f, 11f), false, ref ctx);
+            ResetCaptureFow(vexJunglePos, false, ref ctx);
+            ApplyCaptureAtmosphere(0.68f, RiftWeatherKind.Clear, 0f, vexJunglePos, ref ctx);
 
             // Jungle river crossing is Y=0.65
             float riverY = 0.65f;
-            VaryActorWorldState(vexJunglePos, 315f, false, riverY, 0, false, atmo, statusRig, ambientLife);
+            PlaceCapturePlayer(vexJunglePos, 315f, false, riverY, 0, false, ref ctx);
 
             var vexGo = director.Player.gameObject;
             PlayClipDeterministic(vexGo, "Run_Loop", 0.25f);
 
-            SpawnEnemy(EnemyArchetypeId.Elite, new Vector2(-24f, 20.5f), new Vector2(0.8f, -0.6f), EliteModifier.Venomous, 0.85f, 260f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Sentinel, new Vector2(-15.5f, 21f), Vector2.down, EliteModifier.None, 0.72f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            SpawnCaptureEnemy(EnemyArchetypeId.Elite, new Vector2(-24f, 20.5f), new Vector2(0.8f, -0.6f), EliteModifier.Venomous, 0.85f, 260f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.RiftGolem, new Vector2(-15.5f, 21f), Vector2.down, EliteModifier.None, 0.72f, -1f, 0f, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(vexJunglePos.x, SampleY(mapData, vexJunglePos), vexJunglePos.y), 56f, 15f, 22f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(vexJunglePos,
-                    null,
-                    forceFogReveal: false,
-                    atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(vexJunglePos, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -274,22 +262,17 @@ namespace MellaLix.Game
             // Shot 4: A4_Hud_VexInBrush
             UnityEngine.Random.InitState(7304);
             var jungleBrushPos = new Vector2(-14f, 14.5f);
-            ResetShowcaseStage(jungleBrushPos, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, jungleBrushPos, atmo);
+            ResetCaptureRun(jungleBrushPos, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, jungleBrushPos, ref ctx);
             // The sixth argument is true only here and in D4, the two brush shots.
-            VaryActorWorldState(jungleBrushPos, 155f, false, 0.8f, 0, true, atmo, statusRig, ambientLife);
-            SpawnEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(-8f, 10.5f), new Vector2(-0.7f, 0.7f), EliteModifier.None, 0.9f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Platoon, new Vector2(-5.5f, 8.8f), new Vector2(-0.7f, 0.7f), EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            PlaceCapturePlayer(jungleBrushPos, 155f, false, 0.8f, 0, true, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(-8f, 10.5f), new Vector2(-0.7f, 0.7f), EliteModifier.None, 0.9f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Platoon, new Vector2(-5.5f, 8.8f), new Vector2(-0.7f, 0.7f), EliteModifier.None, 1f, -1f, 0f, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(jungleBrushPos.x + 1.5f, SampleY(mapData, jungleBrushPos), jungleBrushPos.y - 1.2f), 54f, 15f, 20f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(jungleBrushPos,
-                    null,
-                    forceFogReveal: false,
-                    atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(jungleBrushPos, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -300,21 +283,18 @@ namespace MellaLix.Game
 
             // Shot 5: B1_Hp_NormalFull
             UnityEngine.Random.InitState(7310);
-            ResetShowcaseStage(Vector2.zero, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, Vector2.zero, atmo);
+            ResetCaptureRun(Vector2.zero, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
             director.Xp.Reset();
             director.Xp.AddXp(650f);
             ApplyRunDirectorHud(director, hud);
             RestorePlayerToFullHealth(atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryActorWorldState(Vector2.zero, 195f, false, 0.45f, 0, false, atmo, statusRig, ambientLife);
+            PlaceCapturePlayer(Vector2.zero, 195f, false, 0.45f, 0, false, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(0f, sampleY_steady + 0.4f, 0f), 50f, 15f, 14.5f, 38f);
             for (int f = 0; f < 22; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero,
-                    null,
-                    forceFogReveal: false,
-                    atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -328,7 +308,7 @@ namespace MellaLix.Game
 
             for (int f = 0; f < 4; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -338,7 +318,7 @@ namespace MellaLix.Game
 
             for (int f = 0; f < 18; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, null, false, ref ctx);
                 yield return null;
             }
 
@@ -347,7 +327,7 @@ namespace MellaLix.Game
                 // Six heals of 28 request 168 in total, about half of the 320 damage requested
                 // above.
                 director.Player.Logic.Heal(28f);
-                PrimeShowcaseFrame(Vector2.zero, null, forceFogReveal: true, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, null, true, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -357,7 +337,7 @@ namespace MellaLix.Game
 
             // Shot B4: B4_Hp_ShieldAndDoomReady
             var castRequest = default(SpellCastRequest);
-            director.Player.Logic.TryCastSpell(1, Vector2.up, ref castRequest);
+            director.Player.Logic.TryCastSpell(1, Vector2.up, out castRequest);
             director.Player.Logic.Doom.AddDoom(1f);
             for (int m = 0; m < 5; m++)
             {
@@ -374,7 +354,7 @@ namespace MellaLix.Game
 
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -386,35 +366,28 @@ namespace MellaLix.Game
             UnityEngine.Random.InitState(7321);
             // The stage is reset at (-42, -42), far from the actor. Fog is revealed at (-22, -22)
             // and at the origin, where the actor stands.
-            ResetShowcaseStage(new Vector2(-42f, -42f), atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            RevealFogAt(new Vector2(-22f, -22f), false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            RevealFogAt(Vector2.zero, false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, Vector2.zero, atmo);
-            VaryActorWorldState(Vector2.zero, 45f, false, 0.5f, 0, false, atmo, statusRig, ambientLife);
-            SpawnEnemy(EnemyArchetypeId.Definitive, new Vector2(4f, 6f), Vector2.down, EliteModifier.Venomous, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(-4f, 5f), Vector2.down, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(6f, 2f), Vector2.left, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Herald, new Vector2(10f, 8f), Vector2.down, EliteModifier.Berserk, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            ResetCaptureRun(new Vector2(-42f, -42f), ref ctx);
+            ResetCaptureFow(new Vector2(-22f, -22f), false, ref ctx);
+            ResetCaptureFow(Vector2.zero, false, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, Vector2.zero, ref ctx);
+            PlaceCapturePlayer(Vector2.zero, 45f, false, 0.5f, 0, false, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Definitive, new Vector2(4f, 6f), Vector2.down, EliteModifier.Venomous, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(-4f, 5f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(6f, 2f), Vector2.left, EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.RiftHeraldBoss, new Vector2(10f, 8f), Vector2.down, EliteModifier.Berserk, 1f, -1f, 0f, ref ctx);
 
             // Spawned at the same point as baronPos in C2. It is passed as the focus while priming
             // this shot.
-            var bossGo = SpawnEnemy(EnemyArchetypeId.Boss, new Vector2(-38.5f, 38.5f), Vector2.down, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            var bossGo = SpawnCaptureEnemy(EnemyArchetypeId.BossBaronNashor, new Vector2(-38.5f, 38.5f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
 
             // Far enemies that should stay hidden in fog
-            SpawnEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(65f, 65f), Vector2.down, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Platoon, new Vector2(58f, -52f), Vector2.down, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(65f, 65f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Platoon, new Vector2(58f, -52f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(0f, sampleY_steady, 0f), 56f, 15f, 22f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(Vector2.zero, bossGo, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(Vector2.zero, bossGo, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -428,23 +401,20 @@ namespace MellaLix.Game
             Vector2 baronPos = new Vector2(-38.5f, 38.5f);
             Vector2 vexPos = new Vector2(-33f, 30.5f);
 
-            ResetShowcaseStage(new Vector2(-20f, 20f), atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            RevealFogAt(vexPos, false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.92f, RiftWeatherKind.None, 0f, baronPos, atmo);
-            VaryActorWorldState(vexPos, 330f, false, 1f, 0, false, atmo, statusRig, ambientLife);
+            ResetCaptureRun(new Vector2(-20f, 20f), ref ctx);
+            ResetCaptureFow(vexPos, false, ref ctx);
+            ApplyCaptureAtmosphere(0.92f, RiftWeatherKind.Clear, 0f, baronPos, ref ctx);
+            PlaceCapturePlayer(vexPos, 330f, false, 1f, 0, false, ref ctx);
             // The boss faces the actor. vexPos - baronPos is (5.5, -8), with length about 9.71, so
             // the facing is about (0.567, -0.824).
-            var baronGo = SpawnEnemy(EnemyArchetypeId.Boss, baronPos, (vexPos - baronPos).normalized, EliteModifier.None, 0.74f, 1200f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Lich, new Vector2(-30f, 35.5f), Vector2.down, EliteModifier.ArcaneAmplification, 0.8f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Fighter, new Vector2(-36.5f, 33.5f), Vector2.down, EliteModifier.None, 0.7f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            var baronGo = SpawnCaptureEnemy(EnemyArchetypeId.BossBaronNashor, baronPos, (vexPos - baronPos).normalized, EliteModifier.None, 0.74f, 1200f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Lich, new Vector2(-30f, 35.5f), Vector2.down, EliteModifier.ArcaneAmplification, 0.8f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Fighter, new Vector2(-36.5f, 33.5f), Vector2.down, EliteModifier.None, 0.7f, -1f, 0f, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(-35.5f, SampleY(mapData, baronPos) + 1f, 34.5f), 52f, 15f, 22.5f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(vexPos, baronGo, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(vexPos, baronGo, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -456,14 +426,14 @@ namespace MellaLix.Game
             UnityEngine.Random.InitState(7323);
             // When mapData is null the shot still runs, from a fixed position.
             Vector2 fountainPos = mapData != null ? mapData.FountainCenter + new Vector2(4.5f, 4.5f) : new Vector2(-98.5f, -97.5f);
-            ResetShowcaseStage(fountainPos, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, fountainPos, atmo);
-            VaryActorWorldState(fountainPos, 45f, false, 0.25f, 0, false, atmo, statusRig, ambientLife);
+            ResetCaptureRun(fountainPos, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, fountainPos, ref ctx);
+            PlaceCapturePlayer(fountainPos, 45f, false, 0.25f, 0, false, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(fountainPos.x + 3f, SampleY(mapData, fountainPos) + 0.5f, fountainPos.y + 3f), 54f, 15f, 22f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(fountainPos, null, forceFogReveal: true, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(fountainPos, null, true, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -493,20 +463,20 @@ namespace MellaLix.Game
             right.Normalize();
 
             UnityEngine.Random.InitState(7331);
-            ResetShowcaseStage(blueSanctuaryPos, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, blueSanctuaryPos, atmo);
+            ResetCaptureRun(blueSanctuaryPos, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, blueSanctuaryPos, ref ctx);
 
             // With yaw 22 the flattened forward is about (0.375, 0, 0.927) and right about (0.927,
             // 0, -0.375), so the actor lands about 1.88 in X and 1.67 in Z from bf. The Y of
             // spaceNextTo is dropped below.
             Vector3 spaceNextTo = bf + (fwd * 2.25f) + (right * 1.12f);
             Vector2 spaceNextToPos = new Vector2(spaceNextTo.x, spaceNextTo.z);
-            VaryActorWorldState(spaceNextToPos, 205f, false, 0f, 0, false, atmo, statusRig, ambientLife);
+            PlaceCapturePlayer(spaceNextToPos, 205f, false, 0f, 0, false, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(bf.x, bf.y + 1.9f, bf.z), 40f, 22f, 13.5f, 36f);
             for (int f = 0; f < 8; f++)
             {
-                PrimeShowcaseFrame(spaceNextToPos, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(spaceNextToPos, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -521,12 +491,12 @@ namespace MellaLix.Game
             // moves only the actor, so it must stay right after D1.
             Vector3 occludedPos = bf + (fwd * 2.5f);
             Vector2 occludedGroundPos = new Vector2(occludedPos.x, occludedPos.z);
-            VaryActorWorldState(occludedGroundPos, 205f, false, 0f, 0, false, atmo, statusRig, ambientLife);
+            PlaceCapturePlayer(occludedGroundPos, 205f, false, 0f, 0, false, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(bf.x, bf.y + 2f, bf.z), 40f, 22f, 13.5f, 36f);
             for (int f = 0; f < 8; f++)
             {
-                PrimeShowcaseFrame(occludedGroundPos, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(occludedGroundPos, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -537,14 +507,14 @@ namespace MellaLix.Game
             // Shot D3: D3_XRay_VexFullOccluded_CliffTrees
             Vector2 turretCenter = new Vector2(-18.2f, 19.6f);
             UnityEngine.Random.InitState(7333);
-            ResetShowcaseStage(turretCenter, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, turretCenter, atmo);
-            VaryActorWorldState(turretCenter, 195f, false, 0f, 0, false, atmo, statusRig, ambientLife);
+            ResetCaptureRun(turretCenter, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, turretCenter, ref ctx);
+            PlaceCapturePlayer(turretCenter, 195f, false, 0f, 0, false, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(turretCenter.x - 1f, SampleY(mapData, turretCenter) + 1.6f, turretCenter.y - 2.4f), 36f, 24f, 14.5f, 36f);
             for (int f = 0; f < 8; f++)
             {
-                PrimeShowcaseFrame(turretCenter, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(turretCenter, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -555,14 +525,14 @@ namespace MellaLix.Game
             // Shot D3B: D3b_XRay_CliffAndTrees_Occluded
             Vector2 cliffAndTreesPos = new Vector2(-26f, 19.2f);
             UnityEngine.Random.InitState(7336);
-            ResetShowcaseStage(cliffAndTreesPos, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, cliffAndTreesPos, atmo);
-            VaryActorWorldState(cliffAndTreesPos, 200f, false, 0f, 0, false, atmo, statusRig, ambientLife);
+            ResetCaptureRun(cliffAndTreesPos, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, cliffAndTreesPos, ref ctx);
+            PlaceCapturePlayer(cliffAndTreesPos, 200f, false, 0f, 0, false, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(-27.2f, SampleY(mapData, cliffAndTreesPos) + 2.6f, 16.4f), 36f, 20f, 14.8f, 36f);
             for (int f = 0; f < 8; f++)
             {
-                PrimeShowcaseFrame(cliffAndTreesPos, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(cliffAndTreesPos, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -572,14 +542,14 @@ namespace MellaLix.Game
 
             // Shot D4: D4_XRay_VexInBrush
             UnityEngine.Random.InitState(7334);
-            ResetShowcaseStage(jungleBrushPos, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, jungleBrushPos, atmo);
-            VaryActorWorldState(jungleBrushPos, 195f, false, 0f, 0, true, atmo, statusRig, ambientLife);
+            ResetCaptureRun(jungleBrushPos, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, jungleBrushPos, ref ctx);
+            PlaceCapturePlayer(jungleBrushPos, 195f, false, 0f, 0, true, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(jungleBrushPos.x, SampleY(mapData, jungleBrushPos) + 1f, jungleBrushPos.y), 38f, 18f, 10.5f, 36f);
             for (int f = 0; f < 8; f++)
             {
-                PrimeShowcaseFrame(jungleBrushPos, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(jungleBrushPos, null, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -592,23 +562,19 @@ namespace MellaLix.Game
             // The four enemies below stand about 12.8 to 19.3 units from brushCenter, where the
             // actor is placed.
             Vector2 brushCenter = new Vector2(-4.5f, 5.5f);
-            ResetShowcaseStage(brushCenter, atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            VaryFilterWeather(0.42f, RiftWeatherKind.None, 0f, brushCenter, atmo);
-            VaryActorWorldState(brushCenter, 315f, false, 0f, 0, false, atmo, statusRig, ambientLife);
+            ResetCaptureRun(brushCenter, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, brushCenter, ref ctx);
+            PlaceCapturePlayer(brushCenter, 315f, false, 0f, 0, false, ref ctx);
 
-            SpawnEnemy(EnemyArchetypeId.Lich, new Vector2(-14f, 14.5f), Vector2.down, EliteModifier.ArcaneAmplification, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Archer, new Vector2(-12.8f, 15.2f), Vector2.down, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Elite, new Vector2(-23f, 11f), Vector2.right, EliteModifier.Venomous, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
-            SpawnEnemy(EnemyArchetypeId.Definitive, new Vector2(-21.5f, 13f), Vector2.right, EliteModifier.None, 1f, -1f, 0f,
-                atmo, fow, director, mapData, statusRig, ambientLife, cam);
+            SpawnCaptureEnemy(EnemyArchetypeId.Lich, new Vector2(-14f, 14.5f), Vector2.down, EliteModifier.ArcaneAmplification, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.CasterMinion, new Vector2(-12.8f, 15.2f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Elite, new Vector2(-23f, 11f), Vector2.right, EliteModifier.Venomous, 1f, -1f, 0f, ref ctx);
+            SpawnCaptureEnemy(EnemyArchetypeId.Definitive, new Vector2(-21.5f, 13f), Vector2.right, EliteModifier.None, 1f, -1f, 0f, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(-11.5f, SampleY(mapData, brushCenter) + 0.5f, 10.5f), 54f, 15f, 22f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                PrimeShowcaseFrame(brushCenter, null, forceFogReveal: false, atmo, fow, director, mapData, statusRig, ambientLife, cam);
+                SyncCaptureHud(brushCenter, null, false, ref ctx);
                 yield return null;
             }
 

@@ -17,7 +17,8 @@ namespace MellaLix.Game
         /// Phase 7D showcase: ArenaRift hero stills with explicit focus-point camera.
         /// Player stays off-map by default; FoW/HUD enabled only for MOBA gameplay frame.
         /// </summary>
-        IEnumerator RunPhase7dShowcase()
+        IEnumerator RunPhase7dShowcaseCoroutine(ArenaGameDirector director, ArenaMapData mapData, RiftAtmosphereController atmo,
+            RiftChunkCuller culler, RiftFogOfWarRenderer fow, Camera cam, MellaLix.Player.CameraRigController camRig, GameObject hudCanvas)
         {
             // Directory.CreateDirectory does nothing if the folder already exists, so reruns write
             // into the same stills folder and overwrite stills that have the same shot id.
@@ -326,11 +327,11 @@ namespace MellaLix.Game
                     ("S02_MidSE_Cascade_Close_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, cascadeFocus, 36f, 42f, 14.2f, 38f, false),
                     ("S03_MidSE_Cascade_Night", "Night", 0.92f, RiftWeatherKind.Clear, 0f, cascadeFocus, 36f, 42f, 14.2f, 38f, false),
                     ("S04_MidNW_River_Braziers_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, riverNwFocus, 46f, 20f, 19.5f, 38f, false),
-                    ("S05_MidNW_River_Braziers_Rain", "Rain", 0.55f, RiftWeatherKind.Rain, 0.92f, riverNwFocus, 46f, 20f, 19.5f, 38f, false),
+                    ("S05_MidNW_River_Braziers_Rain", "Rain", 0.55f, RiftWeatherKind.LightRain, 0.92f, riverNwFocus, 46f, 20f, 19.5f, 38f, false),
                     ("S06_MidNW_River_Braziers_Dusk", "Dusk", 0.76f, RiftWeatherKind.Clear, 0f, riverNwFocus, 46f, 20f, 19.5f, 38f, false),
                     ("S07_MidNW_River_Braziers_Night", "Night", 0.92f, RiftWeatherKind.Clear, 0f, riverNwFocus, 46f, 20f, 19.5f, 38f, false),
                     ("S08_DragonPit_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, dragonFocus, 40f, 316f, 17.5f, 38f, false),
-                    ("S09_DragonPit_Rain", "Rain", 0.55f, RiftWeatherKind.Rain, 0.92f, dragonFocus, 40f, 316f, 17.5f, 38f, false),
+                    ("S09_DragonPit_Rain", "Rain", 0.55f, RiftWeatherKind.LightRain, 0.92f, dragonFocus, 40f, 316f, 17.5f, 38f, false),
                     ("S10_BaronPit_Night", "Night", 0.92f, RiftWeatherKind.Clear, 0f, baronFocus, 44f, 142f, 17.8f, 38f, false),
                     ("S11_BaronPit_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, baronFocus, 44f, 142f, 17.8f, 38f, false),
                     ("S12_BaseSouth_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, baseSouthCenter, 42f, 30f, 13.5f, 36f, false),

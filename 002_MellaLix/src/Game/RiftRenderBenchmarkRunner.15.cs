@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using MellaLix.Combat;
 using MellaLix.Core;
 using MellaLix.Persistence;
 using MellaLix.Player;
@@ -18,8 +17,8 @@ namespace MellaLix.Game
         /// Runs every scene in a fixed order, C03, C04, C05, C01, C06, C07, C08, so later scenes
         /// inherit the fog, HUD and light state left by earlier ones.
         /// </summary>
-        IEnumerator Run(ArenaMapData mapData, ArenaGameDirector director, GameObject hudCanvas, Camera cam,
-            RiftAtmosphereController atmo, CameraRigController camRig, RiftChunkCuller culler, RiftFogOfWarRenderer fow)
+        IEnumerator RunPhase8b4ShowcaseCoroutine(ArenaGameDirector director, ArenaMapData mapData, RiftAtmosphereController atmo,
+            RiftChunkCuller culler, RiftFogOfWarRenderer fow, Camera cam, CameraRigController camRig, GameObject hudCanvas)
         {
             string stillsDir = Path.Combine(_cfg.OutputDir, "stills");
             Directory.CreateDirectory(stillsDir);
@@ -34,14 +33,14 @@ namespace MellaLix.Game
             // drives both freezes.
             float freezeT = _cfg.QaFreezeTimeSec >= 0f ? _cfg.QaFreezeTimeSec : 12f;
             SuspendAmbientAndDynamicWorldForQa(director, atmo,
-                suspendCrowdSpawns: true,
-                localMode: RiftLocalLightEvalMode.FrozenPhase,
-                freezePhaseTime: freezeT);
+                suspendAmbientParticlesAndWorld: true,
+                localLightsMode: RiftLocalLightEvalMode.FrozenPhase,
+                localLightsPhaseSec: freezeT);
             EnableQa0TimeFreeze(freezeT);
             var ambientLife = ResolveAmbientLifeSystem(atmo);
 
             var qaHud = FindAnyObjectByType<GameplayHUD>(FindObjectsInactive.Include);
-            RiftTextureQualityRuntime.ApplyWorldTextureFiltering(true);
+            RiftTextureQualityRuntime.ApplyWorldTextureFiltering(true, RiftTextureQualityRuntime.DefaultAnisoLevel);
             if (culler != null)
             {
                 culler.SetEnvironmentShadowsEnabled(true);
@@ -71,7 +70,7 @@ namespace MellaLix.Game
             if (fow != null) fow.enabled = false;
             Shader.SetGlobalVector("_RiftFowParams", Vector4.zero);
 
-            if (atmo != null) atmo.ForcePreview(0.42f, RiftWeatherKind.None, 0f, 0f, skipLocalLightUpdate: true);
+            if (atmo != null) atmo.ForcePreview(0.42f, RiftWeatherKind.Clear, 0f, 0f, true);
 
             // Terrain height at the origin, the base height for the shots framed near the centre.
             float hy = SampleY(mapData, Vector2.zero);
@@ -92,10 +91,10 @@ namespace MellaLix.Game
             StagePlayer(new Vector2(-3.4f, -1.2f), 120f, "Idle_Loop", 0.35f, false, false);
             StageEnemies(new (EnemyArchetypeId, Vector2, float, bool)[]
             {
-                (EnemyArchetypeId.Grunt, new Vector2(-1.4f, 0.5f), 190f, false),
-                (EnemyArchetypeId.Grunt, new Vector2(0.4f, -0.7f), 205f, false),
-                (EnemyArchetypeId.Runner, new Vector2(1.9f, 0.9f), 215f, false),
-                (EnemyArchetypeId.Archer, new Vector2(-0.4f, 2.2f), 185f, false),
+                (EnemyArchetypeId.MeleeMinion, new Vector2(-1.4f, 0.5f), 190f, false),
+                (EnemyArchetypeId.MeleeMinion, new Vector2(0.4f, -0.7f), 205f, false),
+                (EnemyArchetypeId.NimbleRunner, new Vector2(1.9f, 0.9f), 215f, false),
+                (EnemyArchetypeId.CasterMinion, new Vector2(-0.4f, 2.2f), 185f, false),
                 (EnemyArchetypeId.Imp, new Vector2(3.2f, 2.4f), 210f, false),
             });
             yield return StartCoroutine(CaptureShowcaseShot("C04_Minions_Showcase",
@@ -108,10 +107,10 @@ namespace MellaLix.Game
                 (EnemyArchetypeId.BombThrower, new Vector2(-4.4f, -0.5f), 155f, false),
                 (EnemyArchetypeId.Cultist, new Vector2(-2.5f, 0.6f), 165f, false),
                 (EnemyArchetypeId.Shaman, new Vector2(2.3f, 0.4f), 205f, false),
-                (EnemyArchetypeId.Golem, new Vector2(4.6f, 1.2f), 215f, false),
-                (EnemyArchetypeId.Brute, new Vector2(0f, 1.6f), 185f, false),
+                (EnemyArchetypeId.RiftGolem, new Vector2(4.6f, 1.2f), 215f, false),
+                (EnemyArchetypeId.RiftBrute, new Vector2(0f, 1.6f), 185f, false),
                 (EnemyArchetypeId.Demon, new Vector2(3.4f, 4.8f), 205f, false),
-                (EnemyArchetypeId.Dragon, new Vector2(-3.8f, 4.8f), 165f, false),
+                (EnemyArchetypeId.BossElementalDragon, new Vector2(-3.8f, 4.8f), 165f, false),
             });
             yield return StartCoroutine(CaptureShowcaseShot("C05_Monsters_Showcase",
                 new Vector3(0f, hy + 1.55f, 1.4f), 38f, 15f, 18.2f, 38f, false, true));
@@ -123,8 +122,8 @@ namespace MellaLix.Game
                 (EnemyArchetypeId.Wraith, new Vector2(-2.2f, 1.8f), 175f, false),
                 (EnemyArchetypeId.Ghoul, new Vector2(0.1f, 2.5f), 185f, false),
                 (EnemyArchetypeId.Imp, new Vector2(2.4f, 2f), 205f, false),
-                (EnemyArchetypeId.Grunt, new Vector2(-2.6f, -0.5f), 160f, false),
-                (EnemyArchetypeId.Runner, new Vector2(2.2f, -0.6f), 215f, false),
+                (EnemyArchetypeId.MeleeMinion, new Vector2(-2.6f, -0.5f), 160f, false),
+                (EnemyArchetypeId.NimbleRunner, new Vector2(2.2f, -0.6f), 215f, false),
             });
             yield return StartCoroutine(CaptureShowcaseShot("C01_Vex_CloseUp",
                 new Vector3(0f, hy + 0.95f, 0f), 24f, 16f, 4.8f, 34f, false, true));
@@ -153,11 +152,11 @@ namespace MellaLix.Game
                 new Vector3(0f, hy, 0f), 56f, 15f, 22f, 38f, true, true));
             // Only the time of day changes between the two combat shots, 0.42 for day and 0.04 for
             // night; the camera arguments are the same.
-            if (atmo != null) atmo.ForcePreview(0.04f, RiftWeatherKind.None, 0f, 0f, skipLocalLightUpdate: true);
+            if (atmo != null) atmo.ForcePreview(0.04f, RiftWeatherKind.Clear, 0f, 0f, true);
             yield return StartCoroutine(CaptureShowcaseShot("C06_Combat_GameplayCam_Night",
                 new Vector3(0f, hy, 0f), 56f, 15f, 22f, 38f, true, true));
             // Back to the day value for the scenes that follow.
-            if (atmo != null) atmo.ForcePreview(0.42f, RiftWeatherKind.None, 0f, 0f, skipLocalLightUpdate: true);
+            if (atmo != null) atmo.ForcePreview(0.42f, RiftWeatherKind.Clear, 0f, 0f, true);
 
             // ═══ C07 — Occlusion X-Ray: Vex behind a turret; HUD hidden ═══
             if (hudCanvas != null) hudCanvas.SetActive(false);

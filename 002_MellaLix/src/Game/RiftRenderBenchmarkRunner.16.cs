@@ -13,7 +13,7 @@ namespace MellaLix.Game
 {
     public partial class RiftRenderBenchmarkRunner : MonoBehaviour
     {
-        private IEnumerator RunGameplayQa(Camera cam, GameObject hudCanvas, ArenaGameDirector director, CameraRigController camRig, RiftAtmosphereController atmo, ArenaMapData mapData, RiftFogOfWarRenderer fow, RiftChunkCuller culler)
+        private IEnumerator RunStage4GameplayQaCoroutine(ArenaGameDirector director, ArenaMapData mapData, RiftAtmosphereController atmo, RiftChunkCuller culler, RiftFogOfWarRenderer fow, Camera cam, CameraRigController camRig, GameObject hudCanvas)
         {
             // Overrides run before anything is rendered, so every captured frame uses the same
             // filtering and anti-aliasing.
@@ -79,12 +79,12 @@ namespace MellaLix.Game
                 {
                     Vector2 pitPos = new Vector2(-5f, -4f);
                     director.Player.transform.position = new Vector3(pitPos.x, SampleY(mapData, pitPos), pitPos.y);
-                    director.Player.Logic.TryCastSpell(3, new Vector2(12f, 10f), ref castRequest);
+                    director.Player.Logic.TryCastSpell(3, new Vector2(12f, 10f), out castRequest);
                     triggeredBurst = true;
                 }
                 else if (fi >= 65 && !triggeredThreshold && director.Player.Logic.CanRecastR)
                 {
-                    director.Player.Logic.TryCastSpell(3, new Vector2(12f, 10f), ref castRequest);
+                    director.Player.Logic.TryCastSpell(3, new Vector2(12f, 10f), out castRequest);
                     triggeredThreshold = true;
                 }
                 else if (fi == 102 && !triggeredBlast)
@@ -93,7 +93,7 @@ namespace MellaLix.Game
                     director.Player.Logic.TryApplyEnemyHit(new PlayerHitEffect
                     {
                         Damage = 1.0f,
-                        CcKind = PlayerCcKind.Launch,
+                        CcKind = PlayerCcKind.KnockUp,
                         CcDuration = 0.65f,
                         CanTriggerPerfectDash = false
                     }, new Vector2(v.x, v.z));
@@ -139,12 +139,12 @@ namespace MellaLix.Game
             Vector2 testAnchor = new Vector2(0f, 0f);
             director.Player.transform.position = new Vector3(-6.5f, SampleY(mapData, new Vector2(-6.5f, -5f)), -5f);
             director.Player.UpdateContactShadowGrounding();
-            int idVex = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Warwick), new Vector2(-3.5f, 3.2f), EliteModifier.None);
-            int idRekSai = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.RekSaiBurrower), new Vector2(3.8f, 2.2f), EliteModifier.None);
-            int idBaron = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Baron), new Vector2(0.5f, 5.2f), EliteModifier.None);
-            int idM1 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-2.2f, -1.8f), EliteModifier.None);
-            int idM2 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(2.0f, -1.5f), EliteModifier.None);
-            int idM3 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.RangedCaster), new Vector2(0.2f, -3.0f), EliteModifier.None);
+            int idVex = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MiniBossWarwick), new Vector2(-3.5f, 3.2f), EliteModifier.None, 1f, 1f);
+            int idRekSai = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MiniBossEternumRekSai), new Vector2(3.8f, 2.2f), EliteModifier.None, 1f, 1f);
+            int idBaron = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.BossBaronNashor), new Vector2(0.5f, 5.2f), EliteModifier.None, 1f, 1f);
+            int idM1 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-2.2f, -1.8f), EliteModifier.None, 1f, 1f);
+            int idM2 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(2.0f, -1.5f), EliteModifier.None, 1f, 1f);
+            int idM3 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.CasterMinion), new Vector2(0.2f, -3.0f), EliteModifier.None, 1f, 1f);
 
             var pbEnemy = new MaterialPropertyBlock();
             bool rsFade = false, rsShow = false;
@@ -162,7 +162,7 @@ namespace MellaLix.Game
 
                 if (fi == 10 && aVex != null)
                 {
-                    aVex.ActionState = EnemyActionState.CommitLeap;
+                    aVex.ActionState = EnemyActionState.Leaping;
                     aVex.ActionStartPos = aVex.Position;
                     aVex.ActionTargetPos = new Vector2(2.8f, -1.2f);
                     aVex.ActionDir = (aVex.ActionTargetPos - aVex.ActionStartPos).normalized;
@@ -196,12 +196,12 @@ namespace MellaLix.Game
                 {
                     // New minions are spawned after the deaths. From frame 132, a MeleeMinion
                     // shadow at full alpha counts as the pool being reused.
-                    director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-2.2f, -1.5f), EliteModifier.None);
-                    director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(2.2f, -1.5f), EliteModifier.None);
-                    director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.RangedCaster), new Vector2(0.0f, -2.8f), EliteModifier.None);
+                    director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-2.2f, -1.5f), EliteModifier.None, 1f, 1f);
+                    director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(2.2f, -1.5f), EliteModifier.None, 1f, 1f);
+                    director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.CasterMinion), new Vector2(0.0f, -2.8f), EliteModifier.None, 1f, 1f);
                 }
 
-                if (aVex != null && aVex.ActionState == EnemyActionState.CommitLeap)
+                if (aVex != null && aVex.ActionState == EnemyActionState.Leaping)
                 {
                     // At 1/30 s per frame, a 0.7 s leap lasts 21 frames, so the leap started at
                     // frame 10 ends around frame 31. That is inside the 10..34 check window.
@@ -211,7 +211,7 @@ namespace MellaLix.Game
                     aVex.Position = Vector2.Lerp(aVex.ActionStartPos, aVex.ActionTargetPos, aVex.LeapProgress);
                     // Progress is reset to 0 on landing so the leap is not treated as still in
                     // flight.
-                    if (aVex.ActionRemaining <= 0f) { aVex.ActionState = EnemyActionState.Idle; aVex.LeapProgress = 0f; }
+                    if (aVex.ActionRemaining <= 0f) { aVex.ActionState = EnemyActionState.None; aVex.LeapProgress = 0f; }
                 }
 
                 var pPos = director.Player.transform.position;
@@ -278,9 +278,9 @@ namespace MellaLix.Game
             var rampDir = System.IO.Path.Combine(_cfg.OutputDir, "seq3_ramps_stairs_large_units");
             System.IO.Directory.CreateDirectory(rampDir);
             director.Horde.StartNewRun();
-            int idBrute = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Brute), new Vector2(-10f, 10f), EliteModifier.None);
-            int idOgre = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Ogre), new Vector2(-13f, 13f), EliteModifier.None);
-            int idCow = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-11f, 14f), EliteModifier.None);
+            int idBrute = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.RiftBrute), new Vector2(-10f, 10f), EliteModifier.None, 1f, 1f);
+            int idOgre = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Ogre), new Vector2(-13f, 13f), EliteModifier.None, 1f, 1f);
+            int idCow = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-11f, 14f), EliteModifier.None, 1f, 1f);
 
             for (int fi = 0; fi < 120; fi++)
             {
@@ -331,8 +331,8 @@ namespace MellaLix.Game
             director.Player.transform.position = new Vector3(0f, SampleY(mapData, fAnchor), 0f);
             director.Player.UpdateContactShadowGrounding();
 
-            int idF1 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(4f, 4f), EliteModifier.None);
-            int idF2 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Brute), new Vector2(5f, 2f), EliteModifier.None);
+            int idF1 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(4f, 4f), EliteModifier.None, 1f, 1f);
+            int idF2 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.RiftBrute), new Vector2(5f, 2f), EliteModifier.None, 1f, 1f);
 
             for (int fi = 0; fi < 90; fi++)
             {

@@ -9,7 +9,6 @@ using UnityEngine.Profiling;
 using MellaLix.Core;
 using MellaLix.Horde;
 using MellaLix.VFX;
-using MellaLix.Rift.Rendering;
 
 namespace MellaLix.Game
 {
@@ -21,7 +20,8 @@ namespace MellaLix.Game
         /// _cfg.OutputDir and writes all28_standalone_stats.json. The scene is left frozen
         /// afterwards; only Time.captureFramerate and the fog and culler state are restored.
         /// </summary>
-        private IEnumerator Run()
+        private IEnumerator RunStage5aAll28QaCoroutine(ArenaGameDirector director, ArenaMapData mapData, RiftAtmosphereController atmo,
+            RiftChunkCuller culler, RiftFogOfWarRenderer fow, Camera cam, MellaLix.Player.CameraRigController camRig, GameObject hudCanvas)
         {
             Directory.CreateDirectory(_cfg.OutputDir);
             if (hudCanvas != null) hudCanvas.SetActive(false);
@@ -38,7 +38,7 @@ namespace MellaLix.Game
             {
                 // The weather preview is forced immediately before the component is disabled, so
                 // the lighting state stays fixed for every capture.
-                atmo.ForcePreview(0.42f, RiftWeatherKind.Clear, 0f, 0f, immediate: true);
+                atmo.ForcePreview(0.42f, RiftWeatherKind.Clear, 0f, 0f, true);
                 atmo.enabled = false;
             }
             Light directionalLight = null;
@@ -60,7 +60,7 @@ namespace MellaLix.Game
                 var preset = EnemyArchetypeDefinition.CreatePreset(ids[i]);
                 // Every archetype spawns at the origin, so the views overlap until they are hidden
                 // at the render stage.
-                int enemyId = director.Horde.Sim.SpawnEnemy(preset, new Vector2(0f, 0f), EliteModifier.None, 1f, 1f, allowBossSoak: true);
+                int enemyId = director.Horde.Sim.SpawnEnemy(preset, new Vector2(0f, 0f), EliteModifier.None, 1f, 1f, bypassCap: true);
                 var agent = FindAgent(director.Horde.Sim.ActiveAgents, enemyId);
                 if (agent != null) agent.Shield = 0f;
             }
@@ -129,10 +129,10 @@ namespace MellaLix.Game
             long totalNormBytes = 0;
             long peakAlloc = 0;
             bool allValid = true;
+            var ctx = new All28QaContext { mode = mode5a, creaseDeg = crease5a, modelStats = modelStats, allValid = true };
 
             // 1. Player
-            CollectAll28ModelStats(1, $"01_Vex", "Player", director.Player.gameObject, "Idle_Loop / Run_Base / Spell1_Base / Death",
-                                   ref modelStats, ref totalBuildMs, ref maxBuildMs, ref totalSrcBytes, ref totalClonedBytes, ref totalNormBytes, ref peakAlloc, ref allValid);
+            RecordAll28ModelStats(1, $"01_Vex", "Player", director.Player.gameObject, "Idle_Loop / Run_Base / Spell1_Base / Death", ref ctx);
 
             // 2. Enemies
             for (int i = 0; i < ids.Length; i++)
@@ -150,21 +150,18 @@ namespace MellaLix.Game
                     clipsInfo = $"{drv.ClipIdle} / {drv.ClipRun} / {(!string.IsNullOrEmpty(drv.ClipAttack) ? drv.ClipAttack : drv.ClipSpell)} / {drv.ClipDeath}";
                 }
 
-                CollectAll28ModelStats(2 + i, $"{(2 + i):D2}_{archId}", "Enemy", view != null ? view.gameObject : null, clipsInfo,
-                                       ref modelStats, ref totalBuildMs, ref maxBuildMs, ref totalSrcBytes, ref totalClonedBytes, ref totalNormBytes, ref peakAlloc, ref allValid);
+                RecordAll28ModelStats(2 + i, $"{(2 + i):D2}_{archId}", "Enemy", view != null ? view.gameObject : null, clipsInfo, ref ctx);
             }
 
             // 3. Towers & Landmarks
             for (int i = 0; i < towerNodes.Length; i++)
             {
                 var go = GameObject.Find(towerNodes[i].objName);
-                CollectAll28ModelStats(21 + i, towerNodes[i].label, "Landmark", go, "Rigid/Static",
-                                       ref modelStats, ref totalBuildMs, ref maxBuildMs, ref totalSrcBytes, ref totalClonedBytes, ref totalNormBytes, ref peakAlloc, ref allValid);
+                RecordAll28ModelStats(21 + i, towerNodes[i].label, "Landmark", go, "Rigid/Static", ref ctx);
             }
 
             // 4. Blast Cone
-            CollectAll28ModelStats(27, "27_BlastCone", "BlastCone", blastCone, "Idle1 / Trigger",
-                                   ref modelStats, ref totalBuildMs, ref maxBuildMs, ref totalSrcBytes, ref totalClonedBytes, ref totalNormBytes, ref peakAlloc, ref allValid);
+            RecordAll28ModelStats(27, "27_BlastCone", "BlastCone", blastCone, "Idle1 / Trigger", ref ctx);
 
             // The chosen mode is applied to the whole scene only after per-model stats are
             // gathered, so the renders below use it.
@@ -175,6 +172,8 @@ namespace MellaLix.Game
 
             // The after-build reading includes garbage. The post-GC reading below shows what
             // survived the build.
+            totalBuildMs = ctx.totalBuildMs; maxBuildMs = ctx.maxBuildMs; totalSrcBytes = ctx.totalSrcBytes; totalClonedBytes = ctx.totalClonedBytes;
+            totalNormBytes = ctx.totalNormBytes; peakAlloc = ctx.peakAlloc; allValid = ctx.allValid;
             long allocAfterBuildProf = Profiler.GetTotalAllocatedMemoryLong();
             long gcAfterBuild = GC.GetTotalMemory(false);
 
@@ -199,6 +198,7 @@ namespace MellaLix.Game
                     if (!string.IsNullOrEmpty(t)) filterSet.Add(t);
                 }
             }
+            ctx.filterSet = filterSet;
 
             // All enemies stand at the origin. Each one is reactivated only for its own capture.
             foreach (var kv in enemyViews)
@@ -212,7 +212,7 @@ namespace MellaLix.Game
             Time.captureFramerate = 30;
 
             // --- Render Vex export PNGs ---
-            if (ShouldInclude("01_Vex", filterSet))
+            if (PassesModelFilter("01_Vex", ref ctx))
             {
                 string vexDir = Path.Combine(_cfg.OutputDir, "01_Vex");
                 Directory.CreateDirectory(vexDir);
@@ -304,7 +304,7 @@ namespace MellaLix.Game
                 var archId = ids[i];
                 string label = $"{(2 + i):D2}_{archId}";
                 // Skips filtered labels and archetypes with no matched view.
-                if (!ShouldInclude(label, filterSet) || !enemyViews.TryGetValue(archId, out var view) || view == null) continue;
+                if (!PassesModelFilter(label, ref ctx) || !enemyViews.TryGetValue(archId, out var view) || view == null) continue;
 
                 string eDir = Path.Combine(_cfg.OutputDir, label);
                 Directory.CreateDirectory(eDir);
@@ -336,7 +336,7 @@ namespace MellaLix.Game
                 // RiftHerald, are replaced by a box built from the target height. Example: height
                 // 2 gives a limit of 2.9 and a 2.3 × 2.16 × 2.3 box centred 1 above ground.
                 float maxExtent = Mathf.Max(1.2f, preset.TargetVisualHeight * 1.45f);
-                if (bounds.extents.magnitude > maxExtent || archId == EnemyArchetypeId.RiftHerald)
+                if (bounds.extents.magnitude > maxExtent || archId == EnemyArchetypeId.RiftHeraldBoss)
                 {
                     float height = Mathf.Max(1.1f, preset.TargetVisualHeight);
                     bounds = new Bounds(new Vector3(0f, groundY + height * 0.5f, 0f), new Vector3(height * 1.15f, height * 1.08f, height * 1.15f));
@@ -356,7 +356,7 @@ namespace MellaLix.Game
                     Bounds frameBounds = bounds;
                     // This archetype is re-measured per pose. Live bounds are used when size²
                     // exceeds 0.1, i.e. a diagonal over about 0.32.
-                    if (archId == EnemyArchetypeId.JungleFractureDrake)
+                    if (archId == EnemyArchetypeId.BossElementalDragon)
                     {
                         var lb = ComputeVisualBounds(view.gameObject);
                         if (lb.size.sqrMagnitude > 0.1f) frameBounds = lb;
@@ -383,7 +383,7 @@ namespace MellaLix.Game
                         else if (f < 34) SampleNamedClipAtTime(anim, aa, (f - 18) * (1f / 30f));
                         else SampleNamedClipNormalized(anim, da, Mathf.Clamp01((f - 34) / 14f) * 0.7f);
                         Bounds frameBounds = bounds;
-                        if (archId == EnemyArchetypeId.JungleFractureDrake)
+                        if (archId == EnemyArchetypeId.BossElementalDragon)
                         {
                             var lb = ComputeVisualBounds(view.gameObject);
                             if (lb.size.sqrMagnitude > 0.1f) frameBounds = lb;
@@ -420,7 +420,7 @@ namespace MellaLix.Game
             for (int ti = 0; ti < towerNodes.Length; ti++)
             {
                 string label = towerNodes[ti].Item1;
-                if (!ShouldInclude(label, filterSet)) continue;
+                if (!PassesModelFilter(label, ref ctx)) continue;
                 var node = GameObject.Find(towerNodes[ti].Item2);
                 if (node == null) continue;
                 string tDir = Path.Combine(_cfg.OutputDir, label);
@@ -438,7 +438,7 @@ namespace MellaLix.Game
             if (fow != null) fow.enabled = savedFowOn;
             if (culler != null) culler.enabled = savedCullerOn;
 
-            if (ShouldInclude("27_BlastCone", filterSet) && blastCone != null)
+            if (PassesModelFilter("27_BlastCone", ref ctx) && blastCone != null)
             {
                 string bDir = Path.Combine(_cfg.OutputDir, "27_BlastCone");
                 Directory.CreateDirectory(bDir);

@@ -128,9 +128,9 @@ namespace MellaLix.UI
                 {
                     CharacterSkinDefinitionSO skin = registry.Skins[i];
                     // Null registry slots and skins whose release availability is
-                    // FutureMultiplayerUpdate never reach the carousel. Every later index into
+                    // Hidden never reach the carousel. Every later index into
                     // _skins can therefore assume a non-null skin.
-                    if (skin == null || skin.ReleaseAvailability == SkinReleaseAvailability.FutureMultiplayerUpdate)
+                    if (skin == null || skin.ReleaseAvailability == SkinReleaseAvailability.Hidden)
                         continue;
                     _skins.Add(skin);
                 }
