@@ -847,7 +847,7 @@ namespace MellaLix.UI
             });
         }
 
-        private static RectTransform BuildCircularPortrait(string name, Transform parent, Vector2 aMin, Vector2 aMax)
+        internal static RectTransform BuildCircularPortrait(string name, Transform parent, Vector2 aMin, Vector2 aMax)
         {
             RectTransform root = CreateZone(name, parent, aMin, aMax);
             CreateImage("PortraitBacking", root, UiTheme.CircleSprite, UiTheme.ObsidianInlay,

@@ -337,38 +337,7 @@ namespace MellaLix.UI
             root.sizeDelta = new Vector2(size, size);
 
             CreateImage("Rim", root, UiTheme.CircleSprite, UiTheme.BronzeMid, Vector2.zero, Vector2.one);
-            Vector2 inMin = new Vector2(0.06f, 0.06f);
-            Vector2 inMax = new Vector2(0.94f, 0.94f);
-            CreateImage("PortraitBacking", root, UiTheme.CircleSprite, UiTheme.ObsidianInlay, inMin, inMax);
-            Image mask = CreateImage("PortraitMask", root, UiTheme.CircleSprite, Color.white, inMin, inMax);
-            mask.gameObject.AddComponent<Mask>().showMaskGraphic = false;
-
-            Sprite vex = UiTheme.PortraitVex;
-            if (vex != null)
-            {
-                // Centre-crop into the circle like GameplayHUD.BuildCircularPortrait: the longer
-                // side spills past the mask so the art keeps its aspect.
-                float aspect = vex.rect.width / Mathf.Max(1f, vex.rect.height);
-                Vector2 uvMin;
-                Vector2 uvMax;
-                if (aspect >= 1f)
-                {
-                    uvMin = new Vector2(0.5f - 0.5f * aspect, 0f);
-                    uvMax = new Vector2(0.5f + 0.5f * aspect, 1f);
-                }
-                else
-                {
-                    float inv = 1f / Mathf.Max(0.01f, aspect);
-                    uvMin = new Vector2(0f, 0.5f - 0.5f * inv);
-                    uvMax = new Vector2(1f, 0.5f + 0.5f * inv);
-                }
-                CreateImage("PortraitVex", mask.rectTransform, vex, Color.white, uvMin, uvMax);
-            }
-            else
-            {
-                CreateImage("PortraitFallback", mask.rectTransform, UiTheme.CircleSprite, UiTheme.VexPlumAccent,
-                    Vector2.zero, Vector2.one);
-            }
+            GameplayHUD.BuildCircularPortrait("Portrait", root, new Vector2(0.06f, 0.06f), new Vector2(0.94f, 0.94f));
 
             levelText = null;
             if (showLevelGem)
