@@ -401,21 +401,31 @@ namespace MellaLix.Tests.Jobs
             GameSession.Do("click X", "frames 2");
             Assert.DoesNotContain("RECALLING", GameSession.Screen());
 
-            // The minimap follows Vex and shows the horde (no baked nav grid here, so no fog hides any).
+            // The minimap follows Vex.
             GameSession.Do("hold D 120");
             Assert.DoesNotContain("FOUNTAIN SANCTUARY", GameSession.Screen());
             var arrow = (RectTransform)GameObject.Find("VexArrow").transform;
             float half = d.MapData.HalfExtent;
             Vector2 expected = MellaLix.UI.RiftMinimapUI.WorldToNorm(PlayerXZ, half, 1f / (2f * half));
             Assert.True((arrow.anchorMin - expected).magnitude < 0.01f);
-            int pips = Object.FindObjectsByType<UnityEngine.UI.Image>().Count(im => im.name.StartsWith("MobPip_") && im.enabled);
-            Assert.True(pips > 0);
-            Assert.Equal(d.Horde.Sim.ActiveCount, pips);
 
             // The threat ring rises after ten seconds of fighting without a kill.
             Assert.False(d.ThreatRing.IsRendererVisible);
             GameSession.Do("frames 600");
             Assert.True(d.ThreatRing.IsRendererVisible);
+
+            // The minimap has its fog overlay, and shows as pips only the enemies within Vex's vision: once the horde
+            // has come near, some are shown and those farther off are not (counted while paused, so nothing moves).
+            Assert.True(d.Hud.Minimap.HasFogOverlay);
+            RiftFogOfWar fog = d.FogOfWar.Fog;
+            Func<int> seen = () => d.Horde.Sim.ActiveAgents.Count(a => fog.IsWorldPosVisible(a.Position, a.RevealRemaining));
+            for (int i = 0; i < 60 && seen() == 0; i++) GameSession.Do("frames 10");
+            GameSession.Do("press Escape", "frames 1");
+            int pips = Object.FindObjectsByType<UnityEngine.UI.Image>().Count(im => im.name.StartsWith("MobPip_") && im.enabled);
+            Assert.True(pips > 0);
+            Assert.Equal(seen(), pips);
+            Assert.True(d.Horde.Sim.ActiveCount > pips);
+            GameSession.Do("click RESUME");
         }
 
         [Fact]

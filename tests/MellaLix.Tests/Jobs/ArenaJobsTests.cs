@@ -136,20 +136,37 @@ namespace MellaLix.Tests.Jobs
             }
         }
 
-        /// <summary>Holds the movement keys that walk toward (or away from) a ground point, as seen on screen, for some frames.</summary>
+        /// <summary>
+        /// Holds the movement keys that walk toward (or away from) a ground point, as seen on screen, for some frames:
+        /// the arrow keys (the moves' secondary bindings, which stay when A1 rebinds Move Up's primary).
+        /// </summary>
         private static void Walk(Vector2 groundXZ, bool toward, int frames)
         {
             Vector3 me = Camera.main.WorldToScreenPoint(PlayerPos);
             Vector3 it = Camera.main.WorldToScreenPoint(new Vector3(groundXZ.x, 0f, groundXZ.y));
             Vector2 away = new Vector2(me.x - it.x, me.y - it.y).normalized * (toward ? -1f : 1f);
             var keys = new List<string>();
-            if (away.y > 0.38f) keys.Add("W");
-            if (away.y < -0.38f) keys.Add("S");
-            if (away.x > 0.38f) keys.Add("D");
-            if (away.x < -0.38f) keys.Add("A");
+            if (away.y > 0.38f) keys.Add("UpArrow");
+            if (away.y < -0.38f) keys.Add("DownArrow");
+            if (away.x > 0.38f) keys.Add("RightArrow");
+            if (away.x < -0.38f) keys.Add("LeftArrow");
             GameSession.Do(keys.Select(k => "down " + k).ToArray());
             Play("frames " + frames);
             GameSession.Do(keys.Select(k => "up " + k).ToArray());
+        }
+
+        /// <summary>
+        /// Walks toward the nearest enemy until one is within <paramref name="range"/>. The horde doesn't come to the
+        /// fountain: enemies more than 85 m away are sent back to the nearest spawn portal, and from the fountain every
+        /// portal of the default layout is 88 m or more away.
+        /// </summary>
+        private static void Approach(float range)
+        {
+            for (int i = 0; i < 200 && NearestEnemyDistance() > range; i++)
+            {
+                if (Director.Horde.Sim.ActiveCount == 0) GameSession.Do("frames 10");
+                else Walk(NearestEnemy(), toward: true, 10);
+            }
         }
 
         /// <summary>Walks away from a ground point; near the arena's edge, along it towards the middle.</summary>
@@ -183,7 +200,7 @@ namespace MellaLix.Tests.Jobs
         }
 
         [Fact]
-        public void A1_MoveClampedRebindableAndFountainHealsInIntermission()
+        public void A1_MoveClampedBrushStealthRebindableAndFountainHealsInIntermission()
         {
             GameSession.StartArena();
             Vector3 start = PlayerPos;
@@ -198,6 +215,20 @@ namespace MellaLix.Tests.Jobs
             float edge = 65f - VexCombatController.AgentRadius;
             Assert.InRange(PlayerPos.x, -edge - 0.01f, -edge + 0.5f);
             Assert.InRange(PlayerPos.z, -edge - 0.01f, -edge + 0.5f);
+
+            // Standing in a brush patch (id 1, around (-20, 5)) the player is in brush, and a non-boss enemy outside
+            // it more than 5.4 m away loses track of him: it patrols and winds up no attack. Stepping out ends it.
+            Vector2 brush = new Vector2(-20f, 5.4f);
+            for (int i = 0; i < 200 && (PlayerXZ - brush).magnitude > 1.5f; i++) Walk(brush, toward: true, 5);
+            GameSession.Do("frames 60");
+            Assert.Equal(1, Director.FogOfWar.PlayerBrushId);
+            var hunters = Director.Horde.Sim.ActiveAgents.Where(a => !a.Def.IsBossTier && Director.MapData.GetBrushId(a.Position) != 1
+                && (a.Position - PlayerXZ).magnitude > HordeSimulationCore.BrushProximityRevealRadius).ToList();
+            Assert.NotEmpty(hunters);
+            Assert.All(hunters, a => Assert.True(a.IsStealthPatrolling && a.WindupRemaining <= 0f));
+            GameSession.Do("hold DownArrow 90");
+            Assert.Equal(0, Director.FogOfWar.PlayerBrushId);
+            Assert.DoesNotContain(Director.Horde.Sim.ActiveAgents, a => a.IsStealthPatrolling);
 
             // Move Up rebound to I in Settings > Controls; I then moves the player.
             GameSession.Do("press Escape", "click SETTINGS", "click CONTROLS", "click Primary_MoveUp", "frames 1", "press I",
@@ -250,10 +281,12 @@ namespace MellaLix.Tests.Jobs
         public void A3_BasicAttackComboHitsEnemiesShowsDamageAndKills()
         {
             GameSession.StartArena();
-            for (int i = 0; i < 200 && NearestEnemyDistance() > 6f; i++) GameSession.Do("frames 10");
-            int before = Director.Horde.Sim.ActiveCount;
+            Approach(6f);
+            // Counted by the horde's death event: the wave is still spawning, so the number alive may grow meanwhile.
+            int kills = 0;
+            Director.Horde.Sim.OnEnemyDied += _ => kills++;
             bool sawDamage = false;
-            for (int i = 0; i < 60 && Director.Horde.Sim.ActiveCount >= before; i++)
+            for (int i = 0; i < 60 && kills == 0; i++)
             {
                 AimAt(NearestEnemy());
                 Play("mousedown left", "frames 10");
@@ -261,7 +294,7 @@ namespace MellaLix.Tests.Jobs
             }
             GameSession.Do("mouseup left", "frames 30");
             Assert.True(sawDamage);
-            Assert.True(Director.Horde.Sim.ActiveCount < before);
+            Assert.True(kills > 0);
             Assert.DoesNotContain("Remaining: 38", GameSession.Screen());
             Assert.Contains("Remaining: " + (Director.Horde.Sim.ActiveCount + Director.Horde.Waves.RemainingToSpawn), GameSession.Screen());
         }
@@ -291,7 +324,7 @@ namespace MellaLix.Tests.Jobs
         {
             GameSession.StartArena();
             VexCombatLogic logic = Director.Player.Logic;
-            for (int i = 0; i < 200 && NearestEnemyDistance() > 12f; i++) GameSession.Do("frames 10");
+            Approach(12f);
 
             float dealt = 0f;
             Director.Horde.Sim.OnEnemyDamaged += hit => dealt += hit.FinalDamage;
@@ -443,6 +476,11 @@ namespace MellaLix.Tests.Jobs
             Director.Horde.Waves.JumpToWaveForTest(5);
             for (int i = 0; i < 60 && Director.Horde.ActiveBoss == null; i++) GameSession.Do("frames 5");
             Assert.True(Director.Horde.ActiveBoss.Def.IsMiniBoss);
+            // Only the mini-boss's kill is under test: the rest of the wave and most of its HP go
+            // through the horde's own damage path, and the player lands the last hits.
+            var miniBoss = Director.Horde.ActiveBoss;
+            foreach (var a in Director.Horde.Sim.ActiveAgents.ToList())
+                Director.Horde.Sim.DamageSingle(a.Id, new DamagePayload { Damage = a == miniBoss ? a.Hp - 40f : a.Hp * 10f, IsTrueDamage = true });
             for (int i = 0; i < 400 && Director.Horde.ActiveBoss != null; i++)
             {
                 if (BoonOpen) { GameSession.Do("press Digit1"); continue; }

@@ -159,7 +159,8 @@ namespace MellaLix.Tests.Jobs
             Assert.True((bool)r["nightModeCaptured"]);
             Assert.True((bool)r["fowHiddenZeroShadowPass"]);
             // warwickLeapSmoothFade, reksaiBaronBurrowFade, deathAndPoolRecycle and largeUnitsSteepRampFade stay false
-            // here: the enemy prefabs (with their ContactShadowDisc) and the baked nav grid (terrain slopes) aren't shipped.
+            // here: the enemy prefabs (with their ContactShadowDisc) aren't shipped, and the shipped nav grid is flat (no
+            // terrain slopes).
             Assert.Equal(150, Pngs(Path.Combine(run.OutDir, "seq1_vex_jumps")).Count);
             Assert.Equal(165, Pngs(Path.Combine(run.OutDir, "seq2_enemies_leap_burrow_death")).Count);
             Assert.Equal(120, Pngs(Path.Combine(run.OutDir, "seq3_ramps_stairs_large_units")).Count);
@@ -241,7 +242,9 @@ namespace MellaLix.Tests.Jobs
             Assert.Contains("stills/D5_XRay_ForbiddenEnemyHidden_FoWAndBrush.png", files);
             Assert.False((bool)r["mobileLayout"]);
             Assert.Equal(ScreenW, (int)r["screenWidth"]);
-            // forbiddenHiddenEnemyRenderersVisible isn't 0 here: without the baked nav grid there is no fog to hide them.
+            // Of D5's four enemies, the fog hides the two whose sight line from the player crosses brush 1 of the shipped
+            // nav grid; the other two stand in open ground that he sees.
+            Assert.Equal(2, (int)r["forbiddenHiddenEnemyRenderersVisible"]);
         }
 
         [Fact]
