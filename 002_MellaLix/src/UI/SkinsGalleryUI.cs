@@ -1306,7 +1306,7 @@ namespace MellaLix.UI
         /// Shared tint set for every text-style button in this screen. Presses darken the tint, and
         /// the short fade keeps gamepad focus changes snappy.
         /// </summary>
-        private static void ConfigureButtonColors(Button btn)
+        internal static void ConfigureButtonColors(Button btn)
         {
             ColorBlock colors = ColorBlock.defaultColorBlock;
             colors.normalColor = Color.white;

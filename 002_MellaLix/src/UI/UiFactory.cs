@@ -242,14 +242,7 @@ namespace MellaLix.UI
 
             Button btn = go.AddComponent<Button>();
             btn.targetGraphic = img;
-            ColorBlock colors = ColorBlock.defaultColorBlock;
-            colors.normalColor = Color.white;
-            colors.highlightedColor = new Color(1.14f, 1.09f, 1.01f, 1f);
-            colors.selectedColor = new Color(1.18f, 1.12f, 1.03f, 1f);
-            colors.pressedColor = new Color(0.84f, 0.78f, 0.72f, 1f);
-            colors.disabledColor = new Color(0.70f, 0.66f, 0.72f, 0.85f);
-            colors.fadeDuration = 0.08f;
-            btn.colors = colors;
+            SkinsGalleryUI.ConfigureButtonColors(btn);
             go.AddComponent<UiButtonJuice>().Configure(null, 1.04f);
 
             TextMeshProUGUI text = CreateText("Label", rt, label, fontSize,

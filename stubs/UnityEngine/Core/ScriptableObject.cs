@@ -42,28 +42,11 @@ namespace UnityEngine
         internal static void SendCreateMessages(ScriptableObject so)
         {
             MessageInfo info = MessageInfo.Get(so.GetType());
-            Invoke(info.Awake, so);
+            Engine.Call(info.Awake, so);
             if (!so.m_Destroyed && !so.m_EnabledState)
             {
                 so.m_EnabledState = true;
-                Invoke(info.OnEnable, so);
-            }
-        }
-
-        private static void Invoke(Action<object> message, object target)
-        {
-            if (message == null)
-            {
-                return;
-            }
-
-            try
-            {
-                message(target);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
+                Engine.Call(info.OnEnable, so);
             }
         }
     }
