@@ -851,6 +851,7 @@ namespace MellaLix.Game
             _chunkCuller?.ForceRefresh();
             _statusVfxRig?.ResetVisuals();
             _threatRing?.ResetVisuals();
+            _hud.OverheadBar?.ResetVisualState();
 
             Augments?.Reset(); Xp.Reset(); Inventory.Reset();
             // Starting gold must follow Inventory.Reset or the reset would erase it.

@@ -53,7 +53,9 @@ namespace MellaLix.Game
 
             director.Horde.StartNewRun();
             director.Horde.HealthBars?.HideAll();
-            var ids = (EnemyArchetypeId[])Enum.GetValues(typeof(EnemyArchetypeId));
+            // Enemy rows are numbered 02-20 ahead of the towers (21-26), so only the archetypes up
+            // to BossBaronNashor are walked.
+            var ids = Array.FindAll((EnemyArchetypeId[])Enum.GetValues(typeof(EnemyArchetypeId)), id => id <= EnemyArchetypeId.BossBaronNashor);
             var enemyViews = new Dictionary<EnemyArchetypeId, EnemyVisualView>(ids.Length);
             for (int i = 0; i < ids.Length; i++)
             {

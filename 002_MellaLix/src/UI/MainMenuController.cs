@@ -168,6 +168,8 @@ namespace MellaLix.UI
             // cannot start a second one. If the sprite is missing, the flag stays false and a
             // later menu load tries again.
             _splashShownThisSession = true;
+            // Nothing is selected under the splash, so Enter skips it instead of submitting PLAY.
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(null);
             StartCoroutine(PlayStartupSplashRoutine(logoSprite));
         }
         

@@ -337,9 +337,15 @@ namespace MellaLix.Tests.Jobs
             }
             AssertFreshRun();
 
-            // RESTART RUN from the pause menu does the same.
-            GameSession.Do("frames 120", "press F", "hold D 30", "press Escape", "frames 1", "click RESTART RUN", "frames 5");
+            // RESTART RUN from the pause menu does the same, and a wounded Vex's overhead bar starts
+            // the new run full, with no heal flash.
+            GameSession.Do("frames 120", "press F", "hold D 30");
+            d.Player.ApplyEnemyHit(PlayerHitEffect.SimpleDamage(300f));
+            GameSession.Do("frames 1", "press Escape", "frames 1", "click RESTART RUN", "frames 5");
             AssertFreshRun();
+            Transform bar = GameObject.Find("VexOverheadHealthBar").transform;
+            Assert.False(bar.Find("HealFlash").GetComponent<UnityEngine.UI.Image>().enabled);
+            Assert.Equal(1f, bar.Find("HpFill").GetComponent<UnityEngine.UI.Image>().fillAmount);
         }
 
         [Fact]

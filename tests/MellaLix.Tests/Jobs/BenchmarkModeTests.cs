@@ -186,6 +186,8 @@ namespace MellaLix.Tests.Jobs
             JObject r = Ok(run, "all28_standalone_stats.json");
             var models = (JArray)r["models"];
             Assert.Equal(models.Count, (int)r["totalRuntimeModels"]);
+            // The report still lists every model: player 01, enemies 02-20, towers 21-26, blast cone 27.
+            Assert.Equal(Enumerable.Range(1, 27), models.Select(m => (int)m["index"]));
             Assert.Equal("01_Vex", (string)models[0]["modelId"]);
             Assert.Equal("Player", (string)models[0]["category"]);
             Assert.Equal("Enemy", (string)models.Single(m => (string)m["modelId"] == "02_MeleeMinion")["category"]);

@@ -40,13 +40,13 @@ namespace MellaLix.Tests.Jobs
         }
 
         [Fact]
-        public void M1_SplashIsSkippedByEscapeAfterItsLockOut()
+        public void M1_SplashIsSkippedByEnterAfterItsLockOutWithoutStartingTheGame()
         {
             GameSession.Start();
             Assert.Contains("canvas ZalvoFenSplashCanvas", GameSession.Screen());
-            GameSession.Do("press Escape", "frames 40");
+            GameSession.Do("press Enter", "frames 40");
             Assert.Contains("canvas ZalvoFenSplashCanvas", GameSession.Screen());
-            GameSession.Do("press Escape", "frames 35");
+            GameSession.Do("press Enter", "frames 35");
             Assert.DoesNotContain("ZalvoFenSplashCanvas", GameSession.Screen());
             Assert.Contains("[PLAY] (selected)", GameSession.Screen());
         }
