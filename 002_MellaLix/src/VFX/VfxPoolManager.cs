@@ -910,30 +910,16 @@ namespace MellaLix.VFX
                 // The soft glow is the shared factory glow, so both stay one texture recipe.
                 return VexVfxFactory.BuildGlowTexture(size);
             }
-            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
-            tex.wrapMode = TextureWrapMode.Clamp;
             // Coordinates are normalised so the texture centre is 0 and the edge midpoints are ±1.
             // Corners exceed 1 and end up fully transparent.
-            float c = (size - 1) * 0.5f;
-            var px = new Color[size * size];
-            for (int y = 0; y < size; y++)
+            return VexVfxFactory.BuildRadialAlphaTexture(size, "", r =>
             {
-                for (int x = 0; x < size; x++)
-                {
-                    float dx = (x - c) / c;
-                    float dy = (y - c) / c;
-                    float r = Mathf.Sqrt(dx * dx + dy * dy);
-                    // Thin hard-edged ring with slight feather — reads as a magic shockwave, not a wash.
-                    float band = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.84f) / 0.11f);
-                    // The ring peaks at radius 0.84 and vanishes 0.11 either side. At r 0.84
-                    // alpha is 0.96, and at r 0.895 it is 0.24.
-                    float a = Mathf.Clamp01(band * band * 0.96f);
-                    px[y * size + x] = new Color(1f, 1f, 1f, a);
-                }
-            }
-            tex.SetPixels(px);
-            tex.Apply();
-            return tex;
+                // Thin hard-edged ring with slight feather — reads as a magic shockwave, not a wash.
+                float band = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.84f) / 0.11f);
+                // The ring peaks at radius 0.84 and vanishes 0.11 either side. At r 0.84
+                // alpha is 0.96, and at r 0.895 it is 0.24.
+                return Mathf.Clamp01(band * band * 0.96f);
+            });
         }
 
         /// <summary>
