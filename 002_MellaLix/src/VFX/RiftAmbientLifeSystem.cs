@@ -1152,9 +1152,13 @@ namespace MellaLix.VFX
 
         private static void SafeDestroy(Object obj)
         {
+            if (obj == null) return;
             // Destroy is deferred and only valid in play mode; DestroyImmediate covers edit-mode
-            // teardown. The shared factory does both.
-            VexVfxFactory.SafeDestroy(obj);
+            // teardown.
+            if (Application.isPlaying)
+                Object.Destroy(obj);
+            else
+                Object.DestroyImmediate(obj);
         }
 
         private void OnDestroy()

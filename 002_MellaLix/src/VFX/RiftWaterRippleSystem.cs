@@ -380,12 +380,26 @@ namespace MellaLix.VFX
         /// </summary>
         private static Texture2D BuildRingTexture(int size)
         {
-            return VexVfxFactory.BuildRadialAlphaTexture(size, "RiftWaterRippleRing", r =>
+            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = "RiftWaterRippleRing" };
+            tex.wrapMode = TextureWrapMode.Clamp;
+            float c = (size - 1) * 0.5f;
+            var px = new Color[size * size];
+            for (int y = 0; y < size; y++)
             {
-                float crest = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.82f) / 0.1f);
-                float inner = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.6f) / 0.08f);
-                return Mathf.Clamp01(crest * crest * 0.9f + inner * inner * 0.3f);
-            });
+                for (int x = 0; x < size; x++)
+                {
+                    float dx = (x - c) / c;
+                    float dy = (y - c) / c;
+                    float r = Mathf.Sqrt(dx * dx + dy * dy);
+                    float crest = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.82f) / 0.1f);
+                    float inner = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.6f) / 0.08f);
+                    float a = Mathf.Clamp01(crest * crest * 0.9f + inner * inner * 0.3f);
+                    px[y * size + x] = new Color(1f, 1f, 1f, a);
+                }
+            }
+            tex.SetPixels(px);
+            tex.Apply();
+            return tex;
         }
     }
 }

@@ -117,23 +117,8 @@ namespace MellaLix.VFX
         /// </summary>
         public static Texture2D BuildGlowTexture(int size)
         {
-            return BuildRadialAlphaTexture(Mathf.Max(2, size), "VexGlowTex", r =>
-            {
-                // Tight soft-core + faint outer glow (no flat white disc). At r 0 it clamps to 1,
-                // and at r 0.5 it is about 0.095 + 0.10 ≈ 0.20.
-                float core = Mathf.Pow(Mathf.Clamp01(1f - r), 3.4f);
-                float halo = Mathf.Pow(Mathf.Clamp01(1f - r), 1.45f) * 0.28f;
-                return Mathf.Clamp01(core + halo);
-            });
-        }
-
-        /// <summary>
-        /// White square texture whose alpha is alphaAtRadius of the normalised radius: 0 at the
-        /// centre, 1 at the edge midpoints, above 1 in the corners.
-        /// </summary>
-        public static Texture2D BuildRadialAlphaTexture(int size, string name, Func<float, float> alphaAtRadius)
-        {
-            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = name };
+            size = Mathf.Max(2, size);
+            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = "VexGlowTex" };
             tex.wrapMode = TextureWrapMode.Clamp;
             float c = (size - 1) * 0.5f;
             var px = new Color[size * size];
@@ -143,7 +128,13 @@ namespace MellaLix.VFX
                 {
                     float dx = (x - c) / c;
                     float dy = (y - c) / c;
-                    px[y * size + x] = new Color(1f, 1f, 1f, alphaAtRadius(Mathf.Sqrt(dx * dx + dy * dy)));
+                    float r = Mathf.Sqrt(dx * dx + dy * dy);
+                    // Tight soft-core + faint outer glow (no flat white disc). At r 0 it clamps to
+                    // 1, and at r 0.5 it is about 0.095 + 0.10 ≈ 0.20.
+                    float core = Mathf.Pow(Mathf.Clamp01(1f - r), 3.4f);
+                    float halo = Mathf.Pow(Mathf.Clamp01(1f - r), 1.45f) * 0.28f;
+                    float a = Mathf.Clamp01(core + halo);
+                    px[y * size + x] = new Color(1f, 1f, 1f, a);
                 }
             }
             tex.SetPixels(px);

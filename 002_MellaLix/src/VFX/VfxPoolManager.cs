@@ -905,21 +905,43 @@ namespace MellaLix.VFX
             {
                 return CreateScorchMarkTexture(size);
             }
-            if (!hollowRing)
-            {
-                // The soft glow is the shared factory glow, so both stay one texture recipe.
-                return VexVfxFactory.BuildGlowTexture(size);
-            }
+            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
+            tex.wrapMode = TextureWrapMode.Clamp;
             // Coordinates are normalised so the texture centre is 0 and the edge midpoints are ±1.
             // Corners exceed 1 and end up fully transparent.
-            return VexVfxFactory.BuildRadialAlphaTexture(size, "", r =>
+            float c = (size - 1) * 0.5f;
+            var px = new Color[size * size];
+            for (int y = 0; y < size; y++)
             {
-                // Thin hard-edged ring with slight feather — reads as a magic shockwave, not a wash.
-                float band = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.84f) / 0.11f);
-                // The ring peaks at radius 0.84 and vanishes 0.11 either side. At r 0.84
-                // alpha is 0.96, and at r 0.895 it is 0.24.
-                return Mathf.Clamp01(band * band * 0.96f);
-            });
+                for (int x = 0; x < size; x++)
+                {
+                    float dx = (x - c) / c;
+                    float dy = (y - c) / c;
+                    float r = Mathf.Sqrt(dx * dx + dy * dy);
+                    float a;
+                    if (hollowRing)
+                    {
+                        // Thin hard-edged ring with slight feather — reads as a magic shockwave, not a wash.
+                        float band = 1f - Mathf.Clamp01(Mathf.Abs(r - 0.84f) / 0.11f);
+                        // The ring peaks at radius 0.84 and vanishes 0.11 either side. At r 0.84
+                        // alpha is 0.96, and at r 0.895 it is 0.24.
+                        a = Mathf.Clamp01(band * band * 0.96f);
+                    }
+                    else
+                    {
+                        // Tight soft-core + faint outer glow (no flat white disc).
+                        float core = Mathf.Pow(Mathf.Clamp01(1f - r), 3.4f);
+                        // The glow has a tight core plus a faint wide halo. At r 0 it clamps to 1,
+                        // and at r 0.5 it is about 0.095 + 0.10 ≈ 0.20.
+                        float halo = Mathf.Pow(Mathf.Clamp01(1f - r), 1.45f) * 0.28f;
+                        a = Mathf.Clamp01(core + halo);
+                    }
+                    px[y * size + x] = new Color(1f, 1f, 1f, a);
+                }
+            }
+            tex.SetPixels(px);
+            tex.Apply();
+            return tex;
         }
 
         /// <summary>
@@ -985,9 +1007,56 @@ namespace MellaLix.VFX
         /// <summary>Two-lobed scimitar crescent (concave + convex strips tapering at the tips) for combat slash arcs.</summary>
         private static Mesh BuildCrescentSlashMesh()
         {
-            // A 144° sweep (−72° to 72°) centred on +Z around this object, outer edge 1.65, width
-            // from about 0.05 at the tips to 0.72 at the crest, built by the shared factory blade.
-            return VexVfxFactory.BuildCrescentBlade(144f, 1.65f, 0.72f, 0.06f, "ProcSlashCrescent");
+            const int segments = 14;
+            const float startDeg = -72f;
+            const float endDeg = 72f;
+            const float outer = 1.65f;
+
+            var verts = new Vector3[(segments + 1) * 2];
+            var uvs = new Vector2[verts.Length];
+            var tris = new int[segments * 12];
+
+            for (int i = 0; i <= segments; i++)
+            {
+                float t = i / (float)segments;
+                float deg = Mathf.Lerp(startDeg, endDeg, t);
+                float rad = deg * Mathf.Deg2Rad;
+                // Lens envelope: tips taper nearly to a point, crest is thickest.
+                float lens = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI)), 0.72f);
+                float thickness = Mathf.Lerp(0.05f, 0.72f, lens);
+                float o = outer;
+                float inn = o - thickness;
+                float sin = Mathf.Sin(rad);
+                float cos = Mathf.Cos(rad);
+                // Sin drives x and cos drives z, so the −72° to 72° arc is centred on +Z. The
+                // outer edge is raised 0.04 and the inner edge lowered 0.02, tilting the blade
+                // slightly.
+                verts[i * 2] = new Vector3(sin * o, 0.04f, cos * o);
+                verts[i * 2 + 1] = new Vector3(sin * inn, -0.02f, cos * inn);
+                uvs[i * 2] = new Vector2(t, 1f);
+                uvs[i * 2 + 1] = new Vector2(t, 0f);
+            }
+
+            int tri = 0;
+            for (int i = 0; i < segments; i++)
+            {
+                int bo = i * 2;
+                int bi = bo + 1;
+                int no = bo + 2;
+                int ni = bo + 3;
+                tris[tri++] = bo; tris[tri++] = no; tris[tri++] = bi;
+                tris[tri++] = bi; tris[tri++] = no; tris[tri++] = ni;
+                // Each segment is written twice with opposite winding. The crescent therefore
+                // stays visible from both sides whatever the material's culling. This gives 4
+                // triangles × 3 indices per segment, so segments * 12.
+                tris[tri++] = bo; tris[tri++] = bi; tris[tri++] = no;
+                tris[tri++] = bi; tris[tri++] = ni; tris[tri++] = no;
+            }
+
+            var mesh = new Mesh { name = "ProcSlashCrescent", vertices = verts, uv = uvs, triangles = tris };
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
+            return mesh;
         }
 
         // ---------- Budget ----------
