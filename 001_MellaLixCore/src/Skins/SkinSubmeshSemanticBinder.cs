@@ -259,7 +259,8 @@ namespace MellaLix.Core.Skins
             }
 
             // Works on a copy and assigns the array once, and only when something changed. Slots
-            // are matched by SlotIndex alone, not by renderer name.
+            // are matched by SlotIndex, and slots named for another renderer are skipped.
+            string targetRendererName = renderer.gameObject.name;
             Material[] updated = (Material[])currentMaterials.Clone();
             int overridesApplied = 0;
 
@@ -268,6 +269,12 @@ namespace MellaLix.Core.Skins
                 var slot = plan.Slots[i];
                 // Slots whose index is outside this renderer's array are skipped.
                 if (slot.SlotIndex < 0 || slot.SlotIndex >= updated.Length)
+                {
+                    continue;
+                }
+
+                if (!string.IsNullOrEmpty(slot.RendererName) &&
+                    !string.Equals(slot.RendererName, targetRendererName, StringComparison.Ordinal))
                 {
                     continue;
                 }
