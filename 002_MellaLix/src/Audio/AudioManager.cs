@@ -49,6 +49,7 @@ namespace MellaLix.Audio
 
         private bool   _arenaSeamlessScheduled;
         private double _arenaLoopScheduledDspTime;
+        private bool   _arenaMusicPausedByVolume;
         
         private AudioSource _voiceSource;
         private AudioSource _bossVoiceSource;
@@ -392,7 +393,7 @@ namespace MellaLix.Audio
                         _arenaLoopSource.Play();
                     }
                 }
-                else if (_arenaMusicPlaylist.Count > 0 && _arenaMusicSource != null && !_arenaMusicSource.isPlaying)
+                else if (_arenaMusicPlaylist.Count > 0 && _arenaMusicSource != null && !_arenaMusicSource.isPlaying && !_arenaMusicPausedByVolume)
                 {
                     StartNextArenaMusicTrack();
                 }
@@ -513,6 +514,7 @@ namespace MellaLix.Audio
             _arenaMusicSource.clip = _arenaMusicPlaylist[_musicIndex % _arenaMusicPlaylist.Count];
             _arenaMusicIndexAdvance();
             _arenaMusicSource.loop = _arenaMusicPlaylist.Count == 1;
+            _arenaMusicPausedByVolume = false;
             _arenaMusicSource.Play();
             UpdateMusicAndVoiceVolumes();
         }
@@ -1011,11 +1013,13 @@ namespace MellaLix.Audio
                     if (_arenaMusicSource.isPlaying)
                     {
                         _arenaMusicSource.Pause();
+                        _arenaMusicPausedByVolume = true;
                     }
                 }
                 else if (_arenaMusicSource.clip != null && !_arenaMusicSource.isPlaying)
                 {
                     _arenaMusicSource.UnPause();
+                    _arenaMusicPausedByVolume = false;
                 }
             }
 
