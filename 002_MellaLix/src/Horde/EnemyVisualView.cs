@@ -1081,7 +1081,7 @@ namespace MellaLix.Horde
             {
                 mapData.SampleGroundGeometry(unitXZ, 1.85f, out surfaceY, out normal, out altitude, out allGrounded);
             }
-            if (Vector3.Angle(Vector3.up, normal) < 1f)
+            if (Vector3.Angle(Vector3.up, normal) < 1f && unitWorldPos.y - groundY < 0.08f)
             {
                 _baseFissure.transform.localPosition = new Vector3(0f, 0.028f, 0f);
                 _baseFissure.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
