@@ -18,6 +18,7 @@ namespace MellaLix.Persistence
     {
         private static SettingsData _settings;
         private static PlayerStatsData _stats;
+        private static bool _statsLoadFailed;
 
         public static string SettingsPath => GameSavePaths.GetSaveFilePath("settings.json");
         public static string StatsPath => GameSavePaths.GetSaveFilePath("stats.json");
@@ -32,6 +33,7 @@ namespace MellaLix.Persistence
             // after each play-mode start.
             _settings = null;
             _stats = null;
+            _statsLoadFailed = false;
             _cachedCursorTex = null;
             _lastRequestedResW = -1;
             _lastRequestedResH = -1;
@@ -92,9 +94,10 @@ namespace MellaLix.Persistence
             string json = "";
             try
             {
+                _statsLoadFailed = false;
                 if (File.Exists(StatsPath)) json = File.ReadAllText(StatsPath);
             }
-            catch { }
+            catch { _statsLoadFailed = true; }
             _stats = PlayerStatsData.FromJsonOrDefault(json);
         }
 
@@ -579,8 +582,10 @@ namespace MellaLix.Persistence
             // Stats loads from disk first if needed, so the run is added to saved totals. After
             // this _stats holds the loaded object. The run is recorded in memory even in batch
             // mode.
+            if (_statsLoadFailed) LoadStats();
             Stats.RecordRun(waveReached, kills, duration);
             if (Application.isBatchMode) return; // 배치 CI 기본 실행은 stats.json 디스크 오염 방지
+            if (_statsLoadFailed) return;
             try
             {
                 GameSavePaths.EnsureDirectoryExists(StatsPath);

@@ -40,6 +40,17 @@ namespace MellaLix.Tests.Game
             Assert.Equal(2, SettingsRuntime.Stats.TotalRuns);
             Assert.Equal(7, SettingsRuntime.Stats.BestWave);
             Assert.Equal(50, SettingsRuntime.Stats.TotalKills);
+
+            // A stats file that can't be read once (here locked by another writer) is read again
+            // before the next run is saved, so the saved totals are kept.
+            TestHost.BootEmpty(freshHome: false);
+            using (new FileStream(SettingsRuntime.StatsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.Equal(0, SettingsRuntime.Stats.TotalRuns);
+            }
+            SettingsRuntime.RecordRunAndSave(3, 5, 50f);
+            TestHost.BootEmpty(freshHome: false);
+            Assert.Equal(3, SettingsRuntime.Stats.TotalRuns);
         }
 
         [Fact]
