@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using MellaLix.Core;
 using MellaLix.Core.Skins;
@@ -227,12 +228,18 @@ namespace MellaLix.Player
             _submeshPlan = precomputedPlan ?? plan;
             if (_submeshPlan != null)
             {
-                _bodyMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.Body);
-                _shadowMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.Shadow);
-                _eyeMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.EyeActive);
-                _ultMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.UltForm);
-                _fxOverlayMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.SkinFxOverlay);
-                _recallPropMatIndices = _submeshPlan.GetSlotIndicesForRole(SkinSubmeshRole.RecallProp);
+                // A merged plan numbers each renderer's slots from 0, so only the slots named for
+                // the skinned renderer are used on it.
+                string skinnedName = _skinnedRenderer != null ? _skinnedRenderer.gameObject.name : null;
+                int[] OwnSlots(SkinSubmeshRole role) => _submeshPlan.Slots
+                    .Where(s => s.IsKnown && s.Role == role && (string.IsNullOrEmpty(s.RendererName) || s.RendererName == skinnedName))
+                    .Select(s => s.SlotIndex).ToArray();
+                _bodyMatIndices = OwnSlots(SkinSubmeshRole.Body);
+                _shadowMatIndices = OwnSlots(SkinSubmeshRole.Shadow);
+                _eyeMatIndices = OwnSlots(SkinSubmeshRole.EyeActive);
+                _ultMatIndices = OwnSlots(SkinSubmeshRole.UltForm);
+                _fxOverlayMatIndices = OwnSlots(SkinSubmeshRole.SkinFxOverlay);
+                _recallPropMatIndices = OwnSlots(SkinSubmeshRole.RecallProp);
                 if (_submeshPlan.HasUnknowns)
                 {
                     Debug.LogWarning(_submeshPlan.FormatDiagnosticSummary("VexAnimationDriver:" + name));
@@ -808,8 +815,10 @@ namespace MellaLix.Player
             {
                 return;
             }
-            // With no Spawn clip the driver goes straight to idle. UpdateLocomotion still returns
-            // early while an earlier action lock is active.
+            // With no Spawn clip the driver goes straight to idle. The lock and loop claim are
+            // cleared first so a death hold does not keep locomotion off.
+            _actionLockUntil = 0f;
+            _currentLoop = "";
             UpdateLocomotion(0f, false);
         }
 
@@ -1089,7 +1098,7 @@ namespace MellaLix.Player
         {
             _isDead = true;
             // A lock of float.MaxValue means UpdateLocomotion never replaces the death pose.
-            // StartMenuIdle clears it, and so does a Spawn clip that plays.
+            // StartMenuIdle clears it, and so does PlaySpawn.
             _actionLockUntil = float.MaxValue;
             EnsureAnimationRef();
             if (_legacyAnimation != null)
