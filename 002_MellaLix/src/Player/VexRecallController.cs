@@ -59,6 +59,7 @@ namespace MellaLix.Player
         private MaterialPropertyBlock _beamMpb;
 
         private bool _initialized;
+        private bool _showcasePreview;
 
         // Resolved at bind time so material-sync during recall stay on-theme
         private MellaLix.VFX.SkinVfxThemeSnapshot _activeTheme
@@ -396,6 +397,7 @@ namespace MellaLix.Player
             // run, which lets OnDisable call this while Idle just to hide a prop.
             bool wasActive = _state != RecallState.Idle;
             _state = RecallState.Idle;
+            _showcasePreview = false;
             _channelElapsed = 0f;
             _winddownRemaining = 0f;
             _sparkEmitAccum = 0f;
@@ -457,6 +459,7 @@ namespace MellaLix.Player
             // State is Winddown before OnRecallCompleted fires, so listeners see IsRecalling false
             // and IsActive true.
             _state = RecallState.Winddown;
+            _showcasePreview = false;
 
             // Without a pool the completion bursts are skipped, but the state change above still
             // happens.
@@ -525,6 +528,7 @@ namespace MellaLix.Player
             _channelElapsed = _channelDuration * clampedProgress;
             // Set to Channeling so IsRecalling and ChannelNormalized report the preview fraction.
             _state = RecallState.Channeling;
+            _showcasePreview = true;
 
             if (_anim != null)
             {
@@ -627,7 +631,7 @@ namespace MellaLix.Player
 
         private void Update()
         {
-            if (_state == RecallState.Idle)
+            if (_state == RecallState.Idle || _showcasePreview)
             {
                 return;
             }
