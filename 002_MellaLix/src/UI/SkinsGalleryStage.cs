@@ -126,8 +126,8 @@ namespace MellaLix.UI
             // A camera with a lower depth renders earlier than cameras with a higher depth.
             _stageCamera.depth = -20f;
 
-            UniversalAdditionalCameraData urpData = camGo.GetComponent<UniversalAdditionalCameraData>() ??
-                                                  camGo.AddComponent<UniversalAdditionalCameraData>();
+            UniversalAdditionalCameraData urpData = camGo.GetComponent<UniversalAdditionalCameraData>();
+            if (urpData == null) urpData = camGo.AddComponent<UniversalAdditionalCameraData>();
             // Post-processing, URP antialiasing and shadows are off. The only smoothing is the
             // texture's MSAA.
             urpData.renderPostProcessing = false;
