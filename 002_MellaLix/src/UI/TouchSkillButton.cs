@@ -66,7 +66,7 @@ namespace MellaLix.UI
             if (!_pointerDown || eventData.pointerId != _activePointerId) return;
 
             _lastDelta = eventData.position - _downScreenPos;
-            if (IsHoldBasic)
+            if (IsHoldBasic && !IsDash)
             {
                 // Dead zone of 4px (16 is 4 squared): a delta of (3,3) has a squared length of 18
                 // and gives (0.707, 0.707), while (2,2) gives zero.
