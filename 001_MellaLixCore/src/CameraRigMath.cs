@@ -296,15 +296,15 @@ namespace MellaLix.Core
 
             // Player ride: keep the focus within a margin of the player, scaled from the
             // directional extents.
-            float playerSouthMargin = westExtentX * 0.58f;
+            float playerWestMargin = westExtentX * 0.58f;
             float playerEastMargin = eastExtentX * 0.58f;
-            float playerNorthMargin = southExtentZ * 0.58f;
-            float playerWestMargin = northExtentZ * 0.58f;
+            float playerSouthMargin = southExtentZ * 0.58f;
+            float playerNorthMargin = northExtentZ * 0.58f;
             // The player clamp runs last, so it overrides the bounds and diagonal steps. x may sit
             // up to 0.58 × east below and 0.58 × west above the player. z uses north below and
             // south above. Example: west 24 gives 13.92.
-            x = Mathf.Clamp(x, playerPos.x - playerEastMargin, playerPos.x + playerSouthMargin);
-            z = Mathf.Clamp(z, playerPos.y - playerWestMargin, playerPos.y + playerNorthMargin);
+            x = Mathf.Clamp(x, playerPos.x - playerEastMargin, playerPos.x + playerWestMargin);
+            z = Mathf.Clamp(z, playerPos.y - playerNorthMargin, playerPos.y + playerSouthMargin);
 
             return new Vector2(x, z);
         }

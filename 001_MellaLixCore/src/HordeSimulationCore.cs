@@ -123,9 +123,9 @@ namespace MellaLix.Core
             // _flowField stays null without a valid nav grid, and every user checks for null.
             if (_map != null && _map.NavGrid != null && _map.NavGrid.IsValid)
             {
-                // Smoothing is 2 for grids of resolution 128 and up, otherwise 1.
-                int smooth = _map.NavGrid.Resolution >= 128 ? 2 : 1;
-                _flowField = new RiftFlowField(_map.NavGrid, smooth);
+                // Downsample is 2 for grids of resolution 128 and up, otherwise 1.
+                int downsample = _map.NavGrid.Resolution >= 128 ? 2 : 1;
+                _flowField = new RiftFlowField(_map.NavGrid, downsample);
             }
         }
 
@@ -227,8 +227,8 @@ namespace MellaLix.Core
             float baseShieldMax = def.BaseShieldRatio > 0f ? e.MaxHp * def.BaseShieldRatio : 0f;
             // Shielded adds 45% of MaxHp on top of the archetype shield ratio. MaxHp already
             // includes the elite HP multiplier.
-            float slamBonusShield = elite == EliteModifier.Shielded ? e.MaxHp * 0.45f : 0f;
-            e.Shield = baseShieldMax + slamBonusShield;
+            float eliteBonusShield = elite == EliteModifier.Shielded ? e.MaxHp * 0.45f : 0f;
+            e.Shield = baseShieldMax + eliteBonusShield;
             e.DamageScale = dmgScale * (elite != EliteModifier.None ? 1.25f : 1f);
             // A half-second delay before the first attack can start.
             e.AttackCdRemaining = 0.5f;
@@ -250,10 +250,10 @@ namespace MellaLix.Core
             // Every third moving non-boss enemy that spawns far from the last flow goal starts in Roam; all others Hunt.
             bool tierIsBoss = def.IsBossTier;
             // Applies to every third id (id % 3 == 0) among moving, non-boss-tier definitions.
-            bool allowBossRoam = !tierIsBoss && def.MoveSpeed > 0.1f && (e.Id % 3 == 0);
+            bool allowRoam = !tierIsBoss && def.MoveSpeed > 0.1f && (e.Id % 3 == 0);
             // Excludes the 1e6 sentinel, so nothing seeds Roam before the first flow rebuild. The
             // 36-unit distance from the last goal is compared squared.
-            bool seedRoam = allowBossRoam && _flowField != null && _lastFlowGoal.x < 100000f &&
+            bool seedRoam = allowRoam && _flowField != null && _lastFlowGoal.x < 100000f &&
                             (e.Position - _lastFlowGoal).sqrMagnitude > 36f * 36f;
             e.MacroMode = seedRoam ? EnemyMacroMode.Roam : EnemyMacroMode.Hunt;
             e.PatrolTarget = seedRoam ? PickPatrolTarget(e.Position) : e.Position;
@@ -548,24 +548,24 @@ namespace MellaLix.Core
             if (payload.Knockback && e.Def.Steering != EnemySteeringStyle.StationaryBurrower)
             {
                 // Bosses only react to heavy knockback; mini-bosses and normal enemies scale by knockback resistance.
-                float kbResist;
-                // kbResist is the fraction of KnockbackForce that gets through, not a resistance.
+                float kbTransfer;
+                // kbTransfer is the fraction of KnockbackForce that gets through.
                 // Bosses get none unless the hit is heavy (0.55). A normal enemy with
                 // KnockbackResistance 0.5 gets 0.8 from a heavy hit and 0.5 from a light one.
                 if (e.Def.IsBoss)
-                    kbResist = payload.HeavyKnockback ? 0.55f : 0f;
+                    kbTransfer = payload.HeavyKnockback ? 0.55f : 0f;
                 else if (e.Def.IsMiniBoss)
-                    kbResist = payload.HeavyKnockback ? 0.85f : Mathf.Clamp(1f - e.Def.KnockbackResistance, 0.25f, 1f);
+                    kbTransfer = payload.HeavyKnockback ? 0.85f : Mathf.Clamp(1f - e.Def.KnockbackResistance, 0.25f, 1f);
                 else
-                    kbResist = payload.HeavyKnockback ? Mathf.Clamp(1f - e.Def.KnockbackResistance * 0.4f, 0.55f, 1f)
+                    kbTransfer = payload.HeavyKnockback ? Mathf.Clamp(1f - e.Def.KnockbackResistance * 0.4f, 0.55f, 1f)
                                                       : Mathf.Clamp01(1f - e.Def.KnockbackResistance);
-                if (kbResist > 0f)
+                if (kbTransfer > 0f)
                 {
                     Vector2 push = e.Position - payload.KnockbackOrigin;
                     push = push.sqrMagnitude > 0.001f ? push.normalized : Vector2.right;
                     // Velocity is added, not set, so several hits in one frame stack. Step decays
                     // it and turns high speeds into wall slams.
-                    e.KnockbackVel += push * (payload.KnockbackForce * kbResist);
+                    e.KnockbackVel += push * (payload.KnockbackForce * kbTransfer);
                     e.LastHitDir = push;
                 }
             }
@@ -632,7 +632,7 @@ namespace MellaLix.Core
                     // The chain-dread flag and cap are read once per batch and then reset. The
                     // slams below pass ChainDreadActive = false, so their own kills never start
                     // another round of slams.
-                    bool killedFeared = _pendingChainDread;
+                    bool chainDreadActive = _pendingChainDread;
                     // 220 is the fallback cap when no payload raised one. Example: a feared kill
                     // with MaxHp 500 slams for min(120, 220) = 120, while MaxHp 2000 gives
                     // min(480, 220) = 220.
@@ -658,7 +658,7 @@ namespace MellaLix.Core
                         // Removed from _byId at once, so every lookup in the rest of this batch
                         // treats the agent as gone. It stays in _active until the sweep below.
                         _byId.Remove(e.Id);
-                        if (killedFeared && wasFear) chainDreadSlams.Add((e.Position, Mathf.Min(e.MaxHp * 0.24f, cap)));
+                        if (chainDreadActive && wasFear) chainDreadSlams.Add((e.Position, Mathf.Min(e.MaxHp * 0.24f, cap)));
                         if (e.Def.SplitOnDeathCount > 0)
                         {
                             splitSpawns.Add(new PendingSplitSpawn
@@ -995,11 +995,11 @@ namespace MellaLix.Core
                         bool canAttackReliable = _map == null || _map.HasLineOfSight(e.Position, playerPos);
 
                         // Ranged kiters that are too close back off instead of attacking.
-                        bool suppressKiteForFear = (e.Def.Steering == EnemySteeringStyle.RangedKite && distToPlayer < 6f) && canAttackReliable;
+                        bool kiterTooClose = (e.Def.Steering == EnemySteeringStyle.RangedKite && distToPlayer < 6f) && canAttackReliable;
                         bool isRoaming = e.MacroMode == EnemyMacroMode.Roam;
 
                         // Only Hunt mode attacks; Roam must convert first.
-                        if (e.MacroMode == EnemyMacroMode.Hunt && !suppressKiteForFear && canAttackReliable && distToPlayer <= e.Def.AttackRange && e.AttackCdRemaining <= 0f)
+                        if (e.MacroMode == EnemyMacroMode.Hunt && !kiterTooClose && canAttackReliable && distToPlayer <= e.Def.AttackRange && e.AttackCdRemaining <= 0f)
                         {
                             BeginEnemyAttack(e, playerPos, playerVel);
                         }
@@ -1051,7 +1051,7 @@ namespace MellaLix.Core
                                 else
                                 {
                                     desired = ComputeTacticalSurroundDir(e, playerPos, dirToPlayer, distToPlayer);
-                                    moveFactor = suppressKiteForFear ? 0.78f : 1f;
+                                    moveFactor = kiterTooClose ? 0.78f : 1f;
                                 }
                             }
 
@@ -1104,8 +1104,8 @@ namespace MellaLix.Core
                         // Stun is 0.35, 0.5 or 0.65 s for boss, mini-boss and normal, plus
                         // WallSlamBonusStunSeconds. Max keeps a longer stun that is already
                         // running.
-                        float base2 = e.Def.IsBoss ? 0.35f : (e.Def.IsMiniBoss ? 0.5f : 0.65f);
-                        e.StunRemaining = Mathf.Max(e.StunRemaining, base2 + WallSlamBonusStunSeconds);
+                        float stunBase = e.Def.IsBoss ? 0.35f : (e.Def.IsMiniBoss ? 0.5f : 0.65f);
+                        e.StunRemaining = Mathf.Max(e.StunRemaining, stunBase + WallSlamBonusStunSeconds);
                         e.WindupRemaining = 0f;
                         CancelActiveAction(e);
                         e.KnockbackVel = clampNormal * 4.5f;
@@ -1286,13 +1286,13 @@ namespace MellaLix.Core
                             e.Position = _map != null ? _map.ClampAndResolveObstacles(e.ActionTargetPos, e.Def.Radius) : e.ActionTargetPos;
                             e.ActionState = EnemyActionState.None;
                             e.LeapProgress = 0f;
-                            float l2Radius = 3.2f;
+                            float landingRadius = 3.2f;
                             // The attack event and the direct hit below carry the same effect.
-                            EmitAttackEvent(e, e.ActiveActionKind, e.Position, e.Position, e.ActionDir, atkDmg * 1.1f, l2Radius, 0f, 0f, 0f,
+                            EmitAttackEvent(e, e.ActiveActionKind, e.Position, e.Position, e.ActionDir, atkDmg * 1.1f, landingRadius, 0f, 0f, 0f,
                                 new PlayerHitEffect { Damage = atkDmg * 1.1f, CanTriggerPerfectDash = true, CcKind = PlayerCcKind.Slow, CcDuration = 1.2f, SlowFactor = 0.3f });
 
                             Vector2 diff = playerPos - e.Position;
-                            if (diff.sqrMagnitude <= l2Radius * l2Radius && (_map == null || _map.HasLineOfSight(e.Position, playerPos)))
+                            if (diff.sqrMagnitude <= landingRadius * landingRadius && (_map == null || _map.HasLineOfSight(e.Position, playerPos)))
                             {
                                 OnDirectPlayerHit?.Invoke(new PlayerHitEffect { Damage = atkDmg * 1.1f, CanTriggerPerfectDash = true, CcKind = PlayerCcKind.Slow, CcDuration = 1.2f, SlowFactor = 0.3f });
                             }

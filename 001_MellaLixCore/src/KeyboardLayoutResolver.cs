@@ -223,8 +223,7 @@ namespace MellaLix.Core
                 // = fr" is not matched. Surrounding quotes are stripped: XKBLAYOUT="fr" gives fr.
                 if (line.StartsWith(key + "=", StringComparison.OrdinalIgnoreCase))
                 {
-                    string v = line.Substring(key.Length + 1).Trim().Trim('"', '\'');
-                    return v;
+                    return line.Substring(key.Length + 1).Trim().Trim('"', '\'');
                 }
             }
 

@@ -14,10 +14,9 @@ namespace MellaLix.Core
         /// </summary>
         public static AntiAliasingOption[] GetSupportedAntiAliasingOptions(in GraphicsHardwareProbe probe)
         {
-            List<AntiAliasingOption> options = new List<AntiAliasingOption>(7);
-            options.Add(AntiAliasingOption.Off);
-            options.Add(AntiAliasingOption.Fxaa);
-            List<AntiAliasingOption> result = options;
+            List<AntiAliasingOption> result = new List<AntiAliasingOption>(7);
+            result.Add(AntiAliasingOption.Off);
+            result.Add(AntiAliasingOption.Fxaa);
 
             if (probe.IsMobile)
             {

@@ -48,7 +48,7 @@ namespace MellaLix.Core
         /// Four zero vectors, so shaders reading the local light arrays see no lights after a
         /// reset.
         /// </summary>
-        private static readonly Vector4[] ZeroLightArray = new Vector4[4];
+        private static readonly Vector4[] ZeroLightArray = new Vector4[LocalLightSlotCount];
 
         public float CurrentTimeOfDay01 { get; private set; }
         public float TargetTimeOfDay01 { get; private set; }

@@ -246,14 +246,14 @@ namespace MellaLix.Core
 
             // The flow pass covers only the square bounding the Dijkstra circle plus one cell;
             // everything outside keeps the zero flow cleared above.
-            int flowReach = Mathf.Max(0, startX - radiusCells - 1);
-            int flowReachEnd = Mathf.Min(_size - 1, startX + radiusCells + 1);
+            int flowX = Mathf.Max(0, startX - radiusCells - 1);
+            int flowXEnd = Mathf.Min(_size - 1, startX + radiusCells + 1);
             int flowZ = Mathf.Max(0, startZ - radiusCells - 1);
             int flowZEnd = Mathf.Min(_size - 1, startZ + radiusCells + 1);
 
             for (int gz = flowZ; gz <= flowZEnd; gz++)
             {
-                for (int gx = flowReach; gx <= flowReachEnd; gx++)
+                for (int gx = flowX; gx <= flowXEnd; gx++)
                 {
                     int i = gz * _size + gx;
                     int cHere = _cost[i];

@@ -100,7 +100,7 @@ namespace MellaLix.Core
             {
                 for (int gx = 0; gx < _size; gx++)
                 {
-                    int walkCount = 0;
+                    int opaqueCount = 0;
                     int brushCount = 0;
                     byte brushVal = 0;
                     int x0 = gx * ds;
@@ -112,7 +112,7 @@ namespace MellaLix.Core
                             int ni = (z0 + dzz) * nav + (x0 + dxx);
                             // Counts texels that are not walkable; a block with at least denseMin
                             // of them becomes opaque.
-                            if (_source.Walkable[ni] == 0) walkCount++;
+                            if (_source.Walkable[ni] == 0) opaqueCount++;
                             if (hasBrush && _source.BrushId[ni] != 0)
                             {
                                 brushCount++;
@@ -123,7 +123,7 @@ namespace MellaLix.Core
                     }
 
                     int i = gz * _size + gx;
-                    _opaque[i] = (byte)(walkCount >= denseMin ? 1 : 0);
+                    _opaque[i] = (byte)(opaqueCount >= denseMin ? 1 : 0);
                     _brush[i] = brushCount >= denseMin ? brushVal : (byte)0;
                 }
             }
@@ -384,7 +384,7 @@ namespace MellaLix.Core
             _brushDist[idx] = nextStep;
             // Brush interior is drawn but never marked visible, so IsWorldPosVisible still rejects
             // it.
-            _visualNow[idx] = 255;
+            _visualNow[idx] = (byte)VisibleAlpha;
             _explored[idx] = 1;
         }
 
@@ -488,8 +488,8 @@ namespace MellaLix.Core
 
                 // Rays pass through unbrushed cells and the viewer's own brush, but stop at any
                 // other brush.
-                byte minimapBrush = _brush[idx];
-                if (minimapBrush != 0 && minimapBrush != viewerBrush)
+                byte cellBrush = _brush[idx];
+                if (cellBrush != 0 && cellBrush != viewerBrush)
                     return false;
             }
             while (true);

@@ -82,7 +82,7 @@ namespace MellaLix.Core {
             // Arena radii of 1 or less fall back to 18.
             float R = input.ArenaRadius > 1f ? input.ArenaRadius : 18f;
             Vector2 rel = input.VexPos - input.ArenaCenter;
-            float chebyshev = rel.magnitude;
+            float centerDist = rel.magnitude;
 
             // Movement stops within 0.5 units of the orbit point. Aim then stays at its default.
             if (!input.HasNearestEnemy) {
@@ -116,12 +116,12 @@ namespace MellaLix.Core {
             // Branch order matters. Outside the arena it returns to center. Under 4.5 units it
             // backs off, also pulling inward past 55% of the radius. Beyond 11 units it closes in.
             // Otherwise it mostly strafes, holding the 4.5 to 11 unit band.
-            if (chebyshev > R) {
-                move = (-rel / Mathf.Max(0.01f, chebyshev)) * 0.85f + lateral * (strafe * 0.35f);
+            if (centerDist > R) {
+                move = (-rel / Mathf.Max(0.01f, centerDist)) * 0.85f + lateral * (strafe * 0.35f);
             } else if (dist < 4.5f) {
                 move = (-towardEnemy) * 0.82f + lateral * (strafe * 0.52f);
-                if (chebyshev > R * 0.55f) {
-                    move += (-rel / chebyshev) * 0.45f;
+                if (centerDist > R * 0.55f) {
+                    move += (-rel / centerDist) * 0.45f;
                 }
             } else if (dist > 11f) {
                 move = towardEnemy * 0.88f + lateral * (strafe * 0.3f);
@@ -138,8 +138,8 @@ namespace MellaLix.Core {
                 if (flank) {
                     d.WantDash = true;
                     Vector2 dashDir = -towardEnemy;
-                    if (chebyshev > R * 0.65f) {
-                        dashDir = (dashDir + (-rel / chebyshev)).normalized;
+                    if (centerDist > R * 0.65f) {
+                        dashDir = (dashDir + (-rel / centerDist)).normalized;
                     }
                     if (dashDir.sqrMagnitude > 0.001f) {
                         d.MoveDir = dashDir.normalized;

@@ -111,11 +111,11 @@ namespace MellaLix.Core
                 // it is 0.5, and above 85% HP it is 0. Max(1, MaxHp) avoids dividing by zero.
                 if (Augments.RecklessFrenzyStacks <= 0) return 1f;
                 float lowFrac = CurrentHp / Mathf.Max(1f, Stats.MaxHp);
-                float scarGate = Mathf.Clamp01((0.85f - lowFrac) / 0.6f); // 0–1 ramp as HP falls
+                float lowHpRamp = Mathf.Clamp01((0.85f - lowFrac) / 0.6f); // 0–1 ramp as HP falls
                 // One stack uses DashStrikeWindowDuration (0.18) as its bonus, so changing that
                 // constant changes this too.
                 float maxBonus = Augments.RecklessFrenzyStacks == 1 ? DashStrikeWindowDuration : 0.3f;
-                return 1f + scarGate * maxBonus; // до 1.18 или 1.30
+                return 1f + lowHpRamp * maxBonus; // до 1.18 или 1.30
             }
         }
 
@@ -309,7 +309,7 @@ namespace MellaLix.Core
             if (IsDead || IsBlastLeaping || IsRDiving || IsHardCrowdControlled)
                 return false;
 
-            bool dashStrikeSlowedThis = false;
+            bool dashStrikeThis = false;
             if (IsDashing)
             {
                 float dashProgress = _dashElapsed / DashDuration;
@@ -325,21 +325,21 @@ namespace MellaLix.Core
                 _dashRemaining = 0f;
                 _dashStrikeUsedThisDash = true;
                 _dashStrikeWindowRemaining = 0f;
-                dashStrikeSlowedThis = true;
+                dashStrikeThis = true;
             }
             else if (IsInWindup || _basicRecoveryTimer > 0f) { return false; }
             else if (!_dashStrikeUsedThisDash && _dashStrikeWindowRemaining > 0f)
             {
                 _dashStrikeUsedThisDash = true;
                 _dashStrikeWindowRemaining = 0f;
-                dashStrikeSlowedThis = true;
+                dashStrikeThis = true;
             }
 
             var dir = aimDir.sqrMagnitude > 0.001f ? aimDir.normalized : Vector2.right;
             // An empowered attack always becomes a cleave. Overcharged Cleave also turns the third
             // combo hit into one, but not when that hit is a dash strike. Starting any basic
             // attack spends the empowered state.
-            var cleaveThis = HasEmpoweredPassiveAttack || (!dashStrikeSlowedThis && Augments.OverchargedCleave && _comboIndex == 2);
+            var cleaveThis = HasEmpoweredPassiveAttack || (!dashStrikeThis && Augments.OverchargedCleave && _comboIndex == 2);
             HasEmpoweredPassiveAttack = false;
             float globalMult = 1f;
 
@@ -360,15 +360,15 @@ namespace MellaLix.Core
 
 
             // ---- Удар от дърпане: бонус към урона ----
-            float speedMult = 1f;
-            if (dashStrikeSlowedThis)
+            float dashStrikeDamageMult = 1f;
+            if (dashStrikeThis)
             {
-                speedMult += (Augments.DashRank - 1) * 0.12f;
+                dashStrikeDamageMult += (Augments.DashRank - 1) * 0.12f;
                 // One Slipstream stack adds DashStrikeWindowDuration (0.18) here as well.
-                speedMult += Augments.SlipstreamBlinkStacks switch { 1 => DashStrikeWindowDuration, 2 => 0.32f, >= 3 => 0.45f, _ => 0f };
+                dashStrikeDamageMult += Augments.SlipstreamBlinkStacks switch { 1 => DashStrikeWindowDuration, 2 => 0.32f, >= 3 => 0.45f, _ => 0f };
             }
 
-            bool panicStacksThis = !cleaveThis && !dashStrikeSlowedThis
+            bool overdriveCrescentThis = !cleaveThis && !dashStrikeThis
                 && Massacre.CurrentTier >= 3 && _comboIndex == 2;
 
             // Damage scales with the caster's current AbilityPower.
@@ -378,17 +378,17 @@ namespace MellaLix.Core
             // tempo and global multipliers.
             float dmg = cleaveThis
                 ? (42f + ap * 0.44f) * (Augments.OverchargedCleave ? 1.24f : 1f)
-                : dashStrikeSlowedThis
-                    ? (32f + ap * 0.35f) * speedMult
-                    : panicStacksThis ? (28f + ap * 0.3f) * 1.2f
+                : dashStrikeThis
+                    ? (32f + ap * 0.35f) * dashStrikeDamageMult
+                    : overdriveCrescentThis ? (28f + ap * 0.3f) * 1.2f
                         : (_comboIndex == 2 ? 28f + ap * 0.3f : 19f + ap * 0.22f);
             float radiusCleave = cleaveThis && Augments.OverchargedCleave ? 1.20f : 1f;
             float basicRadius = cleaveThis ? 4.4f * EffectiveAreaMult * radiusCleave
-                : dashStrikeSlowedThis ? 4.0f * EffectiveAreaMult
-                : panicStacksThis ? (2.5f * EffectiveAreaMult)
+                : dashStrikeThis ? 4.0f * EffectiveAreaMult
+                : overdriveCrescentThis ? (2.5f * EffectiveAreaMult)
                     : 1.15f;
             // Shadow Volley — the third combo hit (not a dash strike) also fires extra bolts.
-            bool shadowVolleyThis = Augments.ShadowVolley && _comboIndex == 2 && !dashStrikeSlowedThis;
+            bool shadowVolleyThis = Augments.ShadowVolley && _comboIndex == 2 && !dashStrikeThis;
             // Shadow Volley can coincide with a cleave on the third hit. Its bolts always use the
             // third-hit base, 28 + 0.3·AP.
             float shadowBoltDmg = shadowVolleyThis
@@ -399,10 +399,10 @@ namespace MellaLix.Core
             {
             ComboIndex = _comboIndex,
             Direction = dir,
-            AppliesGloom = _comboIndex == 2 || cleaveThis || dashStrikeSlowedThis,
+            AppliesGloom = _comboIndex == 2 || cleaveThis || dashStrikeThis,
             IsEmpoweredPassiveCleave = cleaveThis,
-            IsDashStrike = dashStrikeSlowedThis,
-            IsOverdriveCrescent = panicStacksThis,
+            IsDashStrike = dashStrikeThis,
+            IsOverdriveCrescent = overdriveCrescentThis,
                 TriggersShadowVolley = shadowVolleyThis,
                 ShadowVolleyBoltDamage = shadowBoltDmg,
                 Damage = dmg * globalMult * EffectiveGlobalDamageMult,
@@ -414,8 +414,8 @@ namespace MellaLix.Core
             // and 0.26/0.6 ≈ 0.43 s. At attack speed 1.0 they are 0.1 s and 0.26 s, and a dash
             // strike uses 0.06 s and 0.22 s.
             float attackSpeed = Mathf.Max(0.6f, Stats.AttackSpeed);
-            _windupRemaining = ((dashStrikeSlowedThis ? 0.06f : 0.1f)) / attackSpeed;
-            _basicRecoveryTimer = ((dashStrikeSlowedThis ? 0.22f : 0.26f)) / attackSpeed;
+            _windupRemaining = ((dashStrikeThis ? 0.06f : 0.1f)) / attackSpeed;
+            _basicRecoveryTimer = ((dashStrikeThis ? 0.22f : 0.26f)) / attackSpeed;
             // The combo advances on every started attack, dash strikes and cleaves included. Index
             // 2 is the third hit. The 1 s timer returns it to 0 after idling.
             _comboIndex = (_comboIndex + 1) % 3;
