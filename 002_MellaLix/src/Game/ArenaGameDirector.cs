@@ -67,7 +67,7 @@ namespace MellaLix.Game
         private float _hitstopCooldownRemaining;
         private readonly System.Random _rng = new System.Random();
 
-        // Passive passive timers
+        // Passive timers
         private float _ludenCooldown, _stormsurgeCooldown, _bansheeCooldown;
         private float _cosmicDriveRemaining;
         private bool _lichBanePrimed;
@@ -639,14 +639,14 @@ namespace MellaLix.Game
                 AudioManager.Instance?.PlaySfx("sfx_wall_slam", 0.95f);
             };
             Horde.Sim.OnEnemyShieldBroken += (brokenAgent) => {
-                var shatterConq = Player.Logic.Augments.ShatteringImpactStacks;
-                if (shatterConq <= 0) return;
+                var shatterStacks = Player.Logic.Augments.ShatteringImpactStacks;
+                if (shatterStacks <= 0) return;
                 float gy = _mapData != null ? _mapData.SampleHeight(brokenAgent.Position) : 0f;
                 _vfx.PlayVfx(VfxKind.WallSlam, new Vector3(brokenAgent.Position.x, gy, brokenAgent.Position.y), 1.3f);
                 // Shattering Impact damage is (50 + 0.35 × AP), × 1.45 from the second stack, ×
                 // the global damage multiplier. With 100 AP, 2 stacks and a multiplier of 1: 85 ×
                 // 1.45 = 123.25. The 3.5 radius is not scaled by the area multiplier.
-                Horde.Sim.DamageInRadius(brokenAgent.Position, 3.5f, new DamagePayload { Damage = (50f + Player.Stats.AbilityPower * 0.35f) * (shatterConq == 1 ? 1f : 1.45f) * Player.Logic.EffectiveGlobalDamageMult, MagicPen = Player.Stats.MagicPen, IsSpell = true });
+                Horde.Sim.DamageInRadius(brokenAgent.Position, 3.5f, new DamagePayload { Damage = (50f + Player.Stats.AbilityPower * 0.35f) * (shatterStacks == 1 ? 1f : 1.45f) * Player.Logic.EffectiveGlobalDamageMult, MagicPen = Player.Stats.MagicPen, IsSpell = true });
             };
 
             Horde.Sim.OnEnemyDamaged += (res) => {
@@ -1230,13 +1230,12 @@ namespace MellaLix.Game
         private void ApplyLiveSettings(SettingsData s)
         {
             if (s == null) return;
-            // Quality tiers 0, 1 and 2 map to particle budgets of 70, 100 and 140 and render
-            // scales of 0.25, 0.55 and 0.8. Any other value, negative ones included, gets 180 and
-            // 1.0.
-            int particleBudget = s.VfxQuality switch { 0 => 70, 1 => 100, 2 => 140, _ => 180 };
-            float renderScale = s.VfxQuality switch { 0 => 0.25f, 1 => 0.55f, 2 => 0.8f, _ => 1.0f };
+            // Quality tiers 0, 1 and 2 map to enemy caps of 70, 100 and 140 and VFX budgets of
+            // 0.25, 0.55 and 0.8. Any other value, negative ones included, gets 180 and 1.0.
+            int enemyCap = s.VfxQuality switch { 0 => 70, 1 => 100, 2 => 140, _ => 180 };
+            float vfxBudget = s.VfxQuality switch { 0 => 0.25f, 1 => 0.55f, 2 => 0.8f, _ => 1.0f };
 
-            Horde?.SetQualityBudget(particleBudget, renderScale);
+            Horde?.SetQualityBudget(enemyCap, vfxBudget);
             _vfx?.ApplyVfxQuality(s.VfxQuality);
             _atmosphere?.ApplyQualityPreset(s.VfxQuality);
             _waterRipples?.ApplyVfxQuality(s.VfxQuality);

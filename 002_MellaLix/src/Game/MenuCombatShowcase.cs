@@ -605,7 +605,7 @@ namespace MellaLix.Game
             float nearestSq = float.MaxValue;
             Vector2 nearestPos = Vector2.zero;
             Vector2 centroid = Vector2.zero;
-            int within25 = 0;
+            int within5 = 0;
             int within14 = 0;
 
             for (int i = 0; i < agents.Count; i++)
@@ -622,7 +622,7 @@ namespace MellaLix.Game
                 }
 
                 if (sq <= 25f) // 5m
-                    within25++;
+                    within5++;
 
                 if (sq <= 196f) // 14m
                 {
@@ -640,7 +640,7 @@ namespace MellaLix.Game
                 NearestEnemyPos = nearestPos,
                 HasNearestEnemy = hasNearest,
                 DenseClusterCenter = within14 > 0 ? centroid / within14 : nearestPos,
-                EnemiesWithin5m = within25,
+                EnemiesWithin5m = within5,
                 EnemiesWithin14m = within14,
                 CanCastQ = _aiSpellCooldown <= 0f && logic.GetSpellCooldownRemaining(0) <= 0.01f,
                 CanCastW = _aiSpellCooldown <= 0f && logic.GetSpellCooldownRemaining(1) <= 0.01f,

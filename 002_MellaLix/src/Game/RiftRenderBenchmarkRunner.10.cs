@@ -399,7 +399,7 @@ namespace MellaLix.Game
                 Vector2 turretXZ = turret != null
                     ? new Vector2(turret.transform.position.x, turret.transform.position.z)
                     : new Vector2(-25.4f, -14.2f);
-                var normalShots = new (string name, Vector3 eye, float pitch, float yaw, float distance, float fov)[]
+                var normalShots = new (string name, Vector3 focus, float pitch, float yaw, float distance, float fov)[]
                 {
                     ("Shot5A_VexClose",
                         new Vector3(0f, playerY + 1.05f, 0f),
@@ -413,8 +413,8 @@ namespace MellaLix.Game
                 };
                 foreach (var shot in normalShots)
                 {
-                    ApplyFocusPointCamera(cam, shot.eye, shot.pitch, shot.yaw, shot.distance, shot.fov);
-                    if (fow != null) fow.ForceUpdateNow(new Vector2(shot.eye.x, shot.eye.z));
+                    ApplyFocusPointCamera(cam, shot.focus, shot.pitch, shot.yaw, shot.distance, shot.fov);
+                    if (fow != null) fow.ForceUpdateNow(new Vector2(shot.focus.x, shot.focus.z));
                     if (culler != null) culler.ForceRefresh();
                     for (int f = 0; f < 6; f++) yield return null;
                     yield return new WaitForEndOfFrame();

@@ -427,8 +427,8 @@ namespace MellaLix.Game
                 SyncGameplayEnemyViews(livePos, ref ctx);
                 // The camera is re-aimed every frame at the player's live position so the leap and
                 // trail stay in view.
-                var effCam = cam; var cb = new CameraBookmark { FocusXZ = livePos, PitchDeg = 46f, YawDeg = 15f, Distance = 17.5f, FovDeg = 38f };
-                ApplyBookmarkCamera(effCam, cb, mapData);
+                var cb = new CameraBookmark { FocusXZ = livePos, PitchDeg = 46f, YawDeg = 15f, Distance = 17.5f, FovDeg = 38f };
+                ApplyBookmarkCamera(cam, cb, mapData);
                 if (fow != null) fow.ForceUpdateNow(livePos);
                 yield return new WaitForEndOfFrame();
                 var nm = $"seq_C3_blast_leap_and_r2_trail/frame_{frame:D4}.png";

@@ -237,9 +237,9 @@ namespace MellaLix.Game
             ResetCaptureFow(vexJunglePos, false, ref ctx);
             ApplyCaptureAtmosphere(0.68f, RiftWeatherKind.Clear, 0f, vexJunglePos, ref ctx);
 
-            // Jungle river crossing is Y=0.65
-            float riverY = 0.65f;
-            PlaceCapturePlayer(vexJunglePos, 315f, false, riverY, 0, false, ref ctx);
+            // Doom fraction shown for this shot is 0.65
+            float doomFrac = 0.65f;
+            PlaceCapturePlayer(vexJunglePos, 315f, false, doomFrac, 0, false, ref ctx);
 
             var vexGo = director.Player.gameObject;
             PlayClipDeterministic(vexGo, "Run_Loop", 0.25f);
@@ -378,7 +378,7 @@ namespace MellaLix.Game
 
             // Spawned at the same point as baronPos in C2. It is passed as the focus while priming
             // this shot.
-            var bossGo = SpawnCaptureEnemy(EnemyArchetypeId.BossBaronNashor, new Vector2(-38.5f, 38.5f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
+            var bossAgent = SpawnCaptureEnemy(EnemyArchetypeId.BossBaronNashor, new Vector2(-38.5f, 38.5f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
 
             // Far enemies that should stay hidden in fog
             SpawnCaptureEnemy(EnemyArchetypeId.MeleeMinion, new Vector2(65f, 65f), Vector2.down, EliteModifier.None, 1f, -1f, 0f, ref ctx);
@@ -387,7 +387,7 @@ namespace MellaLix.Game
             ApplyFocusPointCamera(cam, new Vector3(0f, sampleY_steady, 0f), 56f, 15f, 22f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                SyncCaptureHud(Vector2.zero, bossGo, false, ref ctx);
+                SyncCaptureHud(Vector2.zero, bossAgent, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -407,14 +407,14 @@ namespace MellaLix.Game
             PlaceCapturePlayer(vexPos, 330f, false, 1f, 0, false, ref ctx);
             // The boss faces the actor. vexPos - baronPos is (5.5, -8), with length about 9.71, so
             // the facing is about (0.567, -0.824).
-            var baronGo = SpawnCaptureEnemy(EnemyArchetypeId.BossBaronNashor, baronPos, (vexPos - baronPos).normalized, EliteModifier.None, 0.74f, 1200f, 0f, ref ctx);
+            var baronAgent = SpawnCaptureEnemy(EnemyArchetypeId.BossBaronNashor, baronPos, (vexPos - baronPos).normalized, EliteModifier.None, 0.74f, 1200f, 0f, ref ctx);
             SpawnCaptureEnemy(EnemyArchetypeId.Lich, new Vector2(-30f, 35.5f), Vector2.down, EliteModifier.ArcaneAmplification, 0.8f, -1f, 0f, ref ctx);
             SpawnCaptureEnemy(EnemyArchetypeId.Fighter, new Vector2(-36.5f, 33.5f), Vector2.down, EliteModifier.None, 0.7f, -1f, 0f, ref ctx);
 
             ApplyFocusPointCamera(cam, new Vector3(-35.5f, SampleY(mapData, baronPos) + 1f, 34.5f), 52f, 15f, 22.5f, 38f);
             for (int f = 0; f < 10; f++)
             {
-                SyncCaptureHud(vexPos, baronGo, false, ref ctx);
+                SyncCaptureHud(vexPos, baronAgent, false, ref ctx);
                 yield return null;
             }
             yield return new WaitForEndOfFrame();
@@ -442,13 +442,13 @@ namespace MellaLix.Game
             capturedCount++;
 
             // Shot D1: D1_XRay_VexPartialOccluded
-            GameObject blueFountainGo = GameObject.Find("Turret_Blue_T1_Mid");
+            GameObject blueTurretGo = GameObject.Find("Turret_Blue_T1_Mid");
             // When the turret object is missing, a fixed position is used with its height sampled
             // from the map.
-            Vector3 bf = blueFountainGo != null
-                ? blueFountainGo.transform.position
+            Vector3 bf = blueTurretGo != null
+                ? blueTurretGo.transform.position
                 : new Vector3(-25.4f, SampleY(mapData, new Vector2(-25.4f, -14.2f)), -14.2f);
-            Vector2 blueSanctuaryPos = new Vector2(bf.x, bf.z);
+            Vector2 blueTurretPos = new Vector2(bf.x, bf.z);
 
             // Forward direction matching camera pitch 40 and yaw 22
             Quaternion camRot = Quaternion.Euler(40f, 22f, 0f);
@@ -463,8 +463,8 @@ namespace MellaLix.Game
             right.Normalize();
 
             UnityEngine.Random.InitState(7331);
-            ResetCaptureRun(blueSanctuaryPos, ref ctx);
-            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, blueSanctuaryPos, ref ctx);
+            ResetCaptureRun(blueTurretPos, ref ctx);
+            ApplyCaptureAtmosphere(0.42f, RiftWeatherKind.Clear, 0f, blueTurretPos, ref ctx);
 
             // With yaw 22 the flattened forward is about (0.375, 0, 0.927) and right about (0.927,
             // 0, -0.375), so the actor lands about 1.88 in X and 1.67 in Z from bf. The Y of

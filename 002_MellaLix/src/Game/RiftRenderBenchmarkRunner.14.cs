@@ -321,7 +321,7 @@ namespace MellaLix.Game
                 Vector3 dragonFocus = new Vector3(35.8f, dragonY + 1f, -43.5f);
                 Vector3 baronFocus = new Vector3(-37.2f, baronY + 0.8f, 44f);
 
-                (string Id, string Weather, float TimeOfDay, RiftWeatherKind Kind, float Strength, Vector3 Focus, float Distance, float Yaw, float Pitch, float Fov, bool ShowHud)[] shots =
+                (string Id, string Weather, float TimeOfDay, RiftWeatherKind Kind, float Strength, Vector3 Focus, float Pitch, float Yaw, float Distance, float Fov, bool ShowHud)[] shots =
                 {
                     ("S01_MidLane_BothRivers_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, new Vector3(6f, centerY + 0.5f, 5.5f), 28f, 38f, 15.8f, 40f, false),
                     ("S02_MidSE_Cascade_Close_Day", "Day", 0.42f, RiftWeatherKind.Clear, 0f, cascadeFocus, 36f, 42f, 14.2f, 38f, false),
@@ -455,7 +455,7 @@ namespace MellaLix.Game
                         atmo.ForcePreview(shot.TimeOfDay, shot.Kind, shot.Strength, 0f, true);
                     }
 
-                    ApplyFocusPointCamera(cam, shot.Focus, shot.Distance, shot.Yaw, shot.Pitch, shot.Fov);
+                    ApplyFocusPointCamera(cam, shot.Focus, shot.Pitch, shot.Yaw, shot.Distance, shot.Fov);
 
                     int activeLocalLights = 0;
                     // activeLocalLights stays 0 when either system is missing, and that 0 goes

@@ -77,7 +77,7 @@ namespace MellaLix.Game
 
             // ═══ C03 — Vex against the terrain brush, with two enemies nearby ═══
             var terrainPos = new Vector2(-10.2f, 10.6f);
-            float terrainRep = SampleY(mapData, terrainPos);
+            float terrainY = SampleY(mapData, terrainPos);
             StagePlayer(terrainPos, 155f, "Idle_Loop", 0.35f, false, false);
             StageEnemies(new (EnemyArchetypeId, Vector2, float, bool)[]
             {
@@ -85,7 +85,7 @@ namespace MellaLix.Game
                 (EnemyArchetypeId.Cultist, new Vector2(-8f, 12f), 205f, false),
             });
             yield return StartCoroutine(CaptureShowcaseShot("C03_Vex_VsTerrainBrush",
-                new Vector3(terrainPos.x, terrainRep + 0.65f, terrainPos.y), 46f, 18f, 13.5f, 36f, false, true));
+                new Vector3(terrainPos.x, terrainY + 0.65f, terrainPos.y), 46f, 18f, 13.5f, 36f, false, true));
 
             // ═══ C04 — Minions showcase ═══
             StagePlayer(new Vector2(-3.4f, -1.2f), 120f, "Idle_Loop", 0.35f, false, false);
@@ -168,10 +168,10 @@ namespace MellaLix.Game
                 : new Vector3(-25.4f, SampleY(mapData, new Vector2(-25.4f, -14.2f)), -14.2f);
             // The hero stands just off the turret base; a base at (-25.4, -14.2) gives (-24.2,
             // -11.6).
-            var occRep = new Vector2(turretBase.x + 1.2f, turretBase.z + 2.6f);
-            StagePlayer(occRep, 185f, "Idle_Loop", 0.35f, false, false);
+            var occludedPos = new Vector2(turretBase.x + 1.2f, turretBase.z + 2.6f);
+            StagePlayer(occludedPos, 185f, "Idle_Loop", 0.35f, false, false);
             // Reveals fog around the hero's new spot rather than the origin.
-            if (fow != null) fow.ForceUpdateNow(occRep);
+            if (fow != null) fow.ForceUpdateNow(occludedPos);
             yield return StartCoroutine(CaptureShowcaseShot("C07_Vex_OccludedXRay_Stencil4",
                 new Vector3(turretBase.x, turretBase.y + 1.8f, turretBase.z), 48f, 18f, 14.5f, 36f, false, false));
 

@@ -139,7 +139,7 @@ namespace MellaLix.Game
             Vector2 testAnchor = new Vector2(0f, 0f);
             director.Player.transform.position = new Vector3(-6.5f, SampleY(mapData, new Vector2(-6.5f, -5f)), -5f);
             director.Player.UpdateContactShadowGrounding();
-            int idVex = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MiniBossWarwick), new Vector2(-3.5f, 3.2f), EliteModifier.None, 1f, 1f);
+            int idWarwick = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MiniBossWarwick), new Vector2(-3.5f, 3.2f), EliteModifier.None, 1f, 1f);
             int idRekSai = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MiniBossEternumRekSai), new Vector2(3.8f, 2.2f), EliteModifier.None, 1f, 1f);
             int idBaron = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.BossBaronNashor), new Vector2(0.5f, 5.2f), EliteModifier.None, 1f, 1f);
             int idM1 = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-2.2f, -1.8f), EliteModifier.None, 1f, 1f);
@@ -156,19 +156,19 @@ namespace MellaLix.Game
                 // Agents are looked up again every frame, because killed agents leave the active
                 // list and their lookup then returns null.
                 var ags = director.Horde.Sim.ActiveAgents;
-                var aVex = FindAgent(ags, idVex);
+                var aWarwick = FindAgent(ags, idWarwick);
                 var aRek = FindAgent(ags, idRekSai);
                 var aBaron = FindAgent(ags, idBaron);
 
-                if (fi == 10 && aVex != null)
+                if (fi == 10 && aWarwick != null)
                 {
-                    aVex.ActionState = EnemyActionState.Leaping;
-                    aVex.ActionStartPos = aVex.Position;
-                    aVex.ActionTargetPos = new Vector2(2.8f, -1.2f);
-                    aVex.ActionDir = (aVex.ActionTargetPos - aVex.ActionStartPos).normalized;
-                    aVex.ActionDuration = 0.7f;
-                    aVex.ActionRemaining = 0.7f;
-                    aVex.LeapProgress = 0f;
+                    aWarwick.ActionState = EnemyActionState.Leaping;
+                    aWarwick.ActionStartPos = aWarwick.Position;
+                    aWarwick.ActionTargetPos = new Vector2(2.8f, -1.2f);
+                    aWarwick.ActionDir = (aWarwick.ActionTargetPos - aWarwick.ActionStartPos).normalized;
+                    aWarwick.ActionDuration = 0.7f;
+                    aWarwick.ActionRemaining = 0.7f;
+                    aWarwick.LeapProgress = 0f;
                 }
                 // Burrow at 36 and surface at 65. The checks expect the shadow gone somewhere in
                 // 48..60 and back at some frame from 78 on.
@@ -190,7 +190,7 @@ namespace MellaLix.Game
                     director.Horde.Sim.DamageSingle(idM1, vpl);
                     director.Horde.Sim.DamageSingle(idM2, vpl);
                     director.Horde.Sim.DamageSingle(idM3, vpl);
-                    director.Horde.Sim.DamageSingle(idVex, vpl);
+                    director.Horde.Sim.DamageSingle(idWarwick, vpl);
                 }
                 if (fi == 126)
                 {
@@ -201,17 +201,17 @@ namespace MellaLix.Game
                     director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.CasterMinion), new Vector2(0.0f, -2.8f), EliteModifier.None, 1f, 1f);
                 }
 
-                if (aVex != null && aVex.ActionState == EnemyActionState.Leaping)
+                if (aWarwick != null && aWarwick.ActionState == EnemyActionState.Leaping)
                 {
                     // At 1/30 s per frame, a 0.7 s leap lasts 21 frames, so the leap started at
                     // frame 10 ends around frame 31. That is inside the 10..34 check window.
-                    aVex.ActionRemaining = Mathf.Max(0f, aVex.ActionRemaining - (1f/30f));
+                    aWarwick.ActionRemaining = Mathf.Max(0f, aWarwick.ActionRemaining - (1f/30f));
                     // The 0.05 floor keeps the division defined if the duration is zero.
-                    aVex.LeapProgress = 1f - Mathf.Clamp01(aVex.ActionRemaining / Mathf.Max(0.05f, aVex.ActionDuration));
-                    aVex.Position = Vector2.Lerp(aVex.ActionStartPos, aVex.ActionTargetPos, aVex.LeapProgress);
+                    aWarwick.LeapProgress = 1f - Mathf.Clamp01(aWarwick.ActionRemaining / Mathf.Max(0.05f, aWarwick.ActionDuration));
+                    aWarwick.Position = Vector2.Lerp(aWarwick.ActionStartPos, aWarwick.ActionTargetPos, aWarwick.LeapProgress);
                     // Progress is reset to 0 on landing so the leap is not treated as still in
                     // flight.
-                    if (aVex.ActionRemaining <= 0f) { aVex.ActionState = EnemyActionState.None; aVex.LeapProgress = 0f; }
+                    if (aWarwick.ActionRemaining <= 0f) { aWarwick.ActionState = EnemyActionState.None; aWarwick.LeapProgress = 0f; }
                 }
 
                 var pPos = director.Player.transform.position;
@@ -280,7 +280,7 @@ namespace MellaLix.Game
             director.Horde.StartNewRun();
             int idBrute = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.RiftBrute), new Vector2(-10f, 10f), EliteModifier.None, 1f, 1f);
             int idOgre = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.Ogre), new Vector2(-13f, 13f), EliteModifier.None, 1f, 1f);
-            int idCow = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-11f, 14f), EliteModifier.None, 1f, 1f);
+            int idMinion = director.Horde.Sim.SpawnEnemy(EnemyArchetypeDefinition.CreatePreset(EnemyArchetypeId.MeleeMinion), new Vector2(-11f, 14f), EliteModifier.None, 1f, 1f);
 
             for (int fi = 0; fi < 120; fi++)
             {
@@ -297,7 +297,7 @@ namespace MellaLix.Game
 
                 SetAgentPos(director.Horde.Sim.ActiveAgents, idBrute, bPos, onRamp ? new Vector2(-1f, -1f) : new Vector2(-1f, 1f));
                 SetAgentPos(director.Horde.Sim.ActiveAgents, idOgre, oPos, onRamp ? new Vector2(-1f, -1f) : new Vector2(-1f, 1f));
-                SetAgentPos(director.Horde.Sim.ActiveAgents, idCow, cPos, onRamp ? new Vector2(-1f, -1f) : new Vector2(-1f, 1f));
+                SetAgentPos(director.Horde.Sim.ActiveAgents, idMinion, cPos, onRamp ? new Vector2(-1f, -1f) : new Vector2(-1f, 1f));
                 director.Player.transform.position = new Vector3(pPos.x, SampleY(mapData, pPos), pPos.y);
                 director.Player.UpdateContactShadowGrounding();
 

@@ -452,7 +452,7 @@ namespace MellaLix.Game
             var beforeAudits = new List<MeshNormalAuditInfo>(32);
             // One set serves both loops, so a mesh used by a skinned renderer and a MeshFilter is
             // audited only once.
-            var unregisterAudit = new HashSet<EntityId>();
+            var seenAudit = new HashSet<EntityId>();
             // These audits run before the build, after the reset to Off, so they record the
             // pre-reconstruction state.
             foreach (var smr in UnityEngine.Object.FindObjectsByType<SkinnedMeshRenderer>(
@@ -468,7 +468,7 @@ namespace MellaLix.Game
                     continue;
                 }
                 var id = smr.sharedMesh.GetEntityId();
-                if (unregisterAudit.Add(id))
+                if (seenAudit.Add(id))
                 {
                     beforeAudits.Add(GlbGeometricNormalBuilder.AuditMesh(smr.sharedMesh));
                 }
@@ -487,7 +487,7 @@ namespace MellaLix.Game
                     continue;
                 }
                 var id = mf.sharedMesh.GetEntityId();
-                if (unregisterAudit.Add(id))
+                if (seenAudit.Add(id))
                 {
                     beforeAudits.Add(GlbGeometricNormalBuilder.AuditMesh(mf.sharedMesh));
                 }

@@ -156,7 +156,7 @@ namespace MellaLix.Game
                 }
             }
 
-            // QA-0B: aplicacao ANTES de todas as capturas.
+            // aplicacao ANTES de todas as capturas.
             RiftTextureQualityRuntime.ApplyWorldTextureFiltering(true, 8, FilterMode.Trilinear);
 
             // A value of 0.01 or less leaves the authored VexVisual scale untouched.
@@ -238,7 +238,7 @@ namespace MellaLix.Game
             for (int settle = 0; settle < 4; settle++)
                 yield return null;
 
-            // ETAPA 0 (Phase 4): baseline congelado para reexecucao deterministica.
+            // baseline congelado para reexecucao deterministica.
             float bootTimeAtFreeze = Time.time;
             // A negative QaFreezeTimeSec means no freeze; zero freezes at time 0.
             bool wantFreeze = _cfg.QaFreezeTimeSec >= 0f;
@@ -258,7 +258,7 @@ namespace MellaLix.Game
 
             RiftAmbientLifeSystem ambientLife = ResolveAmbientLifeSystem(atmo);
 
-            (string Tag, Vector3 Look, float Pitch, float Dist, float Side, float Fov, bool DisableFow, bool RestFow)[] viewDefs =
+            (string Tag, Vector3 Look, float Pitch, float Yaw, float Distance, float Fov, bool DisableFow, bool RestFow)[] viewDefs =
             {
                 ("V01_VexShadow", new Vector3(0f, midY + 0.95f, 0f), 24f, 16f, 4.8f, 34f, false, false),
                 ("V02_BriarYasuo_MetalSkin", new Vector3(0f, midY + 1.15f, 2f), 26f, 14f, 8.6f, 34f, false, false),
@@ -333,7 +333,7 @@ namespace MellaLix.Game
 
                     for (int vi = 0; vi < viewDefs.Length; vi++)
                     {
-                        (string vTag, Vector3 vLook, float vPitch, float vDist, float vSide, float vFov, bool vDisFow, bool vRestFow) = viewDefs[vi];
+                        (string vTag, Vector3 vLook, float vPitch, float vYaw, float vDistance, float vFov, bool vDisFow, bool vRestFow) = viewDefs[vi];
                         if (!MatchesCsvFilter(_cfg.QaViews, vTag))
                             continue;
 
@@ -351,7 +351,7 @@ namespace MellaLix.Game
                                 disableFowCleared = false;
                             }
 
-                            // PERF QA-0C: desliga explicitamente o RiftFogOfWarRenderer no modo sem-fog.
+                            // PERF: desliga explicitamente o RiftFogOfWarRenderer no modo sem-fog.
                             if (fow != null)
                                 fow.enabled = false;
                             Shader.SetGlobalVector("_RiftFowParams", Vector4.zero);
@@ -387,7 +387,7 @@ namespace MellaLix.Game
                             }
                         }
 
-                        ApplyFocusPointCamera(cam, vLook, vPitch, vDist, vSide, vFov);
+                        ApplyFocusPointCamera(cam, vLook, vPitch, vYaw, vDistance, vFov);
                         if (ambientLife != null && atmo != null)
                         {
                             Vector2 focusXz = new Vector2(vLook.x, vLook.z);
@@ -430,7 +430,7 @@ namespace MellaLix.Game
                 }
             }
 
-            // ETAPA 3: verificacao deterministica do viewer stealth (brush 7 Mid_NW_Side).
+            // verificacao deterministica do viewer stealth (brush 7 Mid_NW_Side).
             int stealthInsideId = -1, stealthRestoredId = -1;
             bool stealthInsideMpb = false, stealthRestoredMpb = false;
             bool stealthExecuted = false;
@@ -468,7 +468,7 @@ namespace MellaLix.Game
                     fow.enabled = false;
                 stealthInsideId = fow.Fog != null ? fow.Fog.LastViewerBrush : -1;
                 stealthInsideMpb = BrushHasAnyPropertyBlockForQa("Brush_7_Mid_NW_Side");
-                // Same focus, pitch, distance, side and FOV as V08, so the two stealth images
+                // Same focus, pitch, yaw, distance and FOV as V08, so the two stealth images
                 // compare directly with it.
                 ApplyFocusPointCamera(
                     cam,

@@ -39,11 +39,11 @@ namespace MellaLix.Game
 
             // Freeze visible time across the whole showcase; local lights
             // stay on the frozen phase.
-            float showT11 = _cfg.QaFreezeTimeSec >= 0f ? _cfg.QaFreezeTimeSec : 12f;
+            float showcaseFreezeSec = _cfg.QaFreezeTimeSec >= 0f ? _cfg.QaFreezeTimeSec : 12f;
             // A negative QaFreezeTimeSec selects 12; zero counts as a valid freeze time. The same
             // value feeds both the suspend and the time freeze so they agree.
-            SuspendAmbientAndDynamicWorldForQa(director, atmo, true, RiftLocalLightEvalMode.FrozenPhase, showT11);
-            EnableQa0TimeFreeze(showT11, false);
+            SuspendAmbientAndDynamicWorldForQa(director, atmo, true, RiftLocalLightEvalMode.FrozenPhase, showcaseFreezeSec);
+            EnableQa0TimeFreeze(showcaseFreezeSec, false);
             // Ink shell on, trilinear world texture filtering.
             RiftToonInking.SetEnabled(true);
             RiftTextureQualityRuntime.ApplyWorldTextureFiltering(true, 8, FilterMode.Trilinear);
@@ -53,7 +53,7 @@ namespace MellaLix.Game
             // explicit ForceRefresh instead of relying on the culler's own updates.
             if (culler != null) culler.enabled = false;
 
-            // Phase 8B.1 — enable serialized environment (distant horizon excluded).
+            // Enable serialized environment (distant horizon excluded).
 
             GameObject env = GameObject.Find("Environment_Rift");
             if (env != null)
@@ -104,9 +104,9 @@ namespace MellaLix.Game
             // The river FoW stills centre the camera on (-12.5, 13); the probe
             // stays at showcaseBrushFocus.
 
-            var shots = new (string tag, float time, RiftWeatherKind weather, float intensity, Vector3 focus, float yaw, float height, (float minSep, float maxSep, bool ensureConverging, Vector2 probe) rest)[]
+            var shots = new (string tag, float time, RiftWeatherKind weather, float intensity, Vector3 focus, float pitch, float yaw, (float distance, float fov, bool ensureConverging, Vector2 probe) rest)[]
             {
-                // ---- Turret framing: default gameplay camera (56°/15 m) ---
+                // ---- Turret framing: default gameplay camera (56°/15°) ---
                 ("B5_01_BlueTurret_GameplayCam_Day",   0.42f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
                 ("B5_02_BlueTurret_GameplayCam_Dusk",  0.76f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
                 ("B5_03_BlueTurret_GameplayCam_Night", 0.92f, RiftWeatherKind.Clear, 0f, focusBlue + new Vector3(0f, 2.2f, 0f), 56f,15f, (22f,38f,true, showcaseBlueConv)),
@@ -122,7 +122,7 @@ namespace MellaLix.Game
                 ("B5_12_BlueTurret_FullCrown_Rain",    0.55f, RiftWeatherKind.LightRain, 0.92f, focusBlue + new Vector3(0f, 4.9f, 0f), 22f,36f, (15.6f,38f,false, new Vector2(-80f,-80f))),
                 ("B5_13_RedTurret_FullCrown_Dusk",     0.76f, RiftWeatherKind.Clear, 0f, focusRed  + new Vector3(0f, 4.9f, 0f), 22f,215f, (15.6f,38f,false, new Vector2(-80f,-80f))),
                 ("B5_14_RedTurret_FullCrown_Rain",     0.55f, RiftWeatherKind.LightRain, 0.92f, focusRed  + new Vector3(0f, 4.9f, 0f), 22f,215f, (15.6f,38f,false, new Vector2(-80f,-80f))),
-                // Brush/water QA — same 56°/15 m rig, FoW on.
+                // Brush/water QA — same 56°/15° rig, FoW on.
                 ("B5_15_BrushRiver_FoW_Gameplay_Day",   0.42f, RiftWeatherKind.Clear, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
                 ("B5_16_BrushRiver_FoW_Gameplay_Dusk",  0.76f, RiftWeatherKind.Clear, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
                 ("B5_17_BrushRiver_FoW_Gameplay_Night", 0.92f, RiftWeatherKind.Clear, 0f, new Vector3(-12.5f, brushRiverWaterY + 0.30f, 13.0f), 56f,15f, (22f,38f,true,  showcaseBrushFocus)),
@@ -193,10 +193,10 @@ namespace MellaLix.Game
                 ApplyFocusPointCamera(
                     cam,
                     shot.focus,
+                    shot.pitch,
                     shot.yaw,
-                    shot.height,
-                    shot.rest.minSep,
-                    shot.rest.maxSep);
+                    shot.rest.distance,
+                    shot.rest.fov);
 
                 // ---- 7. Force a culler refresh before the still ---------
                 if (culler != null) culler.ForceRefresh();

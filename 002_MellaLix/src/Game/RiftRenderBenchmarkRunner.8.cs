@@ -76,7 +76,7 @@ namespace MellaLix.Game
             RiftAmbientLifeSystem ambientLife = atmo != null ? ResolveAmbientLifeSystem(atmo) : null;
             string[] skinIds = { "vex_classic", "vex_dawnbringer", "vex_empyrean", "vex_stargazer",
                 "vex_surprise_party" };
-            (string Name, Vector3 LookAt, float BaseYaw, float Pitch, float Distance, float Fov)[] views =
+            (string Name, Vector3 LookAt, float Pitch, float Yaw, float Distance, float Fov)[] views =
             {
                 ("FullMoba", new Vector3(0f, gy + 0.34f, 0.4f), 48f, 18f, 5.8f, 36f),
                 ("FrontClose", new Vector3(0f, gy + 0.78f, 0.02f), 20f, 16f, 2.95f, 34f),
@@ -121,8 +121,8 @@ namespace MellaLix.Game
                 SkinSubmeshBindingPlan subPlan = binding != null ? binding.LastAppliedSubmeshPlan : null;
                 for (int vi = 0; vi < views.Length; vi++)
                 {
-                    (string Name, Vector3 LookAt, float BaseYaw, float Pitch, float Distance, float Fov) v = views[vi];
-                    ApplyFocusPointCamera(cam, v.LookAt, v.BaseYaw, v.Pitch, v.Distance, v.Fov);
+                    (string Name, Vector3 LookAt, float Pitch, float Yaw, float Distance, float Fov) v = views[vi];
+                    ApplyFocusPointCamera(cam, v.LookAt, v.Pitch, v.Yaw, v.Distance, v.Fov);
                     if (culler != null) culler.ForceRefresh();
                     // The local-light focus follows the framed point. Lights are evaluated right
                     // away so the capture already reflects it.

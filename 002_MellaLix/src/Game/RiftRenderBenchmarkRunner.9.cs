@@ -292,10 +292,8 @@ namespace MellaLix.Game
             {
                 // The focus override is set, then local lights are evaluated at once, so the
                 // staged frame already reflects the new focus.
-                ctx.ambientLife.SetLocalLightFocusOverride(new global::System.Nullable<Vector2> (lightFocus));
-                RiftAmbientLifeSystem ambientLife = ctx.ambientLife;
-                RiftAtmosphereSample lastSample = ctx.atmo.LastSample;
-                ambientLife.EvaluateLocalLightsNow(in  lastSample, lightFocus);
+                ctx.ambientLife.SetLocalLightFocusOverride(lightFocus);
+                ctx.ambientLife.EvaluateLocalLightsNow(ctx.atmo.LastSample, lightFocus);
             }
         }
 
@@ -423,10 +421,8 @@ namespace MellaLix.Game
             }
             if (ctx.ambientLife != null && ctx.atmo != null)
             {
-                ctx.ambientLife.SetLocalLightFocusOverride(new global::System.Nullable<Vector2> (lightFocus));
-                RiftAmbientLifeSystem ambientLife = ctx.ambientLife;
-                RiftAtmosphereSample lastSample = ctx.atmo.LastSample;
-                ambientLife.EvaluateLocalLightsNow(in  lastSample, lightFocus);
+                ctx.ambientLife.SetLocalLightFocusOverride(lightFocus);
+                ctx.ambientLife.EvaluateLocalLightsNow(ctx.atmo.LastSample, lightFocus);
             }
         }
 
@@ -662,10 +658,8 @@ namespace MellaLix.Game
             if (ctx.ambientLife != null && ctx.atmo != null)
             {
                 Vector2 ambientFocus = new Vector2(focus.x, focus.z);
-                ctx.ambientLife.SetLocalLightFocusOverride(new global::System.Nullable<Vector2> (ambientFocus));
-                RiftAmbientLifeSystem ambientLife = ctx.ambientLife;
-                RiftAtmosphereSample lastSample = ctx.atmo.LastSample;
-                ambientLife.EvaluateLocalLightsNow(in  lastSample, ambientFocus);
+                ctx.ambientLife.SetLocalLightFocusOverride(ambientFocus);
+                ctx.ambientLife.EvaluateLocalLightsNow(ctx.atmo.LastSample, ambientFocus);
             }
         }
 

@@ -17,7 +17,7 @@ using UnityEngine.Rendering.Universal;
 namespace MellaLix.Game
 {
     /// <summary>
-    /// Benchmark de renderização temporário (Stage 1) para comparação objetiva dos itens 21, 23, 25, 26.
+    /// Benchmark de renderização temporário para comparação objetiva.
     /// Executado automaticamente via CommandLine -riftBenchmark=<tag> e sai do Unity ao final.
     /// </summary>
     public partial class RiftRenderBenchmarkRunner : MonoBehaviour
@@ -92,7 +92,7 @@ namespace MellaLix.Game
                 SoftShadowOverride = "",
                 ShadowCastMode = "",
                 ReflectionProbeTest = false,
-                ContactShadowsOverride = -1, // -1 = default (Stage 4), 0 = off, 1 = on
+                ContactShadowsOverride = -1, // -1 = default, 0 = off, 1 = on
                 GameplayQaMode = false,
                 Stage5aNormalsMode = "",
                 Stage5aQaMode = false,
