@@ -470,8 +470,7 @@ namespace MellaLix.VFX
             {
                 // Outline tangents always use the fixed 135° smooth set, whatever mode and crease
                 // were chosen.
-                var tangents = ComputeSmoothOutlineTangents(sourceMesh, audit.triangleCount, weldEpsilon);
-                clone.tangents = tangents;
+                clone.tangents = ComputeSmoothOutlineTangents(sourceMesh, audit.triangleCount, weldEpsilon);
             }
 
             // Passing false keeps the CPU copy, so the clone stays readable for audits and later
@@ -732,7 +731,7 @@ namespace MellaLix.VFX
         }
 
         /// <summary>
-        /// Applies 5A welded vertex normals (when RuntimeEnabled and the mesh needs
+        /// Applies welded vertex normals (when RuntimeEnabled and the mesh needs
         /// reconstruction) together with per-vertex outline tangents to a renderer.
         /// Returns false if there is no mesh or the mesh is not readable.
         /// </summary>

@@ -8,7 +8,7 @@ using MellaLix.Player;
 namespace MellaLix.VFX
 {
     /// <summary>
-    /// Phase 7 — Ambient life registry: weather particles (rain, wind leaves), day insects,
+    /// Ambient life registry: weather particles (rain, wind leaves), day insects,
     /// night fireflies, river mist, jungle spores, repeated landmark embers,
     /// and dynamic local-light emitters (braziers + spell FX + ability impacts).
     /// Spawns around camera focus; all systems respect RiftAtmosphereSample.
@@ -872,8 +872,7 @@ namespace MellaLix.VFX
                     Vector2 c = b.Center;
                     if ((c - focusXZ).sqrMagnitude <= radius * radius)
                     {
-                        float lerp = Random.value;
-                        Vector2 along = Vector2.Lerp(b.Start, b.End, lerp);
+                        Vector2 along = Vector2.Lerp(b.Start, b.End, Random.value);
                         Vector2 perp = Random.insideUnitCircle * b.HalfWidth;
                         return along + perp;
                     }
@@ -895,7 +894,7 @@ namespace MellaLix.VFX
             var anchors = new List<AmbientLightAnchor>(AnchorSpecs.Length + 44);
 
             // Fixed redesign landmarks and brazier branches. Storing the data here isolates
-            // phase-7 ambience from the existing static map/prop pipeline while remaining deterministic.
+            // ambience from the existing static map/prop pipeline while remaining deterministic.
             for (int i = 0; i < AnchorSpecs.Length; i++)
             {
                 var spec = AnchorSpecs[i];
@@ -1115,7 +1114,7 @@ namespace MellaLix.VFX
             var em = ps.emission;
             // Emission is off; every particle comes from explicit Emit calls, and the emit rates
             // are set by the Tick methods.
-            em.enabled = false; // fully manual emit path for Phase 7 controls
+            em.enabled = false; // fully manual emit path
 
             var noise = ps.noise;
             noise.enabled = noiseStrength > 0f;

@@ -323,17 +323,17 @@ namespace MellaLix.VFX
         float EstimateRiverProximity()
         {
             if (_mapData == null || _player == null) return 0f;
-            var v2 = new Vector2(_player.position.x, _player.position.z);
+            var playerXZ = new Vector2(_player.position.x, _player.position.z);
             const float inner = 6f;
             const float outer = 14f;
-            if (_mapData.IsInWater(v2)) return 1f;
+            if (_mapData.IsInWater(playerXZ)) return 1f;
             for (int r = 0; r < 2; r++)
             {
                 float radius = r == 0 ? inner : outer;
                 for (int d = 0; d < 8; d++)
                 {
                     float ang = d * (Mathf.PI * 0.25f);
-                    if (_mapData.IsInWater(v2 + new Vector2(
+                    if (_mapData.IsInWater(playerXZ + new Vector2(
                             Mathf.Cos(ang) * radius,
                             Mathf.Sin(ang) * radius))) return r == 0 ? 0.68f : 0.30f;
                 }

@@ -151,8 +151,8 @@ namespace MellaLix.VFX
             float minZ = grid.MinZ;
 
             // ================================================================
-            // Stage 5D (sky occlusion) + Stage 6D (contact occlusion, canopy)
-            // + Stage 7D (water depth / feature shadow bands), built with
+            // Sky occlusion + contact occlusion, canopy
+            // + water depth / feature shadow bands, built with
             // 8-neighbour Chamfer distance transforms on the nav grid.
             // ================================================================
 
@@ -406,7 +406,7 @@ namespace MellaLix.VFX
                 }
             }
 
-            // 6. Stage 6D contact/creep occlusion fields, 8-neighbour Chamfer.
+            // 6. Contact/creep occlusion fields, 8-neighbour Chamfer.
             float[] contactVal = new float[totalCells];
             float[] contactDist = new float[totalCells];
             for (int j = 0; j < res; j++)
@@ -463,7 +463,7 @@ namespace MellaLix.VFX
                 contactRaw[i] = 1f - (1f - contactMonoRaw) * (1f - ssaoRaw[i] * 0.48f);
             }
 
-            // 7. Painterly terrain/feature bands (Stage 7D).
+            // 7. Painterly terrain/feature bands.
             //   Brush entry bands and structure rings are max-blended into
             //   the contact channel; then the water depth band and the
             //   feature shadow (cast over the water band) are built.
@@ -704,16 +704,16 @@ namespace MellaLix.VFX
                         float totalCoverage = 0f;
                         for (int f = 0; f < 3; f++)
                         {
-                            float faceCos = faces[f];
-                            float capBoost = caps[f];
+                            float dirX = faces[f];
+                            float dirZ = caps[f];
                             float faceAcc = 0f;
                             for (int s = 1; s <= 16; s++)
                             {
                                 // 16 steps of 1.05 world units reach 16.8. Rounding can land two
                                 // consecutive steps on the same cell.
                                 float d = s * 1.05f;
-                                int si = Mathf.RoundToInt(i + faceCos * (d / cellSize));
-                                int sj = Mathf.RoundToInt(j + capBoost * (d / cellSize));
+                                int si = Mathf.RoundToInt(i + dirX * (d / cellSize));
+                                int sj = Mathf.RoundToInt(j + dirZ * (d / cellSize));
                                 if (si < 0 || si >= res || sj < 0 || sj >= res) break;
                                 int sIdx = sj * res + si;
                                 // Obstacle cells are passed over, not treated as blockers.
@@ -786,7 +786,7 @@ namespace MellaLix.VFX
             ));
 
             // ================================================================
-            // STAGE 6D CANOPY DOUBLE SHADOW (_RiftCanopyMap, R8 →
+            // CANOPY DOUBLE SHADOW (_RiftCanopyMap, R8 →
             // RGBA32 when R8 unavailable). See BuildCanopyCoverageGrid for
             // coverage semantics.
             // ================================================================
@@ -880,7 +880,7 @@ namespace MellaLix.VFX
 
             // Mip chain on and linear (last argument true). Repeat wrap is what the periodic noise
             // is built for. A 128 base gives 8 levels, from 128 down to 1.
-            _painterlyLutTex = new Texture2D(128, 128, TextureFormat.RGBA32, true, true)
+            _painterlyLutTex = new Texture2D(baseRes, baseRes, TextureFormat.RGBA32, true, true)
             {
                 name = "RiftPainterlyLut_128_Static",
                 filterMode = FilterMode.Bilinear,

@@ -209,7 +209,7 @@ namespace MellaLix.VFX
             _sinTable = new float[RingCols];
 
             // V per row: inner 0, outer 0.86, tip 1. The halo band takes the last 14% of V.
-            float[] rowU = { 0f, 0.86f, 1f };
+            float[] rowV = { 0f, 0.86f, 1f };
 
             for (int s = 0; s <= Segs; s++)
             {
@@ -221,7 +221,7 @@ namespace MellaLix.VFX
                 for (int r = 0; r < Rows; r++)
                 {
                     int idx = r * RingCols + s;
-                    _uvs[idx] = new Vector2(u, rowU[r]);
+                    _uvs[idx] = new Vector2(u, rowV[r]);
                     _colors[idx] = new Color(0f, 0.5f, 0f, 1f);
                 }
             }

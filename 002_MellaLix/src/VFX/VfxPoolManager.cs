@@ -969,14 +969,14 @@ namespace MellaLix.VFX
                     }
 
                     float ang = Mathf.Atan2(dy, dx);
-                    float aXa = Mathf.Cos(ang);
-                    float aYa = Mathf.Sin(ang);
+                    float ax = Mathf.Cos(ang);
+                    float ay = Mathf.Sin(ang);
 
                     // Ragged irregular edge (two-band noise), not a smooth ring.
                     float edgeWarp = Mathf.PerlinNoise(dx * 2.4f + 5.1f, dy * 2.4f + 8.3f) - 0.5f;
-                    float wiggle = Mathf.PerlinNoise(aXa * 1.9f + 3.7f + edgeWarp * 0.8f, aYa * 1.9f + 6.2f - edgeWarp * 0.8f);
+                    float wiggle = Mathf.PerlinNoise(ax * 1.9f + 3.7f + edgeWarp * 0.8f, ay * 1.9f + 6.2f - edgeWarp * 0.8f);
                     float jag = Mathf.PerlinNoise(dx * 5.6f + 11.4f, dy * 5.6f + 2.9f);
-                    float flake = Mathf.PerlinNoise(aXa * 3.6f + r * 1.5f + 9.1f, aYa * 3.6f - r * 1.5f + 4.5f);
+                    float flake = Mathf.PerlinNoise(ax * 3.6f + r * 1.5f + 9.1f, ay * 3.6f - r * 1.5f + 4.5f);
 
                     // The edge radius wanders around 0.47 by ±0.12 and ±0.055 of noise. Mass and
                     // core are measured against this ragged edge, not a circle.
@@ -1071,8 +1071,7 @@ namespace MellaLix.VFX
             // Quality maps to multipliers of 0.25, 0.55, 0.8 and 1. This overwrites any value set
             // through SetParticleBudgetMultiplier.
             _vfxQuality = Mathf.Clamp(vfxQuality, 0, 3);
-            float mult = _vfxQuality switch { 0 => 0.25f, 1 => 0.55f, 2 => 0.8f, _ => 1f };
-            _budgetMultiplier = mult;
+            _budgetMultiplier = _vfxQuality switch { 0 => 0.25f, 1 => 0.55f, 2 => 0.8f, _ => 1f };
             // Switching quality off hides existing decals. Void quads and their spawns are still
             // allowed.
             if (_vfxQuality == 0)
@@ -1168,7 +1167,7 @@ namespace MellaLix.VFX
             main.startSpeed = new ParticleSystem.MinMaxCurve(4.5f * scale, 13.5f * scale);
             burst.Emit(count);
 
-            // Sprint-12 VEX ATMOSPHERE: every major kill/impact beat gets a procedural
+            // VEX ATMOSPHERE: every major kill/impact beat gets a procedural
             // dark-ink smoke bloom + bright contrast spark flash on top of the pooled
             // burst, so combat feels weighty instead of anaemic+arcade.
             Vector3 fx = pos + Vector3.up * 0.6f;
@@ -1254,7 +1253,7 @@ namespace MellaLix.VFX
             if (kind == VfxKind.ShadowBurst || kind == VfxKind.FearNova
                 || kind == VfxKind.BlastConeExplosion || kind == VfxKind.WallSlam)
             {
-                // Sprint-12 "unforgettable" atmosphere: heavy impacts throw layered
+                // "Unforgettable" atmosphere: heavy impacts throw layered
                 // rings (dark Vex-ink underring + bright magical rim beat behind it) so
                 // the arena pulse reads as a weighty shock, not one soft thin circle.
                 SpawnDualShockwave(pos + Vector3.up * 0.12f, 2.5f * scale, color);
@@ -1267,7 +1266,7 @@ namespace MellaLix.VFX
         }
 
         /// <summary>Layered shockwave (Vex ink underring + bright rim + white-hot core) — the
-        /// Sprint-12 "unforgettable" cast/impact atmosphere. Pool-enqueued, zero alloc.</summary>
+        /// "unforgettable" cast/impact atmosphere. Pool-enqueued, zero alloc.</summary>
         public void SpawnDualShockwave(Vector3 pos, float endRadius, Color col)
         {
             Color ink = _activeTheme.IsVanilla ? VexInk.InkDeep : _activeTheme.Palette.DeepShadow;
@@ -1865,12 +1864,12 @@ namespace MellaLix.VFX
                 }
                 else
                 {
-                    Color ColS = c.BaseColor;
-                    ColS.a = fade;
-                    Color ColM = Color.Lerp(bolt, Color.white, 0.38f);
-                    ColM.a = fade;
-                    c.Line.startColor = ColM;
-                    c.Line.endColor = ColS;
+                    Color endCol = c.BaseColor;
+                    endCol.a = fade;
+                    Color startCol = Color.Lerp(bolt, Color.white, 0.38f);
+                    startCol.a = fade;
+                    c.Line.startColor = startCol;
+                    c.Line.endColor = endCol;
                 }
 
                 if (c.HaloLine != null)
