@@ -47,7 +47,7 @@ namespace MellaLix.UI
                 new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
                 new Vector2(-330f, -124f),
                 new Vector2(330f, -34f),
-                panelWidth: 90f);
+                bandThickness: 90f);
 
             var header = UiFactory.CreateText("Header", boonHeaderPlaque, "SHADOW AUGMENT", 38f, UiTheme.BronzeBright, TextAlignmentOptions.Center, FontStyles.Bold);
             UiTheme.ApplyEngravedSerifStyle(header, gold: true);
@@ -122,7 +122,7 @@ namespace MellaLix.UI
                 // Top crest plaque carrying the rarity word.
                 var crestBanner = UiFactory.CreateBannerPlaque("RarityBanner", artSurface,
                     new Vector2(0.16f, 1f), new Vector2(0.84f, 1f),
-                    new Vector2(0f, -52f), new Vector2(0f, -8f), panelWidth: 44f);
+                    new Vector2(0f, -52f), new Vector2(0f, -8f), bandThickness: 44f);
                 _crestBanners[i] = crestBanner.GetComponent<Image>();
                 _rarities[i] = UiFactory.CreateText("Rarity", crestBanner, "EPIC", 15f, ArtBible.RarityEpic,
                     TextAlignmentOptions.Center, FontStyles.Bold);

@@ -368,7 +368,7 @@ namespace MellaLix.UI
             const float gap = 8f;
             float dashSize = 45f;
             float startX = 19.259995f;
-            float pinkSize = 45f;
+            float potionSize = 45f;
             float yOff = 59.08589f;
             // Four 53-wide sockets with 8-wide gaps take 4 × 53 + 3 × 8 = 236 deck pixels.
             float totalW = 4 * slotSize + 3 * gap;
@@ -387,7 +387,7 @@ namespace MellaLix.UI
             BuildDesktopSpellSocket(deck, set, 4, dashX, dashY, dashSize);
 
             float potX = dashX + dashSize + gap;
-            BuildDesktopPotionSocket(deck, set, potX, dashY, pinkSize);
+            BuildDesktopPotionSocket(deck, set, potX, dashY, potionSize);
 
             // Champion gauges along the bottom of the ability deck.
             var bars = CreateZone("BarsZone", deck,
@@ -698,7 +698,7 @@ namespace MellaLix.UI
                 crest7c ? new Vector2(0.771f, 0.322f) : new Vector2(0.725f, 0.280f));
             // Uses the same anchors as the background, so a fill of 1 covers the trough exactly.
             progressFill = CreateImage("WaveProgFill", plate,
-                UiTheme.FillBarGlossNeutral != null ? UiTheme.FillBarGlossNeutral : (Sprite)UiFactory.WhiteSprite,
+                UiTheme.FillBarGlossNeutral != null ? UiTheme.FillBarGlossNeutral : UiFactory.WhiteSprite,
                 UiTheme.ChampagneGold,
                 crest7c ? new Vector2(0.229f, 0.256f) : new Vector2(0.245f, 0.225f),
                 crest7c ? new Vector2(0.771f, 0.322f) : new Vector2(0.725f, 0.280f));
@@ -733,7 +733,7 @@ namespace MellaLix.UI
             float coinSize = pillH * 0.52f;
             float coinInset = pillH * 0.34f;
             Sprite coinIcon = UiTheme.IconHudCoin;
-            var coin = CreateImage("CoinIcon", pill, coinIcon != null ? (Sprite)coinIcon : UiTheme.CircleSprite,
+            var coin = CreateImage("CoinIcon", pill, coinIcon != null ? coinIcon : UiTheme.CircleSprite,
                 coinIcon != null ? Color.white : ArtBible.GoldCoin,
                 new Vector2(0f, 0.5f), new Vector2(0f, 0.5f));
             coin.preserveAspect = true;
@@ -895,10 +895,10 @@ namespace MellaLix.UI
         private static void BuildChampionBars(RectTransform zone, LayoutWidgetSet set,
             float hpBottom, float lowTop, float hpFont, float lowFont)
         {
-            Sprite hpFillSprite = UiTheme.FillHpEmerald7C != null ? (Sprite)UiTheme.FillHpEmerald7C
-                : (Sprite)(UiTheme.FillLiquidGloss != null ? (Sprite)UiTheme.FillLiquidGloss : UiFactory.WhiteSprite);
-            Sprite barSprite = UiTheme.FillBarGlossNeutral != null ? (Sprite)UiTheme.FillBarGlossNeutral
-                : (Sprite)(UiTheme.FillLiquidGloss != null ? (Sprite)UiTheme.FillLiquidGloss : (Sprite)UiFactory.WhiteSprite);
+            Sprite hpFillSprite = UiTheme.FillHpEmerald7C != null ? UiTheme.FillHpEmerald7C
+                : (UiTheme.FillLiquidGloss != null ? UiTheme.FillLiquidGloss : UiFactory.WhiteSprite);
+            Sprite barSprite = UiTheme.FillBarGlossNeutral != null ? UiTheme.FillBarGlossNeutral
+                : (UiTheme.FillLiquidGloss != null ? UiTheme.FillLiquidGloss : UiFactory.WhiteSprite);
 
             RectTransform hpBar = CreateZone("HpBar", zone, new Vector2(0f, hpBottom), Vector2.one);
             CreateImage("HpTrough", hpBar, UiFactory.WhiteSprite, new Color(0.045f, 0.028f, 0.082f, 0.96f),
@@ -994,7 +994,7 @@ namespace MellaLix.UI
 
             Sprite frame = UiTheme.FrameItemRackSlot != null ? UiTheme.FrameItemRackSlot : UiTheme.FrameSocketItem;
             Image socket = slot.AddComponent<Image>();
-            socket.sprite = frame != null ? frame : (Sprite)UiFactory.WhiteSprite;
+            socket.sprite = frame != null ? frame : UiFactory.WhiteSprite;
             socket.type = Image.Type.Simple;
             socket.color = frame != null ? new Color(0.92f, 0.88f, 0.96f, 0.95f) : UiTheme.ObsidianInlay;
             socket.raycastTarget = false;
@@ -1051,7 +1051,7 @@ namespace MellaLix.UI
             CreateImage("ComboDecayBg", root, UiFactory.WhiteSprite,
                 new Color(0.05f, 0.03f, 0.09f, 0.90f), new Vector2(0.13f, 0.15f), new Vector2(0.87f, 0.25f));
             set.MassacreDecayFill = CreateFilledImage("ComboDecay", root,
-                UiTheme.FillBarGlossNeutral != null ? UiTheme.FillBarGlossNeutral : (Sprite)UiFactory.WhiteSprite,
+                UiTheme.FillBarGlossNeutral != null ? UiTheme.FillBarGlossNeutral : UiFactory.WhiteSprite,
                 UiTheme.ArcaneDoomViolet, new Vector2(0.13f, 0.15f), new Vector2(0.87f, 0.25f));
 
             set.MassacreRoot = root.gameObject;
@@ -1066,7 +1066,7 @@ namespace MellaLix.UI
         private void BuildSharedOverlays(Transform safeParent, System.Action onSkipIntermission, System.Action onCancelRecall)
         {
             Sprite barSprite = UiTheme.FillBarGlossNeutral != null ? UiTheme.FillBarGlossNeutral
-                : (Sprite)(UiTheme.FillLiquidGloss != null ? (Sprite)UiTheme.FillLiquidGloss : UiFactory.WhiteSprite);
+                : (UiTheme.FillLiquidGloss != null ? UiTheme.FillLiquidGloss : UiFactory.WhiteSprite);
 
             // Boss bar plate
             RectTransform bossRt = CreateSlicedChrome("BossBar", safeParent, UiTheme.FrameBannerPlaque, 82f);
@@ -1178,7 +1178,7 @@ namespace MellaLix.UI
             recallFillGo.transform.SetParent(recallTrackHost, false);
             SetAnchors(recallFillGo.AddComponent<RectTransform>(), new Vector2(0.008f, 0.12f), new Vector2(0.992f, 0.88f));
             _recallBarFill = recallFillGo.AddComponent<Image>();
-            _recallBarFill.sprite = UiTheme.FillHpEmerald7C != null ? (Sprite)UiTheme.FillHpEmerald7C : UiFactory.WhiteSprite;
+            _recallBarFill.sprite = UiTheme.FillHpEmerald7C != null ? UiTheme.FillHpEmerald7C : UiFactory.WhiteSprite;
             _recallBarFill.type = Image.Type.Filled;
             _recallBarFill.fillMethod = Image.FillMethod.Horizontal;
             _recallBarFill.fillOrigin = (int)Image.OriginHorizontal.Left;
@@ -1297,7 +1297,7 @@ namespace MellaLix.UI
             Image img = go.AddComponent<Image>();
             // A null sprite falls back to the white sprite. Raycasts are off, and callers that
             // need clicks turn them back on.
-            img.sprite = sprite != null ? sprite : (Sprite)UiFactory.WhiteSprite;
+            img.sprite = sprite != null ? sprite : UiFactory.WhiteSprite;
             img.color = color;
             img.raycastTarget = false;
             return img;
@@ -1346,11 +1346,11 @@ namespace MellaLix.UI
             {
                 img.type = Image.Type.Sliced;
                 // Preserve the authored border thickness when stretched.
-                float spriteW = sprite.rect.height * 100f / Mathf.Max(1f, sprite.pixelsPerUnit);
+                float spriteH = sprite.rect.height * 100f / Mathf.Max(1f, sprite.pixelsPerUnit);
                 // The Max(1) on targetHeight and ppu avoids division by zero. The 0.05 floor stops
                 // a huge target from shrinking the multiplier toward zero, which would blow the
                 // borders up.
-                img.pixelsPerUnitMultiplier = Mathf.Max(0.05f, spriteW / Mathf.Max(1f, targetHeight));
+                img.pixelsPerUnitMultiplier = Mathf.Max(0.05f, spriteH / Mathf.Max(1f, targetHeight));
             }
 
             return rt;
@@ -1481,10 +1481,8 @@ namespace MellaLix.UI
 
             float refW = referenceWidth;
             float refH = referenceHeight;
-            float refW2 = refW;
-            float refH2 = refH;
 
-            float aspect = refW2 / Mathf.Max(1f, refH2);
+            float aspect = refW / Mathf.Max(1f, refH);
             _minimap?.SetCompactDesktop(aspect < CompactAspectThreshold);
             _desktopConsoleFit = 1f;
 
@@ -1497,9 +1495,9 @@ namespace MellaLix.UI
                 float consoleWidth = Mathf.Lerp(ConsoleCompactWidth, ConsoleRefWidth, desktopTransition) * _hudScale;
                 float minimapFootprint = _minimap != null
                     ? _minimap.DesktopFootprint
-                    : 244f * _hudScale;
+                    : RiftMinimapUI.DesktopSizeWide * _hudScale;
                 float leftEdge = ConsoleEdgeMargin;
-                float rightLimit = refW2 - ConsoleMinimapGap - minimapFootprint - MinimapEdgeMargin;
+                float rightLimit = refW - ConsoleMinimapGap - minimapFootprint - MinimapEdgeMargin;
                 // The console is capped to the space left of the minimap, but never narrower than
                 // 240. At 1920×1080, scale 1, with a 244 footprint: rightLimit = 1920 − 18 − 244 −
                 // 18 = 1640, so the full 1220 fits.
@@ -1513,9 +1511,9 @@ namespace MellaLix.UI
                 // ConsoleEdgeMargin in and its right edge inside rightLimit. At 1280×1024 the
                 // centre 640 clamps to 1000 − 480 = 520, so the console shifts 120 left. The Max
                 // keeps the range valid when the fitted width overflows.
-                float centerX = Mathf.Clamp(refW2 * 0.5f, leftEdge + halfFitted,
+                float centerX = Mathf.Clamp(refW * 0.5f, leftEdge + halfFitted,
                     Mathf.Max(leftEdge + halfFitted, rightLimit - halfFitted));
-                desktopConsole.anchoredPosition = new Vector2(centerX - refW2 * 0.5f, ConsoleBottomMargin);
+                desktopConsole.anchoredPosition = new Vector2(centerX - refW * 0.5f, ConsoleBottomMargin);
                 // Only the desktop layout repositions these two plaques here. On mobile,
                 // ApplyLayoutMode places them, and this refresh must not overwrite that placement.
                 if (_fountainHintRt != null && !_isMobileLayout)
@@ -1527,7 +1525,7 @@ namespace MellaLix.UI
                     _fountainHintRt.anchorMin = new Vector2(0.5f, 0f);
                     _fountainHintRt.anchorMax = new Vector2(0.5f, 0f);
                     _fountainHintRt.pivot = new Vector2(0.5f, 0f);
-                    _fountainHintRt.anchoredPosition = new Vector2(centerX - refW2 * 0.5f, recallZoneTop + ConsoleBottomMargin);
+                    _fountainHintRt.anchoredPosition = new Vector2(centerX - refW * 0.5f, recallZoneTop + ConsoleBottomMargin);
                     _fountainHintRt.sizeDelta = new Vector2(460f, 38f);
 
                     if (_recallBarRt != null)
@@ -1537,7 +1535,7 @@ namespace MellaLix.UI
                         _recallBarRt.pivot = new Vector2(0.5f, 0f);
                         // The recall bar sits above the 38-high fountain hint, which spans top +
                         // 10 to top + 48. That leaves a gap of 6.
-                        _recallBarRt.anchoredPosition = new Vector2(centerX - refW2 * 0.5f, recallZoneTop + 54f);
+                        _recallBarRt.anchoredPosition = new Vector2(centerX - refW * 0.5f, recallZoneTop + 54f);
                         _recallBarRt.sizeDelta = new Vector2(390f, 58f);
                     }
                 }
@@ -2103,7 +2101,7 @@ namespace MellaLix.UI
                     float denom = Mathf.Max(1, _waveInitialTotal);
                     float progTarget = waves.Phase == WavePhase.Intermission
                         ? 1f
-                        : Mathf.Clamp01(1f - (float)total / (float)denom);
+                        : Mathf.Clamp01(1f - (float)total / denom);
                     // Until the wave is cleared, progress shows at least 6%. With a baseline of 40
                     // and 30 left, it shows 0.25. Once cleared it jumps to full.
                     set.WaveProgressFill.fillAmount = waves.Phase == WavePhase.Intermission
@@ -2365,7 +2363,7 @@ namespace MellaLix.UI
                     if (iconImg != null)
                     {
                         iconImg.enabled = true;
-                        iconImg.sprite = itemSprite != null ? itemSprite : (Sprite)UiFactory.WhiteSprite;
+                        iconImg.sprite = itemSprite != null ? itemSprite : UiFactory.WhiteSprite;
                         iconImg.color = itemSprite != null
                             ? Color.white
                             : (def.Tier == ItemTier.Legendary ? UiTheme.VexPlumAccent : UiTheme.VexPlumMid);

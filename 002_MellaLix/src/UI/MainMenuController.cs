@@ -580,7 +580,7 @@ namespace MellaLix.UI
             var ribbonSprite = UiTheme.ButtonHeroPlayRibbon;
             if (ribbonSprite != null)
             {
-                // One continuous exported ribbon — emboss/glow live in the PNG; no internal nesting (F5-R1).
+                // One continuous exported ribbon — emboss/glow live in the PNG; no internal nesting.
                 playImg.sprite = ribbonSprite;
                 playImg.type = Image.Type.Simple;
                 playImg.preserveAspect = true;

@@ -382,7 +382,7 @@ namespace MellaLix.UI
                 _rootRt.anchorMin = new Vector2(1f, 0f);
                 _rootRt.anchorMax = new Vector2(1f, 0f);
                 _rootRt.pivot = new Vector2(1f, 0f);
-                _rootRt.anchoredPosition = new Vector2(-18f, EdgeMargin);
+                _rootRt.anchoredPosition = new Vector2(-EdgeMargin, EdgeMargin);
                 _rootRt.sizeDelta = new Vector2(sz, sz);
                 float arrowPx = _compactDesktop ? 16f : 19f;
                 _playerArrowRt.sizeDelta = new Vector2(arrowPx, arrowPx);

@@ -167,7 +167,7 @@ namespace MellaLix.UI
             invHead.rectTransform.offsetMax = new Vector2(-12f, 244f);
 
             // Six sell slots in two columns of three. i % 2 picks the left or right half and i / 2
-            // picks the band. (2 - col) * 66 puts i / 2 = 0 highest: slot 0 spans y 146–204, and
+            // picks the band. (2 - row) * 66 puts i / 2 = 0 highest: slot 0 spans y 146–204, and
             // slots 4 and 5 span 14–72. Slots are 58 px tall with an 8 px gap, topping out below
             // the header at 218.
             for (int i = 0; i < 6; i++)
@@ -175,14 +175,14 @@ namespace MellaLix.UI
                 // Each lambda needs its own copy. Capturing the loop variable would make every
                 // slot sell index 6.
                 int slotIdx = i;
-                int row = i % 2;
-                int col = i / 2;
+                int col = i % 2;
+                int row = i / 2;
                 var slotBtn = UiFactory.CreateOrnateButton($"InvSlot_{i}", leftCol, "", false, 13f, () => TrySellSlot(slotIdx));
                 var slotRt = slotBtn.GetComponent<RectTransform>();
-                slotRt.anchorMin = new Vector2(row * 0.5f, 0f);
-                slotRt.anchorMax = new Vector2((row + 1) * 0.5f, 0f);
-                slotRt.offsetMin = new Vector2(10f, 14f + ((2 - col) * 66f));
-                slotRt.offsetMax = new Vector2(-10f, 72f + ((2 - col) * 66f));
+                slotRt.anchorMin = new Vector2(col * 0.5f, 0f);
+                slotRt.anchorMax = new Vector2((col + 1) * 0.5f, 0f);
+                slotRt.offsetMin = new Vector2(10f, 14f + ((2 - row) * 66f));
+                slotRt.offsetMax = new Vector2(-10f, 72f + ((2 - row) * 66f));
 
                 // Nested item icon socket inside the slot
                 var iconSockRt = UiFactory.CreateOrnatePanel("IconSock", slotRt, UiTheme.FrameSocketItem, Color.white,

@@ -175,11 +175,11 @@ namespace MellaLix.UI
             pedestalRoot.transform.localPosition = Vector3.zero;
 
             // Fall back to URP Lit, then URP Unlit, when the stylized shader is missing.
-            Shader urpUnlit = Shader.Find("MellaLix/StylizedLit") ??
+            Shader pedestalShader = Shader.Find("MellaLix/StylizedLit") ??
                               Shader.Find("Universal Render Pipeline/Lit") ??
                               Shader.Find("Universal Render Pipeline/Unlit");
             // The body and trim materials share the shader picked by the fallback chain above.
-            _pedestalBodyMat = new Material(urpUnlit) { name = "Mat_GalleryPedestalObsidian" };
+            _pedestalBodyMat = new Material(pedestalShader) { name = "Mat_GalleryPedestalObsidian" };
             _pedestalBodyMat.SetColor("_BaseColor", new Color(0.11f, 0.085f, 0.16f, 1f));
             // This is guarded because the shader actually chosen may lack this property.
             if (_pedestalBodyMat.HasProperty("_RimColor"))
@@ -188,7 +188,7 @@ namespace MellaLix.UI
                 _pedestalBodyMat.SetFloat("_RimStrength", 0.22f);
             }
 
-            _pedestalTrimMat = new Material(urpUnlit) { name = "Mat_GalleryPedestalBronze" };
+            _pedestalTrimMat = new Material(pedestalShader) { name = "Mat_GalleryPedestalBronze" };
             _pedestalTrimMat.SetColor("_BaseColor", new Color(0.76f, 0.59f, 0.27f, 1f));
             if (_pedestalTrimMat.HasProperty("_EmissionColor"))
             {

@@ -120,11 +120,11 @@ namespace MellaLix.UI
         }
 
         /// <summary>
-        /// Header plaque band. panelWidth is the band's thickness in reference pixels (its height
+        /// Header plaque band. bandThickness is the band's thickness in reference pixels (its height
         /// for a horizontal plaque): the sliced ends keep their authored proportions at that size.
         /// </summary>
         public static RectTransform CreateBannerPlaque(string name, Transform parent,
-            Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax, float panelWidth)
+            Vector2 anchorMin, Vector2 anchorMax, Vector2 offsetMin, Vector2 offsetMax, float bandThickness)
         {
             RectTransform rt = CreateRect(name, parent, anchorMin, anchorMax, offsetMin, offsetMax);
             Image img = rt.gameObject.AddComponent<Image>();
@@ -137,9 +137,9 @@ namespace MellaLix.UI
                 {
                     img.type = Image.Type.Sliced;
                     // Same scaling as GameplayHUD.CreateSlicedChrome: the whole sprite height maps
-                    // onto panelWidth.
+                    // onto bandThickness.
                     float spriteH = plaque.rect.height * 100f / Mathf.Max(1f, plaque.pixelsPerUnit);
-                    img.pixelsPerUnitMultiplier = Mathf.Max(0.05f, spriteH / Mathf.Max(1f, panelWidth));
+                    img.pixelsPerUnitMultiplier = Mathf.Max(0.05f, spriteH / Mathf.Max(1f, bandThickness));
                 }
             }
             else
