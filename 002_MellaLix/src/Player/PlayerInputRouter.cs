@@ -728,10 +728,10 @@ namespace MellaLix.Player
             // BasicPressedThisFrame per touch press.
             _touchBasicFreshEdge = false;
 
-            bool dashPraw = _bindings[(int)GameActionId.Dash].WasPressedThisFrame(kb, mouse, overUi);
+            bool dashPressed = _bindings[(int)GameActionId.Dash].WasPressedThisFrame(kb, mouse, overUi);
             // The east button and the left shoulder both dash, in addition to the bound key.
             bool gpDash = gp != null && (gp.buttonEast.wasPressedThisFrame || gp.leftShoulder.wasPressedThisFrame);
-            if (dashPraw || gpDash)
+            if (dashPressed || gpDash)
             {
                 OnDashPressed?.Invoke();
             }

@@ -120,7 +120,7 @@ namespace MellaLix.Player
             {
                 if (_submeshPlan == null)
                 {
-                    CacheUltSubmesh();
+                    CacheDefaultSubmeshBindings();
                 }
                 return _submeshPlan;
             }
@@ -142,7 +142,7 @@ namespace MellaLix.Player
             // because their initialized flags start false.
             EnsureAnimationRef();
             ConfigureClipWrapModes();
-            CacheUltSubmesh();
+            CacheDefaultSubmeshBindings();
             MellaLix.VFX.RiftToonInking.ApplyToCharacterHierarchy(gameObject);
             SetUltVisualActive(false);
             SetDoomReadyVisual(false);
@@ -192,7 +192,7 @@ namespace MellaLix.Player
         /// Populates cached submesh indices. Must be idempotent — called from both
         /// Awake and lazily from any setter that runs before Awake.
         /// </summary>
-        private void CacheUltSubmesh()
+        private void CacheDefaultSubmeshBindings()
         {
             GameObject searchRoot = null;
             // The dedicated visual child is preferred; without it, the whole hierarchy is
@@ -340,7 +340,7 @@ namespace MellaLix.Player
         {
             if (_skinnedRenderer == null)
             {
-                CacheUltSubmesh();
+                CacheDefaultSubmeshBindings();
             }
 
             if (_skinnedRenderer == null || _recallPropMatIndices == null || _recallPropMatIndices.Length == 0)
@@ -504,7 +504,7 @@ namespace MellaLix.Player
             _brushVisualInitialized = true;
             _inBrushVisual = inBrush;
 
-            if (_skinnedRenderer == null) CacheUltSubmesh();
+            if (_skinnedRenderer == null) CacheDefaultSubmeshBindings();
             float stealthTarget = inBrush ? 1f : 0f;
 
             if (_skinnedRenderer != null && _bodyMpb != null && _bodyMatIndices.Length > 0)
@@ -576,7 +576,7 @@ namespace MellaLix.Player
             _doomVisualInitialized = true;
             _doomReadyVisual = doomReady;
 
-            if (_skinnedRenderer == null) CacheUltSubmesh();
+            if (_skinnedRenderer == null) CacheDefaultSubmeshBindings();
             float targetDoomFactor = doomReady ? 1f : 0f;
 
             // Shadow veil rim boost
@@ -653,7 +653,7 @@ namespace MellaLix.Player
             // There is no early-out here, so every call rewrites the aura. RebindVisual relies on
             // that to carry the state onto a new renderer.
             _ultVisualActive = active;
-            if (_skinnedRenderer == null) CacheUltSubmesh();
+            if (_skinnedRenderer == null) CacheDefaultSubmeshBindings();
             if (_skinnedRenderer == null || _ultMpb == null || _ultMatIndices.Length == 0) return;
 
             // Pull Ult tint from profile when one is active; otherwise local default.

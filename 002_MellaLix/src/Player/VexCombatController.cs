@@ -285,10 +285,10 @@ namespace MellaLix.Player
                         // Near walls the indicator is raised by up to 0.045 to avoid sinking into
                         // the wall base. For example, a wallDist of 0.1 adds 0.035.
                         float wallSurfacePushOffset = Mathf.Min(0.045f, wallDist * 0.35f);
-                        Vector3 localGroundIndicatorPos = new Vector3(probeXZ.x, terrainHeight + 0.018f + wallSurfacePushOffset, probeXZ.y);
+                        Vector3 groundIndicatorPos = new Vector3(probeXZ.x, terrainHeight + 0.018f + wallSurfacePushOffset, probeXZ.y);
                         Quaternion slope = Quaternion.FromToRotation(Vector3.up, surfaceNormal);
                         Quaternion flat = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
-                        _groundIndicatorTransform.SetPositionAndRotation(localGroundIndicatorPos, slope * flat * Quaternion.Euler(90f, 0f, 0f));
+                        _groundIndicatorTransform.SetPositionAndRotation(groundIndicatorPos, slope * flat * Quaternion.Euler(90f, 0f, 0f));
                     }
                 }
             }

@@ -569,7 +569,7 @@ namespace MellaLix.Player
                 // Airborne wind-up / arc posture — independent of terrain sampling.
                 float riseToArc = Mathf.Clamp01((Mathf.Max(0f, _ctxAltitude) - 0.06f) / 1.15f);
                 float easeArcBlend = riseToArc * riseToArc * (3f - 2f * riseToArc);
-                float ascentMetalues = _ctxVelocityWS.y;
+                float ascentSpeed = _ctxVelocityWS.y;
                 float run = new Vector2(_ctxVelocityWS.x, _ctxVelocityWS.z).magnitude;
                 // Shared wobble, with a period of about 1.2 s.
                 float idle = Mathf.Sin(Time.time * 5.2f);
@@ -578,7 +578,7 @@ namespace MellaLix.Player
                 {
                     // Dive pitch follows the descent angle. It is never scaled below 0.75, even at
                     // low altitude.
-                    rootPitchDeg = Mathf.Clamp(Mathf.Atan2(-ascentMetalues, Mathf.Max(5f, run)) * Mathf.Rad2Deg - 10f, -38f, 26f) * Mathf.Max(0.75f, easeArcBlend);
+                    rootPitchDeg = Mathf.Clamp(Mathf.Atan2(-ascentSpeed, Mathf.Max(5f, run)) * Mathf.Rad2Deg - 10f, -38f, 26f) * Mathf.Max(0.75f, easeArcBlend);
                     rootRollAroundForwardDeg = idle * 2f;
                     bend2Deg = -8f;
                     bend3Deg = -6f + idle * 1.8f;
@@ -590,7 +590,7 @@ namespace MellaLix.Player
                 {
                     // Clamped vertical speed sets how far the body tips. The root pitch spans -(32
                     // - 5.5) to -(32 + 7.7) degrees before easing.
-                    float forwardKickMeters = Mathf.Clamp(ascentMetalues * 1.65f, -10f, 14f);
+                    float forwardKickMeters = Mathf.Clamp(ascentSpeed * 1.65f, -10f, 14f);
                     rootPitchDeg = -(MaxSlopePitchDeg + forwardKickMeters * 0.55f) * easeArcBlend;
                     rootRollAroundForwardDeg = idle * 3.5f * easeArcBlend;
                     bend2Deg = -(15f + forwardKickMeters * 0.25f) * easeArcBlend;
@@ -602,7 +602,7 @@ namespace MellaLix.Player
                 {
                     // Vertical speed of ±8.5 m/s maps to ±1. Zero vertical speed lands on the
                     // midpoint of each lerp; for root pitch that is 29.5 degrees.
-                    float runSignedNormalized = Mathf.Clamp(ascentMetalues / 8.5f, -1f, 1f);
+                    float runSignedNormalized = Mathf.Clamp(ascentSpeed / 8.5f, -1f, 1f);
                     rootPitchDeg = -Mathf.Lerp(23f, 36f, (runSignedNormalized + 1f) * 0.5f) * easeArcBlend;
                     rootRollAroundForwardDeg = idle * 2.4f * easeArcBlend;
                     bend2Deg = Mathf.Lerp(-7f, -15f, (runSignedNormalized + 1f) * 0.5f) * easeArcBlend;

@@ -679,9 +679,9 @@ namespace MellaLix.Player
             if (!vis || _vexAuraVolRenderer == null) return;
 
             // Overdrive wins over doom when both are wanted, giving a wider and taller halo.
-            float extra = wantOverdrive ? 0.86f : 0.76f;
+            float auraWidth = wantOverdrive ? 0.86f : 0.76f;
             float auraScale = wantOverdrive ? 1.12f : 0.92f;
-            _vexAuraVolume.transform.localScale = new Vector3(extra, auraScale, extra);
+            _vexAuraVolume.transform.localScale = new Vector3(auraWidth, auraScale, auraWidth);
 
             // Dim the halo while the shield is up.
             float shieldMul = shieldActive ? 0.30f : 1f;
