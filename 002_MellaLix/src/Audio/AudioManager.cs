@@ -6,7 +6,6 @@ using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using MellaLix.Core;
 using MellaLix.Core.Skins;
-using SfxVoiceThrottleLocator = MellaLix.Core.SfxVoiceThrottle;
 
 namespace MellaLix.Audio
 {
@@ -54,7 +53,7 @@ namespace MellaLix.Audio
         private AudioSource _voiceSource;
         private AudioSource _bossVoiceSource;
         private AudioSource _recallSfxSource;
-        private readonly SfxVoiceThrottleLocator _throttle = new SfxVoiceThrottleLocator(maxPerWindow: 3, windowSeconds: 0.12f);
+        private readonly SfxVoiceThrottle _throttle = new SfxVoiceThrottle(maxPerWindow: 3, windowSeconds: 0.12f);
         private readonly MellaLix.Core.VexVoiceDirector _voiceDirector = new MellaLix.Core.VexVoiceDirector(Environment.TickCount);
         private float _activeVoiceGainMult = 1f;
         private float _recallBaseVolScale = 0.84f;
@@ -416,8 +415,7 @@ namespace MellaLix.Audio
             _curRainAmb = Mathf.MoveTowards(_curRainAmb, _targetRainAmb, ambLerpSpeed);
             _curStormAmb = Mathf.MoveTowards(_curStormAmb, _targetStormAmb, ambLerpSpeed);
             _curWindAmb = Mathf.MoveTowards(_curWindAmb, _targetWindAmb, ambLerpSpeed);
-            float targetRiverVol = _targetRiverAmb;
-            _curRiverAmb = Mathf.MoveTowards(_curRiverAmb, targetRiverVol, dt * 1.15f);
+            _curRiverAmb = Mathf.MoveTowards(_curRiverAmb, _targetRiverAmb, dt * 1.15f);
 
             // Smooth voice ducking (music, world ambience, combat voices)
             bool isVoicePlaying = _voiceSource != null && _voiceSource.isPlaying;
@@ -512,14 +510,14 @@ namespace MellaLix.Audio
             // Modulo keeps the index valid even if the playlist got shorter. A single track loops,
             // and longer playlists advance in Update once the current track ends.
             _arenaMusicSource.clip = _arenaMusicPlaylist[_musicIndex % _arenaMusicPlaylist.Count];
-            _arenaMusicIndexAdvance();
+            AdvanceArenaMusicIndex();
             _arenaMusicSource.loop = _arenaMusicPlaylist.Count == 1;
             _arenaMusicPausedByVolume = false;
             _arenaMusicSource.Play();
             UpdateMusicAndVoiceVolumes();
         }
 
-        private void _arenaMusicIndexAdvance()
+        private void AdvanceArenaMusicIndex()
         {
             if (_arenaMusicPlaylist.Count > 0)
             {
@@ -935,8 +933,8 @@ namespace MellaLix.Audio
         private void UpdateRecallSourceVolume()
         {
             if (_recallSfxSource == null) return;
-            float masterGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(MasterVolume);
-            float sfxGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(SfxVolume);
+            float masterGain = SfxVoiceThrottle.SliderToPerceptualGain(MasterVolume);
+            float sfxGain = SfxVoiceThrottle.SliderToPerceptualGain(SfxVolume);
             float voiceDuck = (_voiceSource != null && _voiceSource.isPlaying) ? 0.72f : 1f;
             _recallSfxSource.volume = Mathf.Clamp(masterGain * sfxGain * _recallBaseVolScale * _pauseDuckFactor * voiceDuck, 0f, 0.85f);
         }
@@ -947,18 +945,18 @@ namespace MellaLix.Audio
         /// </summary>
         private void ApplyVolumes()
         {
-            float perceptualMaster = SfxVoiceThrottleLocator.SliderToPerceptualGain(MasterVolume);
-            float perceptualMusic = SfxVoiceThrottleLocator.SliderToPerceptualGain(MusicVolume);
-            float perceptualSfx = SfxVoiceThrottleLocator.SliderToPerceptualGain(SfxVolume);
+            float perceptualMaster = SfxVoiceThrottle.SliderToPerceptualGain(MasterVolume);
+            float perceptualMusic = SfxVoiceThrottle.SliderToPerceptualGain(MusicVolume);
+            float perceptualSfx = SfxVoiceThrottle.SliderToPerceptualGain(SfxVolume);
 
             if (_mixer != null)
             {
-                _mixer.SetFloat("MasterVol", SfxVoiceThrottleLocator.LinearToDecibels(perceptualMaster));
+                _mixer.SetFloat("MasterVol", SfxVoiceThrottle.LinearToDecibels(perceptualMaster));
                 // The duck factors are read only when ApplyVolumes runs. Update calls
                 // UpdateMusicAndVoiceVolumes instead, so per-frame ducking reaches listeners
                 // through source volumes.
-                _mixer.SetFloat("MusicVol", SfxVoiceThrottleLocator.LinearToDecibels(perceptualMusic * _pauseDuckFactor * _voiceDuckFactor));
-                _mixer.SetFloat("SFXVol", SfxVoiceThrottleLocator.LinearToDecibels(perceptualSfx));
+                _mixer.SetFloat("MusicVol", SfxVoiceThrottle.LinearToDecibels(perceptualMusic * _pauseDuckFactor * _voiceDuckFactor));
+                _mixer.SetFloat("SFXVol", SfxVoiceThrottle.LinearToDecibels(perceptualSfx));
             }
             UpdateMusicAndVoiceVolumes();
         }
@@ -969,9 +967,9 @@ namespace MellaLix.Audio
         /// </summary>
         private void UpdateMusicAndVoiceVolumes()
         {
-            float masterGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(MasterVolume);
-            float musicGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(MusicVolume);
-            float sfxGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(SfxVolume);
+            float masterGain = SfxVoiceThrottle.SliderToPerceptualGain(MasterVolume);
+            float musicGain = SfxVoiceThrottle.SliderToPerceptualGain(MusicVolume);
+            float sfxGain = SfxVoiceThrottle.SliderToPerceptualGain(SfxVolume);
             float musicDuck = _pauseDuckFactor * _voiceDuckFactor;
 
             // Menu music is scaled by 0.62 and its fade, and capped at 0.88.
@@ -981,7 +979,7 @@ namespace MellaLix.Audio
             // Arena music counts as present when either the seamless stems or a playlist exists.
             // Without either, arena volume is 0.
             bool hasArenaPlaylist = HasSeamlessArenaTheme || _arenaMusicPlaylist.Count > 0;
-            float arenaMusicGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(ArenaMusicVolume);
+            float arenaMusicGain = SfxVoiceThrottle.SliderToPerceptualGain(ArenaMusicVolume);
             float arenaVol = hasArenaPlaylist
                 ? Mathf.Clamp(masterGain * arenaMusicGain * musicDuck * 0.62f * _arenaLayerFade, 0f, 0.85f)
                 : 0f;
@@ -1052,7 +1050,7 @@ namespace MellaLix.Audio
 
             if (_voiceSource != null)
             {
-                float perceptualVoice = SfxVoiceThrottleLocator.SliderToPerceptualGain(VoiceVolume);
+                float perceptualVoice = SfxVoiceThrottle.SliderToPerceptualGain(VoiceVolume);
                 // Voice gain multipliers up to 1.5 can't push past VexVoiceGainCeiling because of
                 // the clamp.
                 _voiceSource.volume = Mathf.Clamp(masterGain * perceptualVoice * VexVoiceGainCeiling * _activeVoiceGainMult, 0f, VexVoiceGainCeiling);
@@ -1060,7 +1058,7 @@ namespace MellaLix.Audio
 
             if (_bossVoiceSource != null)
             {
-                float perceptualVoice = SfxVoiceThrottleLocator.SliderToPerceptualGain(VoiceVolume);
+                float perceptualVoice = SfxVoiceThrottle.SliderToPerceptualGain(VoiceVolume);
                 // The boss level is 0.88 × 0.64 ≈ 0.56 of master × voice. Under Vex speech it
                 // drops by another 0.42, to about 0.24.
                 _bossVoiceSource.volume = masterGain * perceptualVoice * VexVoiceGainCeiling * BossVoiceRelativeGain * _bossDuckUnderVex;
@@ -1104,7 +1102,7 @@ namespace MellaLix.Audio
         /// </summary>
         public void PlaySpatialSfx(string clipName, Vector2 sourceXZ, Vector2 listenerXZ, float maxAudibleDistance = 26f, float volumeScale = 1f)
         {
-            if (!SfxVoiceThrottleLocator.TryComputeSpatialMix(sourceXZ, listenerXZ, maxAudibleDistance, out float gainMul, out float pan))
+            if (!SfxVoiceThrottle.TryComputeSpatialMix(sourceXZ, listenerXZ, maxAudibleDistance, out float gainMul, out float pan))
             {
                 return;
             }
@@ -1217,11 +1215,11 @@ namespace MellaLix.Audio
                 }
             }
 
-            float masterGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(MasterVolume);
-            float sfxGain = SfxVoiceThrottleLocator.SliderToPerceptualGain(SfxVolume);
+            float masterGain = SfxVoiceThrottle.SliderToPerceptualGain(MasterVolume);
+            float sfxGain = SfxVoiceThrottle.SliderToPerceptualGain(SfxVolume);
             // Density counts the voice about to start, so the first sound is attenuated as if one
             // voice were active.
-            float densityAtten = SfxVoiceThrottleLocator.ComputeDensityAttenuation(activeCount + 1);
+            float densityAtten = SfxVoiceThrottle.ComputeDensityAttenuation(activeCount + 1);
             float voiceDuckMul = profile.DuckUnderVoice && _voiceSource != null && _voiceSource.isPlaying ? 0.78f : 1f;
             float jitterMul = UnityEngine.Random.Range(0.94f, 1.04f);
             float finalGain = masterGain * sfxGain * profile.BaseGain *

@@ -5,7 +5,7 @@ namespace MellaLix.Horde
 {
     /// <summary>
     /// Drives baked Legacy Animation clips from EnemySimAgent state.
-    /// PERF-02/03: LOD-gated sampling — full animation every frame at tier 0; throttled 1-in-3 Sample() at tier 1;
+    /// LOD-gated sampling — full animation every frame at tier 0; throttled 1-in-3 Sample() at tier 1;
     /// Proxy (tier 2) disables Animation.
     /// </summary>
     public class EnemyAnimationDriver : MonoBehaviour
@@ -100,7 +100,7 @@ namespace MellaLix.Horde
         }
 
         /// <summary>
-        /// PERF-02/03 — three-tier LOD for the Animation component:
+        /// Three-tier LOD for the Animation component:
         ///   0 (Full)     : every frame (enabled = true)
         ///   1 (Throttled): 1-in-3 frames, call Animation.Sample() explicitly
         ///   2 (Proxy)    : disabled

@@ -180,17 +180,17 @@ namespace MellaLix.Horde
             t.localScale = new Vector3(sz * 0.78f, sz * 1.35f, sz * 0.78f);
             t.gameObject.SetActive(true);
 
-            var theme3 = EnemyVfxThemePalette.Get(theme);
+            var colors = EnemyVfxThemePalette.Get(theme);
             var rend = t.GetComponent<Renderer>();
             // The shared block is cleared so colors from the previous shard don't carry over.
             // Per-renderer values leave _mat itself untouched.
             _mpb.Clear();
-            var coreCol = Color.Lerp(VexInk.InkDeep, theme3.Core, isBoss ? 0.55f : 0.42f);
+            var coreCol = Color.Lerp(VexInk.InkDeep, colors.Core, isBoss ? 0.55f : 0.42f);
             coreCol.a = 1f;
             _mpb.SetColor(PropBaseColor, coreCol);
-            _mpb.SetColor(PropRimColor, theme3.Rim);
+            _mpb.SetColor(PropRimColor, colors.Rim);
             _mpb.SetFloat(PropRimStrength, isBoss ? 1.75f : 1.35f);
-            _mpb.SetColor(PropEmissionColor, theme3.Rim * (isBoss ? 0.72f : 0.42f));
+            _mpb.SetColor(PropEmissionColor, colors.Rim * (isBoss ? 0.72f : 0.42f));
             rend.SetPropertyBlock(_mpb);
 
             _active.Add(new DeathGhost

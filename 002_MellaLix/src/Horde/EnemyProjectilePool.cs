@@ -408,7 +408,7 @@ namespace MellaLix.Horde
             var colors = EnemyVfxThemePalette.Get(theme);
             // Visual size is at least 0.45 and otherwise 1.55× the hit radius: 0.48 gives 0.744,
             // and 0.2 gives 0.45.
-            float lethal = Mathf.Max(0.45f, radius * 1.55f);
+            float visualSize = Mathf.Max(0.45f, radius * 1.55f);
 
             // Pooled views keep the mesh, scale and trail settings of their last use, so every
             // branch must set all of them.
@@ -417,10 +417,10 @@ namespace MellaLix.Horde
                 case EnemyProjectileKind.PlasmaDart:
                 case EnemyProjectileKind.SplittingFissionBolt:
                     v.Filter.sharedMesh = _dartMesh;
-                    float dartS = kind == EnemyProjectileKind.SplittingFissionBolt ? lethal * 1.35f : lethal * 1.15f;
+                    float dartS = kind == EnemyProjectileKind.SplittingFissionBolt ? visualSize * 1.35f : visualSize * 1.15f;
                     v.MeshChild.localScale = new Vector3(dartS, dartS, dartS * 1.25f);
                     v.Trail.time = 0.28f;
-                    v.Trail.startWidth = lethal * 0.65f;
+                    v.Trail.startWidth = visualSize * 0.65f;
                     v.Trail.endWidth = 0.04f;
                     break;
                 case EnemyProjectileKind.PiercingTornado:
@@ -434,16 +434,16 @@ namespace MellaLix.Horde
                     break;
                 case EnemyProjectileKind.LobbedAcidGlobule:
                     v.Filter.sharedMesh = _orbMesh;
-                    v.MeshChild.localScale = new Vector3(lethal * 1.1f, lethal * 0.95f, lethal * 1.35f);
+                    v.MeshChild.localScale = new Vector3(visualSize * 1.1f, visualSize * 0.95f, visualSize * 1.35f);
                     v.Trail.time = 0.32f;
-                    v.Trail.startWidth = lethal * 0.72f;
+                    v.Trail.startWidth = visualSize * 0.72f;
                     v.Trail.endWidth = 0.06f;
                     break;
                 default:
                     v.Filter.sharedMesh = _orbMesh;
-                    v.MeshChild.localScale = Vector3.one * lethal;
+                    v.MeshChild.localScale = Vector3.one * visualSize;
                     v.Trail.time = 0.22f;
-                    v.Trail.startWidth = lethal * 0.62f;
+                    v.Trail.startWidth = visualSize * 0.62f;
                     v.Trail.endWidth = 0.04f;
                     break;
             }
@@ -510,15 +510,15 @@ namespace MellaLix.Horde
                     float u = r / 24f;
                     float ang = u * Mathf.PI * 2f;
                     // A three-lobed ripple that twists with height breaks up the perfect circle.
-                    float rnd = 1f + 0.16f * Mathf.Sin(ang * 3f + t * 12f);
-                    float rr = rBase * rnd;
+                    float ripple = 1f + 0.16f * Mathf.Sin(ang * 3f + t * 12f);
+                    float rr = rBase * ripple;
 
                     // Each ring's center drifts around a small circle, up to 0.08 at the top, so
                     // the funnel leans and twists.
-                    float yOffset = Mathf.Sin(t * 6.28f) * 0.08f * t;
-                    float xOffset = Mathf.Cos(t * 6.28f) * 0.08f * t;
+                    float xOffset = Mathf.Sin(t * 6.28f) * 0.08f * t;
+                    float zOffset = Mathf.Cos(t * 6.28f) * 0.08f * t;
 
-                    verts[h * radial + r] = new Vector3(Mathf.Cos(ang) * rr + yOffset, t, Mathf.Sin(ang) * rr + xOffset);
+                    verts[h * radial + r] = new Vector3(Mathf.Cos(ang) * rr + xOffset, t, Mathf.Sin(ang) * rr + zOffset);
                     uvs[h * radial + r] = new Vector2(u, t);
                 }
             }
@@ -529,9 +529,9 @@ namespace MellaLix.Horde
             for (int h = 0; h <= 18 - 1; h++)
                 for (int r = 0; r <= 24 - 1; r++)
                 {
-                    int a = h * radial + r, b = a + 1, c = a + radial, d2 = c + 1;
+                    int a = h * radial + r, b = a + 1, c = a + radial, d = c + 1;
                     tris[tc++] = a; tris[tc++] = c; tris[tc++] = b;
-                    tris[tc++] = b; tris[tc++] = c; tris[tc++] = d2;
+                    tris[tc++] = b; tris[tc++] = c; tris[tc++] = d;
                 }
 
             var m = new Mesh { name = "ProcEnemyTornadoFunnel", vertices = verts, uv = uvs, triangles = tris };

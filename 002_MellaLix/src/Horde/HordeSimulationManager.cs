@@ -153,7 +153,7 @@ namespace MellaLix.Horde
             Sim.OnGloomDetonatedHop += hop => OnGloomDetonatedHop?.Invoke(hop);
         }
 
-        /// <summary>P3: bounded max count + optional VFX budget from perf tier (not simulation determinism).</summary>
+        /// <summary>Bounded max count + optional VFX budget from perf tier (not simulation determinism).</summary>
         public void SetQualityBudget(int maxSimultaneous, float vfxBudget = 1f)
         {
             if (Sim != null)
@@ -445,7 +445,7 @@ namespace MellaLix.Horde
                     float[] fanAngles = { -16.0f, 0.0f, 16.0f };
                     for (int i = 0; i < fanAngles.Length; i++)
                     {
-                        var fanDir = (Vector2)Rotate2D(laserDir, fanAngles[i]);
+                        var fanDir = Rotate2D(laserDir, fanAngles[i]);
                         Projectiles.SpawnProjectile(evt.Origin, fanDir, 16.5f, 0.5f, EnemyProjectileKind.PlasmaDart, evt.Theme, evt.HitEffect, 2.1f);
                     }
                     break;
@@ -667,11 +667,11 @@ namespace MellaLix.Horde
                     // Distances and angles pair by index: 3.5 at -22°, 6.8 at 0°, 9.4 at +22°.
                     // Impact radii grow 2.5, 3.0, 3.5. This case plays impacts only and applies no
                     // hit here.
-                    float[] dx = { 3.5f, 6.8f, 9.4f };
-                    float[] sa = { -22.0f, 0.0f, 22.0f };
-                    for (int i = 0; i < dx.Length; i++)
+                    float[] distances = { 3.5f, 6.8f, 9.4f };
+                    float[] angles = { -22.0f, 0.0f, 22.0f };
+                    for (int i = 0; i < distances.Length; i++)
                     {
-                        var impactPos = evt.Origin + ((Rotate2D(baseDir, sa[i])) * dx[i]);
+                        var impactPos = evt.Origin + ((Rotate2D(baseDir, angles[i])) * distances[i]);
                         if (_mapData == null || _mapData.HasLineOfSight(evt.Origin, impactPos))
                         {
                             OnMortarOrSlamImpact?.Invoke(new Vector3(impactPos.x, SampleGroundY(impactPos), impactPos.y), 2.5f + (i * 0.5f), EnemyVfxTheme.ChaosFire);

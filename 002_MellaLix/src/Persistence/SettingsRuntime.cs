@@ -151,7 +151,7 @@ namespace MellaLix.Persistence
                 : AnisotropicFiltering.Disable;
 
             int anisoLevel = RiftTextureQualityRuntime.ResolveAnisoLevelForSettings(
-                data.AnisotropicFiltering, qp, 8);
+                data.AnisotropicFiltering, qp, RiftTextureQualityRuntime.DefaultAnisoLevel);
             RiftTextureQualityRuntime.ApplyWorldTextureFiltering(
                 data.AnisotropicFiltering, anisoLevel, FilterMode.Trilinear);
 
@@ -207,7 +207,7 @@ namespace MellaLix.Persistence
                 // 0.5. 480 on a 2160 display gives 0.22, which is raised to the 0.45 span floor;
                 // with scale 0.8 that makes 0.36, which the 0.4 floor lifts to 0.4.
                 if (Application.platform == RuntimePlatform.LinuxPlayer
-                    && data.FullscreenMode != 2
+                    && data.FullscreenMode != FullscreenMode_Windowed
                     && data.ResolutionWidth > 0
                     && data.ResolutionHeight > 0
                     && Display.main != null
@@ -263,8 +263,8 @@ namespace MellaLix.Persistence
             RiftToonInking.SetEnabled(data.CharacterInking);
 
             // 4. 프레임 레이트 및 해상도 설정 (모바일·배치 모드 제외)
-            bool isTargetNativeDesktopOrMobile = !Application.isMobilePlatform && !Application.isBatchMode;
-            if (isTargetNativeDesktopOrMobile)
+            bool isInteractiveDesktop = !Application.isMobilePlatform && !Application.isBatchMode;
+            if (isInteractiveDesktop)
             {
                 // VSync 사용 시 targetFrameRate=-1 로 이중 제한을 두지 않는다.
                 QualitySettings.vSyncCount = data.VSync ? 1 : 0;
@@ -424,9 +424,9 @@ namespace MellaLix.Persistence
             // Tracks the last target sent, not what Screen reports, so a changed target is always
             // sent even when Screen already shows that size. ResetStatics sets these to -1, so the
             // first call after load always reaches SetResolution.
-            bool forcedByUser = _lastRequestedResW != targetW || _lastRequestedResH != targetH || _lastRequestedMode != (int)targetMode;
+            bool targetChanged = _lastRequestedResW != targetW || _lastRequestedResH != targetH || _lastRequestedMode != (int)targetMode;
 
-            if (force || resChanged || modeChanged || forcedByUser)
+            if (force || resChanged || modeChanged || targetChanged)
             {
                 // Stored before SetResolution, so the next call compares against this target even
                 // while Screen.width and Screen.height still hold the old values.
@@ -484,7 +484,7 @@ namespace MellaLix.Persistence
         /// </summary>
         public static (int w, int h)[] GetAvailableResolutions()
         {
-            var ray = new List<(int, int)>(16);
+            var resolutions = new List<(int, int)>(16);
             var set = new HashSet<long>();
 
             // In batch mode nothing is queried, so the fixed list below is always returned.
@@ -499,7 +499,7 @@ namespace MellaLix.Persistence
                     // one key and duplicates from Display and Screen.resolutions are dropped.
                     // Example: 1920x1080 becomes (1920 << 32) | 1080.
                     long k = ((long)sw << 32) | (uint)sh;
-                    if (set.Add(k)) ray.Add((sw, sh));
+                    if (set.Add(k)) resolutions.Add((sw, sh));
                 }
 
                 // 엔진이 보고하는 해상도 중 최소 크기 이상만 수집
@@ -515,36 +515,36 @@ namespace MellaLix.Persistence
                         if (w >= MinGameResolutionWidth && h >= MinGameResolutionHeight)
                         {
                             long k = ((long)w << 32) | (uint)h;
-                            if (set.Add(k)) ray.Add((w, h));
+                            if (set.Add(k)) resolutions.Add((w, h));
                         }
                     }
                 }
             }
 
             // 목록이 비면 대표 해상도로 대체
-            if (ray.Count == 0)
+            if (resolutions.Count == 0)
             {
-                ray.Add((HighResolutionWidth, HighResolutionHeight)); // 4K UHD
-                ray.Add((QhdResolutionWidth, QhdResolutionHeight)); // 2560x1440 QHD
-                ray.Add((QhdUwResolutionWidth, QhdUwResolutionHeight)); // 2560x1080 21:9
-                ray.Add((Wuxga16x10ResolutionWidth, Wuxga16x10ResolutionHeight)); // 1920x1200 16:10
-                ray.Add((DesktopResolutionWidth, DesktopResolutionHeight)); // 1920x1080 FHD
-                ray.Add((Hd900ResolutionWidth, Hd900ResolutionHeight)); // 1600x900
-                ray.Add((Hd768ResolutionWidth, Hd768ResolutionHeight)); // 1366x768
-                ray.Add((Sxga4x3ResolutionWidth, Sxga4x3ResolutionHeight)); // 1280x960 4:3
-                ray.Add((Hd720ResolutionWidth, Hd720ResolutionHeight)); // 1280x720 HD
+                resolutions.Add((HighResolutionWidth, HighResolutionHeight)); // 4K UHD
+                resolutions.Add((QhdResolutionWidth, QhdResolutionHeight)); // 2560x1440 QHD
+                resolutions.Add((QhdUwResolutionWidth, QhdUwResolutionHeight)); // 2560x1080 21:9
+                resolutions.Add((Wuxga16x10ResolutionWidth, Wuxga16x10ResolutionHeight)); // 1920x1200 16:10
+                resolutions.Add((DesktopResolutionWidth, DesktopResolutionHeight)); // 1920x1080 FHD
+                resolutions.Add((Hd900ResolutionWidth, Hd900ResolutionHeight)); // 1600x900
+                resolutions.Add((Hd768ResolutionWidth, Hd768ResolutionHeight)); // 1366x768
+                resolutions.Add((Sxga4x3ResolutionWidth, Sxga4x3ResolutionHeight)); // 1280x960 4:3
+                resolutions.Add((Hd720ResolutionWidth, Hd720ResolutionHeight)); // 1280x720 HD
             }
 
             // Sorts by width descending, then height descending. Example: 2560x1440, 2560x1080,
             // 1920x1200, 1920x1080. The native entry ends up wherever its size sorts, not first.
-            ray.Sort((a, b) =>
+            resolutions.Sort((a, b) =>
             {
                 int r = b.Item1.CompareTo(a.Item1);
                 if (r != 0) return r;
                 return b.Item2.CompareTo(a.Item2);
             });
             
-            return ray.ToArray();
+            return resolutions.ToArray();
         }
 
         public static void ApplyCursor(bool useCustom)

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace MellaLix.Persistence
 {
     /// <summary>
-    /// Runtime holder for meta skin progression (DCS-A06).
+    /// Runtime holder for meta skin progression.
     /// Loads/saves <see cref="SkinProgressionData"/> and wires CharacterSkinCatalog.
     /// </summary>
     public static class SkinProgressionRuntime
