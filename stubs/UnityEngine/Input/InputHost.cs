@@ -118,7 +118,7 @@ namespace UnityEngine.InputSystem
         }
 
         /// <summary>Adds pointer movement to the next frame's delta.</summary>
-        public static void SetMouseDelta(Vector2 delta)
+        public static void AddMouseDelta(Vector2 delta)
         {
             EnsureHooked();
             s_PendingDelta += delta;
