@@ -8,7 +8,7 @@ using UnityEngine;
 namespace MellaLix.Game
 {
     /// <summary>
-    /// Scene references the showcase and QA coroutines hand to their staging helpers (R.9) by ref,
+    /// Scene references the showcase and QA coroutines hand to their staging helpers (RiftRenderBenchmarkRunner.MetricsAndStaging.cs) by ref,
     /// plus the two lane-pressure helpers that had no body anywhere.
     /// </summary>
     public partial class RiftRenderBenchmarkRunner : MonoBehaviour

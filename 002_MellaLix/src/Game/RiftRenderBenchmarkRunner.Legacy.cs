@@ -2,7 +2,7 @@
 // unchanged from RiftRenderBenchmarkRunner.cs. It clicks a MainMenu.newGameButton, waits on a game-level
 // SceneManager, stores a NetRunResultMessage and hands each mode to static capture classes, summoner
 // wards, a boss shockwave controller, a tween suspender, VampireSummonerForm and a "Mobijack": systems
-// nothing in this project is or implies. RunRoutine (RiftRenderBenchmarkRunner.10.cs) is this game's flow.
+// nothing in this project is or implies. RunRoutine (RiftRenderBenchmarkRunner.RunRoutine.cs) is this game's flow.
 using System;
 using System.Collections;
 using System.Collections.Generic;
