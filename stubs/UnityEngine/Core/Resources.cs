@@ -32,7 +32,7 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, Object> s_Cache = new Dictionary<string, Object>(StringComparer.Ordinal);
 
-        /// <summary>The Resources folder next to the running program (the build copies 002_MellaLix/Resources there).</summary>
+        /// <summary>The Resources folder next to the running program (the build copies MellaLix/Resources there).</summary>
         internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object
