@@ -519,6 +519,7 @@ namespace MellaLix.Tests.Jobs
                 float dist = NearestEnemyDistance();
                 if (BoonOpen) GameSession.Do("press Digit1");
                 else if (dist < 11f) FleeFrom(NearestEnemy(), 20);
+                else if (dist > 18f && Director.Horde.Sim.ActiveCount > 0) Walk(NearestEnemy(), toward: true, 10);
                 else if (dist > 18f || Director.Player.Logic.GetSpellCooldownRemaining(0) > 0f) GameSession.Do("frames 2");
                 else { AimAt(NearestEnemy()); GameSession.Do("press Q"); }
             }
