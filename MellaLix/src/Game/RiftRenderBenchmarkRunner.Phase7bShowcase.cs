@@ -282,10 +282,10 @@ namespace MellaLix.Game
             PlaceGameplayPlayer(new Vector2(-4.5f, -2f), 75f, false, true, true, ref ctx);
             // The loop agents spawn exactly at their Lerp start points, and the player is set at
             // the start of its own path, so frame 0 shows no jump.
-            var baronLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-4.8f, 1.8f), Vector2.right, EliteModifier.Bulwark, 0f, 0f, ref ctx);
-            var velLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidTitan, new Vector2(-2.2f, 3f), Vector2.right, EliteModifier.Empowered, 0f, 0f, ref ctx);
-            var fortLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(-1.2f, -2.8f), Vector2.right, EliteModifier.Overdrive, 0f, 0f, ref ctx);
-            var swLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(2.8f, 0.5f), new Vector2(-1f, -0.2f), EliteModifier.Empowered, 0f, 0f, ref ctx);
+            var voidApexLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidApex35, new Vector2(-4.8f, 1.8f), Vector2.right, EliteModifier.Bulwark, 0f, 0f, ref ctx);
+            var voidTitanLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossVoidTitan, new Vector2(-2.2f, 3f), Vector2.right, EliteModifier.Empowered, 0f, 0f, ref ctx);
+            var jungleBeastLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBeastJungle, new Vector2(-1.2f, -2.8f), Vector2.right, EliteModifier.Overdrive, 0f, 0f, ref ctx);
+            var baronLoop = SpawnPlacementCheckedLanePressure(EnemyArchetypeId.BossBaronNashor, new Vector2(2.8f, 0.5f), new Vector2(-1f, -0.2f), EliteModifier.Empowered, 0f, 0f, ref ctx);
             for (int i = 0; i < 8; i++) { statusRig?.Sync(director.Player.Logic); SyncGameplayEnemyViews(Vector2.zero, ref ctx); yield return null; }
             ApplyFocusPointCamera(cam, new Vector3(0f, baseY + 0.5f, 0.2f), 46f, 15f, 19.5f, 38f);
             for (int frame = 0; frame < 24; frame++)
@@ -301,15 +301,15 @@ namespace MellaLix.Game
                 director.Player.UpdateContactShadowGrounding();
                 director.Player.AnimDriver?.UpdateLocomotion(1f, true);
                 statusRig?.Sync(director.Player.Logic);
-                if (baronLoop != null) { baronLoop.Position = Vector2.Lerp(new Vector2(-4.8f, 1.8f), new Vector2(3.8f, 3.2f), u); baronLoop.MoveSpeedCurrent = 6.2f; }
-                if (velLoop != null) { velLoop.Position = Vector2.Lerp(new Vector2(-2.2f, 3f), new Vector2(5.2f, 1.6f), u); velLoop.MoveSpeedCurrent = 5.8f; }
-                if (fortLoop != null) { fortLoop.Position = Vector2.Lerp(new Vector2(-1.2f, -2.8f), new Vector2(4.5f, -1.6f), u); fortLoop.MoveSpeedCurrent = 5.5f; }
-                if (swLoop != null)
+                if (voidApexLoop != null) { voidApexLoop.Position = Vector2.Lerp(new Vector2(-4.8f, 1.8f), new Vector2(3.8f, 3.2f), u); voidApexLoop.MoveSpeedCurrent = 6.2f; }
+                if (voidTitanLoop != null) { voidTitanLoop.Position = Vector2.Lerp(new Vector2(-2.2f, 3f), new Vector2(5.2f, 1.6f), u); voidTitanLoop.MoveSpeedCurrent = 5.8f; }
+                if (jungleBeastLoop != null) { jungleBeastLoop.Position = Vector2.Lerp(new Vector2(-1.2f, -2.8f), new Vector2(4.5f, -1.6f), u); jungleBeastLoop.MoveSpeedCurrent = 5.5f; }
+                if (baronLoop != null)
                 {
                     // The burrow window is frames 9 to 16 inclusive, 8 of the 24 frames. This
                     // agent is never moved, only toggled.
-                    swLoop.IsBurrowed = frame >= 9 && frame <= 16;
-                    swLoop.MoveSpeedCurrent = 3.5f;
+                    baronLoop.IsBurrowed = frame >= 9 && frame <= 16;
+                    baronLoop.MoveSpeedCurrent = 3.5f;
                 }
                 SyncGameplayEnemyViews(playerPosLoop, ref ctx);
                 // Fog of war is forced on frames 0, 4, 8, 12, 16 and 20, six refreshes across the
@@ -395,7 +395,7 @@ namespace MellaLix.Game
             SpawnPlacementCheckedLanePressure(EnemyArchetypeId.MiniBossVelKoz, new Vector2(4.5f, 3.6f), new Vector2(-1f, -1f), EliteModifier.None, 0f, 4f, ref ctx);
             SpawnPlacementCheckedLanePressure(EnemyArchetypeId.ScuttlerScrounger, new Vector2(5.8f, 2.2f), new Vector2(-1f, -0.6f), EliteModifier.None, 0f, 4f, ref ctx);
             SyncGameplayEnemyViews(Vector2.zero, ref ctx);
-            bool qPerformed = false, rPerformed = false;
+            bool r2Performed = false, rPerformed = false;
             for (int frame = 0; frame < 28; frame++)
             {
                 if (frame == 1)
@@ -405,16 +405,16 @@ namespace MellaLix.Game
                     var blastTarget = director.Player.transform.position - new Vector3(1.2f, 0f, 1.2f);
                     director.Player.TriggerBlastLeap(blastTarget);
                 }
-                else if (frame == 14 && !qPerformed)
+                else if (frame == 14 && !r2Performed)
                 {
                     // Reposition the player, then spend a real R2 Voidstep.
                     var rt = new Vector2(-4.8f, -3.6f);
                     director.Player.transform.position = new Vector3(rt.x, SampleY(mapData, rt), rt.y);
                     // The player is moved before the cast, so R2 starts from (-4.8, -3.6) and not
-                    // from wherever the leap ended. Setting qPerformed keeps this branch to a
+                    // from wherever the leap ended. Setting r2Performed keeps this branch to a
                     // single run.
                     director.Player.Logic.TryCastSpell(3, new Vector2(9.5f, 7.2f), out _);
-                    qPerformed = true;
+                    r2Performed = true;
                 }
                 else if (frame >= 18 && !rPerformed && director.Player.Logic.CanRecastR)
                 {
