@@ -602,12 +602,12 @@ namespace MellaLix.Player
                 {
                     // Vertical speed of ±8.5 m/s maps to ±1. Zero vertical speed lands on the
                     // midpoint of each lerp; for root pitch that is 29.5 degrees.
-                    float runSignedNormalized = Mathf.Clamp(ascentSpeed / 8.5f, -1f, 1f);
-                    rootPitchDeg = -Mathf.Lerp(23f, 36f, (runSignedNormalized + 1f) * 0.5f) * easeArcBlend;
+                    float ascentNormalized = Mathf.Clamp(ascentSpeed / 8.5f, -1f, 1f);
+                    rootPitchDeg = -Mathf.Lerp(23f, 36f, (ascentNormalized + 1f) * 0.5f) * easeArcBlend;
                     rootRollAroundForwardDeg = idle * 2.4f * easeArcBlend;
-                    bend2Deg = Mathf.Lerp(-7f, -15f, (runSignedNormalized + 1f) * 0.5f) * easeArcBlend;
-                    bend3Deg = (Mathf.Lerp(5f, -12f, (runSignedNormalized + 1f) * 0.5f) + idle * 2.6f) * easeArcBlend;
-                    bend4Deg = (Mathf.Lerp(9f, -8f, (runSignedNormalized + 1f) * 0.5f) - idle * 2.2f) * easeArcBlend;
+                    bend2Deg = Mathf.Lerp(-7f, -15f, (ascentNormalized + 1f) * 0.5f) * easeArcBlend;
+                    bend3Deg = (Mathf.Lerp(5f, -12f, (ascentNormalized + 1f) * 0.5f) + idle * 2.6f) * easeArcBlend;
+                    bend4Deg = (Mathf.Lerp(9f, -8f, (ascentNormalized + 1f) * 0.5f) - idle * 2.2f) * easeArcBlend;
                     rootOffsetWS = Vector3.up * (0.12f * halfLength * easeArcBlend) + visualForward * (0.05f * halfWidth * easeArcBlend);
                 }
             }
