@@ -29,8 +29,8 @@ namespace MellaLix.Core.Skins
 
     /// <summary>
     /// Null skins are locked. The Vanilla baseline is always unlocked, whatever its availability.
-    /// Other skins need both Active release and DefaultUnlocked mode, so no other unlock mode ever
-    /// unlocks here.
+    /// Other skins need both AvailableInCurrentVersion release and DefaultUnlocked mode, so no
+    /// other unlock mode ever unlocks here.
     /// </summary>
     public sealed class DefaultSkinUnlockProvider : ISkinUnlockProvider
     {
